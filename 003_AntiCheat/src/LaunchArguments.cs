@@ -1,0 +1,516 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using GarleRen.Coordinator.Protocol;
+
+namespace AntiCheat {
+    internal sealed class LaunchArguments {
+        internal string Launcher = string.Empty;
+        internal string JvmSha256 = string.Empty;
+        internal string ClientJar = string.Empty;
+        internal string ClientSha256 = string.Empty;
+        internal string RuntimeRoot = string.Empty;
+        internal string SessionRoot = string.Empty;
+        internal string JnaLibraryPath = string.Empty;
+        internal readonly List<string> JvmOptions = new List<string>();
+        internal string MainClass = string.Empty;
+        internal readonly List<string> ProgramArguments = new List<string>();
+        private static readonly string[] FixedJvmOptions = new[] {
+            "-Xverify:all", "-XX:+DisableAttachMechanism", "-XX:-UsePerfData",
+            "-Djdk.attach.allowAttachSelf=false", "-Djava.ext.dirs=", "-Djava.endorsed.dirs=",
+            "-XX:+UseConcMarkSweepGC", "-XX:+CMSIncrementalMode", "-XX:-UseAdaptiveSizePolicy",
+            "-XX:+DisableExplicitGC"
+        };
+
+        /// <summary>
+        /// Passing no contract root selects the storage-relative layout for natives and JNA.
+        /// </summary>
+        internal static LaunchArguments Load(string argFilePath, string key, string runtimeRoot) {
+            return ReadArgumentFile(argFilePath, key, runtimeRoot, null);
+        }
+
+        internal static LaunchArguments ReadArgumentFile(string argFilePath, string key, string runtimeRoot, string contractRoot) {
+            var result = new LaunchArguments();
+            byte[] data;
+            using (var stream = new FileStream(argFilePath, FileMode.Open, FileAccess.Read, FileShare.Read)) {
+                // This caps the file at 1 MiB, which also keeps the int cast below from
+                // truncating.
+                if (stream.Length > 1048576L) {
+                    throw new InvalidDataException("argfile too large");
+                }
+
+                data = new byte[(int)stream.Length];
+                int num = 0;
+                // Stream.Read may return fewer bytes than asked. A zero return before the buffer
+                // is full means the file shrank while open.
+                while (num < data.Length) {
+                    int num2 = stream.Read(data, num, data.Length - num);
+                    if (num2 == 0) {
+                        throw new EndOfStreamException();
+                    }
+
+                    num += num2;
+                }
+            }
+
+            string text = HostConfig.Unseal(data, key);
+            string runtime = null;
+            string classPath = null;
+            var seenFields = new HashSet<string>(StringComparer.Ordinal);
+            // Empty lines, including the one after a trailing newline, are skipped.
+            string[] array = text.Split('\n');
+            for (int i = 0; i < array.Length; i++) {
+                string text2 = array[i];
+                if (string.IsNullOrEmpty(text2)) {
+                    continue;
+                }
+
+                HostConfig.RequireNoControlChars(text2);
+                int num3 = text2.IndexOf(':');
+                // The field name needs at least one character before the colon.
+                if (num3 < 1) {
+                    throw new InvalidDataException("argfile format invalid");
+                }
+
+                string text3 = text2.Substring(0, num3);
+                // OPT and ARG may repeat because their order carries meaning. Every other field
+                // name may appear once, so a later line cannot silently override an earlier one.
+                if (text3 != "OPT" && text3 != "ARG" && !seenFields.Add(text3)) {
+                    throw new InvalidDataException("argfile duplicate field");
+                }
+
+                if (text2.StartsWith("LAUNCHER:", StringComparison.Ordinal)) {
+                    result.Launcher = text2.Substring(9);
+                }
+                else if (text2.StartsWith("JVMSHA256:", StringComparison.Ordinal)) {
+                    // Only the hash fields are trimmed; other values are kept verbatim,
+                    // surrounding spaces included.
+                    result.JvmSha256 = text2.Substring(10).Trim();
+                }
+                else if (text2.StartsWith("CLIENT:", StringComparison.Ordinal)) {
+                    result.ClientJar = text2.Substring(7);
+                }
+                else if (text2.StartsWith("CLIENTSHA256:", StringComparison.Ordinal)) {
+                    result.ClientSha256 = text2.Substring(13).Trim();
+                }
+                else if (text2.StartsWith("OPT:", StringComparison.Ordinal)) {
+                    result.JvmOptions.Add(text2.Substring(4));
+                }
+                else if (text2.StartsWith("CP:", StringComparison.Ordinal)) {
+                    classPath = text2.Substring(3);
+                }
+                else if (text2.StartsWith("MAIN:", StringComparison.Ordinal)) {
+                    result.MainClass = text2.Substring(5);
+                }
+                else if (text2.StartsWith("ARG:", StringComparison.Ordinal)) {
+                    result.ProgramArguments.Add(text2.Substring(4));
+                }
+                else if (text2.StartsWith("RUNTIME:", StringComparison.Ordinal)) {
+                    runtime = text2.Substring(8);
+                }
+                else {
+                    throw new InvalidDataException("argfile unknown field");
+                }
+            }
+
+            // The runtime line must name the same folder as runtimeRoot, ignoring case and a
+            // trailing backslash.
+            if (result.JvmOptions.Count == 0 || result.MainClass != "com.garleren.secure.SecureBootstrap" ||
+                !HostConfig.IsHexKey(result.JvmSha256) || !HostConfig.IsHexKey(result.ClientSha256) ||
+                string.IsNullOrWhiteSpace(result.ClientJar) || string.IsNullOrWhiteSpace(classPath) ||
+                string.IsNullOrWhiteSpace(result.Launcher) || string.IsNullOrWhiteSpace(runtime) ||
+                !string.Equals(Path.GetFullPath(runtime).TrimEnd('\\'), Path.GetFullPath(runtimeRoot).TrimEnd('\\'),
+                    StringComparison.OrdinalIgnoreCase)) {
+                throw new InvalidDataException("argfile required fields/runtime invalid");
+            }
+
+            ValidateJvmOptions(result, classPath, runtimeRoot, contractRoot);
+            ValidateClientArchive(result, runtimeRoot);
+            ValidateProgramArguments(result.ProgramArguments, runtimeRoot);
+            // The classpath option is appended only after validation, so the count check in
+            // ValidateJvmOptions covers OPT lines alone. The file must carry exactly 19 of them
+            // (10 fixed plus 9 positional), and no OPT line may itself set the class path.
+            result.JvmOptions.Add("-Djava.class.path=" + classPath);
+            return result;
+        }
+
+        private static void ValidateClientArchive(LaunchArguments arguments, string runtimeRoot) {
+            string text = FindStorageRoot(runtimeRoot);
+            if (text == null) {
+                throw new InvalidDataException("client archive root invalid");
+            }
+
+            string text2 = ResolveLaunchFile(arguments.ClientJar, text, runtimeRoot);
+            string directoryName = Path.GetDirectoryName(text2);
+            string fullPath = Path.GetFullPath(Path.Combine(text, "assets", "objects"));
+            // The client jar must sit at storage\assets\objects\<2 hex>\<40 hex>, all lowercase.
+            // The stored ClientJar is then replaced by the resolved full path.
+            if (directoryName == null ||
+                !string.Equals(Path.GetDirectoryName(directoryName), fullPath, StringComparison.OrdinalIgnoreCase) ||
+                !IsLowerHex(Path.GetFileName(directoryName), 2) || !IsLowerHex(Path.GetFileName(text2), 40)) {
+                throw new InvalidDataException("client archive path invalid");
+            }
+
+            arguments.ClientJar = text2;
+        }
+
+        private static void ValidateProgramArguments(List<string> arguments, string runtimeRoot) {
+            string[] array = new[] {
+                "--username", "--version", "--accessToken", "--gameDir", "--assetsDir",
+                "--assetIndex", "--userProperties", "--server", "--port"
+            };
+            // The 18 values alternate between a name and its value. Names sit at even indices in
+            // the fixed order, and values at odd ones.
+            if (arguments == null || arguments.Count != array.Length * 2) {
+                throw new InvalidDataException("program argument schema invalid");
+            }
+
+            for (int i = 0; i < array.Length; i++) {
+                if (!string.Equals(arguments[i * 2], array[i], StringComparison.Ordinal)) {
+                    throw new InvalidDataException("program argument order invalid");
+                }
+
+                HostConfig.RequireNoControlChars(arguments[i * 2 + 1]);
+            }
+
+            string text = FindStorageRoot(runtimeRoot);
+            // Value indices 1 to 17 belong, in order, to username, version, accessToken, gameDir,
+            // assetsDir, assetIndex, userProperties, server and port. The access token (index 5)
+            // must be "0", and gameDir must be the storage root itself.
+            if (text == null || !IsValidUserName(arguments[1]) || !string.Equals(arguments[3], "1.8.9", StringComparison.Ordinal) ||
+                !string.Equals(arguments[5], "0", StringComparison.Ordinal) || !PathsEqual(arguments[7], text) ||
+                !PathsEqual(arguments[9], Path.Combine(text, "assets")) || !string.Equals(arguments[11], "1.8.9", StringComparison.Ordinal) ||
+                !string.Equals(arguments[13], "{}", StringComparison.Ordinal) ||
+                !string.Equals(arguments[15], "play.server.example", StringComparison.OrdinalIgnoreCase) ||
+                !string.Equals(arguments[17], "25565", StringComparison.Ordinal)) {
+                throw new InvalidDataException("program argument value invalid");
+            }
+        }
+
+        private static bool PathsEqual(string first, string second) {
+            try {
+                return Path.GetFullPath(first).TrimEnd(Path.DirectorySeparatorChar)
+                    .Equals(Path.GetFullPath(second).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
+            }
+            catch {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// This requires 1 to 16 characters drawn only from ASCII letters, digits and underscore.
+        /// </summary>
+        private static bool IsValidUserName(string value) {
+            if (string.IsNullOrEmpty(value) || value.Length > 16) {
+                return false;
+            }
+
+            for (int i = 0; i < value.Length; i++) {
+                char c = value[i];
+                if ((c < 'a' || c > 'z') && (c < 'A' || c > 'Z') && (c < '0' || c > '9') && c != '_') {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        private static void ValidateJvmOptions(LaunchArguments arguments, string classPath, string runtimeRoot, string contractRoot) {
+            string text = (contractRoot == null) ? null : Path.GetFullPath(contractRoot).TrimEnd(Path.DirectorySeparatorChar);
+            List<string> list = arguments.JvmOptions;
+            // The layout is strictly positional: the 10 FixedJvmOptions in order, then javaagent,
+            // -Xmx, -Xms, library path, tmpdir, JNA boot path, JNA name, nosys and nounpack at
+            // offsets 0 to 8.
+            if (list == null || list.Count != FixedJvmOptions.Length + 9) {
+                throw new InvalidDataException("JVM option schema invalid");
+            }
+
+            for (int i = 0; i < FixedJvmOptions.Length; i++) {
+                if (!string.Equals(list[i], FixedJvmOptions[i], StringComparison.Ordinal)) {
+                    throw new InvalidDataException("JVM fixed option invalid");
+                }
+            }
+
+            string text2 = FindStorageRoot(runtimeRoot);
+            if (text2 == null) {
+                throw new InvalidDataException("runtime root is outside GarleRen storage");
+            }
+
+            // runtimeRoot must lie under storage\java-runtimes.
+            if (!IsUnder(runtimeRoot, Path.Combine(text2, "java-runtimes"))) {
+                throw new InvalidDataException("runtime root is outside GarleRen storage");
+            }
+
+            int num = FixedJvmOptions.Length;
+            string text3 = list[num];
+            if (!text3.StartsWith("-javaagent:", StringComparison.Ordinal)) {
+                throw new InvalidDataException("secure loader option missing");
+            }
+
+            // The agent jar must be a direct child of storage\secure, named with 48 lowercase hex
+            // characters and no extension.
+            string text4 = ResolveLaunchFile(text3.Substring("-javaagent:".Length), text2, runtimeRoot);
+            string path = Path.Combine(text2, "secure");
+            if (!string.Equals(Path.GetDirectoryName(text4), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase) ||
+                !IsLowerHex(Path.GetFileName(text4), 48)) {
+                throw new InvalidDataException("secure loader path invalid");
+            }
+
+            // -Xms may equal -Xmx but must not exceed it.
+            if (!TryParseHeapSize(list[num + 1], "-Xmx", out var result) || !TryParseHeapSize(list[num + 2], "-Xms", out var result2) || result2 > result) {
+                throw new InvalidDataException("heap option invalid");
+            }
+
+            string text5 = list[num + 3];
+            if (!text5.StartsWith("-Djava.library.path=", StringComparison.Ordinal)) {
+                throw new InvalidDataException("native path option missing");
+            }
+
+            string fullPath = Path.GetFullPath(text5.Substring("-Djava.library.path=".Length));
+            // Without a contract root, natives must sit in storage\natives. With one, the
+            // directory is taken from AntiCheatLaunchContract, and link checks stop at the
+            // contract root instead.
+            string text6 = (text == null) ? Path.Combine(text2, "natives") : AntiCheatLaunchContract.NativeDirectory(text);
+            if (!string.Equals(fullPath.TrimEnd(Path.DirectorySeparatorChar), text6.TrimEnd(Path.DirectorySeparatorChar),
+                    StringComparison.OrdinalIgnoreCase) || !Directory.Exists(fullPath) || HasReparsePoint(fullPath, text ?? text2)) {
+                throw new InvalidDataException("native path invalid");
+            }
+
+            string text7 = list[num + 4];
+            string text8 = list[num + 5];
+            string text9 = list[num + 6];
+            if (!text7.StartsWith("-Djava.io.tmpdir=", StringComparison.Ordinal) ||
+                !text8.StartsWith("-Djna.boot.library.path=", StringComparison.Ordinal) ||
+                !text9.StartsWith("-Djna.boot.library.name=", StringComparison.Ordinal) ||
+                !string.Equals(list[num + 7], "-Djna.nosys=true", StringComparison.Ordinal) ||
+                !string.Equals(list[num + 8], "-Djna.nounpack=true", StringComparison.Ordinal)) {
+                throw new InvalidDataException("pinned JNA option schema invalid");
+            }
+
+            // The tmpdir must be a direct child of storage\secure, named with 48 lowercase hex
+            // characters; it becomes SessionRoot.
+            string text10 = Path.GetFullPath(text7.Substring("-Djava.io.tmpdir=".Length)).TrimEnd(Path.DirectorySeparatorChar);
+            string fullPath2 = Path.GetFullPath(Path.Combine(text2, "secure"));
+            if (!string.Equals(Path.GetDirectoryName(text10), fullPath2, StringComparison.OrdinalIgnoreCase) ||
+                !IsLowerHex(Path.GetFileName(text10), 48) || !Directory.Exists(text10) || HasReparsePoint(text10, text2)) {
+                throw new InvalidDataException("JNA session root invalid");
+            }
+
+            string text11 = Path.GetFullPath(text8.Substring("-Djna.boot.library.path=".Length)).TrimEnd(Path.DirectorySeparatorChar);
+            // The JNA boot path is session\jna without a contract root, or the native directory
+            // with one.
+            string text12 = (text == null) ? Path.Combine(text10, "jna") : text6.TrimEnd(Path.DirectorySeparatorChar);
+            if (!string.Equals(text11, text12, StringComparison.OrdinalIgnoreCase) || !Directory.Exists(text11) || HasReparsePoint(text11, text ?? text2)) {
+                throw new InvalidDataException("JNA boot library path invalid");
+            }
+
+            string text13 = text9.Substring("-Djna.boot.library.name=".Length);
+            // With a contract root, only this one fixed library name is accepted.
+            if (!IsJnaLibraryName(text13) || (text != null && !string.Equals(text13, "jna00000000000000000000", StringComparison.Ordinal))) {
+                throw new InvalidDataException("JNA boot library name invalid");
+            }
+
+            // Without a contract root, ResolveLaunchFile already requires an existing, link-free
+            // file. With one, the DLL is only made absolute here and checked just below.
+            string text14 = (text == null) ? ResolveLaunchFile(Path.Combine(text11, text13 + ".dll"), text2, runtimeRoot)
+                : Path.GetFullPath(Path.Combine(text11, text13 + ".dll"));
+            if (text != null &&
+                (!File.Exists(text14) || (File.GetAttributes(text14) & FileAttributes.Directory) != 0 || HasReparsePoint(text14, text))) {
+                throw new InvalidDataException("launch file path invalid");
+            }
+
+            arguments.RuntimeRoot = text2;
+            arguments.SessionRoot = text10;
+            arguments.JnaLibraryPath = text14;
+            string[] array = classPath.Split(Path.PathSeparator);
+            // At least two entries are required: the loader and one library.
+            if (array.Length < 2 || array.Length > 4096) {
+                throw new InvalidDataException("classpath entry count invalid");
+            }
+
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            string text15 = Path.GetFullPath(Path.Combine(text2, "libs"));
+            string text16 = Path.GetFullPath(Path.Combine(runtimeRoot, "lib", "ext"));
+            for (int j = 0; j < array.Length; j++) {
+                string text17 = ResolveLaunchFile(array[j], text2, runtimeRoot);
+                if (!seen.Add(text17)) {
+                    throw new InvalidDataException("duplicate classpath entry");
+                }
+
+                // The first classpath entry must resolve to the same file as the -javaagent jar,
+                // so the loader is both agent and first on the class path.
+                if (j == 0 && !string.Equals(text17, text4, StringComparison.OrdinalIgnoreCase)) {
+                    throw new InvalidDataException("secure loader must lead classpath");
+                }
+
+                if (j > 0) {
+                    string directoryName = Path.GetDirectoryName(text17);
+                    bool flag = string.Equals(directoryName, text15, StringComparison.OrdinalIgnoreCase);
+                    bool flag2 = string.Equals(directoryName, text16, StringComparison.OrdinalIgnoreCase);
+                    // The parent directory is compared for equality, so only direct children of
+                    // libs or of the runtime's lib\ext qualify. Jars in subfolders are rejected.
+                    if ((!flag && !flag2) || !string.Equals(Path.GetExtension(text17), ".jar", StringComparison.OrdinalIgnoreCase)) {
+                        throw new InvalidDataException("classpath entry is outside verified library snapshots");
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// This returns the nearest ancestor, or the path itself, named ".garleren", without a
+        /// trailing separator. It returns null when there is none or when the path cannot be
+        /// resolved.
+        /// </summary>
+        private static string FindStorageRoot(string path) {
+            try {
+                for (DirectoryInfo directoryInfo = new DirectoryInfo(Path.GetFullPath(path)); directoryInfo != null;
+                     directoryInfo = directoryInfo.Parent) {
+                    if (string.Equals(directoryInfo.Name, ".garleren", StringComparison.OrdinalIgnoreCase)) {
+                        return directoryInfo.FullName.TrimEnd(Path.DirectorySeparatorChar);
+                    }
+                }
+            }
+            catch {
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Launch paths must be absolute and point to an existing file, not a directory, inside the
+        /// storage or runtime root, with no reparse point up to that root. The normalized full path
+        /// is returned.
+        /// </summary>
+        private static string ResolveLaunchFile(string path, string storageRoot, string runtimeRoot) {
+            if (string.IsNullOrWhiteSpace(path) || !Path.IsPathRooted(path)) {
+                throw new InvalidDataException("relative or empty launch path");
+            }
+
+            string text = Path.GetFullPath(path);
+            bool flag = IsUnder(text, storageRoot);
+            bool flag2 = IsUnder(text, runtimeRoot);
+            // When a path lies under both roots, the storage root is used as the link-check
+            // boundary, so every folder up to it is inspected.
+            string boundary = flag ? storageRoot : runtimeRoot;
+            if ((!flag && !flag2) || !File.Exists(text) ||
+                (File.GetAttributes(text) & FileAttributes.Directory) != 0 || HasReparsePoint(text, boundary)) {
+                throw new InvalidDataException("launch file path invalid");
+            }
+
+            return text;
+        }
+
+        /// <summary>
+        /// The separator is appended before the prefix test, so "C:\a\bc" is not treated as being
+        /// under "C:\a\b". A path equal to root counts as under it.
+        /// </summary>
+        private static bool IsUnder(string path, string root) {
+            try {
+                string text = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
+                string text2 = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+                return text.Equals(text2, StringComparison.OrdinalIgnoreCase) ||
+                       text.StartsWith(text2 + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+            }
+            catch {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// This walks from the path up to root and checks every component for a reparse point. It
+        /// returns true if root is never reached or if any call throws, so callers reject both
+        /// cases.
+        /// </summary>
+        private static bool HasReparsePoint(string path, string root) {
+            try {
+                string text = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+                string text2 = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
+                while (true) {
+                    if ((File.GetAttributes(text2) & FileAttributes.ReparsePoint) != 0) {
+                        return true;
+                    }
+
+                    // Root itself is tested before the loop stops, so a link at the root also
+                    // counts.
+                    if (text2.Equals(text, StringComparison.OrdinalIgnoreCase)) {
+                        return false;
+                    }
+
+                    string directoryName = Path.GetDirectoryName(text2);
+                    if (string.IsNullOrEmpty(directoryName) || directoryName.Equals(text2, StringComparison.OrdinalIgnoreCase)) {
+                        break;
+                    }
+
+                    text2 = directoryName.TrimEnd(Path.DirectorySeparatorChar);
+                }
+
+                return true;
+            }
+            catch {
+                return true;
+            }
+        }
+
+        private static bool IsLowerHex(string value, int length) {
+            if (value == null || value.Length != length) {
+                return false;
+            }
+
+            for (int i = 0; i < value.Length; i++) {
+                char c = value[i];
+                if ((c < '0' || c > '9') && (c < 'a' || c > 'f')) {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// The name is "jna" followed by exactly 20 decimal digits, 23 characters in all.
+        /// </summary>
+        private static bool IsJnaLibraryName(string value) {
+            if (value == null || value.Length != 23 || !value.StartsWith("jna", StringComparison.Ordinal)) {
+                return false;
+            }
+
+            for (int i = 3; i < value.Length; i++) {
+                if (value[i] < '0' || value[i] > '9') {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// This accepts only whole M or G units, with a value from 1 to 65536 and a total of at
+        /// least 256 MiB. For example, "-Xmx2G" gives 2 * 1073741824 = 2147483648 bytes. "-Xmx255M"
+        /// gives 267386880 bytes and fails the minimum.
+        /// </summary>
+        private static bool TryParseHeapSize(string option, string prefix, out long bytes) {
+            bytes = 0L;
+            if (option == null || !option.StartsWith(prefix, StringComparison.Ordinal) || option.Length <= prefix.Length + 1) {
+                return false;
+            }
+
+            string text = option.Substring(prefix.Length, option.Length - prefix.Length - 1);
+            char c = option[option.Length - 1];
+            if ((c != 'M' && c != 'G') || !long.TryParse(text, out var result) || result <= 0 || result > 65536L) {
+                return false;
+            }
+
+            long num = (c == 'G') ? 1073741824L : 1048576L;
+            try {
+                // The largest input, 65536G, is 2^46 bytes and fits in a long; checked arithmetic
+                // still turns any overflow into a rejection.
+                bytes = checked(result * num);
+            }
+            catch (OverflowException) {
+                return false;
+            }
+
+            return bytes >= 268435456L;
+        }
+    }
+}
