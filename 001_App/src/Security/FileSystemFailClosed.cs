@@ -384,9 +384,10 @@ namespace App.Security {
 					// treated as a corrupt read.
 					if (size < 4 || size > capacity) { s = label + StringTable.OG(); return false; }
 					UInt32 count = unchecked((UInt32)Marshal.ReadInt32(table));
-					// Row layouts: an IPv4 row is six 4-byte fields (24 bytes). An IPv6 row is
-					// 16-byte address, scope, port, remote address, remote scope, remote port,
-					// state and pid (56 bytes). The offsets below follow these layouts.
+					// Row layouts: an IPv4 row is state, local address, local port, remote
+					// address, remote port and pid (24 bytes). An IPv6 row is 16-byte local
+					// address, scope, port, remote address, remote scope, remote port, state and
+					// pid (56 bytes). The offsets below read the local fields of these layouts.
 					Int32 stride = domain == 23 ? 56 : 24;
 					// The row count must fit in the returned bytes. For example, an IPv4 table of
 					// 100 bytes holds at most (100 - 4) / 24 = 4 rows.
@@ -395,13 +396,13 @@ namespace App.Security {
 					Marshal.Copy(table, bytes, 0, size);
 					for (Int32 i = 0; i < unchecked((Int32)count); i++) {
 						Int32 offset = 4 + i * stride;
-						Int32 addressOffset = offset + (domain == 23 ? 24 : 12);
-						Int32 portOffset = offset + (domain == 23 ? 44 : 16);
+						Int32 addressOffset = offset + (domain == 23 ? 0 : 4);
+						Int32 portOffset = offset + (domain == 23 ? 20 : 8);
 						Byte[] addressBytes = new Byte[domain == 23 ? 16 : 4];
 						Buffer.BlockCopy(bytes, addressOffset, addressBytes, 0, addressBytes.Length);
 						System.Net.IPAddress address;
 						if (domain == 23) {
-							UInt32 scope = unchecked((UInt32)System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt32(bytes, offset + 40)));
+							UInt32 scope = unchecked((UInt32)System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt32(bytes, offset + 16)));
 							address = new System.Net.IPAddress(addressBytes, scope);
 						} else address = new System.Net.IPAddress(addressBytes);
 						// Ports are stored in network byte order in the low two bytes, so the

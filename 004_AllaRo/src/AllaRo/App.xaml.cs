@@ -15,7 +15,7 @@ using System.Windows.Media;
 using System.Windows.Resources;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using StringTable = App.Resources.StringTable;
+using StringTable = App.Strings.StringTable;
 
 namespace AllaRo
 {

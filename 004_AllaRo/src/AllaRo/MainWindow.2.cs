@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Markup;
-using App.Resources;
+using App.Strings;
 
 namespace AllaRo
 {

@@ -21,7 +21,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using App.Resources;
+using App.Strings;
 using AllaRo;
 
 namespace AllaRo

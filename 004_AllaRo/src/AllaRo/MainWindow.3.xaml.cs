@@ -12,7 +12,7 @@ using System.Windows;
 using System.Windows.Media;
 using Integrity;
 using Launcher;
-using StringTable = App.Resources.StringTable;
+using StringTable = App.Strings.StringTable;
 
 namespace AllaRo
 {

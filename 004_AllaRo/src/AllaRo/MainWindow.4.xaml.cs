@@ -17,7 +17,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
 using System.Windows.Media;
-using App.Resources;
+using App.Strings;
 using Integrity;
 using Launcher;
 

@@ -26,7 +26,7 @@ using System.Windows.Threading;
 using System.Web;
 using WelsalioCoordinatorProtocol;
 using Integrity;
-using App.Resources;
+using App.Strings;
 using Path = System.IO.Path;
 using WpfColor = System.Windows.Media.Color;
 using WpfPoint = System.Windows.Point;

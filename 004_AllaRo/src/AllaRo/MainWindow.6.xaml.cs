@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using App.Resources;
+using App.Strings;
 using Integrity;
 
 namespace AllaRo

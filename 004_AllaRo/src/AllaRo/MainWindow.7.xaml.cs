@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows;
-using App.Resources;
+using App.Strings;
 
 namespace AllaRo;
 

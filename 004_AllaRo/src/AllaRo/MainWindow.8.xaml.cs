@@ -31,7 +31,7 @@ namespace AllaRo
             Stopwatch Stopwatch = Stopwatch.StartNew();
             // Seeded with the pending text, so the log and report still carry a status if no poll
             // runs. Each poll overwrites it with the scanner's latest status.
-            string url = global::App.Resources.StringTable.InspectionPendingText();
+            string url = global::App.Strings.StringTable.InspectionPendingText();
             while( !isClosing && !this.launcherLifetime.IsCancellationRequested && Stopwatch.ElapsedMilliseconds < 15000 )
             {
                 if( global::Integrity.ModuleScanner.TryGetCompleteInspectionStatus( out url ) )
@@ -42,13 +42,13 @@ namespace AllaRo
                 // the timeout path.
                 await Task.Delay( 100, cancellationToken: this.launcherLifetime.Token );
             }
-            this.AppendLauncherLog( global::App.Resources.StringTable.InspectionTimeoutLogText() + url ) ;
-            global::Integrity.ReportClient.SetNote( global::App.Resources.StringTable.InspectionTimeoutNoteText() + url ) ;
+            this.AppendLauncherLog( global::App.Strings.StringTable.InspectionTimeoutLogText() + url ) ;
+            global::Integrity.ReportClient.SetNote( global::App.Strings.StringTable.InspectionTimeoutNoteText() + url ) ;
             // The log and report note are still written when closing or cancelled; only the dialog
             // is skipped.
             if( !isClosing && !this.launcherLifetime.IsCancellationRequested )
             {
-                this.ShowErrorMessage( global::App.Resources.StringTable.InspectionTimeoutMessageText() ) ;
+                this.ShowErrorMessage( global::App.Strings.StringTable.InspectionTimeoutMessageText() ) ;
             }
             return false;
         }

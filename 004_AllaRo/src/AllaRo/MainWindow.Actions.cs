@@ -9,7 +9,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using App.Resources;
+using App.Strings;
 namespace AllaRo
 {
     // UI actions of the main window: panel navigation, news cards, folder and link shortcuts,

@@ -30,7 +30,7 @@ using System.Web.Script.Serialization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Integrity;
-using StringTable = global::App.Resources.StringTable;
+using StringTable = global::App.Strings.StringTable;
 
 namespace AllaRo
 {

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using App.Resources;
+using App.Strings;
 using Integrity;
 
 namespace AllaRo
@@ -18,34 +18,34 @@ namespace AllaRo
             string cacheContent = null;
             try
             {
-                AppendLauncherLog(LauncherText.StringTable.aMy());
-                cacheContent = await FetchVersionManifestAsync(RemoteVersionProfileManifestUrls, false, LauncherText.StringTable.aMZ()).ConfigureAwait(false);
+                AppendLauncherLog(StringTable.aMy());
+                cacheContent = await FetchVersionManifestAsync(RemoteVersionProfileManifestUrls, false, StringTable.aMZ()).ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(cacheContent))
                 {
-                    WriteTextFileSafely(remoteVersionProfilesCacheFile, cacheContent, LauncherText.StringTable.aMz());
+                    WriteTextFileSafely(remoteVersionProfilesCacheFile, cacheContent, StringTable.aMz());
                 }
             }
             catch (Exception ex)
             {
-                AppendLauncherLog(LauncherText.StringTable.amA() + ex.Message);
+                AppendLauncherLog(StringTable.amA() + ex.Message);
             }
 
             if (string.IsNullOrWhiteSpace(cacheContent) && File.Exists(remoteVersionProfilesCacheFile))
             {
                 try
                 {
-                    AppendLauncherLog(LauncherText.StringTable.ama());
+                    AppendLauncherLog(StringTable.ama());
                     cacheContent = File.ReadAllText(remoteVersionProfilesCacheFile);
                 }
                 catch (Exception ex2)
                 {
-                    AppendLauncherLog(LauncherText.StringTable.amB() + ex2.Message);
+                    AppendLauncherLog(StringTable.amB() + ex2.Message);
                 }
             }
 
             if (string.IsNullOrWhiteSpace(cacheContent))
             {
-                AppendLauncherLog(LauncherText.StringTable.amb());
+                AppendLauncherLog(StringTable.amb());
             }
 
             return ParseRemoteProfiles(cacheContent);
@@ -57,7 +57,7 @@ namespace AllaRo
             imageHolder.Owner = this;
             try
             {
-                imageHolder.cachePath = Path.Combine(launcherFolder, LauncherText.StringTable.amC(), Regex.Replace(username ?? LauncherText.StringTable.amc(), LauncherText.StringTable.amD(), LauncherText.StringTable.ea()) + LauncherText.StringTable.CachedText144());
+                imageHolder.cachePath = Path.Combine(launcherFolder, StringTable.amC(), Regex.Replace(username ?? StringTable.amc(), StringTable.amD(), StringTable.ea()) + StringTable.CachedText144());
                 try
                 {
                     BitmapImage cached = await Task.Run(() => imageHolder.LoadCachedSkinImage()).ConfigureAwait(false);
@@ -69,8 +69,8 @@ namespace AllaRo
 
                 BitmapImage downloaded = await LoadFirstImageAsync(new string[]
                 {
-                    LauncherText.StringTable.amd() + username + LauncherText.StringTable.amE(),
-                    LauncherText.StringTable.ame() + username + LauncherText.StringTable.amE()
+                    StringTable.amd() + username + StringTable.amE(),
+                    StringTable.ame() + username + StringTable.amE()
                 }, 64).ConfigureAwait(false);
                 if (downloaded != null)
                 {
@@ -95,7 +95,7 @@ namespace AllaRo
             }
             catch (Exception ex)
             {
-                AppendLauncherLog(LauncherText.StringTable.amF() + ex.Message);
+                AppendLauncherLog(StringTable.amF() + ex.Message);
             }
         }
 
@@ -111,27 +111,27 @@ namespace AllaRo
                     return;
                 }
 
-                ReportClient.SendReport(LauncherText.StringTable.amf(), LauncherText.StringTable.amG() + prompt.facts.BuildReport() + LauncherText.StringTable.als() + (DrainDiagnostics.LastDrainSummary ?? LauncherText.StringTable.CachedText69()), AppendLauncherLog, 0);
+                ReportClient.SendReport(StringTable.amf(), StringTable.amG() + prompt.facts.BuildReport() + StringTable.als() + (DrainDiagnostics.LastDrainSummary ?? StringTable.CachedText69()), AppendLauncherLog, 0);
                 prompt.answer = MessageBoxResult.None;
                 RunOnUiThread(prompt.ShowConfirmationDialog);
                 if (prompt.answer != MessageBoxResult.Yes)
                 {
-                    AppendLauncherLog(LauncherText.StringTable.amg());
+                    AppendLauncherLog(StringTable.amg());
                     Interlocked.Exchange(ref repairOffered, 0);
                     return;
                 }
 
-                AppendLauncherLog(LauncherText.StringTable.amH() + prompt.facts.BuildReport());
+                AppendLauncherLog(StringTable.amH() + prompt.facts.BuildReport());
                 if (!await UpdateChecker.RunUpdateCheckOnce(AppendLauncherLog, true))
                 {
-                    ReportClient.SendReport(LauncherText.StringTable.amh(), LauncherText.StringTable.amG() + prompt.facts.BuildReport(), AppendLauncherLog, 0);
-                    ShowErrorMessage(LauncherText.StringTable.amI());
+                    ReportClient.SendReport(StringTable.amh(), StringTable.amG() + prompt.facts.BuildReport(), AppendLauncherLog, 0);
+                    ShowErrorMessage(StringTable.amI());
                     Interlocked.Exchange(ref repairOffered, 0);
                 }
             }
             catch (Exception ex)
             {
-                AppendLauncherLog(LauncherText.StringTable.ami() + ex.GetType().Name);
+                AppendLauncherLog(StringTable.ami() + ex.GetType().Name);
                 Interlocked.Exchange(ref repairOffered, 0);
             }
         }
@@ -187,22 +187,22 @@ namespace AllaRo
             string fileName = selectedVersion.OptiFineFileName;
             string pageUrl = !string.IsNullOrWhiteSpace(selectedVersion.OptiFineDownloadPageUrl)
                 ? selectedVersion.OptiFineDownloadPageUrl
-                : LauncherText.StringTable.aey() + Uri.EscapeDataString(fileName);
+                : StringTable.aey() + Uri.EscapeDataString(fileName);
             string page = await DownloadTextAsync(NormalizeDownloadUrl(pageUrl), TimeSpan.FromSeconds(30.0)).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(page))
             {
                 return null;
             }
 
-            string pattern = LauncherText.StringTable.amK() + Regex.Escape(fileName) + LauncherText.StringTable.amk();
+            string pattern = StringTable.amK() + Regex.Escape(fileName) + StringTable.amk();
             Match match = Regex.Match(page, pattern, RegexOptions.IgnoreCase);
             if (!match.Success)
             {
-                AppendLauncherLog(LauncherText.StringTable.amL() + fileName);
+                AppendLauncherLog(StringTable.amL() + fileName);
                 return null;
             }
 
-            return NormalizeDownloadUrl(match.Groups[LauncherText.StringTable.aFi()].Value);
+            return NormalizeDownloadUrl(match.Groups[StringTable.aFi()].Value);
         }
 
         private async void ReturnToGame()
@@ -227,7 +227,7 @@ namespace AllaRo
 
         private async Task CheckAndRepairAsync()
         {
-            if (coordinatorCloseFailed) { ShowErrorMessage(LauncherText.StringTable.aml()); PlayButton.IsEnabled = false; return; }
+            if (coordinatorCloseFailed) { ShowErrorMessage(StringTable.aml()); PlayButton.IsEnabled = false; return; }
             if (!isClosing && !launcherLifetime.IsCancellationRequested && !isLaunching && Interlocked.CompareExchange(ref launchOperationInFlight, 1, 0) == 0)
             {
                 try
@@ -237,7 +237,7 @@ namespace AllaRo
                     if (!LaunchPrecheck.A(out LaunchPrecheck.PrecheckFailure facts))
                     {
                         AppendLauncherLog("Launch safety refused: " + facts.ToString());
-                        ShowErrorMessage(LauncherText.StringTable.vu());
+                        ShowErrorMessage(StringTable.vu());
                     }
                     else
                     {
@@ -267,7 +267,7 @@ namespace AllaRo
                         }
                         catch (Exception ex5)
                         {
-                            AppendLauncherLog(LauncherText.StringTable.amp() + ex5.Message);
+                            AppendLauncherLog(StringTable.amp() + ex5.Message);
                         }
                         if (!isClosing && !launcherLifetime.IsCancellationRequested)
                         {
@@ -289,7 +289,7 @@ namespace AllaRo
                     isLaunching = false;
                     if (!isClosing)
                     {
-                        ShowErrorMessage(LauncherText.StringTable.amq());
+                        ShowErrorMessage(StringTable.amq());
                     }
                 }
                 finally
@@ -307,15 +307,15 @@ namespace AllaRo
         {
             foreach (string currentCandidate in GetJavaExecutableNames(requiredMajor, preferredComponent))
             {
-                SetProgress(80, string.Format(LauncherText.StringTable.amR(), requiredMajor));
+                SetProgress(80, string.Format(StringTable.amR(), requiredMajor));
                 string javaPath = await FindJavaComponentAsync(currentCandidate, requiredMajor).ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(javaPath))
                 {
-                    AppendLauncherLog(string.Format(LauncherText.StringTable.amr(), javaPath, label, currentCandidate, requiredMajor));
+                    AppendLauncherLog(string.Format(StringTable.amr(), javaPath, label, currentCandidate, requiredMajor));
                     return javaPath;
                 }
 
-                AppendLauncherLog(string.Format(LauncherText.StringTable.amS(), currentCandidate, requiredMajor));
+                AppendLauncherLog(string.Format(StringTable.amS(), currentCandidate, requiredMajor));
             }
 
             return null;

@@ -16,7 +16,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
-using App.Resources;
+using App.Strings;
 
 namespace AllaRo
 {

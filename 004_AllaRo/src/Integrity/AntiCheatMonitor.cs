@@ -26,7 +26,7 @@ namespace Integrity
         /// Written from the background watch loop. Volatile makes the latest title reference
         /// visible to other threads.
         /// </summary>
-        internal static volatile string LastAntiCheatWindowTitle = App.Resources.StringTable.CachedText180();
+        internal static volatile string LastAntiCheatWindowTitle = App.Strings.StringTable.CachedText180();
         private delegate bool WindowEnumProc(IntPtr hwnd, IntPtr lParam);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
@@ -217,7 +217,7 @@ namespace Integrity
             {
                 var text = new StringBuilder(256);
                 if (GetWindowText(window, text, text.Capacity) <= 0)
-                    return App.Resources.StringTable.CachedText180();
+                    return App.Strings.StringTable.CachedText180();
                 var result = new StringBuilder(80);
                 var source = text.ToString();
                 for (int i = 0; i < source.Length; i++)
@@ -232,7 +232,7 @@ namespace Integrity
                 }
                 return result.ToString();
             }
-            catch { return App.Resources.StringTable.CachedText97(); }
+            catch { return App.Strings.StringTable.CachedText97(); }
         }
 
         private static IntPtr FindVisibleProcessWindow(string processName)

@@ -56,9 +56,9 @@ namespace Integrity
                     {
                         // Appends the suffix only when it is missing, so the result ends with it
                         // exactly once.
-                        return envBase.EndsWith(App.Resources.StringTable.CachedText158(), StringComparison.Ordinal)
+                        return envBase.EndsWith(App.Strings.StringTable.CachedText158(), StringComparison.Ordinal)
                             ? envBase
-                            : envBase + App.Resources.StringTable.CachedText158();
+                            : envBase + App.Strings.StringTable.CachedText158();
                     }
                 }
 

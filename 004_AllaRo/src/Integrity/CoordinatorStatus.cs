@@ -7,7 +7,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
-using App.Resources;
+using App.Strings;
 
 /// <summary>
 /// Koordinatör hizmetinin durumunu Servis Denetim Yöneticisi'nden, son olaylarını ve çökmelerini

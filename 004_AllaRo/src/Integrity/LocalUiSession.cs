@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using App.Resources;
+using App.Strings;
 using GarleRen.Coordinator.Protocol;
 
 namespace Integrity

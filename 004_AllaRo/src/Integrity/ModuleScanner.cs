@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using App.Resources;
+using App.Strings;
 
 namespace Integrity
 {
@@ -162,17 +162,17 @@ namespace Integrity
         private static Action<string> log;
         private static readonly string[] CriticalNtdllExports =
         {
-            LauncherText.StringTable.CriticalNtdllExport1(),
-            LauncherText.StringTable.CriticalNtdllExport2(),
-            LauncherText.StringTable.CriticalNtdllExport3(),
-            LauncherText.StringTable.CriticalNtdllExport4(),
-            LauncherText.StringTable.CriticalNtdllExport5(),
-            LauncherText.StringTable.CriticalNtdllExport6(),
-            LauncherText.StringTable.CriticalNtdllExport7(),
-            LauncherText.StringTable.CriticalNtdllExport8(),
-            LauncherText.StringTable.CriticalNtdllExport9(),
-            LauncherText.StringTable.CriticalNtdllExport10(),
-            LauncherText.StringTable.CriticalNtdllExport11()
+            StringTable.CriticalNtdllExport1(),
+            StringTable.CriticalNtdllExport2(),
+            StringTable.CriticalNtdllExport3(),
+            StringTable.CriticalNtdllExport4(),
+            StringTable.CriticalNtdllExport5(),
+            StringTable.CriticalNtdllExport6(),
+            StringTable.CriticalNtdllExport7(),
+            StringTable.CriticalNtdllExport8(),
+            StringTable.CriticalNtdllExport9(),
+            StringTable.CriticalNtdllExport10(),
+            StringTable.CriticalNtdllExport11()
         };
         internal static Func<bool> RemoteVendorRefresh;
         private static int remoteVendorRescueTried;
@@ -197,7 +197,7 @@ namespace Integrity
             try
             {
                 if (verificationDetail == null ||
-                    verificationDetail.IndexOf(LauncherText.StringTable.RemoteVendorMarker(), StringComparison.Ordinal) < 0)
+                    verificationDetail.IndexOf(StringTable.RemoteVendorMarker(), StringComparison.Ordinal) < 0)
                     return false;
                 Func<bool> refresh = RemoteVendorRefresh;
                 if (refresh == null)
@@ -212,8 +212,8 @@ namespace Integrity
                 bool trusted = modulePolicy.TryAccept(fileName, out postRefreshDetail);
                 Action<string> logger = log;
                 if (logger != null)
-                    logger(LauncherText.StringTable.VendorRetryLogPrefix() + ModulePolicy.LauncherIdentity.Version.ToString(CultureInfo.InvariantCulture) + LauncherText.StringTable.VendorRetryFinished() + ModuleName(fileName) +
-                        LauncherText.StringTable.CachedText84() + (trusted ? LauncherText.StringTable.StatusTrusted() : postRefreshDetail));
+                    logger(StringTable.VendorRetryLogPrefix() + ModulePolicy.LauncherIdentity.Version.ToString(CultureInfo.InvariantCulture) + StringTable.VendorRetryFinished() + ModuleName(fileName) +
+                        StringTable.CachedText84() + (trusted ? StringTable.StatusTrusted() : postRefreshDetail));
                 return trusted;
             }
             catch
@@ -265,7 +265,7 @@ namespace Integrity
                 // call can try again.
                 lock(startLock)
                     scannerStarted = false;
-                Raise(LauncherText.StringTable.ScannerStartFailure() + ex.GetType().Name);
+                Raise(StringTable.ScannerStartFailure() + ex.GetType().Name);
             }
         }
 
@@ -311,7 +311,7 @@ namespace Integrity
                 }
                 catch (Exception ex)
                 {
-                    RecordNtdllInspectionFailure(LauncherText.StringTable.ScanFailurePrefix() + SanitizeName(ex == null ? null : ex.GetType().Name));
+                    RecordNtdllInspectionFailure(StringTable.ScanFailurePrefix() + SanitizeName(ex == null ? null : ex.GetType().Name));
                 }
                 try
                 {
@@ -327,7 +327,7 @@ namespace Integrity
                 }
                 catch (Exception ex)
                 {
-                    RecordThreadInspectionFailure(LauncherText.StringTable.ScanFailurePrefix() + SanitizeName(ex == null ? null : ex.GetType().Name));
+                    RecordThreadInspectionFailure(StringTable.ScanFailurePrefix() + SanitizeName(ex == null ? null : ex.GetType().Name));
                 }
                 // While a protected session is active, scans run every 7.5 to 8.5 seconds instead
                 // of 2.8 to 3.5 seconds. The random jitter keeps the interval from being
@@ -343,7 +343,7 @@ namespace Integrity
         {
             // The wait is limited to the 30-second admission window.
             if (maximumDurationMilliseconds < 0 || maximumDurationMilliseconds > AdmissionInspectionMaximumAgeMilliseconds)
-                throw new ArgumentOutOfRangeException(LauncherText.StringTable.StopDurationParameter());
+                throw new ArgumentOutOfRangeException(StringTable.StopDurationParameter());
 
             Thread thread;
             lock(startLock)
@@ -444,7 +444,7 @@ namespace Integrity
             try
             {
                 if (writeLog != null)
-                    writeLog(LauncherText.StringTable.RuntimeCompromisePrefix() + reason);
+                    writeLog(StringTable.RuntimeCompromisePrefix() + reason);
             }
             catch { }
             try
@@ -466,28 +466,28 @@ namespace Integrity
             {
                 if (Thread.VolatileRead(ref scannerRetiring) != 0)
                 {
-                    failure = LauncherText.StringTable.ScannerStoppingFailure();
+                    failure = StringTable.ScannerStoppingFailure();
                     return false;
                 }
                 if (Thread.VolatileRead(ref compromiseRaised) != 0)
                 {
-                    failure = LauncherText.StringTable.CompromiseAlreadyRaisedFailure();
+                    failure = StringTable.CompromiseAlreadyRaisedFailure();
                     return false;
                 }
                 long now = Stopwatch.GetTimestamp();
                 if (!IsFreshStamp(lastCompleteNtdllInspection, now))
                 {
-                    failure = LauncherText.StringTable.NtdllInspectionIncomplete();
+                    failure = StringTable.NtdllInspectionIncomplete();
                     return false;
                 }
                 if (!IsFreshStamp(lastCompleteModuleInspection, now))
                 {
-                    failure = LauncherText.StringTable.ModuleInspectionIncomplete();
+                    failure = StringTable.ModuleInspectionIncomplete();
                     return false;
                 }
                 if (!IsFreshStamp(lastCompleteThreadInspection, now))
                 {
-                    failure = LauncherText.StringTable.ThreadInspectionIncomplete();
+                    failure = StringTable.ThreadInspectionIncomplete();
                     return false;
                 }
                 failure = string.Empty;
@@ -506,28 +506,28 @@ namespace Integrity
             {
                 if (Thread.VolatileRead(ref scannerRetiring) != 0)
                 {
-                    failure = LauncherText.StringTable.ScannerStoppingFailure();
+                    failure = StringTable.ScannerStoppingFailure();
                     return false;
                 }
                 if (Thread.VolatileRead(ref compromiseRaised) != 0)
                 {
-                    failure = LauncherText.StringTable.CompromiseAlreadyRaisedFailure();
+                    failure = StringTable.CompromiseAlreadyRaisedFailure();
                     return false;
                 }
                 long now = Stopwatch.GetTimestamp();
                 if (!IsFreshStamp(lastSuccessfulNtdllInspection, now))
                 {
-                    failure = LauncherText.StringTable.NtdllAdmissionFailure();
+                    failure = StringTable.NtdllAdmissionFailure();
                     return false;
                 }
                 if (!IsFreshStamp(lastSuccessfulModuleInspection, now))
                 {
-                    failure = LauncherText.StringTable.ModuleAdmissionFailure();
+                    failure = StringTable.ModuleAdmissionFailure();
                     return false;
                 }
                 if (!IsFreshStamp(lastSuccessfulThreadInspection, now))
                 {
-                    failure = LauncherText.StringTable.ThreadAdmissionFailure();
+                    failure = StringTable.ThreadAdmissionFailure();
                     return false;
                 }
                 failure = string.Empty;
@@ -560,7 +560,7 @@ namespace Integrity
                 streak = ++moduleInspectionFailureStreak;
             }
             if (streak >= 3)
-                Raise(LauncherText.StringTable.ModuleInspectionFailurePrefix() + SanitizeName(failure) + LauncherText.StringTable.PersistenceSuffix());
+                Raise(StringTable.ModuleInspectionFailurePrefix() + SanitizeName(failure) + StringTable.PersistenceSuffix());
         }
 
         private static void RecordNtdllInspectionFailure(string failure)
@@ -572,13 +572,13 @@ namespace Integrity
                 streak = ++ntdllInspectionFailureStreak;
             }
             if (streak >= 3)
-                Raise(LauncherText.StringTable.NtdllInspectionFailurePrefix() + SanitizeName(failure) + LauncherText.StringTable.PersistenceSuffix());
+                Raise(StringTable.NtdllInspectionFailurePrefix() + SanitizeName(failure) + StringTable.PersistenceSuffix());
         }
 
         private static void ScanNtdllIntegrity()
         {
             ScanNtdllIntegrity(
-                delegate { return GetModuleHandle(LauncherText.StringTable.NtdllModuleName()); },
+                delegate { return GetModuleHandle(StringTable.NtdllModuleName()); },
                 GetProcAddress,
                 Marshal.ReadByte);
         }
@@ -593,7 +593,7 @@ namespace Integrity
                 IntPtr ntdll = getModuleHandle();
                 if (ntdll == IntPtr.Zero)
                 {
-                    RecordNtdllInspectionFailure(LauncherText.StringTable.NtdllHandleFailure());
+                    RecordNtdllInspectionFailure(StringTable.NtdllHandleFailure());
                     return;
                 }
                 foreach (string functionName in CriticalNtdllExports)
@@ -601,7 +601,7 @@ namespace Integrity
                     IntPtr address = getProcAddress(ntdll, functionName);
                     if (address == IntPtr.Zero)
                     {
-                        RecordNtdllInspectionFailure(LauncherText.StringTable.NtdllExportResolutionFailure() + functionName);
+                        RecordNtdllInspectionFailure(StringTable.NtdllExportResolutionFailure() + functionName);
                         return;
                     }
                     // The second byte is read only when the first is 0x48 or 0x49, so a clean
@@ -615,7 +615,7 @@ namespace Integrity
                     if (first == 0xE9 || first == 0xEB || first == 0xFF || first == 0x68 ||
                         ((first == 0x48 || first == 0x49) && readByte(address, 1) == 0xB8))
                     {
-                        Raise(LauncherText.StringTable.NtdllIntegritySignature() + functionName);
+                        Raise(StringTable.NtdllIntegritySignature() + functionName);
                         return;
                     }
                 }
@@ -628,7 +628,7 @@ namespace Integrity
             }
             catch (Exception ex)
             {
-                RecordNtdllInspectionFailure(LauncherText.StringTable.NtdllIntegrityFailure() + SanitizeName(ex.GetType().Name));
+                RecordNtdllInspectionFailure(StringTable.NtdllIntegrityFailure() + SanitizeName(ex.GetType().Name));
             }
         }
 
@@ -645,8 +645,8 @@ namespace Integrity
                 // Only files with these two suffixes are checked against the policy. Every other
                 // loaded module is ignored here, although thread start addresses are still matched
                 // against all loaded modules.
-                if (fileName.EndsWith(LauncherText.StringTable.CachedText160(), StringComparison.OrdinalIgnoreCase) ||
-                    fileName.EndsWith(LauncherText.StringTable.CachedText358(), StringComparison.OrdinalIgnoreCase))
+                if (fileName.EndsWith(StringTable.CachedText160(), StringComparison.OrdinalIgnoreCase) ||
+                    fileName.EndsWith(StringTable.CachedText358(), StringComparison.OrdinalIgnoreCase))
                 {
                     runtimeFileNames.Add(fileName);
                 }
@@ -693,21 +693,21 @@ namespace Integrity
                     if (scanCountForIdentity < 3)
                         continue;
                     if (!observedIncompleteInventory &&
-                        !ContainsObservation(observations, LauncherText.StringTable.ProofUnavailable()))
+                        !ContainsObservation(observations, StringTable.ProofUnavailable()))
                     {
                         string saturation = InspectionReports.CreateRecord(
                             DateTime.UtcNow,
                             0,
-                            LauncherText.StringTable.InventoryObservationSource(),
+                            StringTable.InventoryObservationSource(),
                             false,
-                            LauncherText.StringTable.ProofUnavailable());
-                        AppendModuleObservation(observations, LauncherText.StringTable.ProofUnavailable(), saturation);
+                            StringTable.ProofUnavailable());
+                        AppendModuleObservation(observations, StringTable.ProofUnavailable(), saturation);
                     }
                     // Observations are flushed before Raise, so the evidence is persisted even if
                     // the compromise handler ends the process.
                     FlushModuleObservations(observations);
                     Raise(
-                        LauncherText.StringTable.ModuleProofStatusFailure() + ModuleName(fullFileName),
+                        StringTable.ModuleProofStatusFailure() + ModuleName(fullFileName),
                         ProcessEvidence.CreateRecord(
                             DateTime.UtcNow,
                             Process.GetCurrentProcess().Id,
@@ -720,11 +720,11 @@ namespace Integrity
                     string observation = InspectionReports.CreateRecord(
                         DateTime.UtcNow,
                         0,
-                        LauncherText.StringTable.ModuleObservationSource(),
-                        accepted ? LauncherText.StringTable.StatusTrusted() : LauncherText.StringTable.StatusUntrusted(),
+                        StringTable.ModuleObservationSource(),
+                        accepted ? StringTable.StatusTrusted() : StringTable.StatusUntrusted(),
                         fullFileName,
                         role,
-                        accepted ? LauncherText.StringTable.LoadedCodeAccepted() : verificationDetail);
+                        accepted ? StringTable.LoadedCodeAccepted() : verificationDetail);
                     AppendModuleObservation(observations, identity, observation);
                 }
                 else if (!accepted)
@@ -732,12 +732,12 @@ namespace Integrity
                     string observation = InspectionReports.CreateRecord(
                         DateTime.UtcNow,
                         0,
-                        LauncherText.StringTable.ModuleObservationSource(),
-                        LauncherText.StringTable.StatusUntrusted(),
+                        StringTable.ModuleObservationSource(),
+                        StringTable.StatusUntrusted(),
                         fullFileName,
                         role,
                         verificationDetail);
-                    AppendModuleObservation(observations, LauncherText.StringTable.ChangedIdentityPrefix() + identity + LauncherText.StringTable.CachedText45() +
+                    AppendModuleObservation(observations, StringTable.ChangedIdentityPrefix() + identity + StringTable.CachedText45() +
                         InspectionReports.Bounded(verificationDetail, 80), observation);
                 }
                 // The vendor rescue runs at most once per process, because the flag is never
@@ -753,20 +753,20 @@ namespace Integrity
                 if (!accepted)
                 {
                     if (!observedIncompleteInventory &&
-                        !ContainsObservation(observations, LauncherText.StringTable.IncompleteInventoryPrefix()))
+                        !ContainsObservation(observations, StringTable.IncompleteInventoryPrefix()))
                     {
                         string changedIdentity = InspectionReports.CreateRecord(
                             DateTime.UtcNow,
                             0,
-                            LauncherText.StringTable.InventoryObservationSource(),
+                            StringTable.InventoryObservationSource(),
                             false,
-                            LauncherText.StringTable.ChangedIdentity());
-                        AppendModuleObservation(observations, LauncherText.StringTable.IncompleteInventoryPrefix(), changedIdentity);
+                            StringTable.ChangedIdentity());
+                        AppendModuleObservation(observations, StringTable.IncompleteInventoryPrefix(), changedIdentity);
                     }
                     FlushModuleObservations(observations);
                     Raise(
-                        LauncherText.StringTable.ModuleAlreadyLoadedPrefix() + ModuleName(fullFileName) + LauncherText.StringTable.CachedText84() +
-                        verificationDetail + LauncherText.StringTable.BeforeVersion() + ModulePolicy.LauncherIdentity.Version.ToString(CultureInfo.InvariantCulture),
+                        StringTable.ModuleAlreadyLoadedPrefix() + ModuleName(fullFileName) + StringTable.CachedText84() +
+                        verificationDetail + StringTable.BeforeVersion() + ModulePolicy.LauncherIdentity.Version.ToString(CultureInfo.InvariantCulture),
                         ProcessEvidence.CreateRecord(
                             DateTime.UtcNow,
                             Process.GetCurrentProcess().Id,
@@ -782,12 +782,12 @@ namespace Integrity
                 string inventory = InspectionReports.CreateRecord(
                     DateTime.UtcNow,
                     0,
-                    LauncherText.StringTable.InventoryObservationSource(),
+                    StringTable.InventoryObservationSource(),
                     true,
-                    LauncherText.StringTable.FullProofCapacity());
+                    StringTable.FullProofCapacity());
                 AppendModuleObservation(
                     observations,
-                    LauncherText.StringTable.CompleteInventoryKey(),
+                    StringTable.CompleteInventoryKey(),
                     inventory);
             }
             if (completeRuntimeInventory)
@@ -800,14 +800,14 @@ namespace Integrity
                 }
             }
             else
-                RecordModuleInspectionFailure(LauncherText.StringTable.RuntimeInventoryIncomplete());
+                RecordModuleInspectionFailure(StringTable.RuntimeInventoryIncomplete());
             FlushModuleObservations(observations);
         }
 
         private static void RecordModuleScanFailure(Exception ex)
         {
             string failureDetail = DescribeFailure(ex);
-            RecordModuleInspectionFailure(LauncherText.StringTable.ScanFailurePrefix() + failureDetail);
+            RecordModuleInspectionFailure(StringTable.ScanFailurePrefix() + failureDetail);
             // Once an incomplete-inventory entry has been recorded, later scan exceptions only
             // update the failure streak and are not persisted again.
             if (observedIncompleteInventory)
@@ -818,10 +818,10 @@ namespace Integrity
             string inventoryFailure = InspectionReports.CreateRecord(
                 DateTime.UtcNow,
                 0,
-                LauncherText.StringTable.InventoryObservationSource(),
+                StringTable.InventoryObservationSource(),
                 false,
-                LauncherText.StringTable.InventoryExceptionPrefix() + InspectionReports.Bounded(inventoryException, 48));
-            AppendModuleObservation(observations, LauncherText.StringTable.InventoryExceptionKey(), inventoryFailure);
+                StringTable.InventoryExceptionPrefix() + InspectionReports.Bounded(inventoryException, 48));
+            AppendModuleObservation(observations, StringTable.InventoryExceptionKey(), inventoryFailure);
             FlushModuleObservations(observations);
         }
 
@@ -868,13 +868,13 @@ namespace Integrity
             // Only one truncation marker is ever queued or recorded. Once it is flushed, later
             // overflows add nothing.
             if (!observedModuleInventoryTruncated &&
-                !ContainsObservation(observations, LauncherText.StringTable.InventoryTruncatedKey()))
+                !ContainsObservation(observations, StringTable.InventoryTruncatedKey()))
             {
                 string overflow = InspectionReports.CreateRecord(
                     DateTime.UtcNow,
                     0,
-                    LauncherText.StringTable.InventoryObservationSource(),
-                    LauncherText.StringTable.ObservationOverflow());
+                    StringTable.InventoryObservationSource(),
+                    StringTable.ObservationOverflow());
                 int overflowBytes = string.IsNullOrEmpty(overflow)
                     ? 0
                     : Encoding.UTF8.GetByteCount(overflow) + 1;
@@ -884,7 +884,7 @@ namespace Integrity
                     observedModuleBytes + batchBytes + overflowBytes <=
                         MaximumObservedModuleBytes)
                     observations.Add(new ModuleRecord(
-                        LauncherText.StringTable.InventoryTruncatedKey(),
+                        StringTable.InventoryTruncatedKey(),
                         overflow,
                         overflowBytes));
             }
@@ -900,12 +900,12 @@ namespace Integrity
             string failure = InspectionReports.CreateRecord(
                 DateTime.UtcNow,
                 0,
-                LauncherText.StringTable.InventoryObservationSource(),
+                StringTable.InventoryObservationSource(),
                 false,
-                LauncherText.StringTable.PersistenceFailureKey());
+                StringTable.PersistenceFailureKey());
             AppendModuleObservation(
                 observations,
-                LauncherText.StringTable.PersistenceFailureKey(),
+                StringTable.PersistenceFailureKey(),
                 failure);
         }
 
@@ -915,16 +915,16 @@ namespace Integrity
                 return;
             observedModuleBytes += observation.Bytes;
             if (observation.Key ==
-                LauncherText.StringTable.InventoryTruncatedKey())
+                StringTable.InventoryTruncatedKey())
                 observedModuleInventoryTruncated = true;
             if (observation.Key ==
-                LauncherText.StringTable.CompleteInventoryKey())
+                StringTable.CompleteInventoryKey())
                 observedCompleteInventory = true;
             if (observation.Key.StartsWith(
-                    LauncherText.StringTable.IncompleteInventoryPrefix(),
+                    StringTable.IncompleteInventoryPrefix(),
                     StringComparison.OrdinalIgnoreCase))
                 observedIncompleteInventory = true;
-            if (observation.Key == LauncherText.StringTable.PersistenceFailureKey())
+            if (observation.Key == StringTable.PersistenceFailureKey())
             {
                 observationPersistenceFailurePending = false;
                 observationPersistenceFailureReported = true;
@@ -945,7 +945,7 @@ namespace Integrity
             try
             {
                 if (writeLog != null)
-                    writeLog(LauncherText.StringTable.ObservationPersistenceUnavailable());
+                    writeLog(StringTable.ObservationPersistenceUnavailable());
             }
             catch { }
         }
@@ -1006,8 +1006,8 @@ namespace Integrity
 
         private static string ModuleName(string fileName)
         {
-            try { return string.IsNullOrWhiteSpace(fileName) ? LauncherText.StringTable.CachedText198() : Path.GetFileName(fileName); }
-            catch { return LauncherText.StringTable.CachedText198(); }
+            try { return string.IsNullOrWhiteSpace(fileName) ? StringTable.CachedText198() : Path.GetFileName(fileName); }
+            catch { return StringTable.CachedText198(); }
         }
 
         private static string GetOwnExeDirectory()
@@ -1027,7 +1027,7 @@ namespace Integrity
             // rejected here.
             if (threads == IntPtr.Zero || threads == new IntPtr(-1))
             {
-                RecordThreadInspectionFailure(LauncherText.StringTable.ThreadSnapshotFailed() + Marshal.GetLastWin32Error());
+                RecordThreadInspectionFailure(StringTable.ThreadSnapshotFailed() + Marshal.GetLastWin32Error());
                 return;
             }
             try
@@ -1036,7 +1036,7 @@ namespace Integrity
                 entry.dwSize = (uint)Marshal.SizeOf(typeof(ThreadEntry));
                 if (!Thread32First(threads, ref entry))
                 {
-                    RecordThreadInspectionFailure(LauncherText.StringTable.ThreadFirstFailed() + Marshal.GetLastWin32Error());
+                    RecordThreadInspectionFailure(StringTable.ThreadFirstFailed() + Marshal.GetLastWin32Error());
                     return;
                 }
 
@@ -1070,7 +1070,7 @@ namespace Integrity
                             continue;
                         }
                         threadInspectionComplete = false;
-                        if (RecordThreadInspectionFailure(threadId, LauncherText.StringTable.ThreadOpenOperation(), openError))
+                        if (RecordThreadInspectionFailure(threadId, StringTable.ThreadOpenOperation(), openError))
                             return;
                         continue;
                     }
@@ -1091,7 +1091,7 @@ namespace Integrity
                                 continue;
                             }
                             threadInspectionComplete = false;
-                            if (RecordThreadInspectionFailure(threadId, LauncherText.StringTable.ThreadOwnershipOperation(), ownershipError))
+                            if (RecordThreadInspectionFailure(threadId, StringTable.ThreadOwnershipOperation(), ownershipError))
                                 return;
                             continue;
                         }
@@ -1105,7 +1105,7 @@ namespace Integrity
                                 continue;
                             }
                             threadInspectionComplete = false;
-                            if (RecordThreadInspectionFailure(threadId, LauncherText.StringTable.ThreadStartQueryOperation(), queryError))
+                            if (RecordThreadInspectionFailure(threadId, StringTable.ThreadStartQueryOperation(), queryError))
                                 return;
                             continue;
                         }
@@ -1119,7 +1119,7 @@ namespace Integrity
                                 continue;
                             }
                             threadInspectionComplete = false;
-                            if (RecordThreadInspectionFailure(threadId, LauncherText.StringTable.ThreadModuleMapOperation(), regionError))
+                            if (RecordThreadInspectionFailure(threadId, StringTable.ThreadModuleMapOperation(), regionError))
                                 return;
                             continue;
                         }
@@ -1143,7 +1143,7 @@ namespace Integrity
                                 continue;
                             }
                             threadInspectionComplete = false;
-                            if (RecordThreadInspectionFailure(threadId, LauncherText.StringTable.ThreadMemoryInspectionOperation(), inspectionError))
+                            if (RecordThreadInspectionFailure(threadId, StringTable.ThreadMemoryInspectionOperation(), inspectionError))
                                 return;
                             continue;
                         }
@@ -1154,13 +1154,13 @@ namespace Integrity
                         if (IsTriggerMemory(false, true, state, protect, type))
                         {
                             string reason = type == MemPrivate
-                                ? LauncherText.StringTable.ExecutablePrivateMemoryReason()
-                                : LauncherText.StringTable.ExecutableMappedMemoryReason();
-                            Raise(LauncherText.StringTable.ThreadMemoryReason() + reason + LauncherText.StringTable.ThreadOperator() + threadId + LauncherText.StringTable.PersistenceSuffix());
+                                ? StringTable.ExecutablePrivateMemoryReason()
+                                : StringTable.ExecutableMappedMemoryReason();
+                            Raise(StringTable.ThreadMemoryReason() + reason + StringTable.ThreadOperator() + threadId + StringTable.PersistenceSuffix());
                             return;
                         }
                         ClearThreadInspectionFailure(threadId);
-                        WriteDebug(LauncherText.StringTable.ThreadStartInspected());
+                        WriteDebug(StringTable.ThreadStartInspected());
                     }
                     finally
                     {
@@ -1175,14 +1175,14 @@ namespace Integrity
                 if (iterationError == ErrorNoMoreFiles)
                     snapshotComplete = true;
                 else
-                    RecordThreadInspectionFailure(LauncherText.StringTable.ThreadIterationOperation() + iterationError);
+                    RecordThreadInspectionFailure(StringTable.ThreadIterationOperation() + iterationError);
                 if (snapshotComplete)
                 {
                     // The scanning thread skips itself, but it must appear in a finished snapshot.
                     // If it is missing, the snapshot cannot be relied on and counts as a failure.
                     if (!seenThreadIds.Contains(GetCurrentThreadId()))
                     {
-                        RecordThreadInspectionFailure(LauncherText.StringTable.AuditThreadMissingFromSnapshot());
+                        RecordThreadInspectionFailure(StringTable.AuditThreadMissingFromSnapshot());
                         return;
                     }
                     ResetThreadSnapshotFailureStreak();
@@ -1212,7 +1212,7 @@ namespace Integrity
         private static string SanitizeName(string failureName)
         {
             if (string.IsNullOrEmpty(failureName))
-                return LauncherText.StringTable.CachedText49();
+                return StringTable.CachedText49();
             StringBuilder builder = new StringBuilder(Math.Min(failureName.Length, 48));
             foreach (char character in failureName)
             {
@@ -1221,7 +1221,7 @@ namespace Integrity
                 builder.Append(char.IsLetterOrDigit(character) || character == '_' ? character : '_');
             }
             return builder.Length == 0
-                ? LauncherText.StringTable.CachedText49()
+                ? StringTable.CachedText49()
                 : builder.ToString();
         }
 
@@ -1237,10 +1237,10 @@ namespace Integrity
                 lastCompleteThreadInspection = 0;
                 streak = ++threadSnapshotFailureStreak;
             }
-            WriteDebug(LauncherText.StringTable.ThreadInspectionFailed() + SanitizeName(failure) +
-                LauncherText.StringTable.ConsecutiveFailureSuffix() + streak + LauncherText.StringTable.CachedText152());
+            WriteDebug(StringTable.ThreadInspectionFailed() + SanitizeName(failure) +
+                StringTable.ConsecutiveFailureSuffix() + streak + StringTable.CachedText152());
             if (streak >= PersistentThreadInspectionFailureThreshold)
-                Raise(LauncherText.StringTable.ThreadInspectionDoesNotComplete() + SanitizeName(failure) + LauncherText.StringTable.PersistenceSuffix());
+                Raise(StringTable.ThreadInspectionDoesNotComplete() + SanitizeName(failure) + StringTable.PersistenceSuffix());
         }
 
         private static bool HasThreadExited(IntPtr thread)
@@ -1312,23 +1312,23 @@ namespace Integrity
             }
             if (bounded)
             {
-                WriteDebug(LauncherText.StringTable.ThreadFailureOverflowPrefix() + overflowStreak +
-                    LauncherText.StringTable.CachedText152());
+                WriteDebug(StringTable.ThreadFailureOverflowPrefix() + overflowStreak +
+                    StringTable.CachedText152());
                 if (overflowStreak >= PersistentThreadInspectionFailureThreshold)
                 {
-                    Raise(LauncherText.StringTable.PersistentThreadFailureOverflow());
+                    Raise(StringTable.PersistentThreadFailureOverflow());
                     return true;
                 }
                 return false;
             }
-            WriteDebug(LauncherText.StringTable.ThreadInspectionFailedPrefix() + threadId +
-                LauncherText.StringTable.ThreadOperationSeparator() + operationName +
-                LauncherText.StringTable.ErrorSeparator() + error +
-                LauncherText.StringTable.ConsecutiveFailureSuffix() + count +
-                LauncherText.StringTable.CachedText152());
+            WriteDebug(StringTable.ThreadInspectionFailedPrefix() + threadId +
+                StringTable.ThreadOperationSeparator() + operationName +
+                StringTable.ErrorSeparator() + error +
+                StringTable.ConsecutiveFailureSuffix() + count +
+                StringTable.CachedText152());
             if (count >= PersistentThreadInspectionFailureThreshold)
             {
-                Raise(LauncherText.StringTable.ThreadPersistenceFailedPrefix() + threadId + LauncherText.StringTable.ThreadPersistenceOperationSeparator() + operationName + LauncherText.StringTable.PersistenceSuffix());
+                Raise(StringTable.ThreadPersistenceFailedPrefix() + threadId + StringTable.ThreadPersistenceOperationSeparator() + operationName + StringTable.PersistenceSuffix());
                 return true;
             }
             return false;
@@ -1403,7 +1403,7 @@ namespace Integrity
             return SanitizeName(ex == null ? null : ex.GetType().Name) +
                 (win32 == null
                     ? string.Empty
-                    : LauncherText.StringTable.NativeErrorSeparator() + win32.NativeErrorCode.ToString(CultureInfo.InvariantCulture));
+                    : StringTable.NativeErrorSeparator() + win32.NativeErrorCode.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -1416,7 +1416,7 @@ namespace Integrity
             uint capacityBytes = checked((uint)(capacity * IntPtr.Size));
             if (capacity <= 0 || capacity > MaximumModuleHandles || bytesNeeded == 0 || bytesNeeded > capacityBytes ||
                 bytesNeeded % (uint)IntPtr.Size != 0)
-                throw new Win32Exception(ErrorPartialCopy, LauncherText.StringTable.ModuleListInvalid());
+                throw new Win32Exception(ErrorPartialCopy, StringTable.ModuleListInvalid());
             return checked((int)(bytesNeeded / (uint)IntPtr.Size));
         }
 
@@ -1492,7 +1492,7 @@ namespace Integrity
                 if (complete && loaded.Count == count)
                     return loaded;
             }
-            throw new Win32Exception(error, LauncherText.StringTable.ModuleEnumerationFailed());
+            throw new Win32Exception(error, StringTable.ModuleEnumerationFailed());
         }
 
         private static bool TryFindLoadedExecutableRange(ulong address, out bool present, out int error)

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
-using App.Resources;
+using App.Strings;
 
 /// <summary>
 /// Kullanıcı profili ve uygulama veri klasörlerinin sahiplik ve ACL denetimi; yalnız açıkça

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using App.Resources;
+using App.Strings;
 
 namespace Integrity {
     // Launcher failure reports to the coordinator: version, a sanitized category

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using App.Resources;
+using App.Strings;
 
 namespace Integrity {
 	// Status ping to a game server that reads a count from its status response.

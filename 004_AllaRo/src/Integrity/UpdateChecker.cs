@@ -11,7 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows;
-using App.Resources;
+using App.Strings;
 
 namespace Integrity
 {

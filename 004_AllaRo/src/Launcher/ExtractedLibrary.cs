@@ -4,7 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
-using App.Resources;
+using App.Strings;
 
 namespace Launcher {
     /// <summary>
