@@ -44,7 +44,7 @@ namespace GarleRen.Coordinator.Protocol
         [DllImport("advapi32.dll", SetLastError = true)] private static extern bool CloseServiceHandle(IntPtr service);
         [DllImport("advapi32.dll", SetLastError = true)] internal static extern bool QueryServiceStatusEx(ServiceHandle service, int level, out ServiceStatus status, uint bytes, out uint needed);
         [DllImport("advapi32.dll", EntryPoint = "QueryServiceConfigW", SetLastError = true)] private static extern bool QueryServiceConfig(ServiceHandle service, IntPtr buffer, uint bytes, out uint needed);
-        [DllImport("advapi32.dll", SetLastError = true)] private static extern bool OpenProcessToken(SafeProcessHandle process, uint access, out SafeFileHandle token);
+        [DllImport("advapi32.dll", SetLastError = true)] internal static extern bool OpenProcessToken(SafeProcessHandle process, uint access, out SafeFileHandle token);
         [DllImport("advapi32.dll", SetLastError = true)] private static extern bool OpenThreadToken(IntPtr thread, uint access, bool openAsSelf, out SafeFileHandle token);
         [DllImport("advapi32.dll", EntryPoint = "GetTokenInformation", SetLastError = true)] private static extern bool GetTokenStatistics(SafeFileHandle token, int kind, out TokenStats value, uint bytes, out uint returned);
         [DllImport("advapi32.dll", EntryPoint = "GetTokenInformation", SetLastError = true)] private static extern bool GetTokenDword(SafeFileHandle token, int kind, out uint value, uint bytes, out uint returned);

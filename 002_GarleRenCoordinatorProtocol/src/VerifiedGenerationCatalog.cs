@@ -16,7 +16,7 @@ namespace GarleRen.Coordinator.Protocol
         public const int MaximumSignedBytes = 65536;
         public const int SignatureBytes = 256;
         private const uint Magic = 0x31475A4Du; // "MZG1"
-        private static readonly string[] RequiredNames = { "GarleRen Coordinator.exe", "GarleRen Session Worker.exe", "GarleRen Guard.exe", "GarleRen Client.exe", "GarleRen Desktop Broker.exe", "GarleRen Session Worker.exe.config", "GarleRen Guard.exe.config", "GarleRen Client.exe.config", "LanbeDor.dll" };
+        internal static readonly string[] RequiredNames = { "GarleRen Coordinator.exe", "GarleRen Session Worker.exe", "GarleRen Guard.exe", "GarleRen Client.exe", "GarleRen Desktop Broker.exe", "GarleRen Session Worker.exe.config", "GarleRen Guard.exe.config", "GarleRen Client.exe.config", "LanbeDor.dll" };
         private static readonly string[] AntiCheatFixedNames = { "start_protected_game.exe", "EasyAntiCheat/EasyAntiCheat_EOS_Setup.exe", "EasyAntiCheat/Settings.json", "EasyAntiCheat/SplashScreen.png", "EasyAntiCheat/Certificates/base.bin", "EasyAntiCheat/Certificates/base.cer", "EasyAntiCheat/Certificates/runtime.conf" };
         private static readonly string[][] AntiCheatFamilies = { new[] { "EasyAntiCheat/Localization/", ".cfg" }, new[] { "EasyAntiCheat/Licenses/", ".txt" }, new[] { "natives/", ".dll" } };
         // Public portion of the pinned 2048-bit RSASSA-PKCS1-v1_5/SHA-256
