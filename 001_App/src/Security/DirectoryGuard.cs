@@ -108,17 +108,24 @@ namespace App.Security {
 			} catch { handle.Dispose(); throw; }
 		}
 
+		/// <summary>The identity of a folder, opened without following a link.</summary>
+		internal static zh b(String path) {
+			using (SafeFileHandle handle = OpenDirectory(Path.GetFullPath(path)))
+				return Identify(handle);
+		}
+
 		internal static zh a(FileStream stream) {
 			if (stream == null) throw new ArgumentNullException(nameof(stream));
 			return Identify(stream.SafeFileHandle);
 		}
 
 		/// <summary>
-		/// Deletes the path only if it still names the same file: the identity is compared on the
-		/// handle that then marks the file for deletion, so nothing can be swapped in between.
+		/// Deletes the path (a file or an empty folder) only if it still names the same object: the
+		/// identity is compared on the handle that then marks it for deletion, so nothing can be
+		/// swapped in between.
 		/// </summary>
 		internal static void A(String path, zh expected) {
-			using (SafeFileHandle handle = Open(path, Delete | FileReadAttributes, ShareRead | ShareWrite, OpenReparsePoint)) {
+			using (SafeFileHandle handle = Open(path, Delete | FileReadAttributes, ShareRead | ShareWrite, OpenReparsePoint | (expected != null && expected.Directory ? BackupSemantics : 0))) {
 				if (!Identify(handle).Same(expected))
 					throw new IOException(path);
 				DispositionInformation disposition = new DispositionInformation { DeleteFile = true };

@@ -24,7 +24,7 @@ internal static class UpdateChecker {
   /// actually copied.
   /// </summary>
   private const long MaxInstallerBytes = 160L * 1024L * 1024L; // Reject impossible HTTP download sizes before an installer can exhaust drive space.
-  private static string ManifestUrl => UpdateEndpoints.BaseUrl + StringTable.ManifestRelativePath(); // Absolute manifest URL used by a live update check.
+  private static string ManifestUrl => ClientPaths.BaseUrl + StringTable.ManifestRelativePath(); // Absolute manifest URL used by a live update check.
   private static readonly object UpdateCheckLock = new object(); // Serializes the start of update checks.
   private static Task<bool> activeUpdateCheck; // Prevents a second concurrent update check.
   internal const string RecoveryAdvice = "İşlem başarısız. Lütfen Denetim Masası > GarleRen Launcher kaldırın. Çalıştır > %appdata% > .garleren klasörünü silin ve PC'yi yeniden başlatın. Daha sonra sitemizdeki güncel GarleRen Launcher'ı indirip girebilirsiniz."; // Manual recovery instructions.

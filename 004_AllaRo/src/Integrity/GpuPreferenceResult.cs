@@ -1,0 +1,11 @@
+namespace Integrity
+{
+    internal enum GpuPreferenceResult
+    {
+        InvalidHostPath,
+        Unavailable,
+        AlreadyConfigured,
+        ConflictingPreference,
+        Created
+    }
+}
