@@ -94,6 +94,11 @@ namespace GarleRen.Coordinator.Protocol
         Guard = 2,
         Host = 3,
         DesktopBroker = 4,
+        // The protected child (core program, child launcher) is the client host; AntiCheat is the
+        // bootstrapper that starts it, named by RoleFileName and left out of TryRole.
+        CoreProgram = Host,
+        ChildLauncher = Host,
+        AntiCheat = 5,
     }
 
     /// <summary>

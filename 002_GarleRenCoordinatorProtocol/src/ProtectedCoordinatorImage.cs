@@ -70,7 +70,7 @@ namespace GarleRen.Coordinator.Protocol
         internal static string RoleFileName(OwnedProtectedImageRole role)
         {
             if (!Enum.IsDefined(typeof(OwnedProtectedImageRole), role)) throw new ArgumentOutOfRangeException("role");
-            return VerifiedGenerationCatalog.RequiredNames[(int)role];
+            return role == OwnedProtectedImageRole.AntiCheat ? AntiCheatLaunchContract.BootstrapperEntry : VerifiedGenerationCatalog.RequiredNames[(int)role];
         }
 
         /// <summary>

@@ -541,7 +541,7 @@ namespace AntiCheat {
         private static void CrashExit(int Code) {
             Action<int> Handler = ViolationAction;
             try { if (Handler != null) Handler(Code); }
-            finally { IdGenerator.A(89); }
+            finally { ProcessGuard.ForceExit(89); }
         }
 
         private static IntPtr CString(string Value, List<IntPtr> Strings) {

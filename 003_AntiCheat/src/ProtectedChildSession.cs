@@ -26,13 +26,13 @@ namespace AntiCheat
             // disposes it on every path that throws.
             OwnedInstalledGeneration caller = OwnedInstalledGeneration.FromCurrentComponent(
                 role,
-                new CoordinatorImageVerifier(A.bw)
+                new CoordinatorImageVerifier(Integrity.CoordinatorImage.A)
             );
             try
             {
                 string claimedAntiCheatPath = caller.Catalog.GetProtectedImage(
                     OwnedProtectedImageRole.AntiCheat,
-                    new CoordinatorImageVerifier(A.bw)
+                    new CoordinatorImageVerifier(Integrity.CoordinatorImage.A)
                 ).ExpectedImagePath;
                 // The parent path is checked before currency, so a wrong parent fails without
                 // touching the generation state.

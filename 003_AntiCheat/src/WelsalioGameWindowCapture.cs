@@ -221,7 +221,7 @@ namespace AntiCheat
             return;
         }
         try {
-            AttestationClient.ReportExit("capture_affinity_lost");
+            Integrity.ReportClient.SendReport("capture_affinity_lost", null, logger, 2500);
         } catch {
         }
         ProcessGuard.ForceExit(DenialWindowCapture);
