@@ -95,7 +95,7 @@ namespace GarleRen.Coordinator.Protocol
         Host = 3,
         DesktopBroker = 4,
         // The protected child (core program, child launcher) is the client host; AntiCheat is the
-        // bootstrapper that starts it, named by RoleFileName and left out of TryRole.
+        // bootstrapper that starts it, named by RoleFileName.
         CoreProgram = Host,
         ChildLauncher = Host,
         AntiCheat = 5,

@@ -343,8 +343,7 @@ public sealed class OwnedInstalledGeneration : IDisposable {
     private static ulong Size(ClientNative.FileIdentity value) { return ((ulong)value.SizeHigh << 32) | value.SizeLow; }
     internal static bool TryRole(string name, out OwnedProtectedImageRole role) {
         foreach (OwnedProtectedImageRole candidate in Enum.GetValues(typeof(OwnedProtectedImageRole))) {
-            // The anti-cheat bootstrapper keeps only its catalogue digest check, as before that role existed.
-            if (candidate != OwnedProtectedImageRole.AntiCheat && String.Equals(name, ProtectedCoordinatorImage.RoleFileName(candidate), StringComparison.Ordinal)) {
+            if (String.Equals(name, ProtectedCoordinatorImage.RoleFileName(candidate), StringComparison.Ordinal)) {
                 role = candidate; return true;
             }
         }

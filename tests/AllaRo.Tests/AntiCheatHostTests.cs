@@ -129,8 +129,9 @@ namespace AllaRo.Tests
             Assert.Equal("GarleRen Client.exe", ProtectedCoordinatorImage.RoleFileName(OwnedProtectedImageRole.CoreProgram));
             Assert.Equal(AntiCheatLaunchContract.BootstrapperEntry, ProtectedCoordinatorImage.RoleFileName(OwnedProtectedImageRole.AntiCheat));
             OwnedProtectedImageRole role;
-            // The bootstrapper gets no product image verification; the host's image does.
-            Assert.False(OwnedInstalledGeneration.TryRole(AntiCheatLaunchContract.BootstrapperEntry, out role));
+            // Every role's catalogued file gets image verification, the bootstrapper's too.
+            Assert.True(OwnedInstalledGeneration.TryRole(AntiCheatLaunchContract.BootstrapperEntry, out role));
+            Assert.Equal(OwnedProtectedImageRole.AntiCheat, role);
             Assert.True(OwnedInstalledGeneration.TryRole("GarleRen Client.exe", out role));
             Assert.Equal(OwnedProtectedImageRole.Host, role);
             // Any other role is refused before a generation is loaded.
