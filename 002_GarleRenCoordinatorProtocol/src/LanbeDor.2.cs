@@ -43,6 +43,8 @@ namespace GarleRen.Coordinator.Protocol
         LeaseExpired = 17,
         InternalFailure = 18,
         ServiceStopping = 19,
+        // Set by the launcher when it cannot reach or keep the coordinator; the service never sends it.
+        CoordinatorUnavailable = 20,
     }
 
     /// <summary>

@@ -827,6 +827,12 @@ internal partial class StringTable
     public static string TrackerNotRequestedObserve() { return nameof(TrackerNotRequestedObserve); }
     public static string TrustCheckFailed() { return nameof(TrustCheckFailed); }
     public static string TypeKey() { return nameof(TypeKey); }
+    public static string UiErrorAccessDenied() { return nameof(UiErrorAccessDenied); }
+    public static string UiErrorCancelled() { return nameof(UiErrorCancelled); }
+    public static string UiErrorChallenge() { return nameof(UiErrorChallenge); }
+    public static string UiErrorCoordinatorUnavailable() { return nameof(UiErrorCoordinatorUnavailable); }
+    public static string UiErrorInternal() { return nameof(UiErrorInternal); }
+    public static string UiErrorLaunchRefused() { return nameof(UiErrorLaunchRefused); }
     public static string UnknownVersionText() { return nameof(UnknownVersionText); }
     public static string UnsafePathText() { return nameof(UnsafePathText); }
     public static string UpdateAttemptFlagName() { return nameof(UpdateAttemptFlagName); }

@@ -305,7 +305,7 @@ namespace AllaRo
         /// </summary>
         private async Task MonitorGameWindowAsync()
         {
-            bool windowShown = await AntiCheatMonitor.WaitForGameWindowAsync(launcherLifetime.Token, AppendLauncherLog);
+            bool windowShown = await AntiCheatMonitor.WaitForHostWindowAsync(launcherLifetime.Token, AppendLauncherLog);
             if (windowShown)
             {
                 gameWindowShown = true;

@@ -259,7 +259,7 @@ namespace AllaRo
                 catch
                 {
                 }
-                msg = OperationStatus.GetErrorText(GarleRen.Coordinator.Protocol.UiErrorCode.Internal);
+                msg = OperationStatus.GetErrorText(GarleRen.Coordinator.Protocol.UiErrorCode.InternalFailure);
             }
 
             // Pending antivirus text always overrides the message, including one the caller passed

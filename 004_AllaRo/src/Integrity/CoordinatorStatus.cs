@@ -254,7 +254,7 @@ internal sealed class CoordinatorStatus
         if (!Known || (Win32Exit == 0 && SpecificExit == 0)) return string.Empty;
         // A Win32 exit code is shown alone unless it is 1066, which signals a service-specific
         // code; in that case the specific code is shown instead.
-        if (Win32Exit != 1066 && SpecificExit == 0) return StringTable.yu() + Win32Exit.ToString(CultureInfo.InvariantCulture);
+        if (Win32Exit != 1066) return StringTable.yu() + Win32Exit.ToString(CultureInfo.InvariantCulture);
         return StringTable.yV() + SpecificExit.ToString(StringTable.Nq(), CultureInfo.InvariantCulture);
     }
 

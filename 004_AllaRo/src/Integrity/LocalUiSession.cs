@@ -215,7 +215,7 @@ namespace Integrity
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    retiredFailure = UiErrorCode.AccessDenied;
+                    retiredFailure = UiErrorCode.Unauthorized;
                 }
                 catch (Exception raised)
                 {
