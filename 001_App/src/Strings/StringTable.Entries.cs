@@ -759,6 +759,7 @@ internal partial class StringTable
     public static string ReleasePublicKey() { return nameof(ReleasePublicKey); }
     public static string RemoteVendorMarker() { return nameof(RemoteVendorMarker); }
     public static string RepairArgument() { return nameof(RepairArgument); }
+    public static string RepairPromptText() { return nameof(RepairPromptText); }
     public static string RepairReinstallPrefix() { return nameof(RepairReinstallPrefix); }
     public static string RepairReinstallSuffix() { return nameof(RepairReinstallSuffix); }
     public static string ReportCategory() { return nameof(ReportCategory); }
@@ -841,6 +842,7 @@ internal partial class StringTable
     public static string VendorRetryLogPrefix() { return nameof(VendorRetryLogPrefix); }
     public static string VersionFormat() { return nameof(VersionFormat); }
     public static string VersionKey() { return nameof(VersionKey); }
+    public static string VirtualDetectedText() { return nameof(VirtualDetectedText); }
     public static string WE() { return nameof(WE); }
     public static string WQ() { return nameof(WQ); }
     public static string Wd() { return nameof(Wd); }

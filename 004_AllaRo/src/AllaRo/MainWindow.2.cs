@@ -10,7 +10,7 @@ using App.Strings;
 
 namespace AllaRo
 {
-	public partial class MainWindow : Window, IComponentConnector
+	public partial class MainWindow : Window
 	{
 		private async Task<string> DownloadTextAsync(string url, TimeSpan timeout)
 		{

@@ -785,23 +785,6 @@ namespace AllaRo
             throw new InvalidOperationException(message);
         }
 
-        private async Task<string> DownloadTextAsync(string url, TimeSpan timeout)
-        {
-            using (CancellationTokenSource cancellation = new CancellationTokenSource())
-            {
-                Task<string> download = FetchNewsPageAsync(url, cancellation.Token);
-                // The delay races the download. On timeout the token is cancelled and a
-                // TimeoutException is thrown, whatever state the download is in.
-                if (download != await Task.WhenAny(download, Task.Delay(timeout)))
-                {
-                    cancellation.Cancel();
-                    throw new TimeoutException(url + " zaman asimina ugradi.");
-                }
-
-                return await download;
-            }
-        }
-
         private string ReadManifestCache()
         {
             try

@@ -14,11 +14,9 @@ using System.Windows.Media.Effects;
 using System.Web.Script.Serialization;
 using System.IO.Compression;
 using System.Management;
-using AllaRo.Controls;
-using AllaRo.Services;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using WelsalioCoordinatorProtocol;
+using GarleRen.Coordinator.Protocol;
 using Integrity;
 using Path = System.IO.Path;
 

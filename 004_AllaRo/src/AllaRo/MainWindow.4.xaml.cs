@@ -23,7 +23,7 @@ using Launcher;
 
 namespace AllaRo
 {
-	public partial class MainWindow : Window, IComponentConnector
+	public partial class MainWindow : Window
 	{
 		private static readonly TimeSpan RepeatedLogThrottleWindow = TimeSpan.FromSeconds(30.0);
 
@@ -50,8 +50,6 @@ namespace AllaRo
 			StringTable.CachedText3612(),
 			StringTable.CachedText3613()
 		};
-
-		private static readonly int[] LaunchMarkPercents = new int[6] { 5, 62, 66, 70, 85, 100 };
 
 		private bool IsBlockedJvmArgument(string argument)
 		{
@@ -217,6 +215,11 @@ namespace AllaRo
 				byte[] hash = md5.ComputeHash(bytes);
 				hash[6] = (byte)((hash[6] & 0xF) | 0x30);
 				hash[8] = (byte)((hash[8] & 0x3F) | 0x80);
+				// Guid(byte[]) reads its first three fields little-endian, so they are reversed to
+				// keep the big-endian (RFC 4122) order in which the version bits were set.
+				Array.Reverse(hash, 0, 4);
+				Array.Reverse(hash, 4, 2);
+				Array.Reverse(hash, 6, 2);
 				Guid guid = new Guid(hash);
 				return guid.ToString(StringTable.CachedText5());
 			}
@@ -313,7 +316,7 @@ namespace AllaRo
 			return true;
 		}
 
-		private object GetValueOrNull(Dictionary<string, object> source, string key)
+		private static object GetValueOrNull(Dictionary<string, object> source, string key)
 		{
 			if (source == null || key == null)
 			{
@@ -326,7 +329,7 @@ namespace AllaRo
 			return value;
 		}
 
-		private string GetStringValue(Dictionary<string, object> source, string key)
+		private static string GetStringValue(Dictionary<string, object> source, string key)
 		{
 			object value = GetValueOrNull(source, key);
 			if (value != null)
@@ -727,177 +730,6 @@ namespace AllaRo
 		private bool SubmitBrowserSecurityReport(string reportPath)
 		{
 			return SubmitSecurityReport(StringTable.CachedText3617(), null, reportPath);
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		public void InitializeComponent()
-		{
-			if (!_contentLoaded)
-			{
-				_contentLoaded = true;
-				Uri resourceLocater = new Uri(StringTable.CachedText3602(), UriKind.Relative);
-				Application.LoadComponent(this, resourceLocater);
-			}
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-		[EditorBrowsable(EditorBrowsableState.Never)]
-		void IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-				case 1:
-					WindowScale = (ScaleTransform)target;
-					break;
-				case 2:
-					MainWindowBorder = (Border)target;
-					break;
-				case 3:
-					AnimBorderG1 = (GradientStop)target;
-					break;
-				case 4:
-					AnimBorderG2 = (GradientStop)target;
-					break;
-				case 5:
-					AnimBorderG3 = (GradientStop)target;
-					break;
-				case 6:
-					SideLineCenter = (GradientStop)target;
-					break;
-				case 7:
-					BtnHome = (Button)target;
-					BtnHome.Click += BtnHome_Click;
-					break;
-				case 8:
-					BtnNews = (Button)target;
-					BtnNews.Click += BtnNews_Click;
-					break;
-				case 9:
-					MusicMuteButton = (Button)target;
-					MusicMuteButton.Click += OnMusicMuteClick;
-					break;
-				case 10:
-					MusicTrackButton = (Button)target;
-					MusicTrackButton.Click += OnMusicTrackClick;
-					break;
-				case 11:
-					BtnDiscord = (Button)target;
-					break;
-				case 12:
-					BtnInstagram = (Button)target;
-					break;
-				case 13:
-					ExitMenuButton = (ToggleButton)target;
-					break;
-				case 14:
-					BtnExitMenu = (Button)target;
-					break;
-				case 15:
-					BtnLogoutMenu = (Button)target;
-					break;
-				case 16:
-					RightPanelBackgroundLayer = (Grid)target;
-					break;
-				case 17:
-					RightPanelBackgroundImage = (Border)target;
-					break;
-				case 18:
-					RightPanelBackgroundOverlay = (Border)target;
-					break;
-				case 19:
-					RightPanelNoiseLayer = (Border)target;
-					break;
-				case 20:
-					OnlinePlayersText = (TextBlock)target;
-					break;
-				case 21:
-					PulseRingOuter = (Border)target;
-					break;
-				case 22:
-					TopProfileCard = (Border)target;
-					TopProfileCard.PreviewMouseLeftButtonDown += SwallowMouseDown;
-					TopProfileCard.PreviewMouseLeftButtonUp += OnLoginTileMouseDown;
-					break;
-				case 23:
-					UsernameText = (TextBlock)target;
-					break;
-				case 24:
-					UserRoleText = (TextBlock)target;
-					break;
-				case 25:
-					TopRightSkinFallbackText = (TextBlock)target;
-					break;
-				case 26:
-					TopRightSkinImage = (System.Windows.Controls.Image)target;
-					break;
-				case 27:
-					MinimizeButton = (Button)target;
-					break;
-				case 28:
-					CloseButton = (Button)target;
-					break;
-				case 29:
-					HdrLineG1 = (GradientStop)target;
-					break;
-				case 30:
-					HdrLineG2 = (GradientStop)target;
-					break;
-				case 31:
-					HomePanel = (Grid)target;
-					break;
-				case 32:
-					HomeTransform = (TranslateTransform)target;
-					break;
-				case 33:
-					VersionCountText = (TextBlock)target;
-					break;
-				case 34:
-					VersionComboBox = (ComboBox)target;
-					break;
-				case 35:
-					VersionSearchBox = (TextBox)target;
-					break;
-				case 36:
-					VersionFilterComboBox = (ComboBox)target;
-					break;
-				case 37:
-					PlayButton = (Button)target;
-					break;
-				case 38:
-					ReturnToGameButton = (Button)target;
-					ReturnToGameButton.Click += OnReturnToGameClickAsync;
-					break;
-				case 39:
-					LaunchProgressPanel = (StackPanel)target;
-					break;
-				case 40:
-					StatusText = (TextBlock)target;
-					break;
-				case 41:
-					LaunchProgressBar = (ProgressBar)target;
-					break;
-				case 42:
-					BtnGoToSite = (Button)target;
-					BtnGoToSite.Click += BtnGoToSite_Click;
-					break;
-				case 43:
-					NewsPanel = (Grid)target;
-					break;
-				case 44:
-					NewsTransform = (TranslateTransform)target;
-					break;
-				case 45:
-					NewsLoadingText = (TextBlock)target;
-					break;
-				case 46:
-					NewsContainer = (UniformGrid)target;
-					break;
-				default:
-					_contentLoaded = true;
-					break;
-			}
 		}
 	}
 }

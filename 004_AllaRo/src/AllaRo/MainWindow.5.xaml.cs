@@ -24,7 +24,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Web;
-using WelsalioCoordinatorProtocol;
+using GarleRen.Coordinator.Protocol;
 using Integrity;
 using App.Strings;
 using Path = System.IO.Path;
@@ -375,51 +375,6 @@ namespace AllaRo
             {
                 AppendLauncherLog("Failed to read version profile: " + ex.Message);
                 return null;
-            }
-        }
-
-        private async Task<bool> DownloadFileAsync(string url, string finalPath)
-        {
-            // The download is written to a side file and moved into place only after a full copy.
-            // An interrupted transfer never leaves a partial file at finalPath.
-            string tempPath = finalPath + ".tmp";
-            try
-            {
-                // ResponseHeadersRead streams the body straight to disk and does not buffer it in
-                // memory first.
-                using (HttpResponseMessage response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(true))
-                {
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        AppendLauncherLog("Download mislukt: " + url);
-                        return false;
-                    }
-
-                    string directory = Path.GetDirectoryName(finalPath);
-                    if (!string.IsNullOrEmpty(directory))
-                        Directory.CreateDirectory(directory);
-
-                    using (Stream contentStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(true))
-                    using (FileStream fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
-                    {
-                        await contentStream.CopyToAsync(fileStream).ConfigureAwait(true);
-                    }
-
-                    // File.Move does not overwrite on .NET Framework, so any existing target is
-                    // removed first.
-                    if (File.Exists(finalPath))
-                        File.Delete(finalPath);
-                    File.Move(tempPath, finalPath);
-                    return true;
-                }
-            }
-            catch (Exception ex)
-            {
-                AppendLauncherLog("Download fout " + url + ": " + ex.Message);
-                // A partial side file is removed on failure. Errors during that cleanup are
-                // ignored so the method still returns false.
-                try { if (File.Exists(tempPath)) File.Delete(tempPath); } catch { }
-                return false;
             }
         }
     }

@@ -130,31 +130,6 @@ namespace AllaRo
             return null;
         }
 
-        private async Task<string> FetchVersionManifestAsync(IEnumerable<string> urls, bool saveMojangManifestCache, string failureLogPrefix)
-        {
-            foreach (var url in urls)
-            {
-                try
-                {
-                    var value = await DownloadTextAsync(url, TimeSpan.FromSeconds(20.0)).ConfigureAwait(false);
-                    if (string.IsNullOrWhiteSpace(value))
-                        continue;
-
-                    // Only the first non-blank response is cached, and only when the caller asks
-                    // for it.
-                    if (saveMojangManifestCache)
-                        WriteManifestCache(value);
-                    return value;
-                }
-                catch (Exception ex)
-                {
-                    AppendLauncherLog(failureLogPrefix + " " + url + " - " + ex.Message);
-                }
-            }
-
-            return null;
-        }
-
         /// <summary>
         /// Makes two passes over the addresses with a 3 s pause between them. Each request is
         /// capped at 12 s and linked to the launcher lifetime, so shutdown returns null at once

@@ -10,7 +10,7 @@ using System.Web;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using MuzCoordinatorProtocol;
+using GarleRen.Coordinator.Protocol;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using Timer = System.Timers.Timer;

@@ -237,7 +237,7 @@ namespace AllaRo
             BtnInstagram.Click += OpenSecondLinkClick;
             PlayButton.Click += OnLaunchClick;
             VersionComboBox.SelectionChanged += OnVersionSelectionChanged;
-            VersionComboBox.DropDownOpened += OnVersionDropDownClosed;
+            VersionComboBox.DropDownClosed += OnVersionDropDownClosed;
             VersionFilterComboBox.SelectionChanged += OnVersionSelectionReset;
             VersionSearchBox.TextChanged += OnVersionSearchTextChanged;
             LoadPlayTime();
@@ -255,54 +255,6 @@ namespace AllaRo
             StartDiscordPresence();
             RefreshMusicControls();
         }
-
-        internal System.Windows.Media.ScaleTransform WindowScale;
-        internal System.Windows.Controls.Border MainWindowBorder;
-        internal System.Windows.Media.GradientStop AnimBorderG1;
-        internal System.Windows.Media.GradientStop AnimBorderG2;
-        internal System.Windows.Media.GradientStop AnimBorderG3;
-        internal System.Windows.Media.GradientStop SideLineCenter;
-        internal System.Windows.Controls.Button BtnHome;
-        internal System.Windows.Controls.Button BtnNews;
-        internal System.Windows.Controls.Button MusicMuteButton;
-        internal System.Windows.Controls.Button MusicTrackButton;
-        internal System.Windows.Controls.Button BtnDiscord;
-        internal System.Windows.Controls.Button BtnInstagram;
-        internal System.Windows.Controls.Primitives.ToggleButton ExitMenuButton;
-        internal System.Windows.Controls.Button BtnExitMenu;
-        internal System.Windows.Controls.Button BtnLogoutMenu;
-        internal System.Windows.Controls.Grid RightPanelBackgroundLayer;
-        internal System.Windows.Controls.Border RightPanelBackgroundImage;
-        internal System.Windows.Controls.Border RightPanelBackgroundOverlay;
-        internal System.Windows.Controls.Border RightPanelNoiseLayer;
-        internal System.Windows.Controls.TextBlock OnlinePlayersText;
-        internal System.Windows.Controls.Border PulseRingOuter;
-        internal System.Windows.Controls.Border TopProfileCard;
-        internal System.Windows.Controls.TextBlock UsernameText;
-        internal System.Windows.Controls.TextBlock UserRoleText;
-        internal System.Windows.Controls.TextBlock TopRightSkinFallbackText;
-        internal System.Windows.Controls.Image TopRightSkinImage;
-        internal System.Windows.Controls.Button MinimizeButton;
-        internal System.Windows.Controls.Button CloseButton;
-        internal System.Windows.Media.GradientStop HdrLineG1;
-        internal System.Windows.Media.GradientStop HdrLineG2;
-        internal System.Windows.Controls.Grid HomePanel;
-        internal System.Windows.Media.TranslateTransform HomeTransform;
-        internal System.Windows.Controls.TextBlock VersionCountText;
-        internal System.Windows.Controls.ComboBox VersionComboBox;
-        internal System.Windows.Controls.TextBox VersionSearchBox;
-        internal System.Windows.Controls.ComboBox VersionFilterComboBox;
-        internal System.Windows.Controls.Button PlayButton;
-        internal System.Windows.Controls.Button ReturnToGameButton;
-        internal System.Windows.Controls.StackPanel LaunchProgressPanel;
-        internal System.Windows.Controls.TextBlock StatusText;
-        internal System.Windows.Controls.ProgressBar LaunchProgressBar;
-        internal System.Windows.Controls.Button BtnGoToSite;
-        internal System.Windows.Controls.Grid NewsPanel;
-        internal System.Windows.Media.TranslateTransform NewsTransform;
-        internal System.Windows.Controls.TextBlock NewsLoadingText;
-        internal System.Windows.Controls.Primitives.UniformGrid NewsContainer;
-        private bool _contentLoaded;
 
         private void QueueStatusUpdate(string count)
         {
@@ -597,9 +549,10 @@ namespace AllaRo
                 IsGarleRenClient = true,
                 IsInstalled = true
             });
-            this.VersionFilterComboBox.ItemsSource = new string[] { "Все", "Client", "Release-OptiFine", "Snapshot-OptiFine", "Release", "OptiFine-Dev", "Snapshot" };
-            // Index 2 is "Release-OptiFine" in the list above, so changing the list order changes
-            // the default filter.
+            this.VersionFilterComboBox.ItemsSource = new string[] { "Tümü", "Kurulu", "Release", "OptiFine", "GarleRen", "Snapshot", "Diğer" };
+            // The names are the ones MatchesVersionFilter tests. Index 2 is "Release" (releases and
+            // every OptiFine build) in the list above, so changing the list order changes the
+            // default filter.
             this.VersionFilterComboBox.SelectedIndex = 2;
             this.ApplyVersionFilter(this.allLauncherVersions[0]);
         }
@@ -623,14 +576,14 @@ namespace AllaRo
                 string fileName = Uri.UnescapeDataString(decodedHref ?? string.Empty);
                 if (!string.IsNullOrWhiteSpace(fileName) && stringSet.Add(fileName))
                 {
-                    Match match1 = Regex.Match(fileName, "OptiFine_(?<mc>[0-9]+\\.[0-9]+(?:\\.[0-9]+)?(?:[A-Za-z0-9._-]*)?)_(?:HD|Minecraft)_(?<ft>U|L|I|M|K|J|C|B)_(?<patch>pre[0-9]+|[0-9]+)", RegexOptions.IgnoreCase);
+                    Match match1 = Regex.Match(fileName, "OptiFine_(?<mc>[0-9]+\\.[0-9]+(?:\\.[0-9]+)?(?:[A-Za-z0-9._-]*)?)_(?:HD|Minecraft)_(?<ft>U|L|I|M|K|J|C|B)_(?<patch>(?<pre>pre)[0-9]+|[0-9]+)", RegexOptions.IgnoreCase);
                     if (match1.Success)
                     {
                         string str1 = match1.Groups["mc"].Value;
                         string str2 = match1.Groups["patch"].Value.Replace('_', ' ');
                         bool success = match1.Groups["pre"].Success;
-                        // A "preN" patch becomes "preview N". For example,
-                        // OptiFine_1.12.2_HD_U_pre3 gives the id "1.12.2-OptiFine_preview 3".
+                        // A "preN" patch becomes "preview N" of the Dev kind. For example,
+                        // OptiFine_1.12.2_HD_U_pre3 gives the id "1.12.2-OptiFine-Dev_preview 3".
                         string str3 = Regex.Replace(str2, "^pre(?=\\d)", "preview ");
                         string id = str1 + "-OptiFine_" + str3;
                         if (success)

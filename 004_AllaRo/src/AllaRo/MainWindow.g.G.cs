@@ -113,7 +113,9 @@ namespace AllaRo
 
                 ReportClient.SendReport(StringTable.amf(), StringTable.amG() + prompt.facts.BuildReport() + StringTable.als() + (DrainDiagnostics.LastDrainSummary ?? StringTable.CachedText69()), AppendLauncherLog, 0);
                 prompt.answer = MessageBoxResult.None;
-                RunOnUiThread(prompt.ShowConfirmationDialog);
+                // The dialog is awaited on the UI thread: RunOnUiThread would only queue it from a
+                // worker thread, and the answer would be read before the user gave it.
+                await Dispatcher.InvokeAsync(new Action(prompt.ShowConfirmationDialog));
                 if (prompt.answer != MessageBoxResult.Yes)
                 {
                     AppendLauncherLog(StringTable.amg());
@@ -260,7 +262,7 @@ namespace AllaRo
                         {
                             if (await UpdateChecker.RunUpdateCheck(AppendLauncherLog))
                             {
-                                AppendLauncherLog("Game launched. Launcher background work stopped; close request is ready.");
+                                AppendLauncherLog("Update check stopped the launch: the launcher is closing for an update or a blocking failure.");
                                 isLaunching = false;
                                 return;
                             }

@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
-using MuzCoordinatorProtocol;
+using GarleRen.Coordinator.Protocol;
 
 namespace AllaRo
 {
