@@ -117,7 +117,7 @@ namespace AllaRo
 		{
 			SetProgress(2, StringTable.SecurityCheckStatusText());
 			// If the fallback check fails, the timed check and the token lookup are never started.
-			if (!(await RunFallbackCheckAsync()))
+			if (!(await WaitForInspectionAsync()))
 			{
 				return false;
 			}

@@ -21,7 +21,7 @@ public partial class MainWindow : Window
         // list, so an explicit pick always wins.
         if (!string.IsNullOrWhiteSpace(searchText) && !userPickedVersionFromList)
         {
-            var matchingVersion = FindVersionBySearchText(launcherVersions, searchText);
+            var matchingVersion = FindPreferredVersion(launcherVersions, searchText);
             if (matchingVersion is not null)
             {
                 // Raised while setting SelectedItem so the selection-change handling can tell this

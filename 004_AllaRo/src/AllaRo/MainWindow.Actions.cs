@@ -657,12 +657,12 @@ namespace AllaRo
 
         private void OnQuitClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            System.Windows.Application.Current.Shutdown();
+            Close();
         }
 
         private void OnExitClick(object sender, System.Windows.RoutedEventArgs e)
         {
-            System.Windows.Application.Current.Shutdown();
+            Close();
         }
 
         private void OnReopenLoginClick(object sender, System.Windows.RoutedEventArgs e)

@@ -88,7 +88,7 @@ namespace AllaRo
         private readonly string playtimeFile;
         private readonly HttpClient skinHttpClient = CreateHttpClient();
         private readonly CancellationTokenSource launcherLifetime = new CancellationTokenSource();
-        private string securityObservationRunId = GenerateRandomHex(32);
+        private string securityObservationRunId = Launcher.ExtractedLibrary.CreateRandomHex(32);
         private TimeSpan totalPlayTime = TimeSpan.Zero;
 
         private HttpClient httpClient;

@@ -184,7 +184,7 @@ namespace Launcher {
             return builder.ToString();
         }
 
-        private static string CreateRandomHex(int byteCount) {
+        internal static string CreateRandomHex(int byteCount) {
             byte[] bytes = new byte[byteCount];
             StringBuilder builder;
             using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider()) {
