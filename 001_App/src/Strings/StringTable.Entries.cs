@@ -448,6 +448,7 @@ internal partial class StringTable
     public static string ComponentMissingText() { return nameof(ComponentMissingText); }
     public static string CompromiseAlreadyRaisedFailure() { return nameof(CompromiseAlreadyRaisedFailure); }
     public static string ConsecutiveFailureSuffix() { return nameof(ConsecutiveFailureSuffix); }
+    public static string CoordinatorProgressFormat() { return nameof(CoordinatorProgressFormat); }
     public static string CriticalNtdllExport1() { return nameof(CriticalNtdllExport1); }
     public static string CriticalNtdllExport10() { return nameof(CriticalNtdllExport10); }
     public static string CriticalNtdllExport11() { return nameof(CriticalNtdllExport11); }
