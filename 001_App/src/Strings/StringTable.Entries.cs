@@ -465,10 +465,15 @@ internal partial class StringTable
     public static string DateGroupMonth() { return nameof(DateGroupMonth); }
     public static string DateGroupYear() { return nameof(DateGroupYear); }
     public static string DeclaredLengthTooLarge() { return nameof(DeclaredLengthTooLarge); }
+    public static string DefaultMavenRepoUrl() { return nameof(DefaultMavenRepoUrl); }
     public static string DeleteGlyph() { return nameof(DeleteGlyph); }
     public static string DeleteToolTip() { return nameof(DeleteToolTip); }
     public static string DetectedText() { return nameof(DetectedText); }
     public static string DetectionLogPrefix() { return nameof(DetectionLogPrefix); }
+    public static string DirectLaunchFilesFailedText() { return nameof(DirectLaunchFilesFailedText); }
+    public static string DirectLaunchFilesText() { return nameof(DirectLaunchFilesText); }
+    public static string DirectLaunchJavaMissingText() { return nameof(DirectLaunchJavaMissingText); }
+    public static string DirectLaunchStartingText() { return nameof(DirectLaunchStartingText); }
     public static string DirectoryTypeName() { return nameof(DirectoryTypeName); }
     public static string DownloadAttemptFailedPrefix() { return nameof(DownloadAttemptFailedPrefix); }
     public static string DownloadFailedPrefix() { return nameof(DownloadFailedPrefix); }

@@ -173,10 +173,10 @@ namespace AllaRo
 			var directJava = Path.Combine(runtimeFolder, StringTable.JavaBinFolder(), StringTable.JavaExecutableName());
 			if (File.Exists(directJava) && IsJavaVersionSatisfied(ReadJavaVersionFromPath(directJava), requiredMajor))
 			{
-				// When IsJavaHomeValid returns true here, the runtime is logged as broken and the
-				// folder is deleted, so it is downloaded again below. Only a false result reuses
+				// When IsJavaHomeValid returns false here, the runtime is logged as broken and the
+				// folder is deleted, so it is downloaded again below. Only a true result reuses
 				// directJava.
-				if (MainWindow.IsJavaHomeValid(runtimeFolder))
+				if (!MainWindow.IsJavaHomeValid(runtimeFolder))
 				{
 					AppendLauncherLog(StringTable.BrokenRuntimeText());
 					try
@@ -192,7 +192,7 @@ namespace AllaRo
 					return directJava;
 				}
 			}
-			var manifestText = await DetectJavaAsync().ConfigureAwait(false);
+			var manifestText = await FetchJava8ManifestAsync().ConfigureAwait(false);
 			if (string.IsNullOrWhiteSpace(manifestText))
 			{
 				return null;

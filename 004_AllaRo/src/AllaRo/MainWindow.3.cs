@@ -40,9 +40,9 @@ namespace AllaRo
                 foreach (object libraryObj in ToObjectList(GetValueOrNull(versionJson, "libraries")))
                 {
                     Dictionary<string, object> library = AsDictionary(libraryObj);
-                    // Libraries whose name fails the allow check are skipped entirely, neither
+                    // Libraries whose rules fail the allow check are skipped entirely, neither
                     // downloaded nor added to the classpath.
-                    if (!IsLibraryAllowed(GetValueOrNull(library, "name"))) continue;
+                    if (!IsLibraryAllowed(GetValueOrNull(library, "rules"))) continue;
 
                     Dictionary<string, object> downloads = AsDictionary(GetValueOrNull(library, "downloads"));
                     Dictionary<string, object> artifact = AsDictionary(GetValueOrNull(downloads, "artifact"));
@@ -117,7 +117,7 @@ namespace AllaRo
                             if (!nativeReady)
                             {
                                 AppendLauncherLog(startupStatusNativePrefix + nativePath);
-                                if (IsOptifineVersion(library))
+                                if (ContainsOptifineMarker(library))
                                 {
                                     AppendLauncherLog(startupNativeSkipPrefix + nativePath);
                                     // This continue also skips any remaining work for this
