@@ -67,7 +67,7 @@ namespace AllaRo
                 OperationStatus status = await session.SignInAsync(username, new PlayPreferences(memoryMiB, 854, 480, false), launcherLifetime.Token);
                 while (status.Error == UiErrorCode.None)
                 {
-                    SetProgress(status.ProgressPercent, string.Format(StringTable.CoordinatorProgressFormat(), status.ProgressPercent));
+                    SetProgress(status.Progress, string.Format(StringTable.CoordinatorProgressFormat(), status.Progress));
                     if (status.State == UiOperationState.Running || status.State == UiOperationState.Retiring || status.State == UiOperationState.Retired)
                         break;
                     if (status.State == UiOperationState.AwaitingChallenge)
