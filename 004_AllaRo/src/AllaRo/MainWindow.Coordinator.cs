@@ -30,10 +30,11 @@ namespace AllaRo
             string label = StringTable.CachedText2591();
             StartLaunchTimeline(Stopwatch.StartNew());
             coordinatorGameRunning = false;
+            (Application.Current as App)?.UpdateCheatCheckInterval(false);
             ReturnToGameButton.IsEnabled = false;
             // The profile repair touches only files and marshals its own UI; the other checks
             // show dialogs and stay on this thread. A failed check has shown its own message.
-            if (!await RunSecurityCheckAsync() || !await WaitForInspectionAsync()
+            if (!await RunSecurityCheckAsync()
                 || !await Task.Run(new Func<bool>(RunIntegrityCheck)) || !RunLaunchChecks() || !ShowAntiCheatConsentIfNeeded())
             {
                 OnLaunchFailed(label, false);
@@ -107,6 +108,7 @@ namespace AllaRo
                 }
 
                 coordinatorGameRunning = true;
+                (Application.Current as App)?.UpdateCheatCheckInterval(true);
                 ReturnToGameButton.IsEnabled = true;
                 await MonitorGameWindowAsync();
                 OnLaunchSucceeded(label, true);
