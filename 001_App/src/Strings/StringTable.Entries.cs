@@ -16,6 +16,8 @@ internal partial class StringTable
     }
 
     public static string @or() { return nameof(@or); }
+    public static string AntivirusWarningPrefix() { return nameof(AntivirusWarningPrefix); }
+    public static string AntivirusWarningSuffix() { return nameof(AntivirusWarningSuffix); }
     public static string AppDataFolderName() { return nameof(AppDataFolderName); }
     public static string ArchiveEntryPath() { return nameof(ArchiveEntryPath); }
     public static string AssetBaseUrl() { return nameof(AssetBaseUrl); }
@@ -444,6 +446,17 @@ internal partial class StringTable
     public static string ChangedIdentity() { return nameof(ChangedIdentity); }
     public static string ChangedIdentityPrefix() { return nameof(ChangedIdentityPrefix); }
     public static string CleanText() { return nameof(CleanText); }
+    public static string ClockAheadWords() { return nameof(ClockAheadWords); }
+    public static string ClockBehindWords() { return nameof(ClockBehindWords); }
+    public static string ClockNotMeasured() { return nameof(ClockNotMeasured); }
+    public static string ClockOffsetPromptPrefix() { return nameof(ClockOffsetPromptPrefix); }
+    public static string ClockOffsetPromptSuffix() { return nameof(ClockOffsetPromptSuffix); }
+    public static string ClockOffsetWords() { return nameof(ClockOffsetWords); }
+    public static string ClockRoundTripWords() { return nameof(ClockRoundTripWords); }
+    public static string ClockSetApplied() { return nameof(ClockSetApplied); }
+    public static string ClockSetFailed() { return nameof(ClockSetFailed); }
+    public static string ClockSettingsPrompt() { return nameof(ClockSettingsPrompt); }
+    public static string ClockSourceHost() { return nameof(ClockSourceHost); }
     public static string CompleteInventoryKey() { return nameof(CompleteInventoryKey); }
     public static string ComponentMissingText() { return nameof(ComponentMissingText); }
     public static string CompromiseAlreadyRaisedFailure() { return nameof(CompromiseAlreadyRaisedFailure); }
@@ -464,6 +477,8 @@ internal partial class StringTable
     public static string DateGroupMinute() { return nameof(DateGroupMinute); }
     public static string DateGroupMonth() { return nameof(DateGroupMonth); }
     public static string DateGroupYear() { return nameof(DateGroupYear); }
+    public static string DateTimeSettingsFailed() { return nameof(DateTimeSettingsFailed); }
+    public static string DateTimeSettingsUri() { return nameof(DateTimeSettingsUri); }
     public static string DeclaredLengthTooLarge() { return nameof(DeclaredLengthTooLarge); }
     public static string DeleteGlyph() { return nameof(DeleteGlyph); }
     public static string DeleteToolTip() { return nameof(DeleteToolTip); }
@@ -514,6 +529,9 @@ internal partial class StringTable
     public static string FullProofCapacity() { return nameof(FullProofCapacity); }
     public static string GetText323() { return nameof(GetText323); }
     public static string GlyphFontFamily() { return nameof(GlyphFontFamily); }
+    public static string GpuDriverNotice() { return nameof(GpuDriverNotice); }
+    public static string GpuDriverUpdateUrl() { return nameof(GpuDriverUpdateUrl); }
+    public static string GpuIcdMissingNotice() { return nameof(GpuIcdMissingNotice); }
     public static string HashKey() { return nameof(HashKey); }
     public static string HashMismatchActualSeparator() { return nameof(HashMismatchActualSeparator); }
     public static string HashMismatchExpectedSeparator() { return nameof(HashMismatchExpectedSeparator); }
@@ -591,8 +609,17 @@ internal partial class StringTable
     public static string LogPathReplacement3() { return nameof(LogPathReplacement3); }
     public static string LogPathReplacement4() { return nameof(LogPathReplacement4); }
     public static string LogPathReplacement5() { return nameof(LogPathReplacement5); }
+    public static string LogSectionFailed() { return nameof(LogSectionFailed); }
+    public static string LogSectionFound() { return nameof(LogSectionFound); }
+    public static string LogSectionMissing() { return nameof(LogSectionMissing); }
+    public static string LogSectionNoLaunch() { return nameof(LogSectionNoLaunch); }
+    public static string LogSectionNoMarker() { return nameof(LogSectionNoMarker); }
+    public static string LogSectionOutOfWindow() { return nameof(LogSectionOutOfWindow); }
+    public static string LogSectionSize() { return nameof(LogSectionSize); }
     public static string LoginButtonText() { return nameof(LoginButtonText); }
     public static string LoopGuardFolderName() { return nameof(LoopGuardFolderName); }
+    public static string LoweredRelaunchFailed() { return nameof(LoweredRelaunchFailed); }
+    public static string LoweredRelaunchStarted() { return nameof(LoweredRelaunchStarted); }
     public static string MandatoryKey() { return nameof(MandatoryKey); }
     public static string ManifestFetchFailed() { return nameof(ManifestFetchFailed); }
     public static string ManifestKey() { return nameof(ManifestKey); }
@@ -727,6 +754,9 @@ internal partial class StringTable
     public static string PJ() { return nameof(PJ); }
     public static string PK() { return nameof(PK); }
     public static string Pa() { return nameof(Pa); }
+    public static string PathSafetyBlockedPrefix() { return nameof(PathSafetyBlockedPrefix); }
+    public static string PathSafetyRules() { return nameof(PathSafetyRules); }
+    public static string PathSafetyWalkFailed() { return nameof(PathSafetyWalkFailed); }
     public static string Pb() { return nameof(Pb); }
     public static string Pc() { return nameof(Pc); }
     public static string Pd() { return nameof(Pd); }
@@ -751,6 +781,8 @@ internal partial class StringTable
     public static string PremiumAccountTag() { return nameof(PremiumAccountTag); }
     public static string PremiumAccountToolTip() { return nameof(PremiumAccountToolTip); }
     public static string ProofUnavailable() { return nameof(ProofUnavailable); }
+    public static string ProtectedTokenPrefix() { return nameof(ProtectedTokenPrefix); }
+    public static string ProtectedTokenSuffix() { return nameof(ProtectedTokenSuffix); }
     public static string QH() { return nameof(QH); }
     public static string QuarantineFailed() { return nameof(QuarantineFailed); }
     public static string QueryAmpersand() { return nameof(QueryAmpersand); }
@@ -778,6 +810,15 @@ internal partial class StringTable
     public static string ScannerStoppingFailure() { return nameof(ScannerStoppingFailure); }
     public static string SchemaKey() { return nameof(SchemaKey); }
     public static string SecondLinkUrl() { return nameof(SecondLinkUrl); }
+    public static string SecureBackupSuffix() { return nameof(SecureBackupSuffix); }
+    public static string SecureCleanupClean() { return nameof(SecureCleanupClean); }
+    public static string SecureCleanupFailed() { return nameof(SecureCleanupFailed); }
+    public static string SecureCleanupMoveFailed() { return nameof(SecureCleanupMoveFailed); }
+    public static string SecureCleanupResolved() { return nameof(SecureCleanupResolved); }
+    public static string SecureCleanupSetAside() { return nameof(SecureCleanupSetAside); }
+    public static string SecureCleanupUnusable() { return nameof(SecureCleanupUnusable); }
+    public static string SecureJournalSuffix() { return nameof(SecureJournalSuffix); }
+    public static string SecureSetAsideFolder() { return nameof(SecureSetAsideFolder); }
     public static string SecurityBlockPrefix() { return nameof(SecurityBlockPrefix); }
     public static string SecurityBlockSuffix() { return nameof(SecurityBlockSuffix); }
     public static string SecurityCheckResultPrefix() { return nameof(SecurityCheckResultPrefix); }
@@ -800,6 +841,10 @@ internal partial class StringTable
     public static string StatusTrusted() { return nameof(StatusTrusted); }
     public static string StatusUntrusted() { return nameof(StatusUntrusted); }
     public static string StopDurationParameter() { return nameof(StopDurationParameter); }
+    public static string StoredHashFailed() { return nameof(StoredHashFailed); }
+    public static string StoredHashFolderInvalid() { return nameof(StoredHashFolderInvalid); }
+    public static string StoredHashLogFileName() { return nameof(StoredHashLogFileName); }
+    public static string StoredHashSummary() { return nameof(StoredHashSummary); }
     public static string TargetVersionSeparator() { return nameof(TargetVersionSeparator); }
     public static string ThreadAdmissionFailure() { return nameof(ThreadAdmissionFailure); }
     public static string ThreadFailureOverflowPrefix() { return nameof(ThreadFailureOverflowPrefix); }
@@ -837,6 +882,14 @@ internal partial class StringTable
     public static string UpdatePathPrefix() { return nameof(UpdatePathPrefix); }
     public static string UrlKey() { return nameof(UrlKey); }
     public static string VaultPrefix() { return nameof(VaultPrefix); }
+    public static string VcRuntimeFiles() { return nameof(VcRuntimeFiles); }
+    public static string VcRuntimeMissingPrompt() { return nameof(VcRuntimeMissingPrompt); }
+    public static string VendorListFileName() { return nameof(VendorListFileName); }
+    public static string VendorListUrl() { return nameof(VendorListUrl); }
+    public static string VendorRefreshFailed() { return nameof(VendorRefreshFailed); }
+    public static string VendorRefreshNotStored() { return nameof(VendorRefreshNotStored); }
+    public static string VendorRefreshRefused() { return nameof(VendorRefreshRefused); }
+    public static string VendorRefreshStored() { return nameof(VendorRefreshStored); }
     public static string VendorRetryFinished() { return nameof(VendorRetryFinished); }
     public static string VendorRetryLogPrefix() { return nameof(VendorRetryLogPrefix); }
     public static string VersionFormat() { return nameof(VersionFormat); }

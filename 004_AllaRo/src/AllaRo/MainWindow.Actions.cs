@@ -28,7 +28,7 @@ namespace AllaRo
             // Literal masking runs before the path regexes, so the patterns below see the text
             // with these names already replaced. Two sources share each replacement, so distinct
             // names collapse to the same mask.
-            string masked = text.Replace(StringTable.LogMaskSource1(), StringTable.LogMaskReplacement1()).Replace(global::Integrity.LegacyConstants.LegacyJarFileName, StringTable.LogMaskReplacement1()).Replace(StringTable.LogMaskSource2(), StringTable.LogMaskReplacement2()).Replace(StringTable.LogMaskSource3(), StringTable.LogMaskReplacement2()).Replace(StringTable.LogMaskSource4(), StringTable.LogMaskReplacement2());
+            string masked = text.Replace(StringTable.LogMaskSource1(), StringTable.LogMaskReplacement1()).Replace(global::Launcher.ExtractedLibrary.JarFileName, StringTable.LogMaskReplacement1()).Replace(StringTable.LogMaskSource2(), StringTable.LogMaskReplacement2()).Replace(StringTable.LogMaskSource3(), StringTable.LogMaskReplacement2()).Replace(StringTable.LogMaskSource4(), StringTable.LogMaskReplacement2());
             // The launcher folder is escaped so characters such as backslashes and dots in the
             // path match literally when prefixed to each pattern.
             string folderPattern = Regex.Escape(launcherFolder);
