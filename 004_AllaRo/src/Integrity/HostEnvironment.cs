@@ -16,6 +16,7 @@ namespace Integrity
     {
         private const int TokenElevationType = 18;
         private const int ElevationTypeFull = 2;
+        private const int ElevationTypeLimited = 3;
         private const uint ProcessQueryLimitedInformation = 0x1000;
         private const uint TokenDuplicate = 0x2;
         // TOKEN_ASSIGN_PRIMARY | TOKEN_DUPLICATE | TOKEN_QUERY | TOKEN_ADJUST_DEFAULT | TOKEN_ADJUST_SESSIONID
@@ -67,11 +68,15 @@ namespace Integrity
         /// <summary>The same flag as ShellLauncher's: this instance runs on the lowered token.</summary>
         internal static bool IsLoweredInstance => ShellLauncher.IsLoweredInstance;
 
-        /// <summary>Reads the token's elevation type once, before the precheck and any relaunch.</summary>
+        /// <summary>
+        /// Reads the token's elevation type once, before the precheck and any relaunch. A limited
+        /// (UAC-filtered) token is the lowered instance, whose installer start goes through the shell.
+        /// </summary>
         internal static void A()
         {
             int type;
             elevationType = LaunchPrecheck.TryReadToken(TokenElevationType, out type) ? type : 0;
+            ShellLauncher.IsLoweredInstance = elevationType == ElevationTypeLimited;
         }
 
         /// <summary>
