@@ -144,7 +144,6 @@ namespace GarleRen.Coordinator.Protocol
 
         public void RequireImage(ProtectedCoordinatorImage expected)
         {
-            if (expected == null) throw new ArgumentNullException("expected");
             lock (sync)
             {
                 RequireCurrentCore();

@@ -25,7 +25,7 @@ namespace App.Security {
 			internal UInt32 SizeHigh; internal UInt32 SizeLow; internal UInt32 Links; internal UInt32 IndexHigh; internal UInt32 IndexLow;
 		}
 		[StructLayout(LayoutKind.Sequential)]
-		private struct DispositionInformation { internal Boolean DeleteFile; }
+		private struct DispositionInformation { [MarshalAs(UnmanagedType.U1)] internal Boolean DeleteFile; }
 
 		[DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, SetLastError = true)]
 		private static extern SafeFileHandle CreateFile(String path, UInt32 access, UInt32 share, IntPtr attributes, UInt32 disposition, UInt32 flags, IntPtr template);
@@ -115,7 +115,6 @@ namespace App.Security {
 		}
 
 		internal static zh a(FileStream stream) {
-			if (stream == null) throw new ArgumentNullException(nameof(stream));
 			return Identify(stream.SafeFileHandle);
 		}
 

@@ -403,7 +403,6 @@ internal partial class StringTable
     public static string CachedText3599() { return nameof(CachedText3599); }
     public static string CachedText3600() { return nameof(CachedText3600); }
     public static string CachedText3601() { return nameof(CachedText3601); }
-    public static string CachedText3602() { return nameof(CachedText3602); }
     public static string CachedText3603() { return nameof(CachedText3603); }
     public static string CachedText3604() { return nameof(CachedText3604); }
     public static string CachedText3605() { return nameof(CachedText3605); }
