@@ -62,9 +62,9 @@ namespace AllaRo
             {
                 LocalUiSession session = await LocalUiSession.OpenAsync(launcherLifetime.Token);
                 Volatile.Write(ref coordinatorUi, session);
-                // The launcher has no memory or window setting: half the machine's memory within
-                // 1-4 GiB, and the game's default window.
-                int memoryMiB = (int)Math.Max(1024L, Math.Min(4096L, GetTotalRamMb() / 2));
+                // The launcher has no memory or window setting: BuildMemorySettings chooses the
+                // heap, and the game keeps its default window.
+                int memoryMiB = BuildMemorySettings(null, null).MaximumHeap;
                 OperationStatus status = await session.SignInAsync(username, new PlayPreferences(memoryMiB, 854, 480, false), launcherLifetime.Token);
                 while (status.Error == UiErrorCode.None)
                 {

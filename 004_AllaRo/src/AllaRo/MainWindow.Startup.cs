@@ -294,10 +294,7 @@ namespace AllaRo
 
         private static bool IsTrustedHttpsUrl(string url)
         {
-            Uri uri;
-            return Uri.TryCreate(url, UriKind.Absolute, out uri)
-                && uri.Scheme == Uri.UriSchemeHttps
-                && !string.IsNullOrEmpty(uri.Host);
+            return DrainDiagnostics.ValidatePlayerUrl(url) != null;
         }
 
         /// <summary>
