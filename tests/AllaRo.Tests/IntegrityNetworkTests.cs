@@ -161,7 +161,9 @@ namespace AllaRo.Tests {
             object manifest = parse.Invoke(null, new object[] { "{\"" + StringTable.LatestVersionKey() + "\":\" 2.1 \",\"" + StringTable.MandatoryKey() + "\":\"TRUE\",\"" + StringTable.SignatureKey() + "\":\"AAAA\"}" });
             Assert.Equal("2.1", manifest.GetType().GetProperty("LatestVersion").GetValue(manifest));
             Assert.Equal(true, manifest.GetType().GetProperty("Mandatory").GetValue(manifest));
-            Assert.Equal(false, verify.Invoke(null, new object[] { manifest, new string('a', 64), null }));
+            var refusal = new StringBuilder();
+            Assert.Equal(false, verify.Invoke(null, new object[] { manifest, new string('a', 64), new Action<string>(line => refusal.Append(line)) }));
+            Assert.StartsWith(StringTable.SignatureCheckFailed(), refusal.ToString());
         }
 
         [Fact]
