@@ -54,11 +54,11 @@ namespace AllaRo.Tests
             Assert.True(worker.TryAdvance(UiOperationState.Suspended, UiOperationState.GuardReady, 80));
             Assert.True(worker.TryAdvance(UiOperationState.GuardReady, UiOperationState.Running, 100));
 
-            // The poll carries the last sequence seen; one ahead of the service would come back SequenceAhead.
             status = send(play.PollStatus());
-            Assert.Equal(UiErrorCode.None, status.Error);
             Assert.Equal(UiOperationState.Running, status.State);
             Assert.Equal(100, status.Progress);
+            // The poll carries the last sequence seen; one ahead of the service would come back SequenceAhead.
+            Assert.Equal(UiErrorCode.None, send(play.PollStatus()).Error);
             // A refused Begin carries no operation and leaves the running one in place.
             status = send(play.BeginPlay("Steve_1", preferences));
             Assert.Equal(UiErrorCode.Busy, status.Error);

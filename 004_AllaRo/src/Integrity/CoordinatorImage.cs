@@ -39,6 +39,12 @@ namespace Integrity {
         // A null handle lets the check open the file by its path.
         internal static bool A(string canonicalImagePath, SafeFileHandle retainedImage) {
             if (string.IsNullOrEmpty(canonicalImagePath) || (retainedImage != null && (retainedImage.IsInvalid || retainedImage.IsClosed))) return false;
+            try { return Verdict(canonicalImagePath, retainedImage, 0) == 0; } catch { return false; }
+        }
+
+        // The WinVerifyTrust result itself; it throws where wintrust cannot be called. ModulePolicy
+        // passes 0x1000 (cache-only URL retrieval) as providerFlags, so a scan never waits on the network.
+        internal static int Verdict(string canonicalImagePath, SafeFileHandle retainedImage, int providerFlags) {
             bool added = false;
             IntPtr file = IntPtr.Zero;
             try {
@@ -50,14 +56,13 @@ namespace Integrity {
                 file = Marshal.AllocHGlobal(info.Size);
                 Marshal.StructureToPtr(info, file, false);
                 // No UI, no revocation check, a file subject; the state is closed after the verdict.
-                TrustData data = new TrustData { Size = Marshal.SizeOf(typeof(TrustData)), UiChoice = 2, UnionChoice = 1, FileInfo = file, StateAction = 1 };
+                TrustData data = new TrustData { Size = Marshal.SizeOf(typeof(TrustData)), UiChoice = 2, UnionChoice = 1, FileInfo = file, ProviderFlags = providerFlags, StateAction = 1 };
                 Guid action = GenericVerifyV2;
                 int verdict = WinVerifyTrust(IntPtr.Zero, ref action, ref data);
                 data.StateAction = 2;
                 WinVerifyTrust(IntPtr.Zero, ref action, ref data);
-                return verdict == 0;
-            } catch { return false; }
-            finally {
+                return verdict;
+            } finally {
                 if (file != IntPtr.Zero) { Marshal.DestroyStructure(file, typeof(TrustFileInfo)); Marshal.FreeHGlobal(file); }
                 if (added) retainedImage.DangerousRelease();
             }

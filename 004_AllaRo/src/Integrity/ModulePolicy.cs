@@ -1,7 +1,8 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
+using App.Security;
 using App.Strings;
 using Microsoft.Win32.SafeHandles;
 
@@ -18,7 +19,8 @@ namespace Integrity
     /// <summary>
     /// Decides whether a module loaded into the launcher is trusted. Files under the Windows folder
     /// (the OS, the .NET runtime and its unsigned native images) are trusted where they lie; every
-    /// other file, the launcher's own folder included, needs a valid Authenticode signature.
+    /// other file, the launcher's own folder included, needs a valid Authenticode signature (or a
+    /// signer on the vendor list).
     /// </summary>
     internal sealed class ModulePolicy : IDisposable
     {
@@ -28,6 +30,7 @@ namespace Integrity
             internal static readonly int Version = typeof(ModulePolicy).Assembly.GetName().Version.Build;
         }
 
+        private const int CacheOnlyUrlRetrieval = 0x1000;
         private const int CertUntrustedRoot = unchecked((int)0x800B0109);
         private const int CertChaining = unchecked((int)0x800B010A);
         private static readonly int[] Refusals =
@@ -40,41 +43,9 @@ namespace Integrity
             unchecked((int)0x800B010C), // CERT_E_REVOKED
             unchecked((int)0x800B0101), // CERT_E_EXPIRED
         };
-        private static readonly Guid GenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct TrustFileInfo
-        {
-            internal int Size;
-            internal IntPtr FilePath;
-            internal IntPtr File;
-            internal IntPtr KnownSubject;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct TrustData
-        {
-            internal int Size;
-            internal IntPtr PolicyCallbackData;
-            internal IntPtr SipClientData;
-            internal int UiChoice;
-            internal int RevocationChecks;
-            internal int UnionChoice;
-            internal IntPtr FileInfo;
-            internal int StateAction;
-            internal IntPtr StateData;
-            internal IntPtr UrlReference;
-            internal int ProvFlags;
-            internal int UiContext;
-            internal IntPtr SignatureSettings;
-        }
-
-        [DllImport("wintrust.dll", ExactSpelling = true)]
-        private static extern int WinVerifyTrust(IntPtr window, ref Guid action, ref TrustData data);
 
         private readonly string ownFolder;
         private readonly string systemFolder;
-        private bool disposed;
 
         private ModulePolicy(string ownFolder, string systemFolder)
         {
@@ -96,12 +67,11 @@ namespace Integrity
         /// <summary>
         /// image, when given, is an open handle that the signature is read through instead of the
         /// path. A detail starting with ProofUnavailable marks a verdict that could not be reached
-        /// (InspectionReports.IsConclusive); one with RemoteVendorMarker a signer chain that a
-        /// refreshed root store may still complete.
+        /// (InspectionReports.IsConclusive); one with RemoteVendorMarker a signer that a refreshed
+        /// vendor list (q.A) may still name.
         /// </summary>
         internal bool TryAccept(string fileName, out string detail, out ModuleTrust role, SafeFileHandle image)
         {
-            if (disposed) throw new ObjectDisposedException(nameof(ModulePolicy));
             role = ModuleTrust.Unknown;
             detail = string.Empty;
             int result;
@@ -114,7 +84,8 @@ namespace Integrity
                     return true;
                 }
                 if (IsUnder(full, ownFolder)) role = ModuleTrust.Launcher;
-                result = VerifySignature(full, image);
+                result = CoordinatorImage.Verdict(full, image, CacheOnlyUrlRetrieval);
+                if ((result == CertUntrustedRoot || result == CertChaining) && IsListedVendor(full)) return true;
             }
             catch (Exception ex)
             {
@@ -131,7 +102,6 @@ namespace Integrity
 
         public void Dispose()
         {
-            disposed = true;
         }
 
         /// <summary>A folder matches as a prefix ending in a separator, so C:\Game does not cover C:\GameX.</summary>
@@ -148,39 +118,22 @@ namespace Integrity
         }
 
         /// <summary>
-        /// WinVerifyTrust with no UI, no revocation check and only cached URL retrieval, so a scan
-        /// never waits on the network.
+        /// A signer whose chain ends outside the local roots is trusted when the vendor list that q.A
+        /// keeps in the data folder names its certificate's thumbprint (one a line).
         /// </summary>
-        private static int VerifySignature(string path, SafeFileHandle image)
+        private static bool IsListedVendor(string path)
         {
-            IntPtr name = Marshal.StringToHGlobalUni(path);
-            IntPtr file = IntPtr.Zero;
             try
             {
-                TrustFileInfo info = new TrustFileInfo
-                {
-                    Size = Marshal.SizeOf(typeof(TrustFileInfo)),
-                    FilePath = name,
-                    File = image == null ? IntPtr.Zero : image.DangerousGetHandle()
-                };
-                file = Marshal.AllocHGlobal(info.Size);
-                Marshal.StructureToPtr(info, file, false);
-                TrustData data = new TrustData
-                {
-                    Size = Marshal.SizeOf(typeof(TrustData)),
-                    UiChoice = 2,
-                    UnionChoice = 1,
-                    FileInfo = file,
-                    ProvFlags = 0x1000
-                };
-                Guid action = GenericVerifyV2;
-                return WinVerifyTrust(IntPtr.Zero, ref action, ref data);
+                string folder;
+                if (!SecureDirectory.TryGetValidatedDirectory(out folder)) return false;
+                string signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(path)).Thumbprint;
+                using (StreamReader list = new StreamReader(DirectoryGuard.B(Path.Combine(folder, StringTable.VendorListFileName()))))
+                    for (string line = list.ReadLine(); line != null; line = list.ReadLine())
+                        if (string.Equals(line.Trim(), signer, StringComparison.OrdinalIgnoreCase)) return true;
             }
-            finally
-            {
-                if (file != IntPtr.Zero) Marshal.FreeHGlobal(file);
-                Marshal.FreeHGlobal(name);
-            }
+            catch { }
+            return false;
         }
     }
 }

@@ -31,8 +31,6 @@ namespace Integrity
             if (string.IsNullOrEmpty(payload))
                 return false;
             string name = StringTable.ProtectedTokenPrefix() + runId + "-" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture) + StringTable.ProtectedTokenSuffix();
-            if (Path.GetFileName(name) != name)
-                return false;
             string body = (user ?? string.Empty) + "\n" + (withReport ? "1" : "0") + "\n" + runId + "\n" + payload;
             return Write(name, Encoding.UTF8.GetBytes(body));
         }
