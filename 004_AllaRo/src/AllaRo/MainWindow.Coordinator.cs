@@ -112,6 +112,7 @@ namespace AllaRo
                 ReturnToGameButton.IsEnabled = true;
                 await MonitorGameWindowAsync();
                 OnLaunchSucceeded(label, true);
+                _ = FollowCoordinatorGameAsync(session, status);
             }
             catch (LaunchException ex)
             {
@@ -126,6 +127,39 @@ namespace AllaRo
                 if (ex.Code == UiErrorCode.CoordinatorUnavailable && facts != null && facts.NeedsRepair)
                     await HandleLaunchRequestAsync(facts);
             }
+        }
+
+        /// <summary>
+        /// Reads the state until the game leaves Running, then gives the launcher back. A close
+        /// ends this quietly, and a newer play's session is left to that play.
+        /// </summary>
+        private async Task FollowCoordinatorGameAsync(LocalUiSession session, OperationStatus status)
+        {
+            try
+            {
+                while (!isClosing && status.State == UiOperationState.Running && status.Error == UiErrorCode.None
+                    && ReferenceEquals(Volatile.Read(ref coordinatorUi), session))
+                {
+                    await Task.Delay(500, launcherLifetime.Token);
+                    status = await session.FetchStateAsync(launcherLifetime.Token);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+            catch (LaunchException ex)
+            {
+                AppendLauncherLog("Coordinator game lost: " + ex.Code.ToString());
+            }
+            if (isClosing || launcherLifetime.IsCancellationRequested || !ReferenceEquals(Volatile.Read(ref coordinatorUi), session))
+                return;
+            coordinatorGameRunning = false;
+            (Application.Current as App)?.UpdateCheatCheckInterval(false);
+            ReturnToGameButton.IsEnabled = false;
+            lastSessionEndUtc = DateTime.UtcNow;
+            Show();
+            Activate();
         }
 
         private void OnLaunchSucceeded(string label, bool showFailureMessage)

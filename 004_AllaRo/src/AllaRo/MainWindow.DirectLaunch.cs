@@ -70,6 +70,10 @@ namespace AllaRo
                 // LaunchWrapper comes from the default repository like any library without an address.
                 versionJson["mainClass"] = "net.minecraft.launchwrapper.Launch";
                 versionJson["minecraftArguments"] = GetStringValue(versionJson, "minecraftArguments") + " --tweakClass optifine.OptiFineTweaker";
+                // From 1.13 on, BuildGameArguments reads arguments.game in place of minecraftArguments.
+                Dictionary<string, object> arguments = AsDictionary(GetValueOrNull(versionJson, "arguments"));
+                if (arguments.ContainsKey("game"))
+                    arguments["game"] = ToObjectList(arguments["game"]).Concat(new object[] { "--tweakClass", "optifine.OptiFineTweaker" }).ToList();
                 Dictionary<string, object> launchWrapper = new Dictionary<string, object>
                 {
                     ["downloads"] = new Dictionary<string, object> { ["artifact"] = new Dictionary<string, object> { ["path"] = LaunchWrapperMavenPath } }
