@@ -72,7 +72,9 @@ namespace GarleRen.Coordinator.Protocol
             if (RunningPid() != pid || ClientNative.ProcessBirth(process, pid) != birth ||
                 !ClientNative.TrySystemToken(process, out current) || !token.Same(current) ||
                 !imageIdentity.Same(ClientNative.RequireCanonicalFile(retainedImage, image, false))) throw Rejected();
-            if (pipe != null) ClientNative.RequirePipeServer(pipe, pid);
+            // After the claimed retirement close the service has closed its end, and the pipe can
+            // no longer be asked; BeginWorkerRetirementClose asked it just before the claim.
+            if (pipe != null && !retirementClose) ClientNative.RequirePipeServer(pipe, pid);
         }
 
         /// <summary>

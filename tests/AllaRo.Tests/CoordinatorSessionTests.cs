@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using App.Strings;
 using GarleRen.Coordinator.Protocol;
 using Integrity;
@@ -18,7 +19,7 @@ namespace AllaRo.Tests
         }
 
         [Fact]
-        public void PlayOperationRunsOverTheWireFromBeginPlayToReturnToGame()
+        public async Task PlayOperationRunsOverTheWireFromBeginPlayToRetirement()
         {
             Guid generation = Guid.NewGuid();
             var registry = new CoordinatorSessionRegistry(generation);
@@ -32,12 +33,16 @@ namespace AllaRo.Tests
                 last = CoordinatorWireCodec.DecodeResponse(CoordinatorWireCodec.EncodeResponse(registry.Dispatch(caller, received)));
                 return play.ApplyResponse(request, last);
             };
-            var preferences = new PlayPreferences(2048, 1280, 720, false);
+            var preferences = new PlayPreferences(2048, 1280, 720, true);
 
             Assert.Equal(UiOperationState.Created, send(play.BeginPlay("Steve_1", preferences)).State);
-            CoordinatorOperation worker = registry.GetWorkerOperation(caller, last.OperationId);
+            Guid id = last.OperationId;
+            CoordinatorOperation worker = registry.GetWorkerOperation(caller, id);
             string username; PlayPreferences taken;
             Assert.True(worker.TryTakePlayRequest(out username, out taken));
+            Assert.Equal("Steve_1", username);
+            Assert.Equal(2048, taken.MemoryMiB);
+            Assert.True(taken.Fullscreen);
             Assert.True(worker.TryAdvance(UiOperationState.Created, UiOperationState.Precheck, 10));
             Guid challenge = Guid.NewGuid();
             Assert.True(worker.TryIssueChallenge(challenge, TimeSpan.FromMinutes(1)));
@@ -45,6 +50,8 @@ namespace AllaRo.Tests
             OperationStatus status = send(play.PollStatus());
             Assert.Equal(UiOperationState.AwaitingChallenge, status.State);
             Assert.Equal(challenge, status.ChallengeId);
+            Assert.Equal(UiErrorCode.SequenceAhead, registry.Dispatch(caller, UiRequest.ReadStatus(Guid.NewGuid(), id, last.EventSequence + 1)).Error);
+            Assert.Equal(UiErrorCode.ChallengeMismatch, registry.Dispatch(caller, UiRequest.SubmitChallenge(Guid.NewGuid(), id, Guid.NewGuid(), "token-1")).Error);
             Assert.Equal(UiOperationState.ValidatingChallenge, send(play.SubmitChallenge(status.ChallengeId, "token-1")).State);
             Guid answered; string answer;
             Assert.True(worker.TryTakeChallengeResponse(out answered, out answer));
@@ -57,7 +64,7 @@ namespace AllaRo.Tests
             status = send(play.PollStatus());
             Assert.Equal(UiOperationState.Running, status.State);
             Assert.Equal(100, status.Progress);
-            // The poll carries the last sequence seen; one ahead of the service would come back SequenceAhead.
+            // The poll carries the last sequence seen.
             Assert.Equal(UiErrorCode.None, send(play.PollStatus()).Error);
             // A refused Begin carries no operation and leaves the running one in place.
             status = send(play.BeginPlay("Steve_1", preferences));
@@ -71,6 +78,18 @@ namespace AllaRo.Tests
             Assert.Throws<ProtocolFormatException>(() => play.ApplyResponse(poll, registry.Dispatch(caller, play.PollStatus())));
             Assert.Throws<ProtocolFormatException>(() => play.ApplyResponse(poll,
                 new UiResponse(poll.RequestId, Guid.NewGuid(), UiOperationState.Running, UiErrorCode.None, 100, 9, Guid.Empty)));
+
+            // Cancel retires the operation; the launcher's poll then reads it as no longer running.
+            Guid cancelId = Guid.NewGuid();
+            UiResponse cancelled = registry.Dispatch(caller, UiRequest.Cancel(cancelId, id));
+            Assert.Equal(UiOperationState.Retiring, cancelled.State);
+            Assert.Equal(UiErrorCode.Cancelled, cancelled.Error);
+            Assert.Equal(UiErrorCode.Cancelled, await worker.Retirement);
+            Assert.False(worker.CanContinue);
+            Assert.True(worker.TryCompleteRetirement());
+            Assert.Equal(UiOperationState.Retired, send(play.PollStatus()).State);
+            Assert.Equal(UiOperationState.Retired, registry.Dispatch(caller, UiRequest.Cancel(cancelId, id)).State);
+            Assert.Equal(UiErrorCode.RequestConflict, registry.Dispatch(caller, UiRequest.ReadStatus(cancelId, id, 0)).Error);
         }
 
         [Fact]

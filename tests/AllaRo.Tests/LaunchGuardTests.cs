@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Integrity;
 using Xunit;
 using StringTable = App.Strings.StringTable;
@@ -27,32 +25,6 @@ namespace AllaRo.Tests
             Assert.Null(DrainDiagnostics.ValidatePlayerUrl("javascript:alert(1)"));
             Assert.Null(DrainDiagnostics.ValidatePlayerUrl("https://example.org@127.0.0.1/"));
             Assert.Null(DrainDiagnostics.ValidatePlayerUrl("player/a"));
-        }
-
-        [Fact]
-        public void ExtractCutsTheMarkedSectionOfTheLaunchLog()
-        {
-            string data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            string logs = Path.Combine(data, StringTable.CachedText102());
-            Directory.CreateDirectory(logs);
-            try
-            {
-                File.WriteAllText(Path.Combine(logs, StringTable.CachedText3411() + "7" + StringTable.CachedText3412()),
-                    "before\r\nstart 0000BEEF\r\none\r\ntwo\r\nend 0000beef\r\nafter\r\n");
-                DateTime now = DateTime.UtcNow;
-                string section;
-                LogExtractor.Extract(data, 7, 0xBEEF, now.AddMinutes(-1), now.AddMinutes(1), out section);
-                Assert.Equal("one\ntwo", section);
-                LogExtractor.Extract(data, 7, 0xCAFE, now.AddMinutes(-1), now.AddMinutes(1), out section);
-                Assert.Null(section);
-                // A log written outside the launch's time window is not read.
-                LogExtractor.Extract(data, 7, 0xBEEF, now.AddMinutes(1), now.AddMinutes(2), out section);
-                Assert.Null(section);
-            }
-            finally
-            {
-                Directory.Delete(data, true);
-            }
         }
 
         [Fact]

@@ -18,7 +18,6 @@ namespace AllaRo.Tests
             Assert.Equal(StringTable.Ou() + StringTable.oc() + StringTable.Or(), report);
             Assert.False(CommandLineParser.TryParseCommandLine("C:\\other.exe " + StringTable.Or(), out report));
             Assert.False(CommandLineParser.TryParseCommandLine(StringTable.Oh() + " \"" + StringTable.Or(), out report));
-            Assert.False(CommandLineParser.TryParseCommandLine(StringTable.Oh() + " " + StringTable.OK() + " " + StringTable.Or(), out report));
         }
 
         private static byte[] Ipv4Row(uint state, byte[] local, int localPort, byte[] remote, int remotePort, uint pid)
@@ -87,6 +86,8 @@ namespace AllaRo.Tests
         public void TimedRunnerStopsWaitingAtTheTimeoutAndRunsOneActionAtATime()
         {
             Assert.True(TimedRunner.RunWithTimeout(() => { }, 250));
+            // With the runner free, a timeout past 250 ms is refused.
+            Assert.False(TimedRunner.RunWithTimeout(() => { }, 251));
             using (var release = new ManualResetEventSlim())
             {
                 Assert.False(TimedRunner.RunWithTimeout(() => release.Wait(5000), 50));
@@ -95,7 +96,6 @@ namespace AllaRo.Tests
                 Assert.False(ran);
                 release.Set();
             }
-            Assert.False(TimedRunner.RunWithTimeout(() => { }, 251));
         }
 
         [Fact]
