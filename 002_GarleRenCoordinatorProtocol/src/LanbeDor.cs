@@ -158,6 +158,8 @@ namespace GarleRen.Coordinator.Protocol
                     RequireCurrent();
                     peer.RequireImage(expected);
                     RequireCurrent();
+                } catch (CoordinatorRetiringException) {
+                    throw;
                 } catch {
                     try { ClosePipe(); } finally { StartDrainUnderLock(); }
                     throw;

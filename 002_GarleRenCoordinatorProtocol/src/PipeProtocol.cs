@@ -214,9 +214,10 @@ namespace GarleRen.Coordinator.Protocol
             }
             catch
             {
-                // Any failure during a send closes the pipe, so a response arriving late can never
-                // be paired with a later request.
-                ClosePipe();
+                // Any failure once the serial gate is held closes the pipe, so a response arriving
+                // late can never be paired with a later request. A send that never got the gate
+                // wrote nothing, and leaves the other caller's request alone.
+                if (acquired) ClosePipe();
                 throw;
             }
             finally
