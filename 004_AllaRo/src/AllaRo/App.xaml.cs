@@ -236,13 +236,14 @@ namespace AllaRo
                 WriteLauncherLog(note);
             }))
             {
+                // The last Win32 error is read here, right after the check, before the log write
+                // or a later native call can overwrite it.
+                int lastError = Marshal.GetLastWin32Error();
                 WriteLauncherLog(StringTable.CachedText1760());
 
-                // The last Win32 error is read here, right after the check. A later native call
-                // could overwrite it.
                 Integrity.ReportClient.SendReport(
                     StringTable.CachedText1761(),
-                    StringTable.CachedText1762() + Marshal.GetLastWin32Error().ToString(CultureInfo.InvariantCulture) + StringTable.CachedText1763() + (startNotes.Count == 0 ? StringTable.CachedText69() : string.Join(StringTable.CachedText1764(), startNotes.ToArray())),
+                    StringTable.CachedText1762() + lastError.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText1763() + (startNotes.Count == 0 ? StringTable.CachedText69() : string.Join(StringTable.CachedText1764(), startNotes.ToArray())),
                     WriteLauncherLog,
                     4000);
 
@@ -252,7 +253,7 @@ namespace AllaRo
                     MessageBoxButton.OK,
                     MessageBoxImage.Error);
 
-                Shutdown();
+                Shutdown(6);
                 return;
             }
 
@@ -349,8 +350,8 @@ namespace AllaRo
                 return;
             }
 
-            // This runs synchronously and can be slow because of the registry and WMI queries.
-            if (DetectVirtualEnvironment())
+            // The registry and WMI queries can be slow, so they run off the UI thread.
+            if (await Task.Run(new Func<bool>(DetectVirtualEnvironment)))
             {
                 Dispatcher.Invoke(() =>
                 {

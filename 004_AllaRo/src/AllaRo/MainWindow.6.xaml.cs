@@ -140,7 +140,10 @@ namespace AllaRo
             for (int pass = 0; pass < 2; pass++)
             {
                 if (pass > 0)
-                    await Task.Delay(3000, launcherLifetime.Token).ConfigureAwait(false);
+                {
+                    try { await Task.Delay(3000, launcherLifetime.Token).ConfigureAwait(false); }
+                    catch (OperationCanceledException) { return null; }
+                }
 
                 foreach (var url in urls)
                 {

@@ -329,7 +329,7 @@ namespace AllaRo
                 catch { }
                 stringBuilder.Append(" cpu=").Append(this.GetTotalRamMb().ToString(cultureInfo)).Append(" cores=").Append(Environment.ProcessorCount.ToString(cultureInfo)).Append(" logs=").Append(logCount.ToString(cultureInfo));
                 closure.detail = stringBuilder.ToString();
-                this.AppendLauncherLog("[LaunchTimeline] " + closure.detail);
+                this.AppendLauncherLog(closure.detail);
                 // A launch slower than SlowLaunchMilliseconds (120 s) also raises a notification,
                 // run on a pool thread so it does not hold up the caller.
                 if (totalMilliseconds > SlowLaunchMilliseconds)

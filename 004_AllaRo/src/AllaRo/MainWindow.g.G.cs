@@ -239,6 +239,7 @@ namespace AllaRo
                     if (!LaunchPrecheck.A(out LaunchPrecheck.PrecheckFailure facts))
                     {
                         AppendLauncherLog("Launch safety refused: " + facts.ToString());
+                        isLaunching = false;
                         ShowErrorMessage(StringTable.vu());
                     }
                     else

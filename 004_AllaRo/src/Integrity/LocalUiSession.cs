@@ -326,8 +326,11 @@ namespace Integrity
             try
             {
                 // The client is closed before serial is taken, so a send that is stuck fails and
-                // releases the lock.
-                await client.CloseAsync().ConfigureAwait(false);
+                // releases the lock. A failed close still releases the resources below, and its
+                // failure is reported after that.
+                Exception closeFailure = null;
+                try { await client.CloseAsync().ConfigureAwait(false); }
+                catch (Exception failure) { closeFailure = failure; }
                 // Holding serial guarantees that no request is using these resources while they
                 // are disposed.
                 await serial.WaitAsync().ConfigureAwait(false);
@@ -338,6 +341,7 @@ namespace Integrity
                     closing.Dispose();
                 }
                 finally { serial.Release(); }
+                if (closeFailure != null) throw closeFailure;
                 completion.TrySetResult(true);
             }
             catch

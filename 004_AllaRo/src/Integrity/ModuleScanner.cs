@@ -121,6 +121,7 @@ namespace Integrity
 
         private const uint Th32csSnapThread = 0x00000004;
         private const uint ThreadQueryInformation = 0x0040;
+        private const uint Synchronize = 0x00100000;
         private const uint MemCommit = 0x1000;
         private const uint MemPrivate = 0x20000;
         private const uint MemMapped = 0x40000;
@@ -1057,7 +1058,8 @@ namespace Integrity
                     if (threadId == GetCurrentThreadId())
                         continue;
 
-                    IntPtr thread = OpenThread(ThreadQueryInformation, false, threadId);
+                    // Synchronize lets HasThreadExited wait on the handle.
+                    IntPtr thread = OpenThread(ThreadQueryInformation | Synchronize, false, threadId);
                     if (thread == IntPtr.Zero)
                     {
                         int openError = Marshal.GetLastWin32Error();

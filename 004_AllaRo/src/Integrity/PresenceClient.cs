@@ -108,6 +108,13 @@ namespace Integrity
         {
             lock (pipeLock)
             {
+                // Dispose clears the cancellation before it disconnects, so a worker that gets
+                // here afterwards stops instead of connecting again.
+                if (cancellation == null)
+                {
+                    throw new OperationCanceledException();
+                }
+
                 if (pipe != null && pipe.IsConnected)
                 {
                     return;
@@ -119,9 +126,10 @@ namespace Integrity
                 // first one that connects is used, and each attempt waits up to 500 ms.
                 for (int index = 0; index < 10; index++)
                 {
+                    NamedPipeClientStream client = null;
                     try
                     {
-                        var client = new NamedPipeClientStream(
+                        client = new NamedPipeClientStream(
                             ".",
                             "discord-ipc-" + index.ToString(),
                             PipeDirection.InOut,
@@ -140,6 +148,10 @@ namespace Integrity
                     catch (Exception ex)
                     {
                         last = ex;
+                        // A client that failed to connect or to handshake is closed before the
+                        // next index is tried.
+                        client?.Dispose();
+                        pipe = null;
                     }
                 }
 
@@ -241,7 +253,7 @@ namespace Integrity
         public void Dispose()
         {
             // The clear is sent before cancelling and disconnecting, because it needs the pipe to
-            // still be open. The worker is cancelled but not awaited.
+            // still be open. The worker is cancelled but not awaited; it no longer reconnects.
             try { SendActivity(true); } catch { }
             try { if (cancellation != null) { cancellation.Cancel(); cancellation.Dispose(); cancellation = null; } } catch { }
             DisconnectSafe();

@@ -37,7 +37,7 @@ namespace Integrity {
 
         // Returns the installer's process handle, or IntPtr.Zero when the shell did not start it
         // within timeoutMs. A handle that arrives after the timeout is closed, not leaked.
-        internal static IntPtr StartElevated(string path, int timeoutMs, Action<string> log) {
+        internal static IntPtr StartElevated(string path, string arguments, int timeoutMs, Action<string> log) {
             object gate = new object();
             bool abandoned = false;
             IntPtr started = IntPtr.Zero;
@@ -46,7 +46,7 @@ namespace Integrity {
                 ShellExecuteInfo info = new ShellExecuteInfo {
                     Size = Marshal.SizeOf(typeof(ShellExecuteInfo)),
                     Mask = 0x140, // SEE_MASK_NOCLOSEPROCESS | SEE_MASK_NOASYNC
-                    Verb = StringTable.RunAsVerb(), File = path, Directory = Path.GetDirectoryName(path), Show = 1
+                    Verb = StringTable.RunAsVerb(), File = path, Parameters = arguments, Directory = Path.GetDirectoryName(path), Show = 1
                 };
                 int failure = 0;
                 try { if (!ShellExecuteEx(ref info)) failure = Marshal.GetLastWin32Error(); } catch { failure = 31; }

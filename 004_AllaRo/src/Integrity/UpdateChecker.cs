@@ -102,7 +102,7 @@ internal static class UpdateChecker {
       if (ShellLauncher.IsLoweredInstance) {
         // A lowered instance hands the installer to the shell launcher.
         tracker.MarkRequested();
-        IntPtr shellStarted = ShellLauncher.StartElevated(installer.Name, 30000, log); if (shellStarted == IntPtr.Zero) { return UpdateChecker.ReportFailure(tracker.IsPending(mandatory), StringTable.ShellLaunchFailed(), log); }
+        IntPtr shellStarted = ShellLauncher.StartElevated(installer.Name, repair ? StringTable.RepairArgument() : string.Empty, 30000, log); if (shellStarted == IntPtr.Zero) { return UpdateChecker.ReportFailure(tracker.IsPending(mandatory), StringTable.ShellLaunchFailed(), log); }
         tracker.MarkObserved();
         int exitCode = await Task.Run(() => ShellLauncher.WaitForExitCode(shellStarted)).ConfigureAwait(false); log?.Invoke(StringTable.InstallerExitPrefix() + exitCode.ToString(CultureInfo.InvariantCulture) + StringTable.TargetVersionSeparator() + targetVersion?.ToString() + StringTable.ShellInstallSuffix());
         if (exitCode != 0) { return UpdateChecker.ReportFailure(tracker.IsPending(mandatory), UpdateChecker.DescribeExitCode(exitCode), log); }
