@@ -35,12 +35,12 @@ namespace App.Security {
 		private static extern Boolean SetFileInformationByHandle(SafeFileHandle file, Int32 kind, ref DispositionInformation information, UInt32 size);
 
 		/// <summary>The identity of an open file or folder: its volume and file index.</summary>
-		internal sealed class zh {
+		internal sealed class FileIdentity {
 			internal readonly UInt32 Volume;
 			internal readonly UInt64 Index;
 			internal readonly Boolean Directory;
-			internal zh(UInt32 volume, UInt64 index, Boolean directory) { Volume = volume; Index = index; Directory = directory; }
-			internal Boolean Same(zh other) { return other != null && Volume == other.Volume && Index == other.Index && Directory == other.Directory; }
+			internal FileIdentity(UInt32 volume, UInt64 index, Boolean directory) { Volume = volume; Index = index; Directory = directory; }
+			internal Boolean Same(FileIdentity other) { return other != null && Volume == other.Volume && Index == other.Index && Directory == other.Directory; }
 		}
 
 		/// <summary>
@@ -50,18 +50,18 @@ namespace App.Security {
 		internal sealed class FileTransaction : IDisposable {
 			private readonly Boolean create;
 			private readonly List<KeyValuePair<String, SafeFileHandle>> handles = new List<KeyValuePair<String, SafeFileHandle>>();
-			private readonly List<zh> identities = new List<zh>();
+			private readonly List<FileIdentity> identities = new List<FileIdentity>();
 
 			internal FileTransaction(Boolean create) { this.create = create; }
 
 			/// <summary>Pins a folder, creating it first when the transaction may create.</summary>
-			internal void C(String path) {
+			internal void Pin(String path) {
 				String fullPath = Path.GetFullPath(path);
 				if (create && !System.IO.Directory.Exists(fullPath))
 					System.IO.Directory.CreateDirectory(fullPath);
 				SafeFileHandle handle = OpenDirectory(fullPath);
 				try {
-					zh identity = Identify(handle);
+					FileIdentity identity = Identify(handle);
 					if (!identity.Directory)
 						throw new IOException(fullPath);
 					handles.Add(new KeyValuePair<String, SafeFileHandle>(fullPath, handle));
@@ -70,7 +70,7 @@ namespace App.Security {
 			}
 
 			/// <summary>Re-opens every pinned path; false if any now names another object.</summary>
-			internal Boolean A() {
+			internal Boolean IsUnchanged() {
 				try {
 					for (Int32 i = 0; i < handles.Count; i++) {
 						using (SafeFileHandle current = OpenDirectory(handles[i].Key)) {
@@ -91,7 +91,7 @@ namespace App.Security {
 		}
 
 		/// <summary>Checks a folder before use: it must be a real folder, not a link or junction.</summary>
-		internal static void A(String path) {
+		internal static void RequireDirectory(String path) {
 			using (SafeFileHandle handle = OpenDirectory(Path.GetFullPath(path))) {
 				if (!Identify(handle).Directory)
 					throw new IOException(path);
@@ -99,7 +99,7 @@ namespace App.Security {
 		}
 
 		/// <summary>Opens a regular file for reading without following a link; others may only read it.</summary>
-		internal static FileStream B(String path) {
+		internal static FileStream OpenFile(String path) {
 			SafeFileHandle handle = Open(path, GenericRead, ShareRead, OpenReparsePoint);
 			try {
 				if (Identify(handle).Directory)
@@ -109,12 +109,12 @@ namespace App.Security {
 		}
 
 		/// <summary>The identity of a folder, opened without following a link.</summary>
-		internal static zh b(String path) {
+		internal static FileIdentity IdentifyDirectory(String path) {
 			using (SafeFileHandle handle = OpenDirectory(Path.GetFullPath(path)))
 				return Identify(handle);
 		}
 
-		internal static zh a(FileStream stream) {
+		internal static FileIdentity Identify(FileStream stream) {
 			return Identify(stream.SafeFileHandle);
 		}
 
@@ -123,7 +123,7 @@ namespace App.Security {
 		/// identity is compared on the handle that then marks it for deletion, so nothing can be
 		/// swapped in between.
 		/// </summary>
-		internal static void A(String path, zh expected) {
+		internal static void DeleteIfSame(String path, FileIdentity expected) {
 			using (SafeFileHandle handle = Open(path, Delete | FileReadAttributes, ShareRead | ShareWrite, OpenReparsePoint | (expected != null && expected.Directory ? BackupSemantics : 0))) {
 				if (!Identify(handle).Same(expected))
 					throw new IOException(path);
@@ -148,13 +148,13 @@ namespace App.Security {
 		}
 
 		/// <summary>A link or junction is refused rather than identified.</summary>
-		private static zh Identify(SafeFileHandle handle) {
+		private static FileIdentity Identify(SafeFileHandle handle) {
 			FileInformation information;
 			if (!GetFileInformationByHandle(handle, out information))
 				throw new Win32Exception(Marshal.GetLastWin32Error());
 			if ((information.Attributes & AttributeReparsePoint) != 0)
 				throw new IOException();
-			return new zh(information.Volume, ((UInt64)information.IndexHigh << 32) | information.IndexLow, (information.Attributes & AttributeDirectory) != 0);
+			return new FileIdentity(information.Volume, ((UInt64)information.IndexHigh << 32) | information.IndexLow, (information.Attributes & AttributeDirectory) != 0);
 		}
 	}
 }

@@ -39,13 +39,13 @@ namespace App.Security {
 				if (String.IsNullOrWhiteSpace(parent))
 					return false;
 				using (DirectoryGuard.FileTransaction guard = new DirectoryGuard.FileTransaction(true)) {
-					guard.C(parent);
-					guard.C(fullPath);
-					DirectoryGuard.A(fullPath);
+					guard.Pin(parent);
+					guard.Pin(fullPath);
+					DirectoryGuard.RequireDirectory(fullPath);
 					ApplyOwnerOnlyAcl(fullPath);
 					// The guard is rechecked after each phase (ACL, cleanup, size scan). Any false
 					// result rejects the folder, and no path is returned.
-					if (!guard.A())
+					if (!guard.IsUnchanged())
 						return false;
 					DateTime cutoff = DateTime.UtcNow - StaleAge;
 					Int32 seen = 0;
@@ -61,17 +61,17 @@ namespace App.Security {
 							// minutes are left alone. Any failure on one file is ignored, so
 							// cleanup never blocks resolution.
 							try {
-								DirectoryGuard.zh storage;
-								using (FileStream stream = DirectoryGuard.B(journal)) {
-									storage = DirectoryGuard.a(stream);
+								DirectoryGuard.FileIdentity identity;
+								using (FileStream stream = DirectoryGuard.OpenFile(journal)) {
+									identity = DirectoryGuard.Identify(stream);
 									if (File.GetLastWriteTimeUtc(journal) >= cutoff)
 										continue;
 								}
-								DirectoryGuard.A(journal, storage);
+								DirectoryGuard.DeleteIfSame(journal, identity);
 							} catch { }
 						}
 					}
-					if (!guard.A())
+					if (!guard.IsUnchanged())
 						return false;
 					Int32 entries = 0;
 					foreach (String _ in Directory.EnumerateFileSystemEntries(fullPath, StringTable.nM(), SearchOption.TopDirectoryOnly)) {
@@ -83,7 +83,7 @@ namespace App.Security {
 					foreach (String payload in Directory.EnumerateFiles(fullPath, StringTable.nm(), SearchOption.TopDirectoryOnly)) {
 						if (++payloadCount > MaxFileCount)
 							return false;
-						using (FileStream stream = DirectoryGuard.B(payload)) {
+						using (FileStream stream = DirectoryGuard.OpenFile(payload)) {
 							Int64 length = stream.Length;
 							// An empty payload file fails the whole folder, just like an oversized
 							// one.
@@ -97,7 +97,7 @@ namespace App.Security {
 					// After the scan, the folder must still have room for one more maximum-size
 					// file. With 16 MiB = 16777216 and 28 KiB = 28672, existing payload may total
 					// at most 16748544 bytes, with fewer than 1024 entries and 512 payload files.
-					if (entries >= MaxEntries || payloadCount >= MaxFileCount || payloadBytes + MaxFileBytes > MaxTotalBytes || !guard.A())
+					if (entries >= MaxEntries || payloadCount >= MaxFileCount || payloadBytes + MaxFileBytes > MaxTotalBytes || !guard.IsUnchanged())
 						return false;
 				}
 				safe = fullPath;

@@ -41,7 +41,7 @@ namespace Integrity
                     {
                         if (count >= SecureDirectory.MaxFileCount)
                             break;
-                        using (FileStream stream = DirectoryGuard.B(path))
+                        using (FileStream stream = DirectoryGuard.OpenFile(path))
                         {
                             string hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", string.Empty);
                             lines.Append(Path.GetFileName(path)).Append(' ').Append(hash).Append(' ').Append(stream.Length.ToString(CultureInfo.InvariantCulture)).Append('\n');

@@ -128,7 +128,7 @@ namespace Integrity
                 string folder;
                 if (!SecureDirectory.TryGetValidatedDirectory(out folder)) return false;
                 string signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(path)).Thumbprint;
-                using (StreamReader list = new StreamReader(DirectoryGuard.B(Path.Combine(folder, StringTable.VendorListFileName()))))
+                using (StreamReader list = new StreamReader(DirectoryGuard.OpenFile(Path.Combine(folder, StringTable.VendorListFileName()))))
                     for (string line = list.ReadLine(); line != null; line = list.ReadLine())
                         if (string.Equals(line.Trim(), signer, StringComparison.OrdinalIgnoreCase)) return true;
             }

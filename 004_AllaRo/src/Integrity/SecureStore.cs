@@ -50,14 +50,14 @@ namespace Integrity
             {
                 using (DirectoryGuard.FileTransaction guard = new DirectoryGuard.FileTransaction(false))
                 {
-                    guard.C(folder);
+                    guard.Pin(folder);
                     using (FileStream stream = new FileStream(journal, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
                         stream.Write(content, 0, content.Length);
                         stream.Flush(true);
                     }
                     // The folder must still be the pinned one before the journal takes the name.
-                    if (!guard.A())
+                    if (!guard.IsUnchanged())
                         throw new IOException(folder);
                     if (File.Exists(target))
                         File.Replace(journal, target, target + StringTable.SecureBackupSuffix());
@@ -103,7 +103,7 @@ namespace Integrity
             foreach (string path in Directory.EnumerateFiles(folder, StringTable.nm(), SearchOption.TopDirectoryOnly))
             {
                 long length = -1;
-                try { using (FileStream stream = DirectoryGuard.B(path)) length = stream.Length; } catch { }
+                try { using (FileStream stream = DirectoryGuard.OpenFile(path)) length = stream.Length; } catch { }
                 if (length <= 0 || length > SecureDirectory.MaxFileBytes)
                 {
                     if (SetAside(path, aside, report, log)) entries--;

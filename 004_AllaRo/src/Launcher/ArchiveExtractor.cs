@@ -20,15 +20,15 @@ namespace Launcher {
             private readonly DirectoryGuard.FileTransaction created = new DirectoryGuard.FileTransaction(true);
             private readonly DirectoryGuard.FileTransaction attached = new DirectoryGuard.FileTransaction(false);
 
-            internal void Acquire(string path) { created.C(path); }
-            internal void PinDirectory(string path) { created.C(path); }
-            internal void Attach(string path) { attached.C(path); }
+            internal void Acquire(string path) { created.Pin(path); }
+            internal void PinDirectory(string path) { created.Pin(path); }
+            internal void Attach(string path) { attached.Pin(path); }
 
             // Pins the folder and every folder above it, the root first.
             internal void PinAncestors(string path) {
                 List<string> chain = new List<string>();
                 for (string folder = Path.GetFullPath(path); !string.IsNullOrEmpty(folder); folder = Path.GetDirectoryName(folder)) chain.Insert(0, folder);
-                foreach (string folder in chain) attached.C(folder);
+                foreach (string folder in chain) attached.Pin(folder);
             }
 
             public void Dispose() {
@@ -38,14 +38,14 @@ namespace Launcher {
         }
 
         // Each throws unless the path names a real folder (not a link or junction).
-        internal static void EnsureSecureDirectory(string path) { DirectoryGuard.A(path); }
-        internal static void CheckPath(string path) { DirectoryGuard.A(path); }
+        internal static void EnsureSecureDirectory(string path) { DirectoryGuard.RequireDirectory(path); }
+        internal static void CheckPath(string path) { DirectoryGuard.RequireDirectory(path); }
 
         // Throws unless the path names a regular file reached without a link.
-        internal static void VerifyFile(string path) { using (DirectoryGuard.B(path)) { } }
+        internal static void VerifyFile(string path) { using (DirectoryGuard.OpenFile(path)) { } }
 
         internal static void VerifyRegularFile(FileStream stream) {
-            if (DirectoryGuard.a(stream).Directory) throw new IOException(stream.Name);
+            if (DirectoryGuard.Identify(stream).Directory) throw new IOException(stream.Name);
         }
 
         // Fails if anything, a link included, already has the name; others may only read.
@@ -59,29 +59,29 @@ namespace Launcher {
         }
 
         // Read handles that leave others only reading, so the file cannot change while held.
-        internal static FileStream OpenSharedReadOnly(string path) { return DirectoryGuard.B(path); }
-        internal static FileStream OpenExclusive(string path) { return DirectoryGuard.B(path); }
-        internal static FileStream OpenRead(string path) { return DirectoryGuard.B(path); }
+        internal static FileStream OpenSharedReadOnly(string path) { return DirectoryGuard.OpenFile(path); }
+        internal static FileStream OpenExclusive(string path) { return DirectoryGuard.OpenFile(path); }
+        internal static FileStream OpenRead(string path) { return DirectoryGuard.OpenFile(path); }
 
         internal static bool AreSameFile(FileStream first, FileStream second) {
-            return DirectoryGuard.a(first).Same(DirectoryGuard.a(second));
+            return DirectoryGuard.Identify(first).Same(DirectoryGuard.Identify(second));
         }
 
         // Deletes the file only if the path still names the regular file just opened.
         internal static void DeleteFile(string path) {
-            DirectoryGuard.zh identity;
-            using (FileStream stream = DirectoryGuard.B(path)) identity = DirectoryGuard.a(stream);
-            DirectoryGuard.A(path, identity);
+            DirectoryGuard.FileIdentity identity;
+            using (FileStream stream = DirectoryGuard.OpenFile(path)) identity = DirectoryGuard.Identify(stream);
+            DirectoryGuard.DeleteIfSame(path, identity);
         }
 
         // Deletes the folder tree; a link or junction anywhere in it stops the delete.
         internal static void DeleteSessionRoot(string sessionRoot) {
             string root = Path.GetFullPath(sessionRoot);
-            DirectoryGuard.zh identity = DirectoryGuard.b(root);
+            DirectoryGuard.FileIdentity identity = DirectoryGuard.IdentifyDirectory(root);
             if (!identity.Directory) throw new IOException(root);
             foreach (string folder in Directory.GetDirectories(root)) DeleteSessionRoot(folder);
             foreach (string file in Directory.GetFiles(root)) DeleteFile(file);
-            DirectoryGuard.A(root, identity);
+            DirectoryGuard.DeleteIfSame(root, identity);
         }
 
         /// <summary>
