@@ -117,7 +117,7 @@ namespace App.Security {
 				// changes the ACL or deletes files.
 				if (String.IsNullOrWhiteSpace(parent) || !IsRealDirectory(parent) || !IsRealDirectory(fullPath) || !HasOwnerOnlyAcl(fullPath))
 					return false;
-				DirectoryGuard.A(fullPath);
+				DirectoryGuard.RequireDirectory(fullPath);
 				safe = fullPath;
 				return true;
 			} catch { safe = null; return false; }
@@ -203,7 +203,7 @@ namespace App.Security {
 			if (action == null || timeoutMs < 0 || timeoutMs > 250
 				|| Interlocked.CompareExchange(ref busy, 1, 0) != 0)
 				return false;
-			Boolean completed = false;
+			Boolean started = false;
 			try {
 				Boolean success = false;
 				Thread thread = new Thread(() => {
@@ -216,12 +216,12 @@ namespace App.Security {
 				thread.Start();
 				// Once the thread has started, the worker owns the busy flag. The catch below
 				// resets the flag only if the start itself failed; otherwise both could clear it.
-				completed = true;
+				started = true;
 				// The result is true only if the action finished within the timeout and did not
 				// throw. A timed-out thread is background, so it cannot keep the process alive.
 				return thread.Join(timeoutMs) && success;
 			} catch {
-				if (!completed)
+				if (!started)
 					Interlocked.Exchange(ref busy, 0);
 				return false;
 			}
@@ -307,9 +307,9 @@ namespace App.Security {
 		private readonly Int32 requestedPid;
 		private readonly System.Net.IPAddress endpoint;
 		private readonly Int32 port;
-		internal TcpLookupResult(Boolean busy, Boolean duplicate, Int32 requestedPid, TcpRow match,
+		internal TcpLookupResult(Boolean exact, Boolean partial, Int32 requestedPid, TcpRow match,
 				System.Net.IPAddress endpoint, Int32 port) {
-			IsExact = busy; HasPartialMatch = duplicate; this.requestedPid = requestedPid; Row = match; this.endpoint = endpoint; this.port = port;
+			IsExact = exact; HasPartialMatch = partial; this.requestedPid = requestedPid; Row = match; this.endpoint = endpoint; this.port = port;
 		}
 		internal String Describe() {
 			if (Row == null) return StringTable.nv();
@@ -340,49 +340,49 @@ namespace App.Security {
 			Int32 domain, Int32 tableClass, Int32 reserved);
 		internal delegate UInt32 TcpTableInvoker(IntPtr table, ref Int32 size, Boolean order,
 			Int32 domain, Int32 tableClass, Int32 reserved);
-		internal static Boolean TryReadTcpTable(out IList<TcpRow> rows, out String s) {
-			return TryReadTcpTableWith(GetExtendedTcpTable, out rows, out s);
+		internal static Boolean TryReadTcpTable(out IList<TcpRow> rows, out String failure) {
+			return TryReadTcpTableWith(GetExtendedTcpTable, out rows, out failure);
 		}
-		internal static Boolean TryReadTcpTableWith(TcpTableInvoker invoker, out IList<TcpRow> rows, out String s) {
-			rows = null; s = null;
+		internal static Boolean TryReadTcpTableWith(TcpTableInvoker invoker, out IList<TcpRow> rows, out String failure) {
+			rows = null; failure = null;
 			if (invoker == null) throw new ArgumentNullException(StringTable.OD());
 			List<TcpRow> collected = new List<TcpRow>();
 			try {
 				// 2 and 23 are the IPv4 and IPv6 address families. Both tables must read
 				// successfully, or no rows are returned at all.
 				foreach (Int32 domain in new Int32[] { 2, 23 }) {
-					if (!ReadTable(invoker, domain, collected, out s)) return false;
+					if (!ReadTable(invoker, domain, collected, out failure)) return false;
 				}
 				rows = collected;
 				return true;
 			} catch (Exception exception) {
-				s = StringTable.Od() + exception.GetType().Name;
+				failure = StringTable.Od() + exception.GetType().Name;
 				return false;
 			}
 		}
-		private static Boolean ReadTable(TcpTableInvoker invoker, Int32 domain, List<TcpRow> output, out String s) {
-			s = null;
+		private static Boolean ReadTable(TcpTableInvoker invoker, Int32 domain, List<TcpRow> output, out String failure) {
+			failure = null;
 			String label = StringTable.OE() + (domain == 23 ? StringTable.OB() : StringTable.Oa()) + StringTable.EL();
 			Int32 size = 0;
 			// The first call passes no buffer, only to learn the size needed. Table class 5 asks
 			// for rows that carry the owning process id.
 			UInt32 result = invoker(IntPtr.Zero, ref size, false, domain, 5, 0);
-			if (result != ErrorInsufficientBuffer && result != 0U) { s = label + StringTable.Oe() + result.ToString(System.Globalization.CultureInfo.InvariantCulture); return false; }
+			if (result != ErrorInsufficientBuffer && result != 0U) { failure = label + StringTable.Oe() + result.ToString(System.Globalization.CultureInfo.InvariantCulture); return false; }
 			// The table can grow between the size query and the copy. ERROR_INSUFFICIENT_BUFFER
 			// updates size, so the loop retries with a larger buffer, at most three times.
 			for (Int32 attempt = 0; attempt < MaxAttempts; attempt++) {
 				// An empty or oversized size (under the 4-byte count header, or over 16 MiB) is
 				// refused before allocating.
-				if (size < 4 || size > MaxTableBytes) { s = label + StringTable.OF(); return false; }
+				if (size < 4 || size > MaxTableBytes) { failure = label + StringTable.OF(); return false; }
 				Int32 capacity = size;
 				IntPtr table = Marshal.AllocHGlobal(capacity);
 				try {
 					result = invoker(table, ref size, false, domain, 5, 0);
 					if (result == ErrorInsufficientBuffer) continue;
-					if (result != 0U) { s = label + StringTable.Of() + result.ToString(System.Globalization.CultureInfo.InvariantCulture); return false; }
+					if (result != 0U) { failure = label + StringTable.Of() + result.ToString(System.Globalization.CultureInfo.InvariantCulture); return false; }
 					// The size reported back must fit in what was allocated; anything else is
 					// treated as a corrupt read.
-					if (size < 4 || size > capacity) { s = label + StringTable.OG(); return false; }
+					if (size < 4 || size > capacity) { failure = label + StringTable.OG(); return false; }
 					UInt32 count = unchecked((UInt32)Marshal.ReadInt32(table));
 					// Row layouts: an IPv4 row is state, local address, local port, remote
 					// address, remote port and pid (24 bytes). An IPv6 row is 16-byte local
@@ -391,7 +391,7 @@ namespace App.Security {
 					Int32 stride = domain == 23 ? 56 : 24;
 					// The row count must fit in the returned bytes. For example, an IPv4 table of
 					// 100 bytes holds at most (100 - 4) / 24 = 4 rows.
-					if (count > unchecked((UInt32)((size - 4) / stride))) { s = label + StringTable.Og(); return false; }
+					if (count > unchecked((UInt32)((size - 4) / stride))) { failure = label + StringTable.Og(); return false; }
 					Byte[] bytes = new Byte[size];
 					Marshal.Copy(table, bytes, 0, size);
 					for (Int32 i = 0; i < unchecked((Int32)count); i++) {
@@ -415,7 +415,7 @@ namespace App.Security {
 					return true;
 				} finally { Marshal.FreeHGlobal(table); }
 			}
-			s = label + StringTable.OH();
+			failure = label + StringTable.OH();
 			return false;
 		}
 	}
@@ -483,37 +483,37 @@ namespace App.Security {
 			return true;
 		}
 
-		private static Boolean TakesValue(String t) {
-			if (t == null) { } else { switch (t.Length) { case 4: case 5: case 6: case 7: case 8: case 9: break; case 13: switch (t[6]) { case 'l': if (t == StringTable.of()) return true; break; case 'm': if (t == StringTable.oG()) return true; break; case 'e': if (t == StringTable.og()) return true; break; } break; case 11: switch (t[6]) { case 'o': if (t == StringTable.oI()) return true; break; case 'r': if (t == StringTable.oi()) return true; break; } break; case 3: if (t == StringTable.od()) return true; break; case 10: if (t == StringTable.oE()) return true; break; case 12: if (t == StringTable.oe()) return true; break; case 2: if (t == StringTable.oF()) return true; break; case 21: if (t == StringTable.oH()) return true; break; case 15: if (t == StringTable.oh()) return true; break; case 14: if (t == StringTable.oJ()) return true; break; case 22: if (t == StringTable.oj()) return true; break; } }
+		private static Boolean TakesValue(String token) {
+			if (token == null) { } else { switch (token.Length) { case 4: case 5: case 6: case 7: case 8: case 9: break; case 13: switch (token[6]) { case 'l': if (token == StringTable.of()) return true; break; case 'm': if (token == StringTable.oG()) return true; break; case 'e': if (token == StringTable.og()) return true; break; } break; case 11: switch (token[6]) { case 'o': if (token == StringTable.oI()) return true; break; case 'r': if (token == StringTable.oi()) return true; break; } break; case 3: if (token == StringTable.od()) return true; break; case 10: if (token == StringTable.oE()) return true; break; case 12: if (token == StringTable.oe()) return true; break; case 2: if (token == StringTable.oF()) return true; break; case 21: if (token == StringTable.oH()) return true; break; case 15: if (token == StringTable.oh()) return true; break; case 14: if (token == StringTable.oJ()) return true; break; case 22: if (token == StringTable.oj()) return true; break; } }
 			return false;
 		}
-		private static Boolean IsAllowedOption(String t) {
-			Int32 equals = t.IndexOf('=');
+		private static Boolean IsAllowedOption(String token) {
+			Int32 equals = token.IndexOf('=');
 			// The joined form key=value is accepted only when the key itself takes a value and
 			// both sides of the equals sign are non-empty.
-			if (equals > 0 && equals < t.Length - 1 && TakesValue(t.Substring(0, equals)) && t.StartsWith(StringTable.oK(), StringComparison.Ordinal)) return true;
-			if (t.StartsWith(StringTable.ok(), StringComparison.Ordinal)) return t.Length > 2;
+			if (equals > 0 && equals < token.Length - 1 && TakesValue(token.Substring(0, equals)) && token.StartsWith(StringTable.oK(), StringComparison.Ordinal)) return true;
+			if (token.StartsWith(StringTable.ok(), StringComparison.Ordinal)) return token.Length > 2;
 			foreach (String prefix in new String[] { StringTable.oL(), StringTable.ol(), StringTable.oM(), StringTable.om(), StringTable.oN(), StringTable.on(), StringTable.oO(), StringTable.oo(), StringTable.oP(), StringTable.op(), StringTable.oQ(), StringTable.oq(), StringTable.oR(), StringTable.@or(), StringTable.oS(), StringTable.os(), StringTable.oT(), StringTable.ot(), StringTable.oU(), StringTable.ou(), StringTable.oV(), StringTable.ov() })
-				if (t.StartsWith(prefix, StringComparison.Ordinal) && t.Length > prefix.Length) return true;
-			if (t != null) { switch (t.Length) { case 7: switch (t[2]) { case 'l': if (t == StringTable.oW()) return true; break; case 'e': if (t == StringTable.ow()) return true; break; case 'm': if (t == StringTable.oX()) return true; break; case 'b': if (t == StringTable.ox()) return true; break; case 'd': if (t == StringTable.oY()) return true; break; } break; case 4: switch (t[2]) { case '3': if (t == StringTable.oy()) return true; break; case '6': if (t == StringTable.oZ()) return true; break; case 's': if (t == StringTable.oz() || t == StringTable.PA()) return true; break; case 'r': if (t == StringTable.Pa()) return true; break; } break; case 3: switch (t[1]) { case 'e': if (t == StringTable.PB()) return true; break; case 'd': if (t == StringTable.Pb()) return true; break; } break; case 14: switch (t[1]) { case '-': if (t == StringTable.Pe()) return true; break; case 'X': if (t == StringTable.PF()) return true; break; } break; case 8: switch (t[1]) { case 'v': if (t == StringTable.Pf()) return true; break; case 'X': if (t == StringTable.PG()) return true; break; } break; case 6: switch (t[2]) { case 'c': if (t == StringTable.PH()) return true; break; case 'd': if (t == StringTable.Ph()) return true; break; case 'p': if (t == StringTable.PI()) return true; break; } break; case 11: switch (t[2]) { case 'c': if (t == StringTable.PJ()) return true; break; case 'n': if (t == StringTable.Pi()) return true; break; } break; case 16: switch (t[2]) { case 'e': if (t == StringTable.PK()) return true; break; case 'd': if (t == StringTable.Pk()) return true; break; } break; case 17: if (t == StringTable.PC()) return true; break; case 18: if (t == StringTable.Pc()) return true; break; case 23: if (t == StringTable.PD()) return true; break; case 24: if (t == StringTable.Pd()) return true; break; case 12: if (t == StringTable.PE()) return true; break; case 5: if (t == StringTable.Pg()) return true; break; case 9: if (t == StringTable.Pj()) return true; break; } }
+				if (token.StartsWith(prefix, StringComparison.Ordinal) && token.Length > prefix.Length) return true;
+			if (token != null) { switch (token.Length) { case 7: switch (token[2]) { case 'l': if (token == StringTable.oW()) return true; break; case 'e': if (token == StringTable.ow()) return true; break; case 'm': if (token == StringTable.oX()) return true; break; case 'b': if (token == StringTable.ox()) return true; break; case 'd': if (token == StringTable.oY()) return true; break; } break; case 4: switch (token[2]) { case '3': if (token == StringTable.oy()) return true; break; case '6': if (token == StringTable.oZ()) return true; break; case 's': if (token == StringTable.oz() || token == StringTable.PA()) return true; break; case 'r': if (token == StringTable.Pa()) return true; break; } break; case 3: switch (token[1]) { case 'e': if (token == StringTable.PB()) return true; break; case 'd': if (token == StringTable.Pb()) return true; break; } break; case 14: switch (token[1]) { case '-': if (token == StringTable.Pe()) return true; break; case 'X': if (token == StringTable.PF()) return true; break; } break; case 8: switch (token[1]) { case 'v': if (token == StringTable.Pf()) return true; break; case 'X': if (token == StringTable.PG()) return true; break; } break; case 6: switch (token[2]) { case 'c': if (token == StringTable.PH()) return true; break; case 'd': if (token == StringTable.Ph()) return true; break; case 'p': if (token == StringTable.PI()) return true; break; } break; case 11: switch (token[2]) { case 'c': if (token == StringTable.PJ()) return true; break; case 'n': if (token == StringTable.Pi()) return true; break; } break; case 16: switch (token[2]) { case 'e': if (token == StringTable.PK()) return true; break; case 'd': if (token == StringTable.Pk()) return true; break; } break; case 17: if (token == StringTable.PC()) return true; break; case 18: if (token == StringTable.Pc()) return true; break; case 23: if (token == StringTable.PD()) return true; break; case 24: if (token == StringTable.Pd()) return true; break; case 12: if (token == StringTable.PE()) return true; break; case 5: if (token == StringTable.Pg()) return true; break; case 9: if (token == StringTable.Pj()) return true; break; } }
 			return false;
 		}
-		private static Boolean TryTokenize(String c, out List<String> tokens) {
+		private static Boolean TryTokenize(String commandLine, out List<String> tokens) {
 			tokens = null;
 			// Control characters other than tab are refused, so newlines and NULs cannot split or
 			// hide arguments. 32767 is the Windows command-line length limit.
-			if (String.IsNullOrWhiteSpace(c) || c.Length > MaxCommandLineLength) return false; foreach (Char ch in c) if (Char.IsControl(ch) && ch != '\t') return false;
+			if (String.IsNullOrWhiteSpace(commandLine) || commandLine.Length > MaxCommandLineLength) return false; foreach (Char ch in commandLine) if (Char.IsControl(ch) && ch != '\t') return false;
 			List<String> output = new List<String>();
 			Int32 index = 0;
 			while (true) {
-				while (index < c.Length && (c[index] == ' ' || c[index] == '\t')) index++;
-				if (index == c.Length) break;
+				while (index < commandLine.Length && (commandLine[index] == ' ' || commandLine[index] == '\t')) index++;
+				if (index == commandLine.Length) break;
 				// More than 512 tokens rejects the line.
 				if (output.Count >= MaxTokens) return false;
-				StringBuilder t = new StringBuilder();
+				StringBuilder token = new StringBuilder();
 				Boolean quoted = false;
-				while (index < c.Length) {
-					Char ch = c[index];
+				while (index < commandLine.Length) {
+					Char ch = commandLine[index];
 					if (!quoted && (ch == ' ' || ch == '\t')) break;
 					// Backslashes follow the Windows argument rules. 2n backslashes before a quote
 					// give n backslashes and toggle quoting; 2n+1 give n backslashes and a literal
@@ -521,30 +521,30 @@ namespace App.Security {
 					// kept as they are.
 					if (ch == '\\') {
 						Int32 start = index;
-						while (index < c.Length && c[index] == '\\') index++;
+						while (index < commandLine.Length && commandLine[index] == '\\') index++;
 						Int32 count = index - start;
-						if (index < c.Length && c[index] == '"') {
-							t.Append('\\', count / 2);
-							if ((count & 1) != 0) { t.Append('"'); index++; }
-							else if (quoted && index + 1 < c.Length && c[index + 1] == '"') { t.Append('"'); index += 2; }
+						if (index < commandLine.Length && commandLine[index] == '"') {
+							token.Append('\\', count / 2);
+							if ((count & 1) != 0) { token.Append('"'); index++; }
+							else if (quoted && index + 1 < commandLine.Length && commandLine[index + 1] == '"') { token.Append('"'); index += 2; }
 							else { quoted = !quoted; index++; }
-						} else t.Append('\\', count);
+						} else token.Append('\\', count);
 						continue;
 					}
 					if (ch == '"') {
 						// Inside quotes, a doubled quote yields one literal quote and does not end
 						// the quoted part.
-						if (quoted && index + 1 < c.Length && c[index + 1] == '"') { t.Append('"'); index += 2; }
+						if (quoted && index + 1 < commandLine.Length && commandLine[index + 1] == '"') { token.Append('"'); index += 2; }
 						else { quoted = !quoted; index++; }
 						continue;
 					}
-					t.Append(ch);
+					token.Append(ch);
 					index++;
 				}
 				// An unterminated quote rejects the whole line instead of guessing where the token
 				// ends.
 				if (quoted) return false;
-				output.Add(t.ToString());
+				output.Add(token.ToString());
 			}
 			tokens = output;
 			return true;

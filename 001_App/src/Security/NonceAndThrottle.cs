@@ -17,22 +17,22 @@ namespace App.Security
         }
 
         /// <summary>
-        /// On false, q stays -1 unless the counter check passed. A counter of 1000 and p of 16000
-        /// give q = 15000, still within MaxSkewMilliseconds.
+        /// On false, skew stays -1 unless the counter check passed. A counter of 1000 and
+        /// currentCounter of 16000 give skew = 15000, still within MaxSkewMilliseconds.
         /// </summary>
-        internal bool TryValidate(DateTime o, long p, out long q)
+        internal bool TryValidate(DateTime presented, long currentCounter, out long skew)
         {
-            q = -1L;
-            if (this.Counter < 0L || p < this.Counter)
+            skew = -1L;
+            if (this.Counter < 0L || currentCounter < this.Counter)
                 return false;
-            q = p - this.Counter;
+            skew = currentCounter - this.Counter;
             // Both times must be UTC, nonzero and not in the future. Dividing ticks by 10 means
-            // Issued and o must fall in the same microsecond.
-            return q <= MaxSkewMilliseconds
-                && this.Issued.Kind == DateTimeKind.Utc && o.Kind == DateTimeKind.Utc
-                && this.Issued.Ticks > 0L && o.Ticks > 0L
-                && this.Issued <= DateTime.UtcNow && o <= DateTime.UtcNow
-                && this.Issued.Ticks / 10L == o.Ticks / 10L
+            // Issued and presented must fall in the same microsecond.
+            return skew <= MaxSkewMilliseconds
+                && this.Issued.Kind == DateTimeKind.Utc && presented.Kind == DateTimeKind.Utc
+                && this.Issued.Ticks > 0L && presented.Ticks > 0L
+                && this.Issued <= DateTime.UtcNow && presented <= DateTime.UtcNow
+                && this.Issued.Ticks / 10L == presented.Ticks / 10L
                 && this.Nonce.Length > 0 && this.Nonce.Length <= 32767;
         }
     }
