@@ -118,26 +118,26 @@ namespace GarleRen.Coordinator.Protocol
                     peer.RequireCurrent();
                     if (deadline.ElapsedMilliseconds >= connectTimeoutMs)
                         throw new TimeoutException("Coordinator connection deadline expired.");
-                    SafePipeHandle h = ClientNative.OpenClientPipe(@"\\.\pipe\" + pipeName, ClientPipeRights);
-                    if (h != null && !h.IsInvalid)
+                    SafePipeHandle handle = ClientNative.OpenClientPipe(@"\\.\pipe\" + pipeName, ClientPipeRights);
+                    if (handle != null && !handle.IsInvalid)
                     {
                         try
                         {
-                            ClientNative.RequirePipeServerMode(h);
+                            ClientNative.RequirePipeServerMode(handle);
                             // The handle is bound to the captured service peer before any stream
                             // wraps it.
-                            peer.BindPipe(h);
-                            stream = new NamedPipeClientStream(PipeDirection.InOut, true, true, h);
+                            peer.BindPipe(handle);
+                            stream = new NamedPipeClientStream(PipeDirection.InOut, true, true, handle);
                             // From here the stream owns the handle, so the finally block must not
                             // dispose it.
-                            h = null;
+                            handle = null;
                             stream.ReadMode = PipeTransmissionMode.Message;
                             break;
                         }
-                        finally { if (h != null) h.Dispose(); }
+                        finally { if (handle != null) handle.Dispose(); }
                     }
                     int err = Marshal.GetLastWin32Error();
-                    if (h != null) h.Dispose();
+                    if (handle != null) handle.Dispose();
                     // Only the two listed error codes are retried; any other open error is thrown
                     // at once.
                     if (err != 2 && err != 231)
@@ -279,14 +279,14 @@ namespace GarleRen.Coordinator.Protocol
             if (pipe.IsMessageComplete) throw new ProtocolFormatException();
             await ReadExactly(prefix, 1, 3, deadline, cancellation, responseDeadline).ConfigureAwait(false);
             if (pipe.IsMessageComplete) throw new ProtocolFormatException();
-            int payloadLength = CoordinatorWireCodec.GetFrameLength(prefix);
-            // The full frame, prefix included, is sized from the codec's length; payloadLength is
+            int frameLength = CoordinatorWireCodec.GetFrameLength(prefix);
+            // The full frame, prefix included, is sized from the codec's length; frameLength is
             // expected to count the four prefix bytes.
-            var frame = new byte[payloadLength];
+            var frame = new byte[frameLength];
             Buffer.BlockCopy(prefix, 0, frame, 0, 4);
             try
             {
-                await ReadExactly(frame, 4, payloadLength - 4, deadline, cancellation, responseDeadline)
+                await ReadExactly(frame, 4, frameLength - 4, deadline, cancellation, responseDeadline)
                     .ConfigureAwait(false);
                 // The frame must fill exactly one pipe message; leftover bytes in the same message
                 // are a format error.
