@@ -117,7 +117,7 @@ namespace GarleRen.Coordinator.Protocol
         /// A message-type pipe is required (flag 4), and the handle must not report the server end
         /// (flag 1).
         /// </summary>
-        internal static void RequirePipeServerMode(SafePipeHandle pipe) { uint flags, outSize, inSize, maximum; if (!GetNamedPipeInfo(pipe, out flags, out outSize, out inSize, out maximum) || (flags & 4) == 0 || (flags & 1) != 0) throw new UnauthorizedAccessException("Local message pipe is required."); }
+        internal static void RequireClientMessagePipe(SafePipeHandle pipe) { uint flags, outSize, inSize, maximum; if (!GetNamedPipeInfo(pipe, out flags, out outSize, out inSize, out maximum) || (flags & 4) == 0 || (flags & 1) != 0) throw new UnauthorizedAccessException("Local message pipe is required."); }
         internal static void CancelOwnedPipeIo(SafePipeHandle pipe)
         {
             RequireHandle(pipe);

@@ -88,7 +88,7 @@ namespace GarleRen.Coordinator.Protocol
                             // The server side of the handle and its binding to the captured peer
                             // are confirmed before it is wrapped; if either check fails the
                             // finally disposes the raw handle.
-                            ClientNative.RequirePipeServerMode(handle);peer.BindPipe(handle);
+                            ClientNative.RequireClientMessagePipe(handle);peer.BindPipe(handle);
                             stream=new NamedPipeClientStream(
                                     PipeDirection.InOut,true,true,handle);
                             // Setting handle to null hands ownership to the stream, so the finally

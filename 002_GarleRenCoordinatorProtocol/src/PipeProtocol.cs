@@ -123,7 +123,7 @@ namespace GarleRen.Coordinator.Protocol
                     {
                         try
                         {
-                            ClientNative.RequirePipeServerMode(handle);
+                            ClientNative.RequireClientMessagePipe(handle);
                             // The handle is bound to the captured service peer before any stream
                             // wraps it.
                             peer.BindPipe(handle);
