@@ -82,7 +82,7 @@ namespace GarleRen.Coordinator.Protocol
                         throw new TimeoutException("Worker bootstrap connection expired.");
                     SafePipeHandle handle=ClientNative.OpenClientPipe(
                         @"\\.\pipe\"+name,
-                        0x0012019Bu);
+                        LocalUiPipeClient.ClientPipeRights);
                     if (handle!=null && !handle.IsInvalid) {
                         try {
                             // The server side of the handle and its binding to the captured peer
