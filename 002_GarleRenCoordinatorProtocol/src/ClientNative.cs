@@ -107,7 +107,7 @@ namespace GarleRen.Coordinator.Protocol
         /// <summary>
         /// A returned length that reaches capacity is treated as truncation, not success.
         /// </summary>
-        internal static string ProcessImage(SafeProcessHandle handle) { StringBuilder value = new StringBuilder(32768); uint length = (uint)value.Capacity; if (!QueryFullProcessImageName(handle, 0, value, ref length) || length == 0 || (ulong)length >= (ulong)value.Capacity) throw new UnauthorizedAccessException("Process image identity unavailable."); return value.ToString(); }
+        internal static string ProcessImage(SafeProcessHandle handle) { StringBuilder value = new StringBuilder(32768); uint length = (uint)value.Capacity; if (!QueryFullProcessImageName(handle, 0, value, ref length) || length == 0 || length >= value.Capacity) throw new UnauthorizedAccessException("Process image identity unavailable."); return value.ToString(); }
         /// <summary>
         /// Opens an existing pipe (disposition 3) for overlapped I/O with share mode 0. The extra
         /// flag bits 0x120000 are passed unchanged to CreateFileW.
@@ -145,7 +145,7 @@ namespace GarleRen.Coordinator.Protocol
             if (!GetFileInformationByHandle(handle, out identity) || (identity.Attributes & 0x400) != 0 || ((identity.Attributes & 0x10) != 0) != directory || (!directory && identity.Links != 1)) throw new UnauthorizedAccessException("Installed file identity is not regular.");
             // The final path is compared after removing the "\\?\" prefix. A result that fills the
             // buffer is treated as truncated and rejected.
-            StringBuilder value = new StringBuilder(32768); uint length = GetFinalPathNameByHandle(handle, value, (uint)value.Capacity, 0); string path = value.ToString(); if (length == 0 || (ulong)length >= (ulong)value.Capacity || !path.StartsWith(@"\\?\", StringComparison.Ordinal) || !String.Equals(path.Substring(4), expected, StringComparison.OrdinalIgnoreCase)) throw new UnauthorizedAccessException("Installed file path differs from its retained object.");
+            StringBuilder value = new StringBuilder(32768); uint length = GetFinalPathNameByHandle(handle, value, (uint)value.Capacity, 0); string path = value.ToString(); if (length == 0 || length >= value.Capacity || !path.StartsWith(@"\\?\", StringComparison.Ordinal) || !String.Equals(path.Substring(4), expected, StringComparison.OrdinalIgnoreCase)) throw new UnauthorizedAccessException("Installed file path differs from its retained object.");
             return identity;
         }
         internal struct TokenIdentity { internal ulong TokenId, ModifiedId, AuthenticationId; internal bool Same(TokenIdentity other) { return TokenId == other.TokenId && ModifiedId == other.ModifiedId && AuthenticationId == other.AuthenticationId; } }
@@ -183,7 +183,7 @@ namespace GarleRen.Coordinator.Protocol
         /// <summary>
         /// A short read of the statistics is treated as failure even when the call reports success.
         /// </summary>
-        private static bool TryStats(SafeFileHandle token, out TokenStats value) { uint returned; return GetTokenStatistics(token, 10, out value, (uint)Marshal.SizeOf(typeof(TokenStats)), out returned) && (ulong)returned == (ulong)Marshal.SizeOf(typeof(TokenStats)); }
+        private static bool TryStats(SafeFileHandle token, out TokenStats value) { uint returned; return GetTokenStatistics(token, 10, out value, (uint)Marshal.SizeOf(typeof(TokenStats)), out returned) && returned == Marshal.SizeOf(typeof(TokenStats)); }
         private static bool TryDword(SafeFileHandle token, int kind, out uint value) { uint returned; return GetTokenDword(token, kind, out value, 4, out returned) && returned == 4; }
         [StructLayout(LayoutKind.Sequential)] internal struct ServiceStatus { internal uint Type, State, Controls, Win32Exit, SpecificExit, Checkpoint, WaitHint, ProcessId, Flags; }
         [StructLayout(LayoutKind.Sequential)] private struct BasicProcessInformation { internal IntPtr Reserved1, PebBaseAddress, Reserved2a, Reserved2b; internal UIntPtr UniqueProcessId, InheritedFromUniqueProcessId; }
@@ -194,7 +194,7 @@ namespace GarleRen.Coordinator.Protocol
             // The first call passes no buffer only to learn the size. It must fail with the
             // insufficient-buffer error (122) and report at least one whole struct and at most
             // 32768 bytes. Any other outcome, including an unexpected success, returns false.
-            if (QueryServiceConfig(service, IntPtr.Zero, 0, out bytes) || Marshal.GetLastWin32Error() != 122 || (ulong)bytes < (ulong)Marshal.SizeOf(typeof(ServiceConfiguration)) || bytes > 32768) return false;
+            if (QueryServiceConfig(service, IntPtr.Zero, 0, out bytes) || Marshal.GetLastWin32Error() != 122 || bytes < Marshal.SizeOf(typeof(ServiceConfiguration)) || bytes > 32768) return false;
             // A quoted binary path loses its quotes. An unquoted path containing a space is
             // refused, since it could be split into a different executable. Type 16 is the only
             // service type accepted. Any exception, including from CanonicalImagePath, becomes

@@ -212,7 +212,7 @@ namespace GarleRen.Coordinator.Protocol
             {
                 // TokenGroups (2): the first call only learns the size, as in TryServiceConfiguration.
                 uint bytes;
-                if (GetTokenGroups(token, 2, IntPtr.Zero, 0, out bytes) || Marshal.GetLastWin32Error() != 122 || bytes < (uint)IntPtr.Size || bytes > 65536) return false;
+                if (GetTokenGroups(token, 2, IntPtr.Zero, 0, out bytes) || Marshal.GetLastWin32Error() != 122 || bytes < IntPtr.Size || bytes > 65536) return false;
                 IntPtr buffer = Marshal.AllocHGlobal((int)bytes);
                 try
                 {

@@ -327,7 +327,7 @@ namespace GarleRen.Coordinator.Protocol
                     cancellation.ThrowIfCancellationRequested();
                     RequireCurrent();
                     long remaining = responseDeadline == null
-                        ? (long)timeoutMs - deadline.ElapsedMilliseconds
+                        ? timeoutMs - deadline.ElapsedMilliseconds
                         : responseDeadline.RemainingMilliseconds(deadline.ElapsedMilliseconds);
                     if (remaining <= 0) throw new TimeoutException("Coordinator frame deadline expired.");
                     // Waking at least every 50 ms lets cancellation, the identity checks and the
@@ -339,7 +339,7 @@ namespace GarleRen.Coordinator.Protocol
                 cancellation.ThrowIfCancellationRequested();
                 RequireCurrent();
                 long remainingAfter = responseDeadline == null
-                    ? (long)timeoutMs - deadline.ElapsedMilliseconds
+                    ? timeoutMs - deadline.ElapsedMilliseconds
                     : responseDeadline.RemainingMilliseconds(deadline.ElapsedMilliseconds);
                 // An operation that finished past its deadline still fails, so every frame stays
                 // inside its budget.
@@ -454,10 +454,10 @@ namespace GarleRen.Coordinator.Protocol
             // Elapsed time must not go backwards past the latched first byte.
             if (elapsedMs < 0 || (firstByteElapsedMs >= 0 && elapsedMs < firstByteElapsedMs))
                 throw new ArgumentOutOfRangeException("elapsedMs");
-            if (!initialBegin) return (long)frameTimeoutMs - elapsedMs;
+            if (!initialBegin) return frameTimeoutMs - elapsedMs;
             if (firstByteElapsedMs >= 0)
-                return (long)frameTimeoutMs - (elapsedMs - firstByteElapsedMs);
-            return (long)initialTimeoutMs - elapsedMs;
+                return frameTimeoutMs - (elapsedMs - firstByteElapsedMs);
+            return initialTimeoutMs - elapsedMs;
         }
         internal void ObserveFirstByte(long elapsedMs)
         {
