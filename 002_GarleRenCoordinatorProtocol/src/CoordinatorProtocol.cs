@@ -99,42 +99,42 @@ namespace GarleRen.Coordinator.Protocol
         public static byte[] EncodeRequest(UiRequest request)
         {
             if (request == null) throw new ArgumentNullException("request");
-            using (MemoryStream ms = new MemoryStream()) using (BinaryWriter w = new BinaryWriter(ms, StrictUtf8, true))
+            using (MemoryStream ms = new MemoryStream()) using (BinaryWriter writer = new BinaryWriter(ms, StrictUtf8, true))
             {
-                WriteHeader(w, 1, (byte)request.Command, request.RequestId);
+                WriteHeader(writer, 1, (byte)request.Command, request.RequestId);
                 switch (request.Command)
                 {
                     // The ushort casts are lossless because PlayPreferences caps memory at 16384
                     // and width at 7680, both below 65535.
-                    case UiCommand.BeginPlay: WriteString(w, request.Username); w.Write((ushort)request.Preferences.MemoryMiB); w.Write((ushort)request.Preferences.Width); w.Write((ushort)request.Preferences.Height); w.Write((byte)(request.Preferences.Fullscreen ? 1 : 0)); break;
-                    case UiCommand.SubmitChallenge: WriteGuid(w, request.OperationId); WriteGuid(w, request.ChallengeId); WriteString(w, request.ChallengeResponse); break;
-                    case UiCommand.ReadStatus: WriteGuid(w, request.OperationId); w.Write(request.LastEventSequence); break;
-                    case UiCommand.Cancel: case UiCommand.ReturnToGame: WriteGuid(w, request.OperationId); break;
+                    case UiCommand.BeginPlay: WriteString(writer, request.Username); writer.Write((ushort)request.Preferences.MemoryMiB); writer.Write((ushort)request.Preferences.Width); writer.Write((ushort)request.Preferences.Height); writer.Write((byte)(request.Preferences.Fullscreen ? 1 : 0)); break;
+                    case UiCommand.SubmitChallenge: WriteGuid(writer, request.OperationId); WriteGuid(writer, request.ChallengeId); WriteString(writer, request.ChallengeResponse); break;
+                    case UiCommand.ReadStatus: WriteGuid(writer, request.OperationId); writer.Write(request.LastEventSequence); break;
+                    case UiCommand.Cancel: case UiCommand.ReturnToGame: WriteGuid(writer, request.OperationId); break;
                     default: throw new ArgumentException("Unknown command.", "request");
                 }
-                return Finish(ms, w);
+                return Finish(ms, writer);
             }
         }
         public static UiRequest DecodeRequest(byte[] frame)
         {
             try
             {
-                using (BinaryReader r = CreateReader(frame))
+                using (BinaryReader reader = CreateReader(frame))
                 {
-                    byte command; Guid id; ReadHeader(r, 1, out command, out id); UiRequest result;
+                    byte command; Guid id; ReadHeader(reader, 1, out command, out id); UiRequest result;
                     switch ((UiCommand)command)
                     {
                         // The ushort fields are re-validated through PlayPreferences and
                         // BeginPlay, so an out-of-range value becomes an ArgumentException and
                         // then a ProtocolFormatException. Fullscreen must be exactly 0 or 1.
-                        case UiCommand.BeginPlay: string username = ReadString(r, 16); int memory = r.ReadUInt16(), width = r.ReadUInt16(), height = r.ReadUInt16(); byte fullscreen = r.ReadByte(); if (fullscreen > 1) throw new ProtocolFormatException(); result = UiRequest.BeginPlay(id, username, new PlayPreferences(memory, width, height, fullscreen == 1)); break;
-                        case UiCommand.SubmitChallenge: Guid operation = ReadGuid(r), challenge = ReadGuid(r); result = UiRequest.SubmitChallenge(id, operation, challenge, ReadString(r, 4096)); break;
-                        case UiCommand.ReadStatus: result = UiRequest.ReadStatus(id, ReadGuid(r), r.ReadInt64()); break;
-                        case UiCommand.Cancel: result = UiRequest.Cancel(id, ReadGuid(r)); break;
-                        case UiCommand.ReturnToGame: result = UiRequest.ReturnToGame(id, ReadGuid(r)); break;
+                        case UiCommand.BeginPlay: string username = ReadString(reader, 16); int memory = reader.ReadUInt16(), width = reader.ReadUInt16(), height = reader.ReadUInt16(); byte fullscreen = reader.ReadByte(); if (fullscreen > 1) throw new ProtocolFormatException(); result = UiRequest.BeginPlay(id, username, new PlayPreferences(memory, width, height, fullscreen == 1)); break;
+                        case UiCommand.SubmitChallenge: Guid operation = ReadGuid(reader), challenge = ReadGuid(reader); result = UiRequest.SubmitChallenge(id, operation, challenge, ReadString(reader, 4096)); break;
+                        case UiCommand.ReadStatus: result = UiRequest.ReadStatus(id, ReadGuid(reader), reader.ReadInt64()); break;
+                        case UiCommand.Cancel: result = UiRequest.Cancel(id, ReadGuid(reader)); break;
+                        case UiCommand.ReturnToGame: result = UiRequest.ReturnToGame(id, ReadGuid(reader)); break;
                         default: throw new ProtocolFormatException();
                     }
-                    RequireEnd(r); return result;
+                    RequireEnd(reader); return result;
                 }
             }
             catch (ArgumentException) { throw new ProtocolFormatException(); }
@@ -143,21 +143,21 @@ namespace GarleRen.Coordinator.Protocol
         public static byte[] EncodeResponse(UiResponse response)
         {
             if (response == null) throw new ArgumentNullException("response");
-            using (MemoryStream ms = new MemoryStream()) using (BinaryWriter w = new BinaryWriter(ms, StrictUtf8, true))
+            using (MemoryStream ms = new MemoryStream()) using (BinaryWriter writer = new BinaryWriter(ms, StrictUtf8, true))
             {
-                WriteHeader(w, 2, 0, response.RequestId); WriteGuid(w, response.OperationId); w.Write((byte)response.State); w.Write((byte)response.Error); w.Write(response.ProgressPercent); w.Write(response.EventSequence); WriteGuid(w, response.ChallengeId); return Finish(ms, w);
+                WriteHeader(writer, 2, 0, response.RequestId); WriteGuid(writer, response.OperationId); writer.Write((byte)response.State); writer.Write((byte)response.Error); writer.Write(response.ProgressPercent); writer.Write(response.EventSequence); WriteGuid(writer, response.ChallengeId); return Finish(ms, writer);
             }
         }
         public static UiResponse DecodeResponse(byte[] frame)
         {
             try
             {
-                using (BinaryReader r = CreateReader(frame))
+                using (BinaryReader reader = CreateReader(frame))
                 {
-                    byte command; Guid id; ReadHeader(r, 2, out command, out id); if (command != 0) throw new ProtocolFormatException();
+                    byte command; Guid id; ReadHeader(reader, 2, out command, out id); if (command != 0) throw new ProtocolFormatException();
                     // The UiResponse constructor enforces enum membership and state consistency,
                     // so any inconsistent frame ends up as a ProtocolFormatException.
-                    UiResponse result = new UiResponse(id, ReadGuid(r), (UiOperationState)r.ReadByte(), (UiErrorCode)r.ReadByte(), r.ReadByte(), r.ReadInt64(), ReadGuid(r)); RequireEnd(r); return result;
+                    UiResponse result = new UiResponse(id, ReadGuid(reader), (UiOperationState)reader.ReadByte(), (UiErrorCode)reader.ReadByte(), reader.ReadByte(), reader.ReadInt64(), ReadGuid(reader)); RequireEnd(reader); return result;
                 }
             }
             catch (ArgumentException) { throw new ProtocolFormatException(); }
