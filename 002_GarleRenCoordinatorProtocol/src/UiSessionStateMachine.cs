@@ -535,11 +535,11 @@ namespace GarleRen.Coordinator.Protocol
             return new UiResponse(requestId, Guid.Empty, UiOperationState.None, error, 0, 0L, Guid.Empty);
         }
 
-        private static bool EqualDigest(byte[] a, byte[] b)
+        private static bool EqualDigest(byte[] left, byte[] right)
         {
             // Fixed-length protocol hashes; constant work until length diverges.
-            int diff = a.Length ^ b.Length;
-            for (int i = 0; i < Math.Min(a.Length, b.Length); i++) diff |= a[i] ^ b[i];
+            int diff = left.Length ^ right.Length;
+            for (int i = 0; i < Math.Min(left.Length, right.Length); i++) diff |= left[i] ^ right[i];
             return diff == 0;
         }
 
