@@ -164,12 +164,12 @@ namespace GarleRen.Coordinator.Protocol
                 // The token user must be the LocalSystem SID. The WindowsIdentity wraps the raw
                 // handle only within this block, while the owning SafeFileHandle stays open around
                 // it.
-                TokenStats first, second; uint value, returned; if (!TryStats(token, out first)) return false; using (var owner = new WindowsIdentity(token.DangerousGetHandle())) { if (owner.User == null || owner.User.Value != "S-1-5-18") return false; }
+                TokenStats first, second; uint value, flag; if (!TryStats(token, out first)) return false; using (var owner = new WindowsIdentity(token.DangerousGetHandle())) { if (owner.User == null || owner.User.Value != "S-1-5-18") return false; }
                 // Statistics are read twice, with the other queries in between. Any change in id,
                 // modified id or counts between the reads fails the check. A primary token (type
                 // 1) in the SYSTEM logon session (999) is required, along with zero for each of
                 // the three queried DWORD classes.
-                if (!TryDword(token, 12, out value) || value != 0 || !TryDword(token, 26, out returned) || returned != 0 || !TryDword(token, 29, out returned) || returned != 0 || !TryStats(token, out second) || first.TokenType != 1 || first.AuthenticationId != 999 || first.TokenId == 0 || first.ModifiedId == 0 || !first.Same(second)) return false;
+                if (!TryDword(token, 12, out value) || value != 0 || !TryDword(token, 26, out flag) || flag != 0 || !TryDword(token, 29, out flag) || flag != 0 || !TryStats(token, out second) || first.TokenType != 1 || first.AuthenticationId != 999 || first.TokenId == 0 || first.ModifiedId == 0 || !first.Same(second)) return false;
                 identity = new TokenIdentity { TokenId = first.TokenId, ModifiedId = first.ModifiedId, AuthenticationId = first.AuthenticationId }; return true;
             } catch { return false; } }
         }
