@@ -107,7 +107,7 @@ namespace GarleRen.Coordinator.Protocol
         /// <summary>
         /// A returned length that reaches capacity is treated as truncation, not success.
         /// </summary>
-        internal static string ProcessImage(SafeProcessHandle handle) { StringBuilder value = new StringBuilder(32768); uint length = (uint)value.Capacity; if (!QueryFullProcessImageName(handle, 0, value, ref length) || length == 0 || (ulong)length >= (ulong)value.Capacity) throw new UnauthorizedAccessException("Process image identity unavailable."); return value.ToString(); }
+        internal static string ProcessImage(SafeProcessHandle handle) { StringBuilder value = new StringBuilder(32768); uint length = (uint)value.Capacity; if (!QueryFullProcessImageName(handle, 0, value, ref length) || length == 0 || length >= value.Capacity) throw new UnauthorizedAccessException("Process image identity unavailable."); return value.ToString(); }
         /// <summary>
         /// Opens an existing pipe (disposition 3) for overlapped I/O with share mode 0. The extra
         /// flag bits 0x120000 are passed unchanged to CreateFileW.
@@ -117,7 +117,7 @@ namespace GarleRen.Coordinator.Protocol
         /// A message-type pipe is required (flag 4), and the handle must not report the server end
         /// (flag 1).
         /// </summary>
-        internal static void RequirePipeServerMode(SafePipeHandle pipe) { uint flags, outSize, inSize, maximum; if (!GetNamedPipeInfo(pipe, out flags, out outSize, out inSize, out maximum) || (flags & 4) == 0 || (flags & 1) != 0) throw new UnauthorizedAccessException("Local message pipe is required."); }
+        internal static void RequireClientMessagePipe(SafePipeHandle pipe) { uint flags, outSize, inSize, maximum; if (!GetNamedPipeInfo(pipe, out flags, out outSize, out inSize, out maximum) || (flags & 4) == 0 || (flags & 1) != 0) throw new UnauthorizedAccessException("Local message pipe is required."); }
         internal static void CancelOwnedPipeIo(SafePipeHandle pipe)
         {
             RequireHandle(pipe);
@@ -145,7 +145,7 @@ namespace GarleRen.Coordinator.Protocol
             if (!GetFileInformationByHandle(handle, out identity) || (identity.Attributes & 0x400) != 0 || ((identity.Attributes & 0x10) != 0) != directory || (!directory && identity.Links != 1)) throw new UnauthorizedAccessException("Installed file identity is not regular.");
             // The final path is compared after removing the "\\?\" prefix. A result that fills the
             // buffer is treated as truncated and rejected.
-            StringBuilder value = new StringBuilder(32768); uint length = GetFinalPathNameByHandle(handle, value, (uint)value.Capacity, 0); string path = value.ToString(); if (length == 0 || (ulong)length >= (ulong)value.Capacity || !path.StartsWith(@"\\?\", StringComparison.Ordinal) || !String.Equals(path.Substring(4), expected, StringComparison.OrdinalIgnoreCase)) throw new UnauthorizedAccessException("Installed file path differs from its retained object.");
+            StringBuilder value = new StringBuilder(32768); uint length = GetFinalPathNameByHandle(handle, value, (uint)value.Capacity, 0); string path = value.ToString(); if (length == 0 || length >= value.Capacity || !path.StartsWith(@"\\?\", StringComparison.Ordinal) || !String.Equals(path.Substring(4), expected, StringComparison.OrdinalIgnoreCase)) throw new UnauthorizedAccessException("Installed file path differs from its retained object.");
             return identity;
         }
         internal struct TokenIdentity { internal ulong TokenId, ModifiedId, AuthenticationId; internal bool Same(TokenIdentity other) { return TokenId == other.TokenId && ModifiedId == other.ModifiedId && AuthenticationId == other.AuthenticationId; } }
@@ -164,12 +164,12 @@ namespace GarleRen.Coordinator.Protocol
                 // The token user must be the LocalSystem SID. The WindowsIdentity wraps the raw
                 // handle only within this block, while the owning SafeFileHandle stays open around
                 // it.
-                TokenStats first, second; uint value, returned; if (!TryStats(token, out first)) return false; using (var owner = new WindowsIdentity(token.DangerousGetHandle())) { if (owner.User == null || owner.User.Value != "S-1-5-18") return false; }
+                TokenStats first, second; uint value, flag; if (!TryStats(token, out first)) return false; using (var owner = new WindowsIdentity(token.DangerousGetHandle())) { if (owner.User == null || owner.User.Value != "S-1-5-18") return false; }
                 // Statistics are read twice, with the other queries in between. Any change in id,
                 // modified id or counts between the reads fails the check. A primary token (type
                 // 1) in the SYSTEM logon session (999) is required, along with zero for each of
                 // the three queried DWORD classes.
-                if (!TryDword(token, 12, out value) || value != 0 || !TryDword(token, 26, out returned) || returned != 0 || !TryDword(token, 29, out returned) || returned != 0 || !TryStats(token, out second) || first.TokenType != 1 || first.AuthenticationId != 999 || first.TokenId == 0 || first.ModifiedId == 0 || !first.Same(second)) return false;
+                if (!TryDword(token, 12, out value) || value != 0 || !TryDword(token, 26, out flag) || flag != 0 || !TryDword(token, 29, out flag) || flag != 0 || !TryStats(token, out second) || first.TokenType != 1 || first.AuthenticationId != 999 || first.TokenId == 0 || first.ModifiedId == 0 || !first.Same(second)) return false;
                 identity = new TokenIdentity { TokenId = first.TokenId, ModifiedId = first.ModifiedId, AuthenticationId = first.AuthenticationId }; return true;
             } catch { return false; } }
         }
@@ -183,7 +183,7 @@ namespace GarleRen.Coordinator.Protocol
         /// <summary>
         /// A short read of the statistics is treated as failure even when the call reports success.
         /// </summary>
-        private static bool TryStats(SafeFileHandle token, out TokenStats value) { uint returned; return GetTokenStatistics(token, 10, out value, (uint)Marshal.SizeOf(typeof(TokenStats)), out returned) && (ulong)returned == (ulong)Marshal.SizeOf(typeof(TokenStats)); }
+        private static bool TryStats(SafeFileHandle token, out TokenStats value) { uint returned; return GetTokenStatistics(token, 10, out value, (uint)Marshal.SizeOf(typeof(TokenStats)), out returned) && returned == Marshal.SizeOf(typeof(TokenStats)); }
         private static bool TryDword(SafeFileHandle token, int kind, out uint value) { uint returned; return GetTokenDword(token, kind, out value, 4, out returned) && returned == 4; }
         [StructLayout(LayoutKind.Sequential)] internal struct ServiceStatus { internal uint Type, State, Controls, Win32Exit, SpecificExit, Checkpoint, WaitHint, ProcessId, Flags; }
         [StructLayout(LayoutKind.Sequential)] private struct BasicProcessInformation { internal IntPtr Reserved1, PebBaseAddress, Reserved2a, Reserved2b; internal UIntPtr UniqueProcessId, InheritedFromUniqueProcessId; }
@@ -194,7 +194,7 @@ namespace GarleRen.Coordinator.Protocol
             // The first call passes no buffer only to learn the size. It must fail with the
             // insufficient-buffer error (122) and report at least one whole struct and at most
             // 32768 bytes. Any other outcome, including an unexpected success, returns false.
-            if (QueryServiceConfig(service, IntPtr.Zero, 0, out bytes) || Marshal.GetLastWin32Error() != 122 || (ulong)bytes < (ulong)Marshal.SizeOf(typeof(ServiceConfiguration)) || bytes > 32768) return false;
+            if (QueryServiceConfig(service, IntPtr.Zero, 0, out bytes) || Marshal.GetLastWin32Error() != 122 || bytes < Marshal.SizeOf(typeof(ServiceConfiguration)) || bytes > 32768) return false;
             // A quoted binary path loses its quotes. An unquoted path containing a space is
             // refused, since it could be split into a different executable. Type 16 is the only
             // service type accepted. Any exception, including from CanonicalImagePath, becomes
