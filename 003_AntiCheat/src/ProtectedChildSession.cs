@@ -26,13 +26,13 @@ namespace AntiCheat
             // disposes it on every path that throws.
             OwnedInstalledGeneration caller = OwnedInstalledGeneration.FromCurrentComponent(
                 role,
-                new CoordinatorImageVerifier(Integrity.CoordinatorImage.A)
+                new CoordinatorImageVerifier(Integrity.CoordinatorImage.Verify)
             );
             try
             {
                 string claimedAntiCheatPath = caller.Catalog.GetProtectedImage(
                     OwnedProtectedImageRole.AntiCheat,
-                    new CoordinatorImageVerifier(Integrity.CoordinatorImage.A)
+                    new CoordinatorImageVerifier(Integrity.CoordinatorImage.Verify)
                 ).ExpectedImagePath;
                 // The parent path is checked before currency, so a wrong parent fails without
                 // touching the generation state.

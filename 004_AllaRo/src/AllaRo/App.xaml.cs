@@ -176,9 +176,9 @@ namespace AllaRo
                 SetCurrentProcessExplicitAppUserModelID(StringTable.CachedText1751());
             }
             catch { }
-            Integrity.HostEnvironment.A();
+            Integrity.HostEnvironment.ReadElevationType();
             Integrity.LaunchPrecheck.PrecheckFailure level;
-            if (!Integrity.LaunchPrecheck.A(out level))
+            if (!Integrity.LaunchPrecheck.Passes(out level))
             {
                 // Only these two failure kinds may relaunch. Every other kind goes straight to the
                 // report and the error box.
@@ -186,8 +186,8 @@ namespace AllaRo
                 // A lowered instance never relaunches again, so a child that still fails the check
                 // cannot start another child.
                 if (elevatedLaunch && !Integrity.HostEnvironment.IsLoweredInstance
-                    && Integrity.HostEnvironment.a()
-                    && Integrity.HostEnvironment.A(WriteLauncherLog))
+                    && Integrity.HostEnvironment.IsUacElevated()
+                    && Integrity.HostEnvironment.RelaunchLowered(WriteLauncherLog))
                 {
                     // Exit code 0 means the work was handed to a relaunched instance. Code 6 below
                     // marks a refused start.
@@ -206,7 +206,7 @@ namespace AllaRo
                     StringTable.CachedText1753() + ((int)level).ToString(CultureInfo.InvariantCulture) + StringTable.CachedText1754()
                     + (Integrity.HostEnvironment.IsLoweredInstance ? StringTable.CachedText1756() : StringTable.CachedText1755())
                     + StringTable.CachedText1757()
-                    + (Integrity.HostEnvironment.a() ? StringTable.CachedText1756() : StringTable.CachedText1755()),
+                    + (Integrity.HostEnvironment.IsUacElevated() ? StringTable.CachedText1756() : StringTable.CachedText1755()),
                     WriteLauncherLog,
                     4000);
                 MessageBox.Show(
@@ -218,12 +218,12 @@ namespace AllaRo
                 return;
             }
 
-            Integrity.PathSafety.A(WriteLauncherLog);
+            Integrity.PathSafety.SetLog(WriteLauncherLog);
             startNotes = new List<string>();
 
             // Notes from the check go to the log. At most 8 of them are kept for the report, so
             // the report body stays bounded.
-            if (!Integrity.PathSafety.a(delegate(string note)
+            if (!Integrity.PathSafety.CheckAtStart(delegate(string note)
             {
                 try
                 {
@@ -259,7 +259,7 @@ namespace AllaRo
 
             Integrity.ModuleScanner.RemoteVendorRefresh = delegate
             {
-                return Integrity.q.A(WriteLauncherLog, 4000);
+                return Integrity.VendorListRefresh.Run(WriteLauncherLog, 4000);
             };
             // This callback can run off the UI thread. Environment.Exit is tried first, and the
             // Dispatcher shutdown is the fallback if exit throws.
@@ -296,7 +296,7 @@ namespace AllaRo
             ServicePointManager.DefaultConnectionLimit = 32;
 
             // This is fire-and-forget with an 8000 ms limit. Startup does not wait for it.
-            _ = Task.Run(() => Integrity.q.A(WriteLauncherLog, 8000));
+            _ = Task.Run(() => Integrity.VendorListRefresh.Run(WriteLauncherLog, 8000));
 
             base.OnStartup(e);
 
@@ -1207,7 +1207,7 @@ namespace AllaRo
                 cheatCheckRunning = true;
                 try
                 {
-                    Tuple<bool, string> result = await Task.Run(() => Tuple.Create(Integrity.PathSafety.A(false, out string resultText), resultText));
+                    Tuple<bool, string> result = await Task.Run(() => Tuple.Create(Integrity.PathSafety.TryFindBlockedPath(false, out string resultText), resultText));
                     if (result.Item1)
                     {
                         ShowSecurityShutdown(result.Item2);

@@ -28,7 +28,7 @@ namespace AllaRo
             internal Tuple<bool, string> TryGetUpdateCheckResult()
             {
                 string resultText;
-                bool detected = PathSafety.A(false, out resultText);
+                bool detected = PathSafety.TryFindBlockedPath(false, out resultText);
                 return Tuple.Create(detected, resultText);
             }
 

@@ -236,7 +236,7 @@ namespace AllaRo
                 {
                     isLaunching = true;
                     PlayButton.IsEnabled = false;
-                    if (!LaunchPrecheck.A(out LaunchPrecheck.PrecheckFailure facts))
+                    if (!LaunchPrecheck.Passes(out LaunchPrecheck.PrecheckFailure facts))
                     {
                         AppendLauncherLog("Launch safety refused: " + facts.ToString());
                         isLaunching = false;

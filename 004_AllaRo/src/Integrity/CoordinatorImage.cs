@@ -33,11 +33,11 @@ namespace Integrity {
         private static extern int WinVerifyTrust(IntPtr window, ref Guid action, ref TrustData data);
 
         internal static bool IsTrusted(string path) {
-            try { return A(Path.GetFullPath(path), null); } catch { return false; }
+            try { return Verify(Path.GetFullPath(path), null); } catch { return false; }
         }
 
         // A null handle lets the check open the file by its path.
-        internal static bool A(string canonicalImagePath, SafeFileHandle retainedImage) {
+        internal static bool Verify(string canonicalImagePath, SafeFileHandle retainedImage) {
             if (string.IsNullOrEmpty(canonicalImagePath) || (retainedImage != null && (retainedImage.IsInvalid || retainedImage.IsClosed))) return false;
             try { return Verdict(canonicalImagePath, retainedImage, 0) == 0; } catch { return false; }
         }

@@ -72,7 +72,7 @@ namespace Integrity
         /// Reads the token's elevation type once, before the precheck and any relaunch. A limited
         /// (UAC-filtered) token is the lowered instance, whose installer start goes through the shell.
         /// </summary>
-        internal static void A()
+        internal static void ReadElevationType()
         {
             int type;
             elevationType = LaunchPrecheck.TryReadToken(TokenElevationType, out type) ? type : 0;
@@ -83,7 +83,7 @@ namespace Integrity
         /// True when this instance is elevated through UAC (TokenElevationTypeFull): only then does
         /// the same user hold a lowered token that a relaunch can start with.
         /// </summary>
-        internal static bool a()
+        internal static bool IsUacElevated()
         {
             return elevationType == ElevationTypeFull;
         }
@@ -92,7 +92,7 @@ namespace Integrity
         /// Starts this executable with the desktop shell's token. Returns true only if a process
         /// was started; the caller then exits this instance.
         /// </summary>
-        internal static bool A(Action<string> log)
+        internal static bool RelaunchLowered(Action<string> log)
         {
             IntPtr process = IntPtr.Zero, shellToken = IntPtr.Zero, token = IntPtr.Zero;
             try

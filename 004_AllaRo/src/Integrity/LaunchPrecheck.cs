@@ -32,7 +32,7 @@ namespace Integrity
         [DllImport("advapi32.dll")]
         private static extern IntPtr GetSidSubAuthority(IntPtr sid, int index);
 
-        internal static bool A(out PrecheckFailure failure)
+        internal static bool Passes(out PrecheckFailure failure)
         {
             failure = PrecheckFailure.Token;
             int elevated;

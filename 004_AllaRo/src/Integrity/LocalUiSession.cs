@@ -50,12 +50,12 @@ namespace Integrity
                 {
                     installed = await Task.Run(delegate {
                         return OwnedInstalledGeneration.FromInstalledCoordinator(
-                            new CoordinatorImageVerifier(CoordinatorImage.A));
+                            new CoordinatorImageVerifier(CoordinatorImage.Verify));
                     }).ConfigureAwait(false);
                     cancellation.ThrowIfCancellationRequested();
                     phase = StringTable.aJk();
                     ProtectedCoordinatorImage image = installed.Catalog.GetProtectedImage(OwnedProtectedImageRole.Coordinator,
-                        new CoordinatorImageVerifier(CoordinatorImage.A));
+                        new CoordinatorImageVerifier(CoordinatorImage.Verify));
                     phase = StringTable.yW();
                     client = await LocalUiPipeClient.ConnectAsync(image.ExpectedImagePath,
                         new CoordinatorImageVerifier(image.Verify),

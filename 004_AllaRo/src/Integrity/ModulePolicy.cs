@@ -68,7 +68,7 @@ namespace Integrity
         /// image, when given, is an open handle that the signature is read through instead of the
         /// path. A detail starting with ProofUnavailable marks a verdict that could not be reached
         /// (InspectionReports.IsConclusive); one with RemoteVendorMarker a signer that a refreshed
-        /// vendor list (q.A) may still name.
+        /// vendor list (VendorListRefresh.Run) may still name.
         /// </summary>
         internal bool TryAccept(string fileName, out string detail, out ModuleTrust role, SafeFileHandle image)
         {
@@ -118,7 +118,7 @@ namespace Integrity
         }
 
         /// <summary>
-        /// A signer whose chain ends outside the local roots is trusted when the vendor list that q.A
+        /// A signer whose chain ends outside the local roots is trusted when the vendor list that VendorListRefresh.Run
         /// keeps in the data folder names its certificate's thumbprint (one a line).
         /// </summary>
         private static bool IsListedVendor(string path)

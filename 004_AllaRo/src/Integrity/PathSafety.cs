@@ -22,13 +22,13 @@ namespace Integrity
         internal static string LastBlockedRule { get; private set; }
 
         /// <summary>Keeps the log for the periodic checks, which have no log of their own.</summary>
-        internal static void A(Action<string> log)
+        internal static void SetLog(Action<string> log)
         {
             PathSafety.log = log;
         }
 
         /// <summary>The start-up check over programs and the data folder; false refuses the start.</summary>
-        internal static bool a(Action<string> note)
+        internal static bool CheckAtStart(Action<string> note)
         {
             List<string> findings = Check(true, 8);
             foreach (string finding in findings)
@@ -40,7 +40,7 @@ namespace Integrity
         /// The periodic check: true when a blocked path is found, with its text. The data-folder
         /// walk runs only when folders is set; the running programs are always checked.
         /// </summary>
-        internal static bool A(bool folders, out string text)
+        internal static bool TryFindBlockedPath(bool folders, out string text)
         {
             List<string> findings = Check(folders, 1);
             text = findings.Count == 0 ? null : findings[0];

@@ -9,7 +9,7 @@ namespace Integrity {
     // Elevated starts through the shell for a lowered instance, which hands the installer on
     // instead of starting it itself.
     internal static class ShellLauncher {
-        // Whether this instance runs on the lowered token; HostEnvironment.A() sets it, and reads it from here.
+        // Whether this instance runs on the lowered token; HostEnvironment.ReadElevationType() sets it, and reads it from here.
         internal static bool IsLoweredInstance { get; set; }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

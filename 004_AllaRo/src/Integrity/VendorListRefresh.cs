@@ -12,10 +12,10 @@ namespace Integrity
     /// The bounded refresh of the remote vendor list: one download, kept in the owner-only data
     /// folder where the module policy reads it.
     /// </summary>
-    internal static class q
+    internal static class VendorListRefresh
     {
         /// <summary>True only if a list arrived within timeoutMs and was stored.</summary>
-        internal static bool A(Action<string> log, int timeoutMs)
+        internal static bool Run(Action<string> log, int timeoutMs)
         {
             try
             {
