@@ -263,7 +263,7 @@ namespace AllaRo
             };
             // This callback can run off the UI thread. Environment.Exit is tried first, and the
             // Dispatcher shutdown is the fallback if exit throws.
-            Integrity.ModuleScanner.Start3(WriteLauncherLog, delegate(string reason, string resolvedParent)
+            Integrity.ModuleScanner.Start(WriteLauncherLog, delegate(string reason, string resolvedParent)
             {
                 try
                 {

@@ -165,7 +165,7 @@ namespace AllaRo
             // client below still receives the value exactly as passed, which may be null or blank.
             username = string.IsNullOrWhiteSpace(user) ? Environment.UserName : user;
             ReportClient.SetClaimedUser(user);
-            ModuleScanner.Start2(
+            ModuleScanner.Start(
                 new Action<string>(AppendLauncherLog),
                 new Action<string, string>(ExitAndRelaunch),
                 new Func<string, bool>(SubmitBrowserSecurityReport));

@@ -223,23 +223,23 @@ namespace Integrity
             }
         }
 
-        internal static void Start3(Action<string> writeLog, Action<string> onCompromise)
+        internal static void Start(Action<string> writeLog, Action<string> onCompromise)
         {
             // Adapts a one-argument compromise callback by discarding the details string.
-            Start3(writeLog, onCompromise == null ? null : new Action<string, string>(delegate(string reason, string details)
+            Start(writeLog, onCompromise == null ? null : new Action<string, string>(delegate(string reason, string details)
             {
                 onCompromise(reason);
             }));
         }
 
-        internal static void Start3(
+        internal static void Start(
             Action<string> writeLog,
             Action<string, string> onCompromise)
         {
-            Start2(writeLog, onCompromise, null);
+            Start(writeLog, onCompromise, null);
         }
 
-        internal static void Start2(
+        internal static void Start(
             Action<string> writeLog,
             Action<string, string> onCompromise,
             Func<string, bool> recordObservation)
@@ -666,15 +666,15 @@ namespace Integrity
                 // This is true only while the module's identity has not yet been recorded by a
                 // successful flush. It selects the overload that also returns the module role, and
                 // it controls whether a first-sighting observation is queued.
-                bool previouslyAccepted = !observedModuleIdentities.Contains(identity);
+                bool firstSighting = !observedModuleIdentities.Contains(identity);
                 ModuleTrust role = ModuleTrust.Unknown;
-                bool accepted = previouslyAccepted
+                bool accepted = firstSighting
                     ? modulePolicy.TryAccept(fullFileName, out string verificationDetail, out role, null)
                     : modulePolicy.TryAccept(fullFileName, out verificationDetail);
                 // When the identity was already recorded, the first check returns no role. The
                 // second call fetches the role for the evidence record but keeps the first call's
                 // detail, so the reported reason does not change.
-                if (!accepted && !previouslyAccepted)
+                if (!accepted && !firstSighting)
                 {
                     string priorVerificationDetail = verificationDetail;
                     modulePolicy.TryAccept(fullFileName, out _, out role, null);
@@ -716,7 +716,7 @@ namespace Integrity
                             role));
                     return;
                 }
-                if (previouslyAccepted)
+                if (firstSighting)
                 {
                     string observation = InspectionReports.CreateRecord(
                         DateTime.UtcNow,
@@ -815,13 +815,12 @@ namespace Integrity
                 return;
             List<ModuleRecord> observations = new List<ModuleRecord>();
             AppendPendingPersistenceFailure(observations);
-            string inventoryException = failureDetail;
             string inventoryFailure = InspectionReports.CreateRecord(
                 DateTime.UtcNow,
                 0,
                 StringTable.InventoryObservationSource(),
                 false,
-                StringTable.InventoryExceptionPrefix() + InspectionReports.Bounded(inventoryException, 48));
+                StringTable.InventoryExceptionPrefix() + InspectionReports.Bounded(failureDetail, 48));
             AppendModuleObservation(observations, StringTable.InventoryExceptionKey(), inventoryFailure);
             FlushModuleObservations(observations);
         }
