@@ -65,7 +65,7 @@ namespace AllaRo
                 // The launcher has no memory or window setting: BuildMemorySettings chooses the
                 // heap, and the game keeps its default window.
                 int memoryMiB = BuildMemorySettings(null, null).MaximumHeap;
-                OperationStatus status = await session.SignInAsync(username, new PlayPreferences(memoryMiB, 854, 480, false), launcherLifetime.Token);
+                OperationStatus status = await session.BeginPlayAsync(username, new PlayPreferences(memoryMiB, 854, 480, false), launcherLifetime.Token);
                 while (status.Error == UiErrorCode.None)
                 {
                     SetProgress(status.Progress, string.Format(StringTable.CoordinatorProgressFormat(), status.Progress));
@@ -96,7 +96,7 @@ namespace AllaRo
                         continue;
                     }
                     await Task.Delay(500, launcherLifetime.Token);
-                    status = await session.FetchStateAsync(launcherLifetime.Token);
+                    status = await session.PollStatusAsync(launcherLifetime.Token);
                 }
 
                 if (status.State != UiOperationState.Running || status.Error != UiErrorCode.None)
@@ -141,7 +141,7 @@ namespace AllaRo
                     && ReferenceEquals(Volatile.Read(ref coordinatorUi), session))
                 {
                     await Task.Delay(500, launcherLifetime.Token);
-                    status = await session.FetchStateAsync(launcherLifetime.Token);
+                    status = await session.PollStatusAsync(launcherLifetime.Token);
                 }
             }
             catch (OperationCanceledException)

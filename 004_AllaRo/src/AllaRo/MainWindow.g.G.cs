@@ -165,7 +165,7 @@ namespace AllaRo
             ReturnToGameButton.IsEnabled = false;
             try
             {
-                OperationStatus result = await owned.FetchLibraryAsync(launcherLifetime.Token);
+                OperationStatus result = await owned.ReturnToGameAsync(launcherLifetime.Token);
                 if (!isClosing && ReferenceEquals(Volatile.Read(ref coordinatorUi), owned)
                     && result.Error != global::GarleRen.Coordinator.Protocol.UiErrorCode.None)
                     ShowErrorMessage(result.Message);

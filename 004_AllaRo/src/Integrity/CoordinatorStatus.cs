@@ -288,9 +288,9 @@ internal sealed class CoordinatorStatus
         catch { return false; }
     }
 
-    internal static string PickLaunchMessage(string code, CoordinatorStatus facts, bool machineScope, string message)
+    internal static string PickLaunchMessage(string phase, CoordinatorStatus facts, bool loweredInstance, string message)
     {
-        if (code == StringTable.yW() && machineScope) return StringTable.yw();
+        if (phase == StringTable.yW() && loweredInstance) return StringTable.yw();
         if (IsAnotherSessionRunning()) return StringTable.yX();
         // A known service that is not running explains the failure ahead of the caller's message.
         if (facts != null && facts.Known && facts.Status != StringTable.yH()) return StringTable.yx() + facts.Status + facts.ExitCodeText() + StringTable.yY() + (facts.NeedsRepair ? StringTable.yZ() : StringTable.yy());

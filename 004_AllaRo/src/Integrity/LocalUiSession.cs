@@ -105,7 +105,7 @@ namespace Integrity
                     {
                     }
                     throw new LaunchException(UiErrorCode.CoordinatorUnavailable,
-                        LiteralRetirementDetail(phase, last));
+                        UnavailableMessage(phase, last));
                 }
             }
             finally
@@ -121,18 +121,18 @@ namespace Integrity
             }
         }
 
-        private static string LiteralRetirementDetail(string phase, CoordinatorStatus status)
+        private static string UnavailableMessage(string phase, CoordinatorStatus status)
         {
             return CoordinatorStatus.PickLaunchMessage(phase, status, HostEnvironment.IsLoweredInstance,
                 OperationStatus.GetErrorText(UiErrorCode.CoordinatorUnavailable));
         }
 
-        internal Task<OperationStatus> SignInAsync(
+        internal Task<OperationStatus> BeginPlayAsync(
             string username,
             PlayPreferences preferences,
             CancellationToken cancellation)
         {
-            return this.AuthenticateCoreRetiredAsync(delegate {
+            return this.SendRequestAsync(delegate {
                 return operation.BeginPlay(username, preferences);
             }, cancellation);
         }
@@ -142,28 +142,28 @@ namespace Integrity
             string response,
             CancellationToken cancellation)
         {
-            return this.AuthenticateCoreRetiredAsync(delegate {
+            return this.SendRequestAsync(delegate {
                 return operation.SubmitChallenge(challenge, response);
             }, cancellation);
         }
 
-        internal Task<OperationStatus> FetchStateAsync(CancellationToken cancellation)
+        internal Task<OperationStatus> PollStatusAsync(CancellationToken cancellation)
         {
-            return this.AuthenticateCoreRetiredAsync(delegate {
+            return this.SendRequestAsync(delegate {
                 return operation.PollStatus();
             }, cancellation);
         }
 
-        internal Task<OperationStatus> FetchRosterAsync(CancellationToken cancellation)
+        internal Task<OperationStatus> RequestCancelAsync(CancellationToken cancellation)
         {
-            return this.AuthenticateCoreRetiredAsync(delegate {
+            return this.SendRequestAsync(delegate {
                 return operation.RequestCancel();
             }, cancellation);
         }
 
-        internal Task<OperationStatus> FetchLibraryAsync(CancellationToken cancellation)
+        internal Task<OperationStatus> ReturnToGameAsync(CancellationToken cancellation)
         {
-            return this.AuthenticateCoreRetiredAsync(delegate {
+            return this.SendRequestAsync(delegate {
                 return operation.ReturnToGame();
             }, cancellation);
         }
@@ -173,14 +173,14 @@ namespace Integrity
         /// failure, including cancellation, it retires the session and throws a LaunchException
         /// with the matching code.
         /// </summary>
-        private async Task<OperationStatus> AuthenticateCoreRetiredAsync(
+        private async Task<OperationStatus> SendRequestAsync(
             Func<UiRequest> prepare,
             CancellationToken cancellation)
         {
-            OperationStatus control = null;
+            OperationStatus status = null;
             UiErrorCode retiredFailure = UiErrorCode.None;
-            bool retirementRequired = false;
-            CoordinatorStatus dependent = null;
+            bool serialHeld = false;
+            CoordinatorStatus failureStatus = null;
             CancellationTokenSource request;
             // Checking closed and linking the tokens happen together under sync, so no request can
             // start after RetireAsync has marked the session closed.
@@ -197,7 +197,7 @@ namespace Integrity
                     await serial.WaitAsync(request.Token).ConfigureAwait(false);
                     // This is set only once the semaphore is actually held, so the finally block
                     // releases it only if it was taken.
-                    retirementRequired = true;
+                    serialHeld = true;
                     EnsureCurrent();
                     request.Token.ThrowIfCancellationRequested();
                     UiRequest pending = prepare();
@@ -206,8 +206,8 @@ namespace Integrity
                     // the generation may have changed while the call was waiting.
                     EnsureCurrent();
                     request.Token.ThrowIfCancellationRequested();
-                    control = operation.ApplyResponse(pending, response);
-                    control.ChallengeCancellation = challengeLifetime.GetChallengeToken(response);
+                    status = operation.ApplyResponse(pending, response);
+                    status.ChallengeCancellation = challengeLifetime.GetChallengeToken(response);
                 }
                 catch (OperationCanceledException)
                 {
@@ -238,14 +238,14 @@ namespace Integrity
                             catch
                             {
                             }
-                            dependent = CoordinatorStatus.Probe();
-                            detail = detail + StringTable.aJO() + dependent.BuildReport();
+                            failureStatus = CoordinatorStatus.Probe();
+                            detail = detail + StringTable.aJO() + failureStatus.BuildReport();
                         }
                         else
                         {
-                            dependent = recorded;
+                            failureStatus = recorded;
                         }
-                        CoordinatorStatus.LastFailure = dependent;
+                        CoordinatorStatus.LastFailure = failureStatus;
                         ReportClient.SetNote(detail);
                     }
                     catch
@@ -254,7 +254,7 @@ namespace Integrity
                 }
                 finally
                 {
-                    if (retirementRequired) serial.Release();
+                    if (serialHeld) serial.Release();
                 }
             }
             finally
@@ -263,7 +263,7 @@ namespace Integrity
             }
             // Only a request that finished without an exception returns here. Every failure path
             // below retires the session first.
-            if (retiredFailure == UiErrorCode.None) return control;
+            if (retiredFailure == UiErrorCode.None) return status;
             try
             {
                 await RetireAsync().ConfigureAwait(false);
@@ -275,8 +275,8 @@ namespace Integrity
             }
             // A detailed message is built only for unavailability where a probe result was
             // recorded.
-            if (retiredFailure == UiErrorCode.CoordinatorUnavailable && dependent != null)
-                throw new LaunchException(retiredFailure, LiteralRetirementDetail(StringTable.aJo(), dependent));
+            if (retiredFailure == UiErrorCode.CoordinatorUnavailable && failureStatus != null)
+                throw new LaunchException(retiredFailure, UnavailableMessage(StringTable.aJo(), failureStatus));
             throw new LaunchException(retiredFailure);
         }
 
