@@ -30,13 +30,13 @@ namespace AllaRo.Tests
         {
             string record = InspectionReports.CreateRecord(DateTime.UtcNow, 0, "source", "status", "/x/a.dll", ModuleTrust.Unknown, "two\nlines");
             Assert.DoesNotContain("\n", record);
-            string path = InspectionReports.CreateRecord(0, new List<string> { record });
+            string path = InspectionReports.WriteBatch(0, new List<string> { record });
             string report;
             Assert.True(InspectionReports.TryRead(path, out report));
             Assert.EndsWith("\n" + record, report);
             Assert.False(File.Exists(path));
             // A batch too large for one report comes back empty, and the scanner retries with fewer records.
-            Assert.Equal(string.Empty, InspectionReports.CreateRecord(0, new List<string>(Enumerable.Repeat(new string('r', 1000), 13))));
+            Assert.Equal(string.Empty, InspectionReports.WriteBatch(0, new List<string>(Enumerable.Repeat(new string('r', 1000), 13))));
 
             string module = Path.GetTempFileName();
             File.WriteAllBytes(module, new byte[] { 1, 2, 3 });

@@ -78,7 +78,7 @@ namespace AllaRo
                         }
                         // Offering the date/time settings is the fallback for every unconfirmed
                         // case. That includes the user answering No to the first prompt.
-                        if (!processProtectionConfirmed && MessageBox.Show(this, ClockSync.GetSettingsUri(report), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+                        if (!processProtectionConfirmed && MessageBox.Show(this, ClockSync.DescribeSettingsPrompt(report), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                         {
                             ClockSync.OpenDateTimeSettings(new Action<string>(AppendLauncherLog));
                         }
@@ -93,7 +93,7 @@ namespace AllaRo
             try
             {
                 GpuDriverCheck.GpuReport driverReport = GpuDriverCheck.Inspect();
-                string driverUpdateUrl = GpuDriverCheck.BuildDriverSummary(driverReport);
+                string driverUpdateUrl = GpuDriverCheck.GetDriverUpdateUrl(driverReport);
                 // A non-null update link means the driver is unusable. The launch stops here and
                 // the runtime-file check never runs.
                 if (driverUpdateUrl != null)
@@ -123,7 +123,7 @@ namespace AllaRo
                     {
                         try { Show(); } catch { }
                     }
-                    MessageBox.Show(this, GpuDriverCheck.FormatGpuReport(driverReport), StringTable.CachedText1759(), MessageBoxButton.OK, MessageBoxImage.Warning);
+                    MessageBox.Show(this, GpuDriverCheck.FormatIcdMissingNotice(driverReport), StringTable.CachedText1759(), MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
             catch (Exception ex)
@@ -161,7 +161,7 @@ namespace AllaRo
                 try { Show(); } catch { }
             }
 
-            if (MessageBox.Show(this, GpuDriverCheck.FormatAdapterList(instances), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+            if (MessageBox.Show(this, GpuDriverCheck.FormatVcRuntimePrompt(instances), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
                 try
                 {

@@ -103,7 +103,7 @@ namespace Integrity
         }
 
         /// <summary>The prompt that offers the Windows date and time settings instead.</summary>
-        internal static string GetSettingsUri(ClockSyncResult result)
+        internal static string DescribeSettingsPrompt(ClockSyncResult result)
         {
             return StringTable.ClockSettingsPrompt() + DescribeOffsetShort(result);
         }

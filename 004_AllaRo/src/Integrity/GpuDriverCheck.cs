@@ -61,7 +61,7 @@ namespace Integrity
         /// The driver update link when adapters are known and none runs a vendor driver; null when
         /// the driver is usable (or nothing could be read).
         /// </summary>
-        internal static string BuildDriverSummary(GpuReport report)
+        internal static string GetDriverUpdateUrl(GpuReport report)
         {
             return report.DriverVersions.Count == 0 || report.VendorDriver ? null : StringTable.GpuDriverUpdateUrl();
         }
@@ -71,7 +71,7 @@ namespace Integrity
             return StringTable.GpuDriverNotice() + driverUpdateUrl;
         }
 
-        internal static string FormatGpuReport(GpuReport report)
+        internal static string FormatIcdMissingNotice(GpuReport report)
         {
             return StringTable.GpuIcdMissingNotice() + report.AdapterWords;
         }
@@ -88,7 +88,7 @@ namespace Integrity
         }
 
         /// <summary>The prompt that lists the missing runtime files and offers the installer.</summary>
-        internal static string FormatAdapterList(List<string> missingFiles)
+        internal static string FormatVcRuntimePrompt(List<string> missingFiles)
         {
             return StringTable.VcRuntimeMissingPrompt() + string.Join(StringTable.CachedText2579(), missingFiles);
         }

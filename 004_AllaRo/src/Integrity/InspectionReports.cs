@@ -76,7 +76,7 @@ namespace Integrity
         /// Writes the batch, under a header line, to a new report file and returns its path; empty
         /// when the batch is too large for one report or cannot be written.
         /// </summary>
-        internal static string CreateRecord(int processId, List<string> records)
+        internal static string WriteBatch(int processId, List<string> records)
         {
             string text = Line(DateTime.UtcNow, processId, records.Count.ToString(CultureInfo.InvariantCulture)) + "\n" + string.Join("\n", records);
             if (text.Length > MaximumBatchCharacters) return string.Empty;
@@ -95,7 +95,7 @@ namespace Integrity
             }
         }
 
-        /// <summary>Reads a report file from CreateRecord and deletes it: each report is read once.</summary>
+        /// <summary>Reads a report file from WriteBatch and deletes it: each report is read once.</summary>
         internal static bool TryRead(string path, out string report)
         {
             try

@@ -967,7 +967,7 @@ namespace Integrity
                 // Entries the sink never sees are not marked as recorded and are dropped by Clear.
                 while (count > 0 && string.IsNullOrEmpty(batch))
                 {
-                    batch = InspectionReports.CreateRecord(
+                    batch = InspectionReports.WriteBatch(
                         0,
                         observations.GetRange(offset, count)
                             .ConvertAll(delegate(ModuleRecord observation)
