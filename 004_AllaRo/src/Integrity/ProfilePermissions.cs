@@ -103,11 +103,11 @@ internal static class ProfilePermissions
             if (Directory.Exists(parent)) inspect(parent, false, sid, result);
         // A null roaming path becomes empty here so Path.Combine does not throw; the result then
         // simply points at folders that are unlikely to exist.
-        string igProvKey = Path.Combine(roaming ?? string.Empty, StringTable.QH(), StringTable.Wd());
-        string[] igProvSubKeys = new string[] { StringTable.Yt(), StringTable.YU(), StringTable.WE() };
-        for (int i = 0; i < igProvSubKeys.Length; i++)
+        string appData = Path.Combine(roaming ?? string.Empty, StringTable.QH(), StringTable.Wd());
+        string[] watchedNames = new string[] { StringTable.Yt(), StringTable.YU(), StringTable.WE() };
+        for (int i = 0; i < watchedNames.Length; i++)
         {
-            string path = Path.Combine(igProvKey, igProvSubKeys[i]);
+            string path = Path.Combine(appData, watchedNames[i]);
             if (!Directory.Exists(path)) continue;
             // Only files directly inside each watched folder are checked, not subfolders; a
             // listing failure becomes a single finding for the folder.

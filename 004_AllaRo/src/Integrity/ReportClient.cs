@@ -35,23 +35,23 @@ namespace Integrity {
             Volatile.Write(ref claimedUser, userName);
         }
 
-        [DllImport("ntdll.dll")] private static extern int RtlGetVersion(ref OsVersionInfo p);
-        internal static void SetNote(string n) { Volatile.Write(ref note, SanitizeText(n, 300)); }
+        [DllImport("ntdll.dll")] private static extern int RtlGetVersion(ref OsVersionInfo info);
+        internal static void SetNote(string text) { Volatile.Write(ref note, SanitizeText(text, 300)); }
         // One-shot read: the note is cleared once taken.
         internal static string TakeNote() { return Interlocked.Exchange(ref note, null) ?? string.Empty; }
-        internal static string ToIdentifier(string c) {
-            var o = new System.Text.StringBuilder(48);
+        internal static string ToIdentifier(string category) {
+            var builder = new System.Text.StringBuilder(48);
             // A null category becomes empty. After the loop an empty result falls back to a fixed
             // identifier.
-            string source = (c ?? string.Empty).ToLowerInvariant();
+            string source = (category ?? string.Empty).ToLowerInvariant();
             for (int i = 0; i < source.Length; i++) {
-                char x = source[i];
-                if (o.Length >= 48) break;
+                char c = source[i];
+                if (builder.Length >= 48) break;
                 // Every character outside a-z and 0-9 becomes an underscore, so the output length
                 // matches the input length up to the cap of 48.
-                o.Append(((x >= 'a' && x <= 'z') || (x >= '0' && x <= '9')) ? x : '_');
+                builder.Append(((c >= 'a' && c <= 'z') || (c >= '0' && c <= '9')) ? c : '_');
             }
-            return o.Length == 0 ? StringTable.Xz() : o.ToString();
+            return builder.Length == 0 ? StringTable.Xz() : builder.ToString();
         }
 
         internal static string SanitizeText(string value, int maximumLength) {
@@ -79,14 +79,14 @@ namespace Integrity {
                 // more than maximumLength input characters can be read.
                 if (output.Length >= maximumLength) break;
                 char c = Ascii(source);
-                bool safe_ = (c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9') || c == '_' || c == '.' || c == ',' || c == ':' || c == '=' || c == '+' || c == '-' || c == '(' || c == ')' || c == '#';
+                bool allowed = (c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9') || c == '_' || c == '.' || c == ',' || c == ':' || c == '=' || c == '+' || c == '-' || c == '(' || c == ')' || c == '#';
                 if (c == ' ' || c == '\t' || c == '\r' || c == '\n') {
                     // Leading whitespace is dropped, and any run of spaces, tabs or newlines
                     // becomes one space. For example, "a \r\n b" becomes "a b".
                     if (!lastSpace && output.Length > 0) output.Append(' ');
                     lastSpace = true;
                 } else {
-                    output.Append(safe_ ? c : '_');
+                    output.Append(allowed ? c : '_');
                     lastSpace = false;
                 }
             }
@@ -201,7 +201,7 @@ namespace Integrity {
                 // whichever handler was chosen.
                 using (var handler = FeatureGate.Enabled
                            ? new HttpClientHandler { AllowAutoRedirect = false }
-                           : (HttpMessageHandler)MuzCarry.Plumbing(endpoint, System.Net.DecompressionMethods.None))
+                           : MuzCarry.CreateHandler(endpoint, System.Net.DecompressionMethods.None))
                 using (var client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan }) {
                     using (var timeout = new CancellationTokenSource(timeoutMilliseconds))
                     using (var content = new FormUrlEncodedContent(fields)) {
