@@ -526,7 +526,7 @@ namespace AllaRo
                 try
                 {
                     ArchiveExtractor.VerifyFile(logPath);
-                    using (ArchiveExtractor.ConfigWriter folderGuard = new ArchiveExtractor.ConfigWriter())
+                    using (ArchiveExtractor.DirectoryPins folderGuard = new ArchiveExtractor.DirectoryPins())
                     {
                         // The folder guard stays attached for as long as the file is open and
                         // read.

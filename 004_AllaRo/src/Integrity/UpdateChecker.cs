@@ -126,7 +126,7 @@ internal static class UpdateChecker {
       }
     } catch (Exception ex) { return UpdateChecker.ReportFailure(tracker.IsPending(blocking), StringTable.UpdateFailedPrefix() + ex.Message, log); }
   }
-  private sealed class InstallerPackage : IDisposable { internal readonly string Name; internal FileStream File; internal readonly global::Launcher.ArchiveExtractor.ConfigWriter Directories = new global::Launcher.ArchiveExtractor.ConfigWriter(); internal InstallerPackage(string name) { Name = name; } public void Dispose() { if (File != null) { File.Dispose(); } Directories.Dispose(); } }
+  private sealed class InstallerPackage : IDisposable { internal readonly string Name; internal FileStream File; internal readonly global::Launcher.ArchiveExtractor.DirectoryPins Directories = new global::Launcher.ArchiveExtractor.DirectoryPins(); internal InstallerPackage(string name) { Name = name; } public void Dispose() { if (File != null) { File.Dispose(); } Directories.Dispose(); } }
   private sealed class UpdateManifest { public string Schema { get; set; } public string LatestVersion { get; set; } public string MinSupportedVersion { get; set; } public string DownloadUrl { get; set; } public string Sha256 { get; set; } public string Signature { get; set; } public bool Mandatory { get; set; } }
   private static async Task<UpdateManifest> FetchManifestAsync(Action<string> log) {
     // A value of 1700000000 gives the same URL within one second and a new one the next second.
@@ -302,7 +302,7 @@ internal static class UpdateChecker {
     string installerPath = Path.Combine(stagingFolder, StringTable.InstallerFilePrefix() + versionPart + StringTable.CachedText161()); // Versioned temp installer path.
     bool created = false, completed = false;
     try {
-      using (global::Launcher.ArchiveExtractor.ConfigWriter pins = new global::Launcher.ArchiveExtractor.ConfigWriter()) { pins.PinDirectory(stagingFolder); // Pin the fixed temp root.
+      using (global::Launcher.ArchiveExtractor.DirectoryPins pins = new global::Launcher.ArchiveExtractor.DirectoryPins()) { pins.PinDirectory(stagingFolder); // Pin the fixed temp root.
       // An existing file is returned without setting created, so the finally block never deletes
       // it. A mismatching file is removed by the caller's quarantine step.
       if (File.Exists(installerPath)) { return installerPath; } // Reused as is; the caller still re-hashes.

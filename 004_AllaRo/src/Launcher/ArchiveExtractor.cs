@@ -16,7 +16,7 @@ namespace Launcher {
         /// it lives. Acquire and PinDirectory create a missing folder; Attach and PinAncestors
         /// only pin existing ones.
         /// </summary>
-        internal sealed class ConfigWriter : IDisposable {
+        internal sealed class DirectoryPins : IDisposable {
             private readonly DirectoryGuard.FileTransaction created = new DirectoryGuard.FileTransaction(true);
             private readonly DirectoryGuard.FileTransaction attached = new DirectoryGuard.FileTransaction(false);
 
@@ -98,7 +98,7 @@ namespace Launcher {
             long total = 0;
             byte[] buffer = new byte[32 * 1024];
             HashSet<string> pinned = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            using (ConfigWriter pins = new ConfigWriter()) {
+            using (DirectoryPins pins = new DirectoryPins()) {
                 pins.Acquire(root);
                 foreach (ZipArchiveEntry entry in archive.Entries) {
                     string name = filter(entry);

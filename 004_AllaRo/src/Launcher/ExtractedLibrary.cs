@@ -17,11 +17,11 @@ namespace Launcher {
         internal const string ImageSha256 = "b7f1133492a060a857a1ef0877e18e382f1c418e5dac2e674abc65f336241d61";
         internal const long ImageSize = 200192L;
 
-        private ArchiveExtractor.ConfigWriter directoryLease;
+        private ArchiveExtractor.DirectoryPins directoryLease;
         private FileStream imageLock;
         private bool disposed;
 
-        private ExtractedLibrary(string sessionRoot, string imagePath, string libraryName, ArchiveExtractor.ConfigWriter directoryLease, FileStream imageLock) {
+        private ExtractedLibrary(string sessionRoot, string imagePath, string libraryName, ArchiveExtractor.DirectoryPins directoryLease, FileStream imageLock) {
             SessionRoot = sessionRoot;
             ImagePath = imagePath;
             LibraryName = libraryName;
@@ -44,7 +44,7 @@ namespace Launcher {
             }
 
             string sessionRoot = null;
-            ArchiveExtractor.ConfigWriter directoryLease = null;
+            ArchiveExtractor.DirectoryPins directoryLease = null;
             FileStream writeStream = null;
             FileStream readStream = null;
             try {
@@ -54,7 +54,7 @@ namespace Launcher {
                 string vaultDirectory = Path.Combine(sessionRoot, StringTable.VaultPrefix());
                 string libraryName = CreateLibraryName();
                 string imagePath = Path.Combine(vaultDirectory, libraryName + StringTable.CachedText160());
-                directoryLease = new ArchiveExtractor.ConfigWriter();
+                directoryLease = new ArchiveExtractor.DirectoryPins();
                 directoryLease.Acquire(vaultDirectory);
                 ArchiveExtractor.EnsureSecureDirectory(vaultDirectory);
 
