@@ -92,7 +92,7 @@ namespace Integrity
 
             var stopwatch = Stopwatch.StartNew();
             long usableLoggedAtMilliseconds = -1;
-            var activationObserved = false;
+            var activationFailureLogged = false;
             try
             {
                 // At most 90 seconds, polling every 250 ms, which is about 360 attempts.
@@ -115,9 +115,9 @@ namespace Integrity
                         }
                         // A failed activation is logged once, and attempts continue on later polls
                         // until one succeeds or time runs out.
-                        if (!activationObserved)
+                        if (!activationFailureLogged)
                         {
-                            activationObserved = true;
+                            activationFailureLogged = true;
                             log?.Invoke(AdminKey.SharedS("4KSq4u6mIOy/nOyQsuS+ueWkiSDpgZzikKQ="));
                         }
                     }
@@ -322,10 +322,10 @@ namespace Integrity
                 {
                     // The process may have exited since enumeration began. That throw is swallowed
                     // and the search moves on.
-                    using (var p = Process.GetProcessById((int)pid))
+                    using (var process = Process.GetProcessById((int)pid))
                     {
-                        if (p.SessionId == ownSession &&
-                            string.Equals(p.ProcessName, processName, StringComparison.OrdinalIgnoreCase))
+                        if (process.SessionId == ownSession &&
+                            string.Equals(process.ProcessName, processName, StringComparison.OrdinalIgnoreCase))
                         {
                             result = hwnd;
                             // Returning false stops EnumWindows at the first match.

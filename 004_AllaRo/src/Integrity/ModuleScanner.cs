@@ -134,9 +134,9 @@ namespace Integrity
         private const int ErrorPartialCopy = 299;
         private const int MaximumModuleHandles = 4096;
         private const uint WaitObject0 = 0;
-        private static readonly Dictionary<string, int> missingModuleScans =
+        private static readonly Dictionary<string, int> inconclusiveModuleScans =
             new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        private static DateTime lastThreadInfoUtc = DateTime.MinValue;
+        private static DateTime lastDebugWriteUtc = DateTime.MinValue;
         private static readonly object threadInspectionLock = new object();
         private static readonly Dictionary<string, int> threadInspectionFailures =
             new Dictionary<string, int>(StringComparer.Ordinal);
@@ -654,9 +654,9 @@ namespace Integrity
             }
             // Counts are dropped for files that are no longer loaded. A module that unloads and
             // later reloads then starts again from zero instead of carrying old misses.
-            foreach (string issuedName in new List<string>(missingModuleScans.Keys))
-                if (!runtimeFileNames.Contains(issuedName))
-                    missingModuleScans.Remove(issuedName);
+            foreach (string trackedName in new List<string>(inconclusiveModuleScans.Keys))
+                if (!runtimeFileNames.Contains(trackedName))
+                    inconclusiveModuleScans.Remove(trackedName);
             List<ModuleRecord> observations = new List<ModuleRecord>();
             AppendPendingPersistenceFailure(observations);
             bool completeRuntimeInventory = true;
@@ -683,14 +683,14 @@ namespace Integrity
                 // An inconclusive verdict is not counted as untrusted. It clears the complete
                 // stamp and counts scans per path. Compromise is raised only on the third
                 // inconclusive scan in a row for the same path, because a path drops out of
-                // missingModuleScans once it is accepted or unloaded.
+                // inconclusiveModuleScans once it is accepted or unloaded.
                 if (!InspectionReports.IsConclusive(accepted, verificationDetail))
                 {
                     completeRuntimeInventory = false;
                     lock(threadInspectionLock)
                         lastCompleteModuleInspection = 0;
-                    missingModuleScans.TryGetValue(fullFileName, out int scanCountForIdentity);
-                    missingModuleScans[fullFileName] = ++scanCountForIdentity;
+                    inconclusiveModuleScans.TryGetValue(fullFileName, out int scanCountForIdentity);
+                    inconclusiveModuleScans[fullFileName] = ++scanCountForIdentity;
                     if (scanCountForIdentity < 3)
                         continue;
                     if (!observedIncompleteInventory &&
@@ -775,7 +775,7 @@ namespace Integrity
                             role));
                     return;
                 }
-                missingModuleScans.Remove(fullFileName);
+                inconclusiveModuleScans.Remove(fullFileName);
             }
             // The complete-inventory entry is queued only until it has been flushed once.
             if (completeRuntimeInventory && !observedCompleteInventory)
@@ -1381,9 +1381,9 @@ namespace Integrity
             lock(threadInspectionLock)
             {
                 DateTime now = DateTime.UtcNow;
-                if ((now - lastThreadInfoUtc).TotalSeconds >= 60d)
+                if ((now - lastDebugWriteUtc).TotalSeconds >= 60d)
                 {
-                    lastThreadInfoUtc = now;
+                    lastDebugWriteUtc = now;
                     shouldLog = true;
                 }
             }
