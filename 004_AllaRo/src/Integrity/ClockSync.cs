@@ -110,14 +110,14 @@ namespace Integrity
 
         /// <summary>
         /// Sets the system clock by the measured offset. SetSystemTime enables the system-time
-        /// privilege itself, so it fails (1314) on a token that does not hold it; scope tells
+        /// privilege itself, so it fails (1314) on a token that does not hold it; outcome tells
         /// what happened.
         /// </summary>
-        internal static bool TrySetSystemTime(ClockSyncResult result, Action<string> log, out string scope)
+        internal static bool TrySetSystemTime(ClockSyncResult result, Action<string> log, out string outcome)
         {
             if (result == null || !result.Measured)
             {
-                scope = StringTable.ClockNotMeasured();
+                outcome = StringTable.ClockNotMeasured();
                 return false;
             }
             DateTime target = DateTime.UtcNow.AddSeconds(result.Offset);
@@ -130,13 +130,13 @@ namespace Integrity
             try
             {
                 applied = SetSystemTime(ref time);
-                scope = applied ? StringTable.ClockSetApplied() : StringTable.ClockSetFailed() + Marshal.GetLastWin32Error().ToString(CultureInfo.InvariantCulture);
+                outcome = applied ? StringTable.ClockSetApplied() : StringTable.ClockSetFailed() + Marshal.GetLastWin32Error().ToString(CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {
-                scope = StringTable.ClockSetFailed() + ex.GetType().Name;
+                outcome = StringTable.ClockSetFailed() + ex.GetType().Name;
             }
-            log?.Invoke(scope);
+            log?.Invoke(outcome);
             return applied;
         }
 

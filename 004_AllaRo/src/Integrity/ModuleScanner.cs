@@ -1014,8 +1014,7 @@ namespace Integrity
         {
             try
             {
-                string assemblyPath = Assembly.GetExecutingAssembly().Location;
-                return Path.GetDirectoryName(assemblyPath) ?? string.Empty;
+                return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty;
             }
             catch { return string.Empty; }
         }

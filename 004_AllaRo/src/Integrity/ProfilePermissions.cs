@@ -135,7 +135,7 @@ internal static class ProfilePermissions
             // An unknown file system name is let through; only a name that is read and differs
             // from the expected one stops the check.
             if (fsName != null && !string.Equals(fsName, StringTable.Yv(), StringComparison.OrdinalIgnoreCase)) { result.Findings.Add(new PermissionFinding { Path = path, IsFile = isFile, Kind = StringTable.YW(), Account = fsName }); return; }
-            FileSystemSecurity security = isFile ? (FileSystemSecurity)File.GetAccessControl(path, AccessControlSections.Access | AccessControlSections.Owner) : (FileSystemSecurity)Directory.GetAccessControl(path, AccessControlSections.Access | AccessControlSections.Owner);
+            FileSystemSecurity security = isFile ? File.GetAccessControl(path, AccessControlSections.Access | AccessControlSections.Owner) : Directory.GetAccessControl(path, AccessControlSections.Access | AccessControlSections.Owner);
             string owner = null;
             try { owner = security.GetOwner(typeof(SecurityIdentifier)).Value; } catch { }
             // A missing or untrusted owner is recorded but the ACE scan still runs, so one path
