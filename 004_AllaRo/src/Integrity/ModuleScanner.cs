@@ -134,9 +134,9 @@ namespace Integrity
         private const int ErrorPartialCopy = 299;
         private const int MaximumModuleHandles = 4096;
         private const uint WaitObject0 = 0;
-        private static readonly Dictionary<string, int> missingModuleScans =
+        private static readonly Dictionary<string, int> inconclusiveModuleScans =
             new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        private static DateTime lastThreadInfoUtc = DateTime.MinValue;
+        private static DateTime lastDebugWriteUtc = DateTime.MinValue;
         private static readonly object threadInspectionLock = new object();
         private static readonly Dictionary<string, int> threadInspectionFailures =
             new Dictionary<string, int>(StringComparer.Ordinal);
@@ -223,23 +223,23 @@ namespace Integrity
             }
         }
 
-        internal static void Start3(Action<string> writeLog, Action<string> onCompromise)
+        internal static void Start(Action<string> writeLog, Action<string> onCompromise)
         {
             // Adapts a one-argument compromise callback by discarding the details string.
-            Start3(writeLog, onCompromise == null ? null : new Action<string, string>(delegate(string reason, string details)
+            Start(writeLog, onCompromise == null ? null : new Action<string, string>(delegate(string reason, string details)
             {
                 onCompromise(reason);
             }));
         }
 
-        internal static void Start3(
+        internal static void Start(
             Action<string> writeLog,
             Action<string, string> onCompromise)
         {
-            Start2(writeLog, onCompromise, null);
+            Start(writeLog, onCompromise, null);
         }
 
-        internal static void Start2(
+        internal static void Start(
             Action<string> writeLog,
             Action<string, string> onCompromise,
             Func<string, bool> recordObservation)
@@ -654,9 +654,9 @@ namespace Integrity
             }
             // Counts are dropped for files that are no longer loaded. A module that unloads and
             // later reloads then starts again from zero instead of carrying old misses.
-            foreach (string issuedName in new List<string>(missingModuleScans.Keys))
-                if (!runtimeFileNames.Contains(issuedName))
-                    missingModuleScans.Remove(issuedName);
+            foreach (string trackedName in new List<string>(inconclusiveModuleScans.Keys))
+                if (!runtimeFileNames.Contains(trackedName))
+                    inconclusiveModuleScans.Remove(trackedName);
             List<ModuleRecord> observations = new List<ModuleRecord>();
             AppendPendingPersistenceFailure(observations);
             bool completeRuntimeInventory = true;
@@ -666,15 +666,15 @@ namespace Integrity
                 // This is true only while the module's identity has not yet been recorded by a
                 // successful flush. It selects the overload that also returns the module role, and
                 // it controls whether a first-sighting observation is queued.
-                bool previouslyAccepted = !observedModuleIdentities.Contains(identity);
+                bool firstSighting = !observedModuleIdentities.Contains(identity);
                 ModuleTrust role = ModuleTrust.Unknown;
-                bool accepted = previouslyAccepted
+                bool accepted = firstSighting
                     ? modulePolicy.TryAccept(fullFileName, out string verificationDetail, out role, null)
                     : modulePolicy.TryAccept(fullFileName, out verificationDetail);
                 // When the identity was already recorded, the first check returns no role. The
                 // second call fetches the role for the evidence record but keeps the first call's
                 // detail, so the reported reason does not change.
-                if (!accepted && !previouslyAccepted)
+                if (!accepted && !firstSighting)
                 {
                     string priorVerificationDetail = verificationDetail;
                     modulePolicy.TryAccept(fullFileName, out _, out role, null);
@@ -683,14 +683,14 @@ namespace Integrity
                 // An inconclusive verdict is not counted as untrusted. It clears the complete
                 // stamp and counts scans per path. Compromise is raised only on the third
                 // inconclusive scan in a row for the same path, because a path drops out of
-                // missingModuleScans once it is accepted or unloaded.
+                // inconclusiveModuleScans once it is accepted or unloaded.
                 if (!InspectionReports.IsConclusive(accepted, verificationDetail))
                 {
                     completeRuntimeInventory = false;
                     lock(threadInspectionLock)
                         lastCompleteModuleInspection = 0;
-                    missingModuleScans.TryGetValue(fullFileName, out int scanCountForIdentity);
-                    missingModuleScans[fullFileName] = ++scanCountForIdentity;
+                    inconclusiveModuleScans.TryGetValue(fullFileName, out int scanCountForIdentity);
+                    inconclusiveModuleScans[fullFileName] = ++scanCountForIdentity;
                     if (scanCountForIdentity < 3)
                         continue;
                     if (!observedIncompleteInventory &&
@@ -716,7 +716,7 @@ namespace Integrity
                             role));
                     return;
                 }
-                if (previouslyAccepted)
+                if (firstSighting)
                 {
                     string observation = InspectionReports.CreateRecord(
                         DateTime.UtcNow,
@@ -775,7 +775,7 @@ namespace Integrity
                             role));
                     return;
                 }
-                missingModuleScans.Remove(fullFileName);
+                inconclusiveModuleScans.Remove(fullFileName);
             }
             // The complete-inventory entry is queued only until it has been flushed once.
             if (completeRuntimeInventory && !observedCompleteInventory)
@@ -815,13 +815,12 @@ namespace Integrity
                 return;
             List<ModuleRecord> observations = new List<ModuleRecord>();
             AppendPendingPersistenceFailure(observations);
-            string inventoryException = failureDetail;
             string inventoryFailure = InspectionReports.CreateRecord(
                 DateTime.UtcNow,
                 0,
                 StringTable.InventoryObservationSource(),
                 false,
-                StringTable.InventoryExceptionPrefix() + InspectionReports.Bounded(inventoryException, 48));
+                StringTable.InventoryExceptionPrefix() + InspectionReports.Bounded(failureDetail, 48));
             AppendModuleObservation(observations, StringTable.InventoryExceptionKey(), inventoryFailure);
             FlushModuleObservations(observations);
         }
@@ -968,7 +967,7 @@ namespace Integrity
                 // Entries the sink never sees are not marked as recorded and are dropped by Clear.
                 while (count > 0 && string.IsNullOrEmpty(batch))
                 {
-                    batch = InspectionReports.CreateRecord(
+                    batch = InspectionReports.WriteBatch(
                         0,
                         observations.GetRange(offset, count)
                             .ConvertAll(delegate(ModuleRecord observation)
@@ -1015,8 +1014,7 @@ namespace Integrity
         {
             try
             {
-                string assemblyPath = Assembly.GetExecutingAssembly().Location;
-                return Path.GetDirectoryName(assemblyPath) ?? string.Empty;
+                return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty;
             }
             catch { return string.Empty; }
         }
@@ -1382,9 +1380,9 @@ namespace Integrity
             lock(threadInspectionLock)
             {
                 DateTime now = DateTime.UtcNow;
-                if ((now - lastThreadInfoUtc).TotalSeconds >= 60d)
+                if ((now - lastDebugWriteUtc).TotalSeconds >= 60d)
                 {
-                    lastThreadInfoUtc = now;
+                    lastDebugWriteUtc = now;
                     shouldLog = true;
                 }
             }
