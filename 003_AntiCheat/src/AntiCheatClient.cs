@@ -324,8 +324,8 @@ namespace AntiCheat {
             IntPtr Platform = IntPtr.Zero;
             IntPtr Handle = IntPtr.Zero;
             List<IntPtr> Strings = new List<IntPtr>();
-            byte[] WorkingSet = null;
-            GCHandle WorkingSetHandle = new GCHandle();
+            byte[] Credential = null;
+            GCHandle CredentialHandle = new GCHandle();
             try {
                 if (!File.Exists(GenerationDirectory) || LoadLibraryExW(GenerationDirectory, IntPtr.Zero, 8) == IntPtr.Zero) {
                     Reply("anti-cheat SDK is unavailable (" + Marshal.GetLastWin32Error().ToString() + ")");
@@ -341,15 +341,15 @@ namespace AntiCheat {
                     Reply("anti-cheat SDK initialization failed (" + Initialized.ToString() + ")");
                     return;
                 }
-                WorkingSet = m.A();
-                WorkingSetHandle = GCHandle.Alloc(WorkingSet, GCHandleType.Pinned);
+                Credential = PlatformCredential.GetClientCredential();
+                CredentialHandle = GCHandle.Alloc(Credential, GCHandleType.Pinned);
                 PlatformCreateOptions Create = new PlatformCreateOptions {
                     ApiVersion = EOS_PLATFORM_CREATE_OPTIONS_API_LATEST,
                     ProductId = CString("", Strings),
                     SandboxId = CString("", Strings),
                     OverrideLocaleCode = CString("", Strings),
                     DeploymentId = CString("", Strings),
-                    ClientId = WorkingSetHandle.AddrOfPinnedObject(),
+                    ClientId = CredentialHandle.AddrOfPinnedObject(),
                     Flags = 0,
                     Options = EOS_PLATFORM_FLAGS,
                     CacheDirectory = string.IsNullOrEmpty(ProductId) ? IntPtr.Zero : CString(ProductId, Strings)
@@ -381,8 +381,8 @@ namespace AntiCheat {
                 Reply("anti-cheat client failed: " + Problem.GetType().Name);
                 return;
             } finally {
-                if (WorkingSetHandle.IsAllocated) WorkingSetHandle.Free();
-                if (WorkingSet != null) Array.Clear(WorkingSet, 0, WorkingSet.Length);
+                if (CredentialHandle.IsAllocated) CredentialHandle.Free();
+                if (Credential != null) Array.Clear(Credential, 0, Credential.Length);
                 foreach (IntPtr String in Strings) Marshal.FreeHGlobal(String);
                 Ready.Set();
             }

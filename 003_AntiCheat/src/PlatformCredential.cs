@@ -1,8 +1,8 @@
 namespace AntiCheat
 {
-    internal static class m {
+    internal static class PlatformCredential {
         // The platform client credential is not in the source: an empty NUL-terminated value.
-        internal static byte[] A() {
+        internal static byte[] GetClientCredential() {
             return new byte[1];
         }
     }
