@@ -164,7 +164,7 @@ namespace AntiCheat {
         private static string PendingToken;
         private static Thread Worker;
         private static Action<int> ViolationAction;
-        private static volatile string SessionToken;
+        private static volatile string ProductUserId;
         private static volatile string TerminalFailure;
         private static bool TokenRequested;
         private static ViolationCallback ViolationHandler;
@@ -223,7 +223,7 @@ namespace AntiCheat {
         }
 
         internal static string ActiveUserId {
-            get { return SessionToken; }
+            get { return ProductUserId; }
         }
 
         internal static void StartSession(string GenerationDirectory, string ProductId, Action<int> OnViolation, Action<string> OnReady) {
@@ -268,14 +268,14 @@ namespace AntiCheat {
                 (Value >= '0' && Value <= '9') || Value == '-' || Value == '_' || Value == '.')) return "token";
             lock (MessageLock) {
                 if (Worker == null) return "no interface";
-                if (TokenRequested) return SessionToken == null ? "repeated" : null;
+                if (TokenRequested) return ProductUserId == null ? "repeated" : null;
                 TokenRequested = true;
                 PendingToken = UserToken;
             }
             if (!RegistrationComplete.Wait(LOGIN_TIMEOUT_MS))
                 return "timeout";
             string Cause;
-            if (SessionToken == null) {
+            if (ProductUserId == null) {
                 Cause = TerminalFailure;
                 if (Cause == null) return "failed";
             } else Cause = null;
@@ -320,14 +320,14 @@ namespace AntiCheat {
             lock (MessageLock) { Dirty++; Incoming.Clear(); Outgoing.Clear(); }
         }
 
-        private static void Run(string GenerationDirectory, string ProductId, ManualResetEventSlim Ready, Action<string> Reply) {
+        private static void Run(string LibraryPath, string ProductId, ManualResetEventSlim Ready, Action<string> Reply) {
             IntPtr Platform = IntPtr.Zero;
             IntPtr Handle = IntPtr.Zero;
             List<IntPtr> Strings = new List<IntPtr>();
             byte[] Credential = null;
             GCHandle CredentialHandle = new GCHandle();
             try {
-                if (!File.Exists(GenerationDirectory) || LoadLibraryExW(GenerationDirectory, IntPtr.Zero, 8) == IntPtr.Zero) {
+                if (!File.Exists(LibraryPath) || LoadLibraryExW(LibraryPath, IntPtr.Zero, 8) == IntPtr.Zero) {
                     Reply("anti-cheat SDK is unavailable (" + Marshal.GetLastWin32Error().ToString() + ")");
                     return;
                 }
@@ -437,7 +437,7 @@ namespace AntiCheat {
             if (EOS_AntiCheatClient_AddNotifyMessageToServer(Handle, ref Options2, IntPtr.Zero, MessageHandler) == 0) { Resolve("message subscription failed"); return; }
             int Begun = BeginSession(Handle);
             if (Begun != EOS_Success) { Resolve("session could not begin (" + Begun.ToString(CultureInfo.InvariantCulture) + ")"); return; }
-            SessionToken = Value;
+            ProductUserId = Value;
             Resolve(null);
         }
 
@@ -460,7 +460,7 @@ namespace AntiCheat {
         }
 
         private static void PresentCompleted(IntPtr Handle) {
-            if (SessionToken == null) return;
+            if (ProductUserId == null) return;
             bool Reset;
             List<byte[]> Messages = new List<byte[]>();
             lock (MessageLock) {
@@ -515,8 +515,8 @@ namespace AntiCheat {
 
         private static void OnMessage(ref IncomingMessageInfo Data) {
             try {
-                if (Data.MessageData == IntPtr.Zero || Data.MessageLength == 0 || Data.MessageLength > (uint)MaxMessageBytes) return;
-                byte[] Bytes = new byte[(int)Data.MessageLength];
+                if (Data.MessageData == IntPtr.Zero || Data.MessageLength == 0 || Data.MessageLength > MaxMessageBytes) return;
+                byte[] Bytes = new byte[Data.MessageLength];
                 Marshal.Copy(Data.MessageData, Bytes, 0, Bytes.Length);
                 lock (MessageLock) {
                     if (Incoming.Count >= MAX_TRUSTED_COUNT) Incoming.Dequeue();
@@ -546,11 +546,11 @@ namespace AntiCheat {
 
         private static IntPtr CString(string Value, List<IntPtr> Strings) {
             byte[] Bytes = Encoding.UTF8.GetBytes(Value);
-            IntPtr EOS_ANTI_CHEAT = Marshal.AllocHGlobal(Bytes.Length + 1);
-            Marshal.Copy(Bytes, 0, EOS_ANTI_CHEAT, Bytes.Length);
-            Marshal.WriteByte(EOS_ANTI_CHEAT, Bytes.Length, 0);
-            Strings.Add(EOS_ANTI_CHEAT);
-            return EOS_ANTI_CHEAT;
+            IntPtr Pointer = Marshal.AllocHGlobal(Bytes.Length + 1);
+            Marshal.Copy(Bytes, 0, Pointer, Bytes.Length);
+            Marshal.WriteByte(Pointer, Bytes.Length, 0);
+            Strings.Add(Pointer);
+            return Pointer;
         }
     }
 }
