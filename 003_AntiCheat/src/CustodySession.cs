@@ -32,13 +32,13 @@ namespace AntiCheat
         if (!CustodySession.IsLowerHex(sessionToken, SessionTokenLength) || !CustodySession.IsLowerHex(bindTag, BindTagLength)) {
             throw new InvalidDataException("Custody session identity is invalid.");
         }
-        byte[] array = new byte[KeyLength];
-        byte[] array2 = null;
-        byte[] array3 = null;
+        byte[] nonce = new byte[KeyLength];
+        byte[] request = null;
+        byte[] modulusHash = null;
         RSACng rsacng = null;
         try {
             using (RNGCryptoServiceProvider rngcryptoServiceProvider = new RNGCryptoServiceProvider()) {
-                rngcryptoServiceProvider.GetBytes(array);
+                rngcryptoServiceProvider.GetBytes(nonce);
             }
             rsacng = new RSACng(2048);
             byte[] modulus = rsacng.ExportParameters(false).Modulus;
@@ -46,25 +46,25 @@ namespace AntiCheat
                 throw new CryptographicException("Ephemeral key is invalid.");
             }
             using (SHA256 sha = SHA256.Create()) {
-                array3 = sha.ComputeHash(modulus);
+                modulusHash = sha.ComputeHash(modulus);
             }
-            array2 = new byte[RequestMagic.Length + KeyLength + KeyLength + SessionTokenLength];
-            Buffer.BlockCopy(RequestMagic, 0, array2, 0, RequestMagic.Length);
-            Buffer.BlockCopy(array, 0, array2, RequestMagic.Length, KeyLength);
-            Buffer.BlockCopy(array3, 0, array2, RequestMagic.Length + KeyLength, KeyLength);
-            Encoding.ASCII.GetBytes(sessionToken, 0, SessionTokenLength, array2, RequestMagic.Length + KeyLength + KeyLength);
+            request = new byte[RequestMagic.Length + KeyLength + KeyLength + SessionTokenLength];
+            Buffer.BlockCopy(RequestMagic, 0, request, 0, RequestMagic.Length);
+            Buffer.BlockCopy(nonce, 0, request, RequestMagic.Length, KeyLength);
+            Buffer.BlockCopy(modulusHash, 0, request, RequestMagic.Length + KeyLength, KeyLength);
+            Encoding.ASCII.GetBytes(sessionToken, 0, SessionTokenLength, request, RequestMagic.Length + KeyLength + KeyLength);
             byte[] encrypted;
             using (RSACng serverKey = CustodySession.ImportServerKey(string.Empty)) {
-                encrypted = serverKey.Encrypt(array2, RSAEncryptionPadding.OaepSHA256);
+                encrypted = serverKey.Encrypt(request, RSAEncryptionPadding.OaepSHA256);
             }
-            CustodySession session = new CustodySession(sessionToken, bindTag, rsacng, Convert.ToBase64String(modulus), Convert.ToBase64String(encrypted), CustodySession.ToHex(array));
+            CustodySession session = new CustodySession(sessionToken, bindTag, rsacng, Convert.ToBase64String(modulus), Convert.ToBase64String(encrypted), CustodySession.ToHex(nonce));
             rsacng = null;
             return session;
         }
         finally {
-            Array.Clear(array, 0, array.Length);
-            if (array2 != null) {
-                Array.Clear(array2, 0, array2.Length);
+            Array.Clear(nonce, 0, nonce.Length);
+            if (request != null) {
+                Array.Clear(request, 0, request.Length);
             }
             if (rsacng != null) {
                 rsacng.Dispose();
@@ -77,17 +77,17 @@ namespace AntiCheat
             if (line == null || line.Length > 512) {
                 return false;
             }
-            string[] array = line.Split(new char[] { '|' });
-            if (array.Length != 3 || !string.Equals(array[0], "OK", StringComparison.Ordinal)) {
+            string[] fields = line.Split(new char[] { '|' });
+            if (fields.Length != 3 || !string.Equals(fields[0], "OK", StringComparison.Ordinal)) {
                 return false;
             }
-            if (!string.Equals(array[1], "allow", StringComparison.Ordinal) && !string.Equals(array[1], "exclude", StringComparison.Ordinal)) {
+            if (!string.Equals(fields[1], "allow", StringComparison.Ordinal) && !string.Equals(fields[1], "exclude", StringComparison.Ordinal)) {
                 return false;
             }
-            byte[] signature = CustodySession.DecodeExactBase64(array[2], CustodySession.ModulusLength);
+            byte[] signature = CustodySession.DecodeExactBase64(fields[2], CustodySession.ModulusLength);
             byte[] bytes = Encoding.UTF8.GetBytes(string.Concat(new string[]
             {
-                "garleren.host-capture.v1\n",
+                CaptureContext + "\n",
                 this.sessionToken,
                 "\n",
                 this.bindTag,
@@ -96,14 +96,14 @@ namespace AntiCheat
                 "\n",
                 this.EncryptedGrantBase64,
                 "\n",
-                array[1]
+                fields[1]
             }));
-            using (RSACng a = CustodySession.ImportServerKey(string.Empty)) {
-                if (!a.VerifyData(bytes, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) {
+            using (RSACng serverKey = CustodySession.ImportServerKey(string.Empty)) {
+                if (!serverKey.VerifyData(bytes, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) {
                     return false;
                 }
             }
-            return string.Equals(array[1], "allow", StringComparison.Ordinal);
+            return string.Equals(fields[1], "allow", StringComparison.Ordinal);
         } catch {
             return false;
         }
@@ -114,20 +114,20 @@ namespace AntiCheat
             throw new InvalidOperationException("Custody exchange is one-shot.");
         }
         this.exchanged = true;
-        byte[] array = null;
+        byte[] plain = null;
         try {
             if (grant == null || grant.Length > 1024) {
                 throw new InvalidDataException("Key grant is invalid.");
             }
-            string[] array2 = grant.Split(new char[] { '|' });
-            if (array2.Length != 3 || !string.Equals(array2[0], "OK", StringComparison.Ordinal)) {
+            string[] fields = grant.Split(new char[] { '|' });
+            if (fields.Length != 3 || !string.Equals(fields[0], "OK", StringComparison.Ordinal)) {
                 throw new InvalidDataException("Key grant was refused.");
             }
-            byte[] wrappedKey = CustodySession.DecodeExactBase64(array2[1], CustodySession.ModulusLength);
-            byte[] signature = CustodySession.DecodeExactBase64(array2[2], CustodySession.ModulusLength);
+            byte[] wrappedKey = CustodySession.DecodeExactBase64(fields[1], CustodySession.ModulusLength);
+            byte[] signature = CustodySession.DecodeExactBase64(fields[2], CustodySession.ModulusLength);
             byte[] bytes = Encoding.UTF8.GetBytes(string.Concat(new string[]
             {
-                "garleren.host-bind.v1\n",
+                BindContext + "\n",
                 this.sessionToken,
                 "\n",
                 this.bindTag,
@@ -136,33 +136,33 @@ namespace AntiCheat
                 "\n",
                 this.EncryptedGrantBase64,
                 "\n",
-                array2[1]
+                fields[1]
             }));
-            using (RSACng rsacng = CustodySession.ImportServerKey(string.Empty)) {
-                if (!rsacng.VerifyData(bytes, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) {
+            using (RSACng serverKey = CustodySession.ImportServerKey(string.Empty)) {
+                if (!serverKey.VerifyData(bytes, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) {
                     throw new CryptographicException("Key grant signature is invalid.");
                 }
             }
-            array = this.ephemeralKey.Decrypt(wrappedKey, RSAEncryptionPadding.OaepSHA256);
-            if (array.Length != CustodySession.GrantMagic.Length + CustodySession.KeyLength + CustodySession.BindTagLength) {
+            plain = this.ephemeralKey.Decrypt(wrappedKey, RSAEncryptionPadding.OaepSHA256);
+            if (plain.Length != CustodySession.GrantMagic.Length + CustodySession.KeyLength + CustodySession.BindTagLength) {
                 throw new InvalidDataException("Key grant is invalid.");
             }
-            int num = 0;
+            int difference = 0;
             for (int i = 0; i < CustodySession.GrantMagic.Length; i++) {
-                num |= array[i] ^ CustodySession.GrantMagic[i];
+                difference |= plain[i] ^ CustodySession.GrantMagic[i];
             }
             for (int j = 0; j < CustodySession.BindTagLength; j++) {
-                num |= array[CustodySession.GrantMagic.Length + CustodySession.KeyLength + j] ^ (byte)this.bindTag[j];
+                difference |= plain[CustodySession.GrantMagic.Length + CustodySession.KeyLength + j] ^ (byte)this.bindTag[j];
             }
-            if (num != 0) {
+            if (difference != 0) {
                 throw new InvalidDataException("Key grant is invalid.");
             }
-            byte[] array3 = new byte[CustodySession.KeyLength];
-            Buffer.BlockCopy(array, CustodySession.GrantMagic.Length, array3, 0, CustodySession.KeyLength);
-            return array3;
+            byte[] key = new byte[CustodySession.KeyLength];
+            Buffer.BlockCopy(plain, CustodySession.GrantMagic.Length, key, 0, CustodySession.KeyLength);
+            return key;
         } finally {
-            if (array != null) {
-                Array.Clear(array, 0, array.Length);
+            if (plain != null) {
+                Array.Clear(plain, 0, plain.Length);
             }
             this.Dispose();
         }
@@ -223,9 +223,8 @@ namespace AntiCheat
         if (value == null || value.Length != length) {
             return false;
         }
-        string text = value;
-        for (int i = 0; i < text.Length; i++) {
-            char c = text[i];
+        for (int i = 0; i < value.Length; i++) {
+            char c = value[i];
             if (c < '0' || c > '9') {
                 if (c < 'a' || c > 'f') {
                     return false;
