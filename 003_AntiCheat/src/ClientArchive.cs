@@ -15,8 +15,8 @@ namespace AntiCheat
         }
 
         byte[] bytes = null;
-        byte[] array = null;
-        byte[] array2 = null;
+        byte[] encryptionKey = null;
+        byte[] macKey = null;
         byte[] plain = null;
         try
         {
@@ -25,26 +25,26 @@ namespace AntiCheat
             int difference;
             byte[] iv;
             int cipherOffset;
-            byte[] array4;
+            byte[] plainHash;
             string text;
             using (FileStream fileStream = new FileStream(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                int num = ArchiveMagic.Length + IvLength + IvLength;
-                if (fileStream.Length <= num + KeyLength || fileStream.Length > ClientArchive.MaxArchiveBytes
-                    || (fileStream.Length - num - 32L) % 16L != 0L)
+                int headerLength = ArchiveMagic.Length + IvLength + IvLength;
+                if (fileStream.Length <= headerLength + KeyLength || fileStream.Length > ClientArchive.MaxArchiveBytes
+                    || (fileStream.Length - headerLength - KeyLength) % AesBlockSize != 0L)
                 {
                     throw new InvalidDataException("Client archive size is invalid.");
                 }
                 bytes = new byte[(int)fileStream.Length];
-                int num5 = 0;
-                while (num5 < bytes.Length)
+                int offset = 0;
+                while (offset < bytes.Length)
                 {
-                    int num6 = fileStream.Read(bytes, num5, bytes.Length - num5);
-                    if (num6 <= 0)
+                    int read = fileStream.Read(bytes, offset, bytes.Length - offset);
+                    if (read <= 0)
                     {
                         throw new EndOfStreamException();
                     }
-                    num5 += num6;
+                    offset += read;
                 }
             }
 
@@ -55,11 +55,11 @@ namespace AntiCheat
                     throw new InvalidDataException("Client archive format is invalid.");
                 }
             }
-            array = DeriveKey(folderKey, "garleren.client-jar.enc.v3", bytes, ArchiveMagic.Length);
-            array2 = DeriveKey(folderKey, "garleren.client-jar.mac.v3", bytes, ArchiveMagic.Length);
+            encryptionKey = DeriveKey(folderKey, "garleren.client-jar.enc.v3", bytes, ArchiveMagic.Length);
+            macKey = DeriveKey(folderKey, "garleren.client-jar.mac.v3", bytes, ArchiveMagic.Length);
             totalLength = bytes.Length - KeyLength;
             difference = 0;
-            using (HMACSHA256 hmacsha = new HMACSHA256(array2))
+            using (HMACSHA256 hmacsha = new HMACSHA256(macKey))
             {
                 computedMac = hmacsha.ComputeHash(bytes, 0, totalLength);
             }
@@ -80,7 +80,7 @@ namespace AntiCheat
                 aesCryptoServiceProvider.KeySize = 256;
                 aesCryptoServiceProvider.Mode = CipherMode.CBC;
                 aesCryptoServiceProvider.Padding = PaddingMode.PKCS7;
-                aesCryptoServiceProvider.Key = array;
+                aesCryptoServiceProvider.Key = encryptionKey;
                 aesCryptoServiceProvider.IV = iv;
                 using (ICryptoTransform cryptoTransform = aesCryptoServiceProvider.CreateDecryptor())
                 {
@@ -90,13 +90,13 @@ namespace AntiCheat
 
             using (SHA256 sha = SHA256.Create())
             {
-                array4 = sha.ComputeHash(plain);
+                plainHash = sha.ComputeHash(plain);
             }
             text = expectedSha256.ToLowerInvariant();
             difference = 0;
-            for (int j = 0; j < array4.Length; j++)
+            for (int j = 0; j < plainHash.Length; j++)
             {
-                difference |= array4[j] ^ Convert.ToByte(text.Substring(j * 2, 2), 16);
+                difference |= plainHash[j] ^ Convert.ToByte(text.Substring(j * 2, 2), 16);
             }
             if (difference != 0)
             {
@@ -112,13 +112,13 @@ namespace AntiCheat
             {
                 Array.Clear(bytes, 0, bytes.Length);
             }
-            if (array != null)
+            if (encryptionKey != null)
             {
-                Array.Clear(array, 0, array.Length);
+                Array.Clear(encryptionKey, 0, encryptionKey.Length);
             }
-            if (array2 != null)
+            if (macKey != null)
             {
-                Array.Clear(array2, 0, array2.Length);
+                Array.Clear(macKey, 0, macKey.Length);
             }
             if (plain != null)
             {
