@@ -169,11 +169,11 @@ namespace AntiCheat
                 }
             } else {
                 if (!TryExcludeWindow(keyValuePair.Key).StartsWith("applied", StringComparison.Ordinal) && Environment.TickCount - (int)keyValuePair.Value >= GracePeriodMs) {
-                    int v;
+                    int error;
                     lock (syncRoot) {
-                        lastErrors.TryGetValue(keyValuePair.Key, out v);
+                        lastErrors.TryGetValue(keyValuePair.Key, out error);
                     }
-                    return "unprotected_w" + v.ToString();
+                    return "unprotected_w" + error.ToString();
                 }
             }
         }
@@ -183,20 +183,20 @@ namespace AntiCheat
                     protectedWindows.Remove(keyValuePair2.Key);
                 }
             } else {
-                uint num;
-                if (!GetWindowDisplayAffinity(keyValuePair2.Key, out num)) {
-                    int m = Marshal.GetLastWin32Error();
+                uint current;
+                if (!GetWindowDisplayAffinity(keyValuePair2.Key, out current)) {
+                    int readError = Marshal.GetLastWin32Error();
                     if (!IsWindow(keyValuePair2.Key)) {
                         lock (syncRoot) {
                             protectedWindows.Remove(keyValuePair2.Key);
                         }
                     } else if (Interlocked.Increment(ref readFailures) >= MaxReadFailures) {
-                        return "read_failed_w" + m.ToString();
+                        return "read_failed_w" + readError.ToString();
                     }
                 } else {
                     Interlocked.Exchange(ref readFailures, 0);
-                    if (num != keyValuePair2.Value) {
-                        return "changed_0x" + num.ToString("x") + "_expected_0x" + keyValuePair2.Value.ToString("x");
+                    if (current != keyValuePair2.Value) {
+                        return "changed_0x" + current.ToString("x") + "_expected_0x" + keyValuePair2.Value.ToString("x");
                     }
                 }
             }
