@@ -35,7 +35,7 @@ namespace AntiCheat {
             using (var stream = new FileStream(argFilePath, FileMode.Open, FileAccess.Read, FileShare.Read)) {
                 // This caps the file at 1 MiB, which also keeps the int cast below from
                 // truncating.
-                if (stream.Length > 1048576L) {
+                if (stream.Length > HostConfig.MaxConfigBytes) {
                     throw new InvalidDataException("argfile too large");
                 }
 
@@ -216,7 +216,7 @@ namespace AntiCheat {
         }
 
         private static void ValidateJvmOptions(LaunchArguments arguments, string classPath, string runtimeRoot, string contractRoot) {
-            string text = (contractRoot == null) ? null : Path.GetFullPath(contractRoot).TrimEnd(Path.DirectorySeparatorChar);
+            string contractRootPath = (contractRoot == null) ? null : Path.GetFullPath(contractRoot).TrimEnd(Path.DirectorySeparatorChar);
             List<string> list = arguments.JvmOptions;
             // The layout is strictly positional: the 10 FixedJvmOptions in order, then javaagent,
             // -Xmx, -Xms, library path, tmpdir, JNA boot path, JNA name, nosys and nounpack at
@@ -231,125 +231,125 @@ namespace AntiCheat {
                 }
             }
 
-            string text2 = FindStorageRoot(runtimeRoot);
-            if (text2 == null) {
+            string storageRoot = FindStorageRoot(runtimeRoot);
+            if (storageRoot == null) {
                 throw new InvalidDataException("runtime root is outside GarleRen storage");
             }
 
             // runtimeRoot must lie under storage\java-runtimes.
-            if (!IsUnder(runtimeRoot, Path.Combine(text2, "java-runtimes"))) {
+            if (!IsUnder(runtimeRoot, Path.Combine(storageRoot, "java-runtimes"))) {
                 throw new InvalidDataException("runtime root is outside GarleRen storage");
             }
 
-            int num = FixedJvmOptions.Length;
-            string text3 = list[num];
-            if (!text3.StartsWith("-javaagent:", StringComparison.Ordinal)) {
+            int positionalStart = FixedJvmOptions.Length;
+            string agentOption = list[positionalStart];
+            if (!agentOption.StartsWith("-javaagent:", StringComparison.Ordinal)) {
                 throw new InvalidDataException("secure loader option missing");
             }
 
             // The agent jar must be a direct child of storage\secure, named with 48 lowercase hex
             // characters and no extension.
-            string text4 = ResolveLaunchFile(text3.Substring("-javaagent:".Length), text2, runtimeRoot);
-            string path = Path.Combine(text2, "secure");
-            if (!string.Equals(Path.GetDirectoryName(text4), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase) ||
-                !IsLowerHex(Path.GetFileName(text4), 48)) {
+            string agentPath = ResolveLaunchFile(agentOption.Substring("-javaagent:".Length), storageRoot, runtimeRoot);
+            string path = Path.Combine(storageRoot, "secure");
+            if (!string.Equals(Path.GetDirectoryName(agentPath), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase) ||
+                !IsLowerHex(Path.GetFileName(agentPath), 48)) {
                 throw new InvalidDataException("secure loader path invalid");
             }
 
             // -Xms may equal -Xmx but must not exceed it.
-            if (!TryParseHeapSize(list[num + 1], "-Xmx", out var result) || !TryParseHeapSize(list[num + 2], "-Xms", out var result2) || result2 > result) {
+            if (!TryParseHeapSize(list[positionalStart + 1], "-Xmx", out var maxHeap) || !TryParseHeapSize(list[positionalStart + 2], "-Xms", out var minHeap) || minHeap > maxHeap) {
                 throw new InvalidDataException("heap option invalid");
             }
 
-            string text5 = list[num + 3];
-            if (!text5.StartsWith("-Djava.library.path=", StringComparison.Ordinal)) {
+            string libraryPathOption = list[positionalStart + 3];
+            if (!libraryPathOption.StartsWith("-Djava.library.path=", StringComparison.Ordinal)) {
                 throw new InvalidDataException("native path option missing");
             }
 
-            string fullPath = Path.GetFullPath(text5.Substring("-Djava.library.path=".Length));
+            string fullPath = Path.GetFullPath(libraryPathOption.Substring("-Djava.library.path=".Length));
             // Without a contract root, natives must sit in storage\natives. With one, the
             // directory is taken from AntiCheatLaunchContract, and link checks stop at the
             // contract root instead.
-            string text6 = (text == null) ? Path.Combine(text2, "natives") : AntiCheatLaunchContract.NativeDirectory(text);
-            if (!string.Equals(fullPath.TrimEnd(Path.DirectorySeparatorChar), text6.TrimEnd(Path.DirectorySeparatorChar),
-                    StringComparison.OrdinalIgnoreCase) || !Directory.Exists(fullPath) || HasReparsePoint(fullPath, text ?? text2)) {
+            string nativeDirectory = (contractRootPath == null) ? Path.Combine(storageRoot, "natives") : AntiCheatLaunchContract.NativeDirectory(contractRootPath);
+            if (!string.Equals(fullPath.TrimEnd(Path.DirectorySeparatorChar), nativeDirectory.TrimEnd(Path.DirectorySeparatorChar),
+                    StringComparison.OrdinalIgnoreCase) || !Directory.Exists(fullPath) || HasReparsePoint(fullPath, contractRootPath ?? storageRoot)) {
                 throw new InvalidDataException("native path invalid");
             }
 
-            string text7 = list[num + 4];
-            string text8 = list[num + 5];
-            string text9 = list[num + 6];
-            if (!text7.StartsWith("-Djava.io.tmpdir=", StringComparison.Ordinal) ||
-                !text8.StartsWith("-Djna.boot.library.path=", StringComparison.Ordinal) ||
-                !text9.StartsWith("-Djna.boot.library.name=", StringComparison.Ordinal) ||
-                !string.Equals(list[num + 7], "-Djna.nosys=true", StringComparison.Ordinal) ||
-                !string.Equals(list[num + 8], "-Djna.nounpack=true", StringComparison.Ordinal)) {
+            string tmpDirOption = list[positionalStart + 4];
+            string jnaPathOption = list[positionalStart + 5];
+            string jnaNameOption = list[positionalStart + 6];
+            if (!tmpDirOption.StartsWith("-Djava.io.tmpdir=", StringComparison.Ordinal) ||
+                !jnaPathOption.StartsWith("-Djna.boot.library.path=", StringComparison.Ordinal) ||
+                !jnaNameOption.StartsWith("-Djna.boot.library.name=", StringComparison.Ordinal) ||
+                !string.Equals(list[positionalStart + 7], "-Djna.nosys=true", StringComparison.Ordinal) ||
+                !string.Equals(list[positionalStart + 8], "-Djna.nounpack=true", StringComparison.Ordinal)) {
                 throw new InvalidDataException("pinned JNA option schema invalid");
             }
 
             // The tmpdir must be a direct child of storage\secure, named with 48 lowercase hex
             // characters; it becomes SessionRoot.
-            string text10 = Path.GetFullPath(text7.Substring("-Djava.io.tmpdir=".Length)).TrimEnd(Path.DirectorySeparatorChar);
-            string fullPath2 = Path.GetFullPath(Path.Combine(text2, "secure"));
-            if (!string.Equals(Path.GetDirectoryName(text10), fullPath2, StringComparison.OrdinalIgnoreCase) ||
-                !IsLowerHex(Path.GetFileName(text10), 48) || !Directory.Exists(text10) || HasReparsePoint(text10, text2)) {
+            string sessionRoot = Path.GetFullPath(tmpDirOption.Substring("-Djava.io.tmpdir=".Length)).TrimEnd(Path.DirectorySeparatorChar);
+            string secureDirectory = Path.GetFullPath(Path.Combine(storageRoot, "secure"));
+            if (!string.Equals(Path.GetDirectoryName(sessionRoot), secureDirectory, StringComparison.OrdinalIgnoreCase) ||
+                !IsLowerHex(Path.GetFileName(sessionRoot), 48) || !Directory.Exists(sessionRoot) || HasReparsePoint(sessionRoot, storageRoot)) {
                 throw new InvalidDataException("JNA session root invalid");
             }
 
-            string text11 = Path.GetFullPath(text8.Substring("-Djna.boot.library.path=".Length)).TrimEnd(Path.DirectorySeparatorChar);
+            string jnaBootPath = Path.GetFullPath(jnaPathOption.Substring("-Djna.boot.library.path=".Length)).TrimEnd(Path.DirectorySeparatorChar);
             // The JNA boot path is session\jna without a contract root, or the native directory
             // with one.
-            string text12 = (text == null) ? Path.Combine(text10, "jna") : text6.TrimEnd(Path.DirectorySeparatorChar);
-            if (!string.Equals(text11, text12, StringComparison.OrdinalIgnoreCase) || !Directory.Exists(text11) || HasReparsePoint(text11, text ?? text2)) {
+            string expectedJnaBootPath = (contractRootPath == null) ? Path.Combine(sessionRoot, "jna") : nativeDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            if (!string.Equals(jnaBootPath, expectedJnaBootPath, StringComparison.OrdinalIgnoreCase) || !Directory.Exists(jnaBootPath) || HasReparsePoint(jnaBootPath, contractRootPath ?? storageRoot)) {
                 throw new InvalidDataException("JNA boot library path invalid");
             }
 
-            string text13 = text9.Substring("-Djna.boot.library.name=".Length);
+            string jnaLibraryName = jnaNameOption.Substring("-Djna.boot.library.name=".Length);
             // With a contract root, only this one fixed library name is accepted.
-            if (!IsJnaLibraryName(text13) || (text != null && !string.Equals(text13, "jna00000000000000000000", StringComparison.Ordinal))) {
+            if (!IsJnaLibraryName(jnaLibraryName) || (contractRootPath != null && !string.Equals(jnaLibraryName, "jna00000000000000000000", StringComparison.Ordinal))) {
                 throw new InvalidDataException("JNA boot library name invalid");
             }
 
             // Without a contract root, ResolveLaunchFile already requires an existing, link-free
             // file. With one, the DLL is only made absolute here and checked just below.
-            string text14 = (text == null) ? ResolveLaunchFile(Path.Combine(text11, text13 + ".dll"), text2, runtimeRoot)
-                : Path.GetFullPath(Path.Combine(text11, text13 + ".dll"));
-            if (text != null &&
-                (!File.Exists(text14) || (File.GetAttributes(text14) & FileAttributes.Directory) != 0 || HasReparsePoint(text14, text))) {
+            string jnaLibraryPath = (contractRootPath == null) ? ResolveLaunchFile(Path.Combine(jnaBootPath, jnaLibraryName + ".dll"), storageRoot, runtimeRoot)
+                : Path.GetFullPath(Path.Combine(jnaBootPath, jnaLibraryName + ".dll"));
+            if (contractRootPath != null &&
+                (!File.Exists(jnaLibraryPath) || (File.GetAttributes(jnaLibraryPath) & FileAttributes.Directory) != 0 || HasReparsePoint(jnaLibraryPath, contractRootPath))) {
                 throw new InvalidDataException("launch file path invalid");
             }
 
-            arguments.RuntimeRoot = text2;
-            arguments.SessionRoot = text10;
-            arguments.JnaLibraryPath = text14;
-            string[] array = classPath.Split(Path.PathSeparator);
+            arguments.RuntimeRoot = storageRoot;
+            arguments.SessionRoot = sessionRoot;
+            arguments.JnaLibraryPath = jnaLibraryPath;
+            string[] classPathEntries = classPath.Split(Path.PathSeparator);
             // At least two entries are required: the loader and one library.
-            if (array.Length < 2 || array.Length > 4096) {
+            if (classPathEntries.Length < 2 || classPathEntries.Length > 4096) {
                 throw new InvalidDataException("classpath entry count invalid");
             }
 
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            string text15 = Path.GetFullPath(Path.Combine(text2, "libs"));
-            string text16 = Path.GetFullPath(Path.Combine(runtimeRoot, "lib", "ext"));
-            for (int j = 0; j < array.Length; j++) {
-                string text17 = ResolveLaunchFile(array[j], text2, runtimeRoot);
-                if (!seen.Add(text17)) {
+            string libsDirectory = Path.GetFullPath(Path.Combine(storageRoot, "libs"));
+            string extDirectory = Path.GetFullPath(Path.Combine(runtimeRoot, "lib", "ext"));
+            for (int j = 0; j < classPathEntries.Length; j++) {
+                string classPathEntry = ResolveLaunchFile(classPathEntries[j], storageRoot, runtimeRoot);
+                if (!seen.Add(classPathEntry)) {
                     throw new InvalidDataException("duplicate classpath entry");
                 }
 
                 // The first classpath entry must resolve to the same file as the -javaagent jar,
                 // so the loader is both agent and first on the class path.
-                if (j == 0 && !string.Equals(text17, text4, StringComparison.OrdinalIgnoreCase)) {
+                if (j == 0 && !string.Equals(classPathEntry, agentPath, StringComparison.OrdinalIgnoreCase)) {
                     throw new InvalidDataException("secure loader must lead classpath");
                 }
 
                 if (j > 0) {
-                    string directoryName = Path.GetDirectoryName(text17);
-                    bool flag = string.Equals(directoryName, text15, StringComparison.OrdinalIgnoreCase);
-                    bool flag2 = string.Equals(directoryName, text16, StringComparison.OrdinalIgnoreCase);
+                    string directoryName = Path.GetDirectoryName(classPathEntry);
+                    bool inLibs = string.Equals(directoryName, libsDirectory, StringComparison.OrdinalIgnoreCase);
+                    bool inExt = string.Equals(directoryName, extDirectory, StringComparison.OrdinalIgnoreCase);
                     // The parent directory is compared for equality, so only direct children of
                     // libs or of the runtime's lib\ext qualify. Jars in subfolders are rejected.
-                    if ((!flag && !flag2) || !string.Equals(Path.GetExtension(text17), ".jar", StringComparison.OrdinalIgnoreCase)) {
+                    if ((!inLibs && !inExt) || !string.Equals(Path.GetExtension(classPathEntry), ".jar", StringComparison.OrdinalIgnoreCase)) {
                         throw new InvalidDataException("classpath entry is outside verified library snapshots");
                     }
                 }
