@@ -40,42 +40,42 @@ namespace AntiCheat {
                 }
 
                 data = new byte[(int)stream.Length];
-                int num = 0;
+                int offset = 0;
                 // Stream.Read may return fewer bytes than asked. A zero return before the buffer
                 // is full means the file shrank while open.
-                while (num < data.Length) {
-                    int num2 = stream.Read(data, num, data.Length - num);
-                    if (num2 == 0) {
+                while (offset < data.Length) {
+                    int read = stream.Read(data, offset, data.Length - offset);
+                    if (read == 0) {
                         throw new EndOfStreamException();
                     }
 
-                    num += num2;
+                    offset += read;
                 }
             }
 
-            string text = HostConfig.Unseal(data, key);
+            string content = HostConfig.Unseal(data, key);
             string runtime = null;
             string classPath = null;
             var seenFields = new HashSet<string>(StringComparer.Ordinal);
             // Empty lines, including the one after a trailing newline, are skipped.
-            string[] array = text.Split('\n');
-            for (int i = 0; i < array.Length; i++) {
-                string text2 = array[i];
+            string[] fileLines = content.Split('\n');
+            for (int i = 0; i < fileLines.Length; i++) {
+                string text2 = fileLines[i];
                 if (string.IsNullOrEmpty(text2)) {
                     continue;
                 }
 
                 HostConfig.RequireNoControlChars(text2);
-                int num3 = text2.IndexOf(':');
+                int colonIndex = text2.IndexOf(':');
                 // The field name needs at least one character before the colon.
-                if (num3 < 1) {
+                if (colonIndex < 1) {
                     throw new InvalidDataException("argfile format invalid");
                 }
 
-                string text3 = text2.Substring(0, num3);
+                string fieldName = text2.Substring(0, colonIndex);
                 // OPT and ARG may repeat because their order carries meaning. Every other field
                 // name may appear once, so a later line cannot silently override an earlier one.
-                if (text3 != "OPT" && text3 != "ARG" && !seenFields.Add(text3)) {
+                if (fieldName != "OPT" && fieldName != "ARG" && !seenFields.Add(fieldName)) {
                     throw new InvalidDataException("argfile duplicate field");
                 }
 
@@ -135,51 +135,51 @@ namespace AntiCheat {
         }
 
         private static void ValidateClientArchive(LaunchArguments arguments, string runtimeRoot) {
-            string text = FindStorageRoot(runtimeRoot);
-            if (text == null) {
+            string storageRoot = FindStorageRoot(runtimeRoot);
+            if (storageRoot == null) {
                 throw new InvalidDataException("client archive root invalid");
             }
 
-            string text2 = ResolveLaunchFile(arguments.ClientJar, text, runtimeRoot);
-            string directoryName = Path.GetDirectoryName(text2);
-            string fullPath = Path.GetFullPath(Path.Combine(text, "assets", "objects"));
+            string clientPath = ResolveLaunchFile(arguments.ClientJar, storageRoot, runtimeRoot);
+            string directoryName = Path.GetDirectoryName(clientPath);
+            string fullPath = Path.GetFullPath(Path.Combine(storageRoot, "assets", "objects"));
             // The client jar must sit at storage\assets\objects\<2 hex>\<40 hex>, all lowercase.
             // The stored ClientJar is then replaced by the resolved full path.
             if (directoryName == null ||
                 !string.Equals(Path.GetDirectoryName(directoryName), fullPath, StringComparison.OrdinalIgnoreCase) ||
-                !IsLowerHex(Path.GetFileName(directoryName), 2) || !IsLowerHex(Path.GetFileName(text2), 40)) {
+                !IsLowerHex(Path.GetFileName(directoryName), 2) || !IsLowerHex(Path.GetFileName(clientPath), 40)) {
                 throw new InvalidDataException("client archive path invalid");
             }
 
-            arguments.ClientJar = text2;
+            arguments.ClientJar = clientPath;
         }
 
         private static void ValidateProgramArguments(List<string> arguments, string runtimeRoot) {
-            string[] array = new[] {
+            string[] names = new[] {
                 "--username", "--version", "--accessToken", "--gameDir", "--assetsDir",
                 "--assetIndex", "--userProperties", "--server", "--port"
             };
             // The 18 values alternate between a name and its value. Names sit at even indices in
             // the fixed order, and values at odd ones.
-            if (arguments == null || arguments.Count != array.Length * 2) {
+            if (arguments == null || arguments.Count != names.Length * 2) {
                 throw new InvalidDataException("program argument schema invalid");
             }
 
-            for (int i = 0; i < array.Length; i++) {
-                if (!string.Equals(arguments[i * 2], array[i], StringComparison.Ordinal)) {
+            for (int i = 0; i < names.Length; i++) {
+                if (!string.Equals(arguments[i * 2], names[i], StringComparison.Ordinal)) {
                     throw new InvalidDataException("program argument order invalid");
                 }
 
                 HostConfig.RequireNoControlChars(arguments[i * 2 + 1]);
             }
 
-            string text = FindStorageRoot(runtimeRoot);
+            string storageRoot = FindStorageRoot(runtimeRoot);
             // Value indices 1 to 17 belong, in order, to username, version, accessToken, gameDir,
             // assetsDir, assetIndex, userProperties, server and port. The access token (index 5)
             // must be "0", and gameDir must be the storage root itself.
-            if (text == null || !IsValidUserName(arguments[1]) || !string.Equals(arguments[3], "1.8.9", StringComparison.Ordinal) ||
-                !string.Equals(arguments[5], "0", StringComparison.Ordinal) || !PathsEqual(arguments[7], text) ||
-                !PathsEqual(arguments[9], Path.Combine(text, "assets")) || !string.Equals(arguments[11], "1.8.9", StringComparison.Ordinal) ||
+            if (storageRoot == null || !IsValidUserName(arguments[1]) || !string.Equals(arguments[3], "1.8.9", StringComparison.Ordinal) ||
+                !string.Equals(arguments[5], "0", StringComparison.Ordinal) || !PathsEqual(arguments[7], storageRoot) ||
+                !PathsEqual(arguments[9], Path.Combine(storageRoot, "assets")) || !string.Equals(arguments[11], "1.8.9", StringComparison.Ordinal) ||
                 !string.Equals(arguments[13], "{}", StringComparison.Ordinal) ||
                 !string.Equals(arguments[15], "play.server.example", StringComparison.OrdinalIgnoreCase) ||
                 !string.Equals(arguments[17], "25565", StringComparison.Ordinal)) {
@@ -386,18 +386,18 @@ namespace AntiCheat {
                 throw new InvalidDataException("relative or empty launch path");
             }
 
-            string text = Path.GetFullPath(path);
-            bool flag = IsUnder(text, storageRoot);
-            bool flag2 = IsUnder(text, runtimeRoot);
+            string fullPath = Path.GetFullPath(path);
+            bool underStorage = IsUnder(fullPath, storageRoot);
+            bool underRuntime = IsUnder(fullPath, runtimeRoot);
             // When a path lies under both roots, the storage root is used as the link-check
             // boundary, so every folder up to it is inspected.
-            string boundary = flag ? storageRoot : runtimeRoot;
-            if ((!flag && !flag2) || !File.Exists(text) ||
-                (File.GetAttributes(text) & FileAttributes.Directory) != 0 || HasReparsePoint(text, boundary)) {
+            string boundary = underStorage ? storageRoot : runtimeRoot;
+            if ((!underStorage && !underRuntime) || !File.Exists(fullPath) ||
+                (File.GetAttributes(fullPath) & FileAttributes.Directory) != 0 || HasReparsePoint(fullPath, boundary)) {
                 throw new InvalidDataException("launch file path invalid");
             }
 
-            return text;
+            return fullPath;
         }
 
         /// <summary>
