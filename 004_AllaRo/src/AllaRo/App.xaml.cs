@@ -128,34 +128,34 @@ namespace AllaRo
         {
             try
             {
-                string i = Assembly.GetExecutingAssembly().Location;
-                string j = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), StringTable.CachedText1749());
+                string launcherPath = Assembly.GetExecutingAssembly().Location;
+                string shellPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), StringTable.CachedText1749());
                 // A path that contains a double quote is refused before it goes into the argument
                 // line, so the argument cannot be split.
-                if (string.IsNullOrEmpty(i) || i.IndexOf('"') >= 0 || !File.Exists(i) || !File.Exists(j))
+                if (string.IsNullOrEmpty(launcherPath) || launcherPath.IndexOf('"') >= 0 || !File.Exists(launcherPath) || !File.Exists(shellPath))
                 {
                     return false;
                 }
-                string k = Path.Combine(Path.GetTempPath(), StringTable.CachedText1750());
+                string markerPath = Path.Combine(Path.GetTempPath(), StringTable.CachedText1750());
                 // This marker file in the temp folder stops a relaunch loop. If a relaunch was
                 // attempted less than 30 seconds ago, this instance does not try again.
-                if (File.Exists(k))
+                if (File.Exists(markerPath))
                 {
-                    if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(k)).TotalSeconds < 30)
+                    if ((DateTime.UtcNow - File.GetLastWriteTimeUtc(markerPath)).TotalSeconds < 30)
                     {
                         return false;
                     }
                 }
                 // The marker is written before the start, so a child that fails the same way sees
                 // it and does not relaunch again.
-                File.WriteAllText(k, DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture));
-                ProcessStartInfo r = new ProcessStartInfo();
-                r.FileName = j;
-                r.Arguments = StringTable.CachedText86() + i + StringTable.CachedText86();
-                r.UseShellExecute = false;
-                using (Process p = Process.Start(r))
+                File.WriteAllText(markerPath, DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture));
+                ProcessStartInfo startInfo = new ProcessStartInfo();
+                startInfo.FileName = shellPath;
+                startInfo.Arguments = StringTable.CachedText86() + launcherPath + StringTable.CachedText86();
+                startInfo.UseShellExecute = false;
+                using (Process process = Process.Start(startInfo))
                 {
-                    return p != null;
+                    return process != null;
                 }
             }
             catch
@@ -441,22 +441,22 @@ namespace AllaRo
         /// Looks up the named values under one HKLM key. A missing key, a missing value or an
         /// access error counts as no match.
         /// </summary>
-        private static bool RegistryValueContainsMarker(string[] i, string j, params string[] valueNames)
+        private static bool RegistryValueContainsMarker(string[] markers, string subKey, params string[] valueNames)
         {
             try
             {
-                using (RegistryKey k = Registry.LocalMachine.OpenSubKey(j))
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey))
                 {
-                    if (k == null)
+                    if (key == null)
                     {
                         return false;
                     }
-                    foreach (string o in valueNames)
+                    foreach (string valueName in valueNames)
                     {
                         // A missing value becomes an empty string. An empty marker would match
                         // every value.
-                        string p = (k.GetValue(o)?.ToString() ?? string.Empty).ToLowerInvariant();
-                        if (i.Any(p.Contains))
+                        string value = (key.GetValue(valueName)?.ToString() ?? string.Empty).ToLowerInvariant();
+                        if (markers.Any(value.Contains))
                         {
                             return true;
                         }
@@ -475,13 +475,13 @@ namespace AllaRo
         /// </summary>
         private static bool AnyRegistryKeyExists(params string[] subKeys)
         {
-            foreach (string k in subKeys)
+            foreach (string subKey in subKeys)
             {
                 try
                 {
-                    using (RegistryKey l = Registry.LocalMachine.OpenSubKey(k))
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey))
                     {
-                        if (l != null)
+                        if (key != null)
                         {
                             return true;
                         }
@@ -498,22 +498,22 @@ namespace AllaRo
         /// The class name is added to the query prefix. The first instance with a matching property
         /// stops the search.
         /// </summary>
-        private static bool WmiPropertyContainsMarker(string i, string[] j, params string[] propertyNames)
+        private static bool WmiPropertyContainsMarker(string className, string[] markers, params string[] propertyNames)
         {
             try
             {
-                using (System.Management.ManagementObjectSearcher k = new System.Management.ManagementObjectSearcher(StringTable.CachedText1814() + i))
+                using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(StringTable.CachedText1814() + className))
                 {
-                    using (System.Management.ManagementObjectCollection l = k.Get())
+                    using (System.Management.ManagementObjectCollection results = searcher.Get())
                     {
-                        foreach (System.Management.ManagementObject n in l)
+                        foreach (System.Management.ManagementObject instance in results)
                         {
-                            foreach (string q in propertyNames)
+                            foreach (string propertyName in propertyNames)
                             {
                                 // A missing or null property reads as empty. A query error falls
                                 // through to false.
-                                string r = (n[q]?.ToString() ?? string.Empty).ToLowerInvariant();
-                                if (j.Any(r.Contains))
+                                string value = (instance[propertyName]?.ToString() ?? string.Empty).ToLowerInvariant();
+                                if (markers.Any(value.Contains))
                                 {
                                     return true;
                                 }
@@ -530,22 +530,22 @@ namespace AllaRo
 
         private static bool AnyVirtualizationFileExists()
         {
-            string i = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-            string j = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            string k = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+            string windowsFolder = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
             var roots = new[]
             {
-                Path.Combine(j, StringTable.CachedText1815(), StringTable.CachedText1816()),
-                Path.Combine(k, StringTable.CachedText1815(), StringTable.CachedText1816()),
-                Path.Combine(j, StringTable.CachedText1817(), StringTable.CachedText1818()),
-                Path.Combine(k, StringTable.CachedText1817(), StringTable.CachedText1818()),
-                Path.Combine(i, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1820()),
-                Path.Combine(i, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1821()),
-                Path.Combine(i, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1822()),
-                Path.Combine(i, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1823()),
-                Path.Combine(i, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1824()),
-                Path.Combine(i, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1825()),
-                Path.Combine(i, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1826())
+                Path.Combine(programFiles, StringTable.CachedText1815(), StringTable.CachedText1816()),
+                Path.Combine(programFilesX86, StringTable.CachedText1815(), StringTable.CachedText1816()),
+                Path.Combine(programFiles, StringTable.CachedText1817(), StringTable.CachedText1818()),
+                Path.Combine(programFilesX86, StringTable.CachedText1817(), StringTable.CachedText1818()),
+                Path.Combine(windowsFolder, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1820()),
+                Path.Combine(windowsFolder, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1821()),
+                Path.Combine(windowsFolder, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1822()),
+                Path.Combine(windowsFolder, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1823()),
+                Path.Combine(windowsFolder, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1824()),
+                Path.Combine(windowsFolder, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1825()),
+                Path.Combine(windowsFolder, StringTable.CachedText306(), StringTable.CachedText1819(), StringTable.CachedText1826())
             };
             // A path counts if it exists either as a folder or as a file.
             return roots.Any(path => Directory.Exists(path) || File.Exists(path));
@@ -930,11 +930,11 @@ namespace AllaRo
         /// Null or empty input is returned unchanged. If any regex step throws, the original line
         /// is returned as it was.
         /// </summary>
-        private string SanitizeLogLine(string i)
+        private string SanitizeLogLine(string line)
         {
-            if (string.IsNullOrEmpty(i))
+            if (string.IsNullOrEmpty(line))
             {
-                return i;
+                return line;
             }
             try
             {
@@ -949,7 +949,7 @@ namespace AllaRo
                         Regex.Replace(
                             Regex.Replace(
                                 Regex.Replace(
-                                    i,
+                                    line,
                                     launcherFolder + StringTable.CachedText1844(),
                                     StringTable.CachedText1845(),
                                     RegexOptions.IgnoreCase),
@@ -968,7 +968,7 @@ namespace AllaRo
             }
             catch
             {
-                return i;
+                return line;
             }
         }
 
@@ -1148,21 +1148,21 @@ namespace AllaRo
         /// NaN and infinity fall back to the default of 0.35. Other values are clamped, for example
         /// -0.2 becomes 0 and 1.7 becomes 1.
         /// </summary>
-        private static double ClampVolume(double i)
+        private static double ClampVolume(double volume)
         {
-            if (double.IsNaN(i) || double.IsInfinity(i))
+            if (double.IsNaN(volume) || double.IsInfinity(volume))
             {
                 return DefaultLauncherBackgroundMusicVolume;
             }
-            if (i < 0)
+            if (volume < 0)
             {
                 return 0;
             }
-            if (i > 1)
+            if (volume > 1)
             {
                 return 1;
             }
-            return i;
+            return volume;
         }
 
         public void StopLauncherBackgroundMusic()
@@ -1228,7 +1228,7 @@ namespace AllaRo
         /// Switches between a 15-second interval for protected sessions and 5 seconds otherwise. It
         /// has no effect before the timer has been started.
         /// </summary>
-        internal void UpdateCheatCheckInterval(bool i)
+        internal void UpdateCheatCheckInterval(bool protectedSession)
         {
             try
             {
@@ -1236,14 +1236,14 @@ namespace AllaRo
                 {
                     return;
                 }
-                cheatCheckTimer.Interval = TimeSpan.FromSeconds(i ? 15 : 5);
-                Integrity.ModuleScanner.SetProtectedSession(i);
+                cheatCheckTimer.Interval = TimeSpan.FromSeconds(protectedSession ? 15 : 5);
+                Integrity.ModuleScanner.SetProtectedSession(protectedSession);
                 WriteLauncherLog(StringTable.CachedText1855()
-                    + (i ? StringTable.CachedText1856() : StringTable.CachedText69())
+                    + (protectedSession ? StringTable.CachedText1856() : StringTable.CachedText69())
                     + StringTable.CachedText1857()
-                    + (i ? 15 : 5).ToString()
+                    + (protectedSession ? 15 : 5).ToString()
                     + StringTable.CachedText1858()
-                    + (i ? 8 : 3).ToString());
+                    + (protectedSession ? 8 : 3).ToString());
             }
             catch
             {
@@ -1254,7 +1254,7 @@ namespace AllaRo
         /// Runs only once, so repeated detections do not show more dialogs or send duplicate
         /// reports.
         /// </summary>
-        internal void ShowSecurityShutdown(string i)
+        internal void ShowSecurityShutdown(string detail)
         {
             if (securityShutdownShown)
             {
@@ -1268,7 +1268,7 @@ namespace AllaRo
             }
             catch { }
 
-            string reason = string.IsNullOrWhiteSpace(i) ? StringTable.CachedText1859() : i.Trim();
+            string reason = string.IsNullOrWhiteSpace(detail) ? StringTable.CachedText1859() : detail.Trim();
             WriteLauncherLog(StringTable.CachedText1860() + reason);
             Integrity.ReportClient.SendReport(
                 StringTable.CachedText1861(),
