@@ -349,14 +349,14 @@ namespace AllaRo
         internal static string BuildLocalizedMessage(string message, string percent)
         {
             if (string.IsNullOrEmpty(message) || percent == null)
-                return (string)null;
-            string str1 = MainWindow.ExtractTokenAfter(message, "status=");
-            if (str1 == "starting")
-                return string.Format((IFormatProvider)CultureInfo.InvariantCulture, "Открываем игру... {0}%", (object)percent);
-            if (str1 == "primary_running")
-                return string.Format((IFormatProvider)CultureInfo.InvariantCulture, "Игра уже открыта {0}%", (object)percent);
-            string str2 = MainWindow.ExtractTokenAfter(message, "outcome=");
-            return str2 == "recovered_local_game" || str2 == "existing_session_attached" ? string.Format((IFormatProvider)CultureInfo.InvariantCulture, "Возвращаем игру в работу {0}%", (object)percent) : (string)null;
+                return null;
+            string status = MainWindow.ExtractTokenAfter(message, "status=");
+            if (status == "starting")
+                return string.Format(CultureInfo.InvariantCulture, "Открываем игру... {0}%", percent);
+            if (status == "primary_running")
+                return string.Format(CultureInfo.InvariantCulture, "Игра уже открыта {0}%", percent);
+            string outcome = MainWindow.ExtractTokenAfter(message, "outcome=");
+            return outcome == "recovered_local_game" || outcome == "existing_session_attached" ? string.Format(CultureInfo.InvariantCulture, "Возвращаем игру в работу {0}%", percent) : null;
         }
 
         /// <summary>
@@ -366,24 +366,24 @@ namespace AllaRo
         internal static string ExtractVersionIdentity(string message)
         {
             if (string.IsNullOrEmpty(message))
-                return (string)null;
-            string str = MainWindow.ExtractTokenAfter(message, "outcome=");
+                return null;
+            string outcome = MainWindow.ExtractTokenAfter(message, "outcome=");
             string processId = MainWindow.ExtractTokenAfter(message, "verified_process_id=");
             string runToken = MainWindow.ExtractTokenAfter(message, "verified_run_kind=");
-            if (str == null)
-                return (string)null;
+            if (outcome == null)
+                return null;
             long result;
             // A missing verified_process_id counts as 0. A non-numeric or negative one rejects the
             // whole message.
-            if (!long.TryParse(processId ?? "0", NumberStyles.Integer, (IFormatProvider)CultureInfo.InvariantCulture, out result) || result < 0L)
-                return (string)null;
+            if (!long.TryParse(processId ?? "0", NumberStyles.Integer, CultureInfo.InvariantCulture, out result) || result < 0L)
+                return null;
             // An already-running client outcome is accepted only when the run kind is exactly
             // client_jvm.
-            if (string.Equals(str, "existing_client_running", StringComparison.Ordinal) && runToken != "client_jvm")
-                return (string)null;
-            string str2 = MainWindow.ExtractTokenAfter(message, "pid_proof=");
+            if (string.Equals(outcome, "existing_client_running", StringComparison.Ordinal) && runToken != "client_jvm")
+                return null;
+            string pidProof = MainWindow.ExtractTokenAfter(message, "pid_proof=");
             // A pid_proof of "none" is treated as absent.
-            return str2 != null && str2 != "none" ? str + ";" + str2 : str;
+            return pidProof != null && pidProof != "none" ? outcome + ";" + pidProof : outcome;
         }
 
         /// <summary>
@@ -393,14 +393,14 @@ namespace AllaRo
         /// </summary>
         private static string ExtractTokenAfter(string text, string marker)
         {
-            int num = text.IndexOf(marker, StringComparison.Ordinal);
-            if (num < 0)
-                return (string)null;
-            int startIndex = num + marker.Length;
-            int num1 = text.IndexOf(' ', startIndex);
-            if (num1 < 0)
-                num1 = text.Length;
-            return text.Substring(startIndex, num1 - startIndex);
+            int markerIndex = text.IndexOf(marker, StringComparison.Ordinal);
+            if (markerIndex < 0)
+                return null;
+            int startIndex = markerIndex + marker.Length;
+            int valueEnd = text.IndexOf(' ', startIndex);
+            if (valueEnd < 0)
+                valueEnd = text.Length;
+            return text.Substring(startIndex, valueEnd - startIndex);
         }
 
         /// <summary>
@@ -470,7 +470,7 @@ namespace AllaRo
                     {
                         using (RandomNumberGenerator generator = RandomNumberGenerator.Create())
                         {
-                            key.FromXmlString("<RSAKeyValue><Modulus>38+TMXULTw+wnP+xFD/zIfmf/ViwP5+n57Ff4Y7UsKOr+vQFHLBPAO8fVIJBnCkjaJbf7Ts2+jLDPOIT+3Vvqw/eey1jVenUm4XD0bKNFuHnbOc2yrhYFsWJwYOctYvfZJ3rFZir1XQ9sfRz2AA9tn2oOQeljrlvqESxxubj541ISklaoHQ76nH1p1mHM7mMP7xEjIqEo/EpK+LQXnLvLA9IH7aDqrd9skSYrXrMtEobkrmRnAF1+oVy0mhTdArMGkfLxtt/xLShUvGW1485M2uEAr7fIcA1s+dcuEFgT0HVUPSAhR5AmWkhW/B4im7rDXHv+elNHpUA2yMhCYHE7Q==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+                            key.FromXmlString(IncidentChannelPublicKeyXml);
                             // The 64 random bytes are split in two: the first 32 become the
                             // AES-256 key and the last 32 the HMAC key. All 64 are wrapped
                             // together with RSA, so the receiver recovers both from one block.
@@ -478,8 +478,8 @@ namespace AllaRo
                             generator.GetBytes(data);
                             byte[] key1 = new byte[32];
                             byte[] key2 = new byte[32];
-                            Buffer.BlockCopy((Array)data, 0, (Array)key1, 0, 32);
-                            Buffer.BlockCopy((Array)data, 32, (Array)key2, 0, 32);
+                            Buffer.BlockCopy(data, 0, key1, 0, 32);
+                            Buffer.BlockCopy(data, 32, key2, 0, 32);
                             aes.Key = key1;
                             aes.GenerateIV();
                             char[] chars = (payload ?? string.Empty).ToCharArray();
@@ -519,9 +519,9 @@ namespace AllaRo
                                 Buffer.BlockCopy(hmacsha256.ComputeHash(package, 0, package.Length - 32), 0, package, package.Length - 32, 32);
                             }
                             // The key buffers are zeroed once they are no longer needed.
-                            Array.Clear((Array)data, 0, data.Length);
-                            Array.Clear((Array)key1, 0, key1.Length);
-                            Array.Clear((Array)key2, 0, key2.Length);
+                            Array.Clear(data, 0, data.Length);
+                            Array.Clear(key1, 0, key1.Length);
+                            Array.Clear(key2, 0, key2.Length);
                             return "v4:" + Convert.ToBase64String(package);
                         }
                     }
@@ -541,7 +541,7 @@ namespace AllaRo
             this.allLauncherVersions.Clear();
             this.allLauncherVersions.Add(new LauncherVersionItem()
             {
-                Id = "garleren-client",
+                Id = GarleRenVersionId,
                 DisplayName = StringTable.yv(),
                 Type = "client",
                 TypeLabel = "РЕЛИЗ",
@@ -567,41 +567,41 @@ namespace AllaRo
             List<LauncherVersionItem> launcherVersionItemList = new List<LauncherVersionItem>();
             if (string.IsNullOrWhiteSpace(html))
                 return launcherVersionItemList;
-            HashSet<string> stringSet = new HashSet<string>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+            HashSet<string> seenFileNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (Match match in Regex.Matches(html, "href\\s*=\\s*\"(?<href>[^\"]*OptiFine[^\"]*?(?:\\.jar|\\.zip))\"", RegexOptions.IgnoreCase))
             {
                 string decodedHref = WebUtility.HtmlDecode(match.Groups["href"].Value);
                 // Hrefs are HTML-decoded and then URL-unescaped, so the same file written with
                 // entities or percent escapes collapses to one entry.
                 string fileName = Uri.UnescapeDataString(decodedHref ?? string.Empty);
-                if (!string.IsNullOrWhiteSpace(fileName) && stringSet.Add(fileName))
+                if (!string.IsNullOrWhiteSpace(fileName) && seenFileNames.Add(fileName))
                 {
-                    Match match1 = Regex.Match(fileName, "OptiFine_(?<mc>[0-9]+\\.[0-9]+(?:\\.[0-9]+)?(?:[A-Za-z0-9._-]*)?)_(?:HD|Minecraft)_(?<ft>U|L|I|M|K|J|C|B)_(?<patch>(?<pre>pre)[0-9]+|[0-9]+)", RegexOptions.IgnoreCase);
-                    if (match1.Success)
+                    Match nameMatch = Regex.Match(fileName, "OptiFine_(?<mc>[0-9]+\\.[0-9]+(?:\\.[0-9]+)?(?:[A-Za-z0-9._-]*)?)_(?:HD|Minecraft)_(?<ft>U|L|I|M|K|J|C|B)_(?<patch>(?<pre>pre)[0-9]+|[0-9]+)", RegexOptions.IgnoreCase);
+                    if (nameMatch.Success)
                     {
-                        string str1 = match1.Groups["mc"].Value;
-                        string str2 = match1.Groups["patch"].Value.Replace('_', ' ');
-                        bool success = match1.Groups["pre"].Success;
+                        string baseVersion = nameMatch.Groups["mc"].Value;
+                        string patch = nameMatch.Groups["patch"].Value.Replace('_', ' ');
+                        bool isPreview = nameMatch.Groups["pre"].Success;
                         // A "preN" patch becomes "preview N" of the Dev kind. For example,
                         // OptiFine_1.12.2_HD_U_pre3 gives the id "1.12.2-OptiFine-Dev_preview 3".
-                        string str3 = Regex.Replace(str2, "^pre(?=\\d)", "preview ");
-                        string id = str1 + "-OptiFine_" + str3;
-                        if (success)
-                            id = str1 + "-OptiFine-Dev_" + str3;
+                        string patchLabel = Regex.Replace(patch, "^pre(?=\\d)", "preview ");
+                        string id = baseVersion + "-OptiFine_" + patchLabel;
+                        if (isPreview)
+                            id = baseVersion + "-OptiFine-Dev_" + patchLabel;
                         // The file name is escaped again before being appended, so the download
                         // URL is always under OptiFineBaseUrl.
                         string followLinkDownload = OptiFineBaseUrl + Uri.EscapeDataString(fileName);
                         launcherVersionItemList.Add(new LauncherVersionItem()
                         {
                             Id = id,
-                            DisplayName = str1 + " OptiFine " + str2,
+                            DisplayName = baseVersion + " OptiFine " + patch,
                             Type = "release",
-                            TypeLabel = success ? "OPTIFINE-DEV" : "ОФИЦИАЛЬНО",
-                            SecondaryText = success ? "Preview-версия OptiFine" : "Официальный сайт OptiFine",
+                            TypeLabel = isPreview ? "OPTIFINE-DEV" : "ОФИЦИАЛЬНО",
+                            SecondaryText = isPreview ? "Preview-версия OptiFine" : "Официальный сайт OptiFine",
                             Url = followLinkDownload,
                             IsGarleRenClient = false,
                             IsOptiFine = true,
-                            BaseVersionId = str1,
+                            BaseVersionId = baseVersion,
                             OptiFineFileName = fileName,
                             OptiFineDownloadPageUrl = followLinkDownload
                         });
@@ -625,14 +625,14 @@ namespace AllaRo
             {
                 Dictionary<string, object> root = this.AsDictionary(this.jsonSerializer.DeserializeObject(json));
                 List<object> versions = this.ToObjectList(MainWindow.GetValueOrNull(root, "versions"));
-                HashSet<string> seenIds = new HashSet<string>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+                HashSet<string> seenIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (object versionObject in versions)
                 {
                     Dictionary<string, object> entry = this.AsDictionary(versionObject);
                     string id = MainWindow.GetStringValue(entry, "id");
-                    string str1 = MainWindow.GetStringValue(entry, "name");
-                    string str2 = MainWindow.GetStringValue(entry, "type");
-                    string str3 = MainWindow.GetStringValue(entry, "quiltTypeLabel");
+                    string name = MainWindow.GetStringValue(entry, "name");
+                    string type = MainWindow.GetStringValue(entry, "type");
+                    string typeLabel = MainWindow.GetStringValue(entry, "quiltTypeLabel");
                     string remoteGameVersion = MainWindow.GetStringValue(entry, "baseVersionId");
                     string jsonUrl = MainWindow.GetStringValue(entry, "jsonUrl");
                     string remoteVersionPayload = MainWindow.GetStringValue(entry, "jsonPayload");
@@ -641,18 +641,18 @@ namespace AllaRo
                     {
                         // Missing values get defaults: the name falls back to the id, the type to
                         // "release", and the label to the type in upper case.
-                        if (string.IsNullOrWhiteSpace(str1))
-                            str1 = id;
-                        if (string.IsNullOrWhiteSpace(str2))
-                            str2 = "release";
-                        if (string.IsNullOrWhiteSpace(str3))
-                            str3 = str2.ToUpperInvariant();
+                        if (string.IsNullOrWhiteSpace(name))
+                            name = id;
+                        if (string.IsNullOrWhiteSpace(type))
+                            type = "release";
+                        if (string.IsNullOrWhiteSpace(typeLabel))
+                            typeLabel = type.ToUpperInvariant();
                         LauncherVersionItem launcherVersionItem = new LauncherVersionItem()
                         {
                             Id = id,
-                            DisplayName = str1,
-                            Type = str2,
-                            TypeLabel = str3,
+                            DisplayName = name,
+                            Type = type,
+                            TypeLabel = typeLabel,
                             SecondaryText = MainWindow.GetStringValue(entry, "baseVersionId"),
                             Url = jsonUrl,
                             IsGarleRenClient = false,
