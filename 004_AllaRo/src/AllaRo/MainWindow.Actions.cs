@@ -307,7 +307,7 @@ namespace AllaRo
         }
 
         // Newest first, ties keep their original order; at most three items.
-        private List<NewsItem> ParseRemoteProfiles(List<NewsItem> collected)
+        private List<NewsItem> TakeNewestNewsItems(List<NewsItem> collected)
         {
             NewsIndexLookup lookup = new NewsIndexLookup();
             lookup.collected = collected;

@@ -122,16 +122,16 @@ namespace AllaRo
 				return false;
 			}
 			var sw = Stopwatch.StartNew();
-			var checkTask = Task.Run(new Func<Tuple<bool, string>>(DelegateCache.Instance.TryGetUpdateCheckResult));
+			var checkTask = Task.Run(new Func<Tuple<bool, string>>(DelegateCache.Instance.RunCheatScan));
 			// The check runs on the thread pool and is raced against a 90-second delay. On timeout
-			// the task keeps running, and its later result goes to OnUpdateCheckCompleted.
+			// the task keeps running, and its later result goes to OnLateSecurityCheckCompleted.
 			var anyTask = await Task.WhenAny(checkTask, Task.Delay(90000));
 			if (anyTask != checkTask)
 			{
 				AppendLauncherLog(StringTable.SecurityCheckTimeoutText() + sw.ElapsedMilliseconds + StringTable.TimeoutSeparatorText() + 90000);
 				AppendLauncherLog(StringTable.SecurityCheckTimeoutDetailText());
 				Integrity.ReportClient.SetNote(StringTable.SecurityCheckTimeoutNote() + sw.ElapsedMilliseconds);
-				checkTask.ContinueWith(OnUpdateCheckCompleted);
+				checkTask.ContinueWith(OnLateSecurityCheckCompleted);
 				ShowErrorMessage(StringTable.SecurityCheckTimeoutError());
 				return false;
 			}
@@ -152,13 +152,13 @@ namespace AllaRo
 			}
 			try
 			{
-				var p = Task.Run(new Func<string>(DelegateCache.Instance.TryGetLauncherToken));
+				var claimedUserTask = Task.Run(new Func<string>(DelegateCache.Instance.LoadClaimedUser));
 				// The token lookup is given only WindowCloseDrainMilliseconds, and its failure or
 				// timeout never blocks play. The check has already passed by this point.
-				var any2 = await Task.WhenAny(p, Task.Delay(WindowCloseDrainMilliseconds));
-				if (any2 == p && p.Result != null)
+				var finished = await Task.WhenAny(claimedUserTask, Task.Delay(WindowCloseDrainMilliseconds));
+				if (finished == claimedUserTask && claimedUserTask.Result != null)
 				{
-					AppendLauncherLog(StringTable.LauncherTokenLogPrefix() + p.Result);
+					AppendLauncherLog(StringTable.LauncherTokenLogPrefix() + claimedUserTask.Result);
 				}
 			}
 			catch

@@ -36,7 +36,7 @@ namespace AllaRo
 {
     public partial class MainWindow : Window
     {
-        private int Forward(string logsRoot)
+        private int WriteStoredHashLog(string logsRoot)
         {
             return DrainDiagnostics.WriteStoredHashLog(logsRoot, AppendLauncherLog);
         }
@@ -128,10 +128,10 @@ namespace AllaRo
         {
             HighlightNavButton(BtnNews);
             AnimatePanelSwitch(currentPanel, NewsPanel, true);
-            await RefreshAsync();
+            await RefreshNewsAsync();
         }
 
-        private async Task<string> FetchLatestNewsAsync(CancellationToken cancellation)
+        private async Task<string> FetchChallengeTokenAsync(CancellationToken cancellation)
         {
             cancellation.ThrowIfCancellationRequested();
             using CancellationTokenSource timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
@@ -166,10 +166,10 @@ namespace AllaRo
                 }
             }
 
-            return await FetchNewsPageAsync(StringTable.aER(), timeoutCts.Token).ConfigureAwait(true);
+            return await FetchChallengeTokenInBrowserAsync(StringTable.aER(), timeoutCts.Token).ConfigureAwait(true);
         }
 
-        private async Task<string> FetchNewsPageAsync(string page, CancellationToken cancellation)
+        private async Task<string> FetchChallengeTokenInBrowserAsync(string page, CancellationToken cancellation)
         {
             cancellation.ThrowIfCancellationRequested();
             using (HttpListener listener = new HttpListener())

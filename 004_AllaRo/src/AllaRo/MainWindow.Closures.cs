@@ -25,7 +25,7 @@ namespace AllaRo
             internal static Func<NewsItem, DateTime> NewsPublishedAtSelector;
 
             // The same scan as the cheat-check timer of App: detected, and what was found.
-            internal Tuple<bool, string> TryGetUpdateCheckResult()
+            internal Tuple<bool, string> RunCheatScan()
             {
                 string resultText;
                 bool detected = PathSafety.A(false, out resultText);
@@ -33,7 +33,7 @@ namespace AllaRo
             }
 
             // The account handle the reports carry, or null when there is none.
-            internal string TryGetLauncherToken()
+            internal string LoadClaimedUser()
             {
                 string user = ReportClient.LoadClaimedUser();
                 return string.IsNullOrEmpty(user) ? null : user;

@@ -15,7 +15,7 @@ namespace AllaRo
         /// The launcher's own client: StartPlay refuses a second start while one runs, so this
         /// awaits whichever start is active.
         /// </summary>
-        private async Task StartupSequenceAsync()
+        private async Task LaunchGarleRenClientAsync()
         {
             StartPlay();
             await activePlayTask;
@@ -79,7 +79,7 @@ namespace AllaRo
                         {
                             try
                             {
-                                answer = await FetchLatestNewsAsync(shown.Token);
+                                answer = await FetchChallengeTokenAsync(shown.Token);
                             }
                             catch (OperationCanceledException) when (!launcherLifetime.IsCancellationRequested)
                             {
@@ -125,7 +125,7 @@ namespace AllaRo
                 // offered a repair.
                 CoordinatorStatus facts = CoordinatorStatus.LastFailure;
                 if (ex.Code == UiErrorCode.CoordinatorUnavailable && facts != null && facts.NeedsRepair)
-                    await HandleLaunchRequestAsync(facts);
+                    await OfferRepairAsync(facts);
             }
         }
 

@@ -26,7 +26,7 @@ namespace AllaRo
         /// A plain version runs from its own version JSON. Returns once the game has ended or the
         /// launch failed; the caller then ends the session tracking.
         /// </summary>
-        private Task SelectVersionAsync(LauncherVersionItem selectedVersion)
+        private Task LaunchVanillaVersionAsync(LauncherVersionItem selectedVersion)
         {
             return RunDirectLaunchAsync(async () =>
             {
@@ -46,7 +46,7 @@ namespace AllaRo
         /// An OptiFine build: its jar is downloaded once into the OptiFine folder, then its base
         /// version runs through LaunchWrapper with OptiFine's tweaker.
         /// </summary>
-        private Task ApplyVersionAsync(LauncherVersionItem selectedVersion)
+        private Task LaunchOptiFineAsync(LauncherVersionItem selectedVersion)
         {
             return RunDirectLaunchAsync(async () =>
             {
@@ -89,7 +89,7 @@ namespace AllaRo
         /// base version it inherits from, its mods are brought up to date in its own game folder,
         /// and it runs from there.
         /// </summary>
-        private Task ValidateVersionAsync(LauncherVersionItem selectedVersion)
+        private Task LaunchRemoteProfileAsync(LauncherVersionItem selectedVersion)
         {
             return RunDirectLaunchAsync(async () =>
             {
@@ -180,7 +180,7 @@ namespace AllaRo
 
             string nativeDir = Path.Combine(nativesFolder, jarId);
             Directory.CreateDirectory(nativeDir);
-            List<string> classpath = clientReady ? await ExtractNativesAsync(versionJson, nativeDir) : null;
+            List<string> classpath = clientReady ? await DownloadLibrariesAsync(versionJson, nativeDir) : null;
             Dictionary<string, object> assetIndex = AsDictionary(GetValueOrNull(versionJson, "assetIndex"));
             string assetIndexId = GetStringValue(assetIndex, "id");
             if (string.IsNullOrWhiteSpace(assetIndexId))
@@ -202,7 +202,7 @@ namespace AllaRo
 
             // The logging option comes from the version's metadata, so an option that the launcher
             // sets itself or refuses is dropped.
-            string loggingArgument = await BuildLaunchArgumentsAsync(versionJson, jarId);
+            string loggingArgument = await BuildLoggingArgumentAsync(versionJson, jarId);
             if (IsBlockedJvmArgument(loggingArgument))
                 loggingArgument = null;
 
@@ -328,7 +328,7 @@ namespace AllaRo
         /// True for a rule that allows. IsLibraryAllowed starts from "refused" when any rule of the
         /// list allows, and from "allowed" when all of them refuse.
         /// </summary>
-        private bool IsSelectedVersionInstalled(object rule)
+        private bool IsAllowRule(object rule)
         {
             return string.Equals(GetStringValue(AsDictionary(rule), StringTable.CachedText1363()), StringTable.CachedText3577(), StringComparison.OrdinalIgnoreCase);
         }
@@ -352,7 +352,7 @@ namespace AllaRo
         /// The runtime components to try in order: the one the version names, then for Java 8 the
         /// legacy runtime that the launcher's own client uses.
         /// </summary>
-        private IEnumerable<string> GetJavaExecutableNames(int requiredMajor, string preferredComponent)
+        private IEnumerable<string> GetJavaRuntimeComponents(int requiredMajor, string preferredComponent)
         {
             List<string> components = new List<string>();
             if (!string.IsNullOrWhiteSpace(preferredComponent))
@@ -472,7 +472,7 @@ namespace AllaRo
         /// A line that starts a new log record, and so ends a chat block: a "[hh:mm:ss]" line or a
         /// line of log4j's XML event layout.
         /// </summary>
-        private static bool IsIgnoredLogLine(string line)
+        private static bool StartsLogRecord(string line)
         {
             return Regex.IsMatch(line ?? string.Empty, @"^\s*(</?log4j:Event|\[\d{2}:\d{2}:\d{2}\])");
         }

@@ -178,7 +178,7 @@ namespace AllaRo
             return null;
         }
 
-        private async Task<string> FetchSkinTextAsync(string url)
+        private async Task<string> FetchPageTextAsync(string url)
         {
             try
             {

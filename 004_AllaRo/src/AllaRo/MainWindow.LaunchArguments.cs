@@ -280,7 +280,7 @@ namespace AllaRo
 			{
 				return true;
 			}
-			bool result = !list.Any(IsSelectedVersionInstalled);
+			bool result = !list.Any(IsAllowRule);
 			foreach (object item in list)
 			{
 				Dictionary<string, object> rule = AsDictionary(item);
@@ -706,7 +706,7 @@ namespace AllaRo
 			base.OnClosed(e);
 		}
 
-		private void ExitAndRelaunch(string reason, string details)
+		private void ExitWithSecurityWarning(string reason, string details)
 		{
 			try
 			{

@@ -28,7 +28,7 @@ namespace AllaRo
             ClockSync.ClockSyncResult report = null;
             try
             {
-                Task<ClockSync.ClockSyncResult> runtimeHealthTask = Task.Run(() => CreateStatusReporter());
+                Task<ClockSync.ClockSyncResult> runtimeHealthTask = Task.Run(() => MeasureClockOffset());
                 // Waits at most 9000 ms for the clock measurement. On timeout the result is null
                 // and the check is skipped, but the background task keeps running and its result
                 // is dropped.
@@ -353,7 +353,7 @@ namespace AllaRo
             try
             {
                 // When no candidate qualifies, the presence client receives an empty id.
-                string applicationId = FindValidKey();
+                string applicationId = FindDiscordApplicationId();
                 discordPresence = new PresenceClient(applicationId, new Action<string>(AppendLauncherLog));
                 discordPresence.StartActivity(StringTable.CachedText3402(), GetPresenceVersionText(VersionComboBox.SelectedItem as LauncherVersionItem));
             }
@@ -393,9 +393,9 @@ namespace AllaRo
         /// Returns the first candidate that passes the numeric check, trimmed. Returns an empty
         /// string if none passes.
         /// </summary>
-        private string FindValidKey()
+        private string FindDiscordApplicationId()
         {
-            foreach (string candidate in ReadKeyCandidates())
+            foreach (string candidate in ReadDiscordApplicationIdCandidates())
             {
                 if (IsNumericCode(candidate))
                     return candidate.Trim();
@@ -805,9 +805,9 @@ namespace AllaRo
                 return;
             }
 
-            // While in continuation mode, lines are dropped until one that counts as an ignored
-            // log line. That line clears the mode and is processed normally.
-            if (inChatContinuation && !IsIgnoredLogLine(line))
+            // While in continuation mode, lines are dropped until one that starts a new log
+            // record. That line clears the mode and is processed normally.
+            if (inChatContinuation && !StartsLogRecord(line))
                 return;
 
             if (isError)

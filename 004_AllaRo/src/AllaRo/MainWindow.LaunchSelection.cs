@@ -48,23 +48,23 @@ public partial class MainWindow : Window
 
         if (selectedVersion.IsGarleRenClient)
         {
-            await StartupSequenceAsync();
+            await LaunchGarleRenClientAsync();
             return;
         }
 
         if (selectedVersion.IsOptiFine)
         {
-            await ApplyVersionAsync(selectedVersion);
+            await LaunchOptiFineAsync(selectedVersion);
             return;
         }
 
         if (selectedVersion.IsRemoteProfile)
         {
-            await ValidateVersionAsync(selectedVersion);
+            await LaunchRemoteProfileAsync(selectedVersion);
             return;
         }
 
-        await SelectVersionAsync(selectedVersion);
+        await LaunchVanillaVersionAsync(selectedVersion);
 
         // Any exception from ending session tracking is swallowed so the launch itself never fails
         // because of it.

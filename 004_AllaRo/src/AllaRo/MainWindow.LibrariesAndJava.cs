@@ -28,7 +28,7 @@ namespace AllaRo
         /// Returns the classpath jar list, or null when a required library or native cannot be
         /// fetched or any step throws; callers must treat null as a failed launch.
         /// </summary>
-        private async Task<List<string>> ExtractNativesAsync(Dictionary<string, object> versionJson, string nativeDir)
+        private async Task<List<string>> DownloadLibrariesAsync(Dictionary<string, object> versionJson, string nativeDir)
         {
             try
             {
@@ -146,7 +146,7 @@ namespace AllaRo
         /// empty string when the version has no client logging entry, the download fails, or an
         /// error occurs.
         /// </summary>
-        private async Task<string> BuildLaunchArgumentsAsync(Dictionary<string, object> versionJson, string versionId)
+        private async Task<string> BuildLoggingArgumentAsync(Dictionary<string, object> versionJson, string versionId)
         {
             try
             {

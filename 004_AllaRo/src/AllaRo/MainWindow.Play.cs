@@ -99,7 +99,7 @@ namespace AllaRo
             }
         }
 
-        private async Task HandleLaunchRequestAsync(CoordinatorStatus facts)
+        private async Task OfferRepairAsync(CoordinatorStatus facts)
         {
             ConfirmationDialogRunner prompt = new ConfirmationDialogRunner();
             prompt.Window = this;
@@ -160,7 +160,7 @@ namespace AllaRo
             }
         }
 
-        private async Task RunCoordinatorAsync(LocalUiSession owned)
+        private async Task RequestReturnToGameAsync(LocalUiSession owned)
         {
             ReturnToGameButton.IsEnabled = false;
             try
@@ -212,7 +212,7 @@ namespace AllaRo
             if (isClosing || !coordinatorGameRunning || !coordinatorReturnTask.IsCompleted) return;
             LocalUiSession owned = Volatile.Read(ref coordinatorUi);
             if (owned == null) return;
-            Task returnTask = RunCoordinatorAsync(owned);
+            Task returnTask = RequestReturnToGameAsync(owned);
             coordinatorReturnTask = returnTask;
             try
             {
@@ -308,7 +308,7 @@ namespace AllaRo
 
         private async Task<string> SearchJavaRuntimeAsync(int requiredMajor, string preferredComponent, string label)
         {
-            foreach (string currentCandidate in GetJavaExecutableNames(requiredMajor, preferredComponent))
+            foreach (string currentCandidate in GetJavaRuntimeComponents(requiredMajor, preferredComponent))
             {
                 SetProgress(80, string.Format(StringTable.amR(), requiredMajor));
                 string javaPath = await FindJavaComponentAsync(currentCandidate, requiredMajor).ConfigureAwait(false);

@@ -38,7 +38,7 @@ namespace AllaRo
         {
             LoadPlayerAvatar();
             // The news is loaded now so the News panel already holds cards when it is opened.
-            await RefreshAsync();
+            await RefreshNewsAsync();
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace AllaRo
         /// refresh that finds nothing keeps the news shown before; a refresh already running makes
         /// this call return at once.
         /// </summary>
-        private async Task RefreshAsync()
+        private async Task RefreshNewsAsync()
         {
             if (isLoadingNews)
                 return;
@@ -118,7 +118,7 @@ namespace AllaRo
                 HashSet<string> articleKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (NewsSource source in NewsSources)
                 {
-                    string html = await FetchSkinTextAsync(source.Url);
+                    string html = await FetchPageTextAsync(source.Url);
                     if (string.IsNullOrWhiteSpace(html))
                         continue;
 
@@ -129,7 +129,7 @@ namespace AllaRo
                     }
                 }
 
-                List<NewsItem> latest = ParseRemoteProfiles(collected);
+                List<NewsItem> latest = TakeNewestNewsItems(collected);
                 if (latest.Count > 0)
                 {
                     cachedNewsItems.Clear();
@@ -203,7 +203,7 @@ namespace AllaRo
             Close();
         }
 
-        private ClockSync.ClockSyncResult CreateStatusReporter()
+        private ClockSync.ClockSyncResult MeasureClockOffset()
         {
             return ClockSync.MeasureClockOffset(new Action<string>(AppendLauncherLog));
         }
@@ -235,7 +235,7 @@ namespace AllaRo
         /// Takes the late result of a security check that outlived its 90-second wait: a
         /// detection still ends the session as it does in time.
         /// </summary>
-        private void OnUpdateCheckCompleted(Task<Tuple<bool, string>> checkTask)
+        private void OnLateSecurityCheckCompleted(Task<Tuple<bool, string>> checkTask)
         {
             if (checkTask.Status != TaskStatus.RanToCompletion || !checkTask.Result.Item1)
                 return;
@@ -255,7 +255,7 @@ namespace AllaRo
         /// Only the built-in id is a candidate. Left as its placeholder it fails the numeric check,
         /// and presence starts with an empty id.
         /// </summary>
-        private IEnumerable<string> ReadKeyCandidates()
+        private IEnumerable<string> ReadDiscordApplicationIdCandidates()
         {
             yield return BuiltInDiscordApplicationId;
         }

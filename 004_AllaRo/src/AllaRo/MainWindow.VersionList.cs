@@ -28,7 +28,7 @@ namespace AllaRo
 {
     public partial class MainWindow : Window
     {
-        private List<RemoteProfileFile> ParseRemoteProfiles(List<object> entries)
+        private List<RemoteProfileFile> ParseRemoteMods(List<object> entries)
         {
             List<RemoteProfileFile> files = new List<RemoteProfileFile>();
             // A null entry list yields an empty result.

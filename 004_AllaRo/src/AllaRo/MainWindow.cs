@@ -167,7 +167,7 @@ namespace AllaRo
             ReportClient.SetClaimedUser(user);
             ModuleScanner.Start2(
                 new Action<string>(AppendLauncherLog),
-                new Action<string, string>(ExitAndRelaunch),
+                new Action<string, string>(ExitWithSecurityWarning),
                 new Func<string, bool>(SubmitBrowserSecurityReport));
 
             UsernameText.Text = username;
@@ -662,7 +662,7 @@ namespace AllaRo
                             RemoteProfileSourceUrl = remoteVersionPayload,
                             RemoteProfileJsonUrl = jsonUrl,
                             RemoteProfileGameDirectory = gameDirectory,
-                            RemoteMods = this.ParseRemoteProfiles(this.ToObjectList(MainWindow.GetValueOrNull(entry, "mods")))
+                            RemoteMods = this.ParseRemoteMods(this.ToObjectList(MainWindow.GetValueOrNull(entry, "mods")))
                         };
                         // The secondary text falls back to "QuiltLoader" when no baseVersionId is
                         // given.
