@@ -143,13 +143,13 @@ namespace AllaRo
                 try
                 {
                     TurnstileDialog dialog = new();
-                    string view2Token = await dialog.ShowForTokenAsync(this, StringTable.aER(), ChallengeTimer.MaximumDisplayTime, timeoutCts.Token).ConfigureAwait(true);
+                    string webViewToken = await dialog.ShowForTokenAsync(this, StringTable.aER(), ChallengeTimer.MaximumDisplayTime, timeoutCts.Token).ConfigureAwait(true);
                     timeoutCts.Token.ThrowIfCancellationRequested();
                     // A dialog whose runtime failed to start does not return a usable token. It
                     // marks WebView2 as broken and falls through to the browser flow.
                     if (!dialog.InitializationFailed)
                     {
-                        return view2Token;
+                        return webViewToken;
                     }
 
                     // Once set, webView2Broken skips the embedded dialog on every later call for
@@ -351,18 +351,18 @@ namespace AllaRo
             }
         }
 
-        private async Task<Dictionary<string, object>> LoadVersionJsonAsync(LauncherVersionItem versie)
+        private async Task<Dictionary<string, object>> LoadVersionJsonAsync(LauncherVersionItem version)
         {
             try
             {
-                string metaDir = Path.Combine(vanillaVersionsFolder, versie.Id);
+                string metaDir = Path.Combine(vanillaVersionsFolder, version.Id);
                 Directory.CreateDirectory(metaDir);
-                string jsonPath = Path.Combine(metaDir, versie.Id + ".json");
+                string jsonPath = Path.Combine(metaDir, version.Id + ".json");
                 // Remote profiles are downloaded again each time. If that download fails, the copy
                 // already on disk is still used.
-                if (!File.Exists(jsonPath) || versie.IsRemoteProfile)
+                if (!File.Exists(jsonPath) || version.IsRemoteProfile)
                 {
-                    bool downloaded = await DownloadFileAsync(versie.Url, jsonPath).ConfigureAwait(true);
+                    bool downloaded = await DownloadFileAsync(version.Url, jsonPath).ConfigureAwait(true);
                     if (!downloaded && !File.Exists(jsonPath))
                         return null;
                 }

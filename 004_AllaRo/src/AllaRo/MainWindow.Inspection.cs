@@ -28,13 +28,13 @@ namespace AllaRo
         /// </summary>
         private async Task<bool> WaitForInspectionAsync()
         {
-            Stopwatch Stopwatch = Stopwatch.StartNew();
+            Stopwatch stopwatch = Stopwatch.StartNew();
             // Seeded with the pending text, so the log and report still carry a status if no poll
             // runs. Each poll overwrites it with the scanner's latest status.
-            string url = global::App.Strings.StringTable.InspectionPendingText();
-            while( !isClosing && !this.launcherLifetime.IsCancellationRequested && Stopwatch.ElapsedMilliseconds < 15000 )
+            string status = global::App.Strings.StringTable.InspectionPendingText();
+            while( !isClosing && !this.launcherLifetime.IsCancellationRequested && stopwatch.ElapsedMilliseconds < 15000 )
             {
-                if( global::Integrity.ModuleScanner.TryGetCompleteInspectionStatus( out url ) )
+                if( global::Integrity.ModuleScanner.TryGetCompleteInspectionStatus( out status ) )
                 {
                     return true;
                 }
@@ -42,8 +42,8 @@ namespace AllaRo
                 // the timeout path.
                 await Task.Delay( 100, cancellationToken: this.launcherLifetime.Token );
             }
-            this.AppendLauncherLog( global::App.Strings.StringTable.InspectionTimeoutLogText() + url ) ;
-            global::Integrity.ReportClient.SetNote( global::App.Strings.StringTable.InspectionTimeoutNoteText() + url ) ;
+            this.AppendLauncherLog( global::App.Strings.StringTable.InspectionTimeoutLogText() + status ) ;
+            global::Integrity.ReportClient.SetNote( global::App.Strings.StringTable.InspectionTimeoutNoteText() + status ) ;
             // The log and report note are still written when closing or cancelled; only the dialog
             // is skipped.
             if( !isClosing && !this.launcherLifetime.IsCancellationRequested )

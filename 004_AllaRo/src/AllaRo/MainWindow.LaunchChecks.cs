@@ -28,20 +28,20 @@ namespace AllaRo
             ClockSync.ClockSyncResult report = null;
             try
             {
-                Task<ClockSync.ClockSyncResult> runtimeHealthTask = Task.Run(() => MeasureClockOffset());
+                Task<ClockSync.ClockSyncResult> clockTask = Task.Run(() => MeasureClockOffset());
                 // Waits at most 9000 ms for the clock measurement. On timeout the result is null
                 // and the check is skipped, but the background task keeps running and its result
                 // is dropped.
-                ClockSync.ClockSyncResult completedRuntimeHealth = Task.WhenAny(runtimeHealthTask, Task.Delay(9000)).GetAwaiter().GetResult() == runtimeHealthTask
-                    ? runtimeHealthTask.Result
+                ClockSync.ClockSyncResult measuredOffset = Task.WhenAny(clockTask, Task.Delay(9000)).GetAwaiter().GetResult() == clockTask
+                    ? clockTask.Result
                     : null;
-                if (completedRuntimeHealth == null)
+                if (measuredOffset == null)
                 {
                     AppendLauncherLog(StringTable.CachedText3350());
                 }
                 else
                 {
-                    report = completedRuntimeHealth;
+                    report = measuredOffset;
                     AppendLauncherLog(StringTable.CachedText3351() + report.Words);
                     // Two thresholds apply. Beyond 10 the offset is only reported; beyond 20 the
                     // user is also prompted.
@@ -58,27 +58,27 @@ namespace AllaRo
                         {
                             try { Show(); } catch { }
                         }
-                        bool processProtectionConfirmed = false;
+                        bool clockFixConfirmed = false;
                         if (MessageBox.Show(this, ClockSync.DescribeOffset(report), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                         {
-                            string exclusionScope;
-                            bool processExclusion = ClockSync.TrySetSystemTime(report, new Action<string>(AppendLauncherLog), out exclusionScope);
+                            string timeSetScope;
+                            bool timeSet = ClockSync.TrySetSystemTime(report, new Action<string>(AppendLauncherLog), out timeSetScope);
                             ClockSync.ClockSyncResult confirmation = ClockSync.MeasureClockOffset(new Action<string>(AppendLauncherLog));
                             // A fix counts as confirmed only if all three hold: setting the time
                             // succeeded, a fresh measurement produced a value, and that value is
                             // within 5. A successful set that still measures beyond 5 stays
                             // unconfirmed.
-                            processProtectionConfirmed = processExclusion && confirmation.Measured && !confirmation.IsOffsetBeyond(5d);
-                            AppendLauncherLog(StringTable.CachedText3354() + processExclusion + StringTable.CachedText3355() + exclusionScope + StringTable.CachedText3356() + processProtectionConfirmed + StringTable.CachedText3357() + confirmation.Words);
-                            ReportClient.SendReport(processProtectionConfirmed ? StringTable.CachedText3359() : StringTable.CachedText3358(), StringTable.CachedText3360() + exclusionScope + StringTable.CachedText3361() + report.Words + StringTable.CachedText3357() + confirmation.Words, new Action<string>(AppendLauncherLog), 0);
-                            if (processProtectionConfirmed)
+                            clockFixConfirmed = timeSet && confirmation.Measured && !confirmation.IsOffsetBeyond(5d);
+                            AppendLauncherLog(StringTable.CachedText3354() + timeSet + StringTable.CachedText3355() + timeSetScope + StringTable.CachedText3356() + clockFixConfirmed + StringTable.CachedText3357() + confirmation.Words);
+                            ReportClient.SendReport(clockFixConfirmed ? StringTable.CachedText3359() : StringTable.CachedText3358(), StringTable.CachedText3360() + timeSetScope + StringTable.CachedText3361() + report.Words + StringTable.CachedText3357() + confirmation.Words, new Action<string>(AppendLauncherLog), 0);
+                            if (clockFixConfirmed)
                             {
                                 MessageBox.Show(this, ClockSync.DescribeOffsetShort(confirmation), StringTable.CachedText1759(), MessageBoxButton.OK, MessageBoxImage.Information);
                             }
                         }
                         // Offering the date/time settings is the fallback for every unconfirmed
                         // case. That includes the user answering No to the first prompt.
-                        if (!processProtectionConfirmed && MessageBox.Show(this, ClockSync.GetSettingsUri(report), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+                        if (!clockFixConfirmed && MessageBox.Show(this, ClockSync.GetSettingsUri(report), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                         {
                             ClockSync.OpenDateTimeSettings(new Action<string>(AppendLauncherLog));
                         }
@@ -131,10 +131,10 @@ namespace AllaRo
                 AppendLauncherLog(StringTable.CachedText3371() + ex.GetType().Name);
             }
 
-            List<string> instances;
+            List<string> missingRuntimeFiles;
             try
             {
-                instances = GpuDriverCheck.GetMissingVcRuntimeFiles();
+                missingRuntimeFiles = GpuDriverCheck.GetMissingVcRuntimeFiles();
             }
             catch (Exception ex)
             {
@@ -144,15 +144,15 @@ namespace AllaRo
                 return true;
             }
 
-            if (instances.Count == 0)
+            if (missingRuntimeFiles.Count == 0)
             {
                 AppendLauncherLog(StringTable.CachedText3373());
                 return true;
             }
 
-            string foundInstances = string.Join(StringTable.CachedText2579(), instances);
-            AppendLauncherLog(StringTable.CachedText3374() + foundInstances);
-            ReportClient.SendReport(StringTable.CachedText3375(), StringTable.CachedText3376() + foundInstances, new Action<string>(AppendLauncherLog), 0);
+            string missingFileList = string.Join(StringTable.CachedText2579(), missingRuntimeFiles);
+            AppendLauncherLog(StringTable.CachedText3374() + missingFileList);
+            ReportClient.SendReport(StringTable.CachedText3375(), StringTable.CachedText3376() + missingFileList, new Action<string>(AppendLauncherLog), 0);
 
             try { SetProgress(0, StringTable.CachedText3377()); } catch { }
             try { LaunchProgressPanel.Visibility = Visibility.Collapsed; } catch { }
@@ -161,7 +161,7 @@ namespace AllaRo
                 try { Show(); } catch { }
             }
 
-            if (MessageBox.Show(this, GpuDriverCheck.FormatAdapterList(instances), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+            if (MessageBox.Show(this, GpuDriverCheck.FormatAdapterList(missingRuntimeFiles), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
                 try
                 {

@@ -37,9 +37,9 @@ namespace AllaRo
                     AppendLauncherLog(StringTable.ama());
                     cacheContent = File.ReadAllText(remoteVersionProfilesCacheFile);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    AppendLauncherLog(StringTable.amB() + ex2.Message);
+                    AppendLauncherLog(StringTable.amB() + ex.Message);
                 }
             }
 
@@ -171,10 +171,10 @@ namespace AllaRo
                     ShowErrorMessage(result.Message);
             }
             catch (OperationCanceledException) { }
-            catch (LaunchException ex4)
+            catch (LaunchException ex)
             {
-                AppendLauncherLog("Return failed: " + ex4.Code.ToString());
-                if (!isClosing) ShowErrorMessage(ex4.Message);
+                AppendLauncherLog("Return failed: " + ex.Code.ToString());
+                if (!isClosing) ShowErrorMessage(ex.Message);
             }
             catch { if (!isClosing) ShowErrorMessage("Launcher coordinator is busy. Press Return to Game again in a moment."); }
             finally
@@ -236,9 +236,9 @@ namespace AllaRo
                 {
                     isLaunching = true;
                     PlayButton.IsEnabled = false;
-                    if (!LaunchPrecheck.A(out LaunchPrecheck.PrecheckFailure facts))
+                    if (!LaunchPrecheck.A(out LaunchPrecheck.PrecheckFailure failure))
                     {
-                        AppendLauncherLog("Launch safety refused: " + facts.ToString());
+                        AppendLauncherLog("Launch safety refused: " + failure.ToString());
                         isLaunching = false;
                         ShowErrorMessage(StringTable.vu());
                     }
@@ -248,13 +248,13 @@ namespace AllaRo
                         DateTime lastEnd = lastSessionEndUtc;
                         if (lastEnd != DateTime.MinValue && DateTime.UtcNow - lastEnd < TimeSpan.FromSeconds(15.0))
                         {
-                            int num5 = (int)(TimeSpan.FromSeconds(15.0) - (DateTime.UtcNow - lastEnd)).TotalMilliseconds;
-                            AppendLauncherLog("Waiting " + num5 + "ms before launch to protect the previous Minecraft session...");
-                            while (num5 > 0 && !isClosing && !launcherLifetime.IsCancellationRequested)
+                            int waitMilliseconds = (int)(TimeSpan.FromSeconds(15.0) - (DateTime.UtcNow - lastEnd)).TotalMilliseconds;
+                            AppendLauncherLog("Waiting " + waitMilliseconds + "ms before launch to protect the previous Minecraft session...");
+                            while (waitMilliseconds > 0 && !isClosing && !launcherLifetime.IsCancellationRequested)
                             {
-                                SetProgress(0, "Waiting " + (num5 + 999) / 1000 + "s before launch...");
-                                await Task.Delay(Math.Min(1000, num5));
-                                num5 = (int)(TimeSpan.FromSeconds(15.0) - (DateTime.UtcNow - lastSessionEndUtc)).TotalMilliseconds;
+                                SetProgress(0, "Waiting " + (waitMilliseconds + 999) / 1000 + "s before launch...");
+                                await Task.Delay(Math.Min(1000, waitMilliseconds));
+                                waitMilliseconds = (int)(TimeSpan.FromSeconds(15.0) - (DateTime.UtcNow - lastSessionEndUtc)).TotalMilliseconds;
                             }
                             if (isClosing || launcherLifetime.IsCancellationRequested)
                                 return;
@@ -268,9 +268,9 @@ namespace AllaRo
                                 return;
                             }
                         }
-                        catch (Exception ex5)
+                        catch (Exception ex)
                         {
-                            AppendLauncherLog(StringTable.amp() + ex5.Message);
+                            AppendLauncherLog(StringTable.amp() + ex.Message);
                         }
                         if (!isClosing && !launcherLifetime.IsCancellationRequested)
                         {
@@ -286,9 +286,9 @@ namespace AllaRo
                 {
                     isLaunching = false;
                 }
-                catch (Exception ex13)
+                catch (Exception ex)
                 {
-                    AppendLauncherLog("Play failed: " + ex13.GetType().Name);
+                    AppendLauncherLog("Play failed: " + ex.GetType().Name);
                     isLaunching = false;
                     if (!isClosing)
                     {

@@ -430,9 +430,8 @@ namespace AllaRo
             return VersionFilterComboBox.SelectedItem.ToString();
         }
 
-        private void SelectVersion(LauncherVersionItem preferred, string searchText)
+        private void SelectVersion(LauncherVersionItem preferredSelection, string searchText)
         {
-            LauncherVersionItem preferredSelection = preferred;
             LauncherVersionItem match = null;
             if (preferredSelection != null)
             {
@@ -1066,7 +1065,7 @@ namespace AllaRo
                 // then the live log moves to slot 1, so no file is overwritten before it has been
                 // moved. At most two rotated files are kept, and whatever was in slot 2 is
                 // discarded.
-                for (int index = 2; index >= 1; index--)
+                for (int index = MaxLauncherLogBackups; index >= 1; index--)
                 {
                     string source = index == 1 ? path : path + StringTable.CachedText152() + (index - 1).ToString();
                     string target = path + StringTable.CachedText152() + index.ToString();

@@ -68,10 +68,10 @@ namespace AllaRo
 
         private static string GetCurrentVersionString()
         {
-            Version v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+            Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
             // Version components are shown as major, minor and build. Revision is left out.
-            if (v == null) return StringTable.UnknownVersionText();
-            return string.Format(StringTable.VersionFormat(), v.Major, v.Minor, v.Build);
+            if (version == null) return StringTable.UnknownVersionText();
+            return string.Format(StringTable.VersionFormat(), version.Major, version.Minor, version.Build);
         }
 
         private void Window_MouseDown(object sender, MouseButtonEventArgs e)
