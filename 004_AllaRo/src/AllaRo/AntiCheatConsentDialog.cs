@@ -33,19 +33,19 @@ public partial class AntiCheatConsentDialog : Window
 	{
 		try
 		{
-			string text = Path.Combine(launcherRoot, "anticheat-consent.v1");
-			FileInfo fileInfo = new FileInfo(text);
+			string recordPath = Path.Combine(launcherRoot, RecordFileName);
+			FileInfo fileInfo = new FileInfo(recordPath);
 			// Missing files and files over 512 bytes are treated as not consented, so a large or
 			// foreign file is never read in full.
 			if (!fileInfo.Exists || fileInfo.Length > 512)
 			{
 				return false;
 			}
-			string[] array = File.ReadAllLines(text, Encoding.UTF8);
-			if (array.Length >= 1)
+			string[] lines = File.ReadAllLines(recordPath, Encoding.UTF8);
+			if (lines.Length >= 1)
 			{
 				// Ordinal, exact match only; extra lines after the first are ignored.
-				return string.Equals(array[0], "eac-notice-2026-09", StringComparison.Ordinal);
+				return string.Equals(lines[0], NoticeVersion, StringComparison.Ordinal);
 			}
 			return false;
 		}
@@ -63,9 +63,9 @@ public partial class AntiCheatConsentDialog : Window
 			// Creates the folder if needed so the first save works on a fresh install.
 			Directory.CreateDirectory(launcherRoot);
 			// Overwrites the whole file; written without a byte order mark.
-			File.WriteAllLines(Path.Combine(launcherRoot, "anticheat-consent.v1"), new string[2]
+			File.WriteAllLines(Path.Combine(launcherRoot, RecordFileName), new string[2]
 			{
-				"eac-notice-2026-09",
+				NoticeVersion,
 				"accepted-utc=" + DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)
 			}, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
 		}
@@ -100,12 +100,12 @@ public partial class AntiCheatConsentDialog : Window
 
 	private void Privacy_Click(object sender, RoutedEventArgs e)
 	{
-		OpenLink("https://www.epicgames.com/site/en-US/privacypolicy");
+		OpenLink(PrivacyUrl);
 	}
 
 	private void TermsAbout_Click(object sender, RoutedEventArgs e)
 	{
-		OpenLink("https://www.easy.ac/");
+		OpenLink(AboutUrl);
 	}
 
 	private static void OpenLink(string url)

@@ -250,11 +250,11 @@ namespace AllaRo
         {
             List<NewsItem> items = new List<NewsItem>();
             string cardPattern = StringTable.NewsCardPattern();
-            foreach (object cardMatch in Regex.Matches(html, cardPattern, RegexOptions.IgnoreCase | RegexOptions.Singleline))
+            foreach (Match cardMatch in Regex.Matches(html, cardPattern, RegexOptions.IgnoreCase | RegexOptions.Singleline))
             {
                 // Group 1 is the card body; the terminator is appended so patterns expecting a
                 // closing tag still match at the end of the card.
-                string card = ((Match)cardMatch).Groups[1].Value + StringTable.NewsCardTerminator();
+                string card = cardMatch.Groups[1].Value + StringTable.NewsCardTerminator();
                 Match linkMatch = Regex.Match(card, StringTable.NewsLinkPattern(), RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 string articleUrl = linkMatch.Success ? linkMatch.Groups[1].Value.Trim() : StringTable.NewsDefaultLink();
                 string imageUrl = StringTable.CachedText180();

@@ -212,7 +212,7 @@ namespace AllaRo
 				AppendLauncherLog(StringTable.PlatformMissingText() + platformKey);
 				return null;
 			}
-			var entryRow = ((IEnumerable<object>)ToObjectList(GetValueOrNull(platform, component))).Select(AsDictionary).FirstOrDefault(DelegateCache.Instance.HasDictionaryEntries);
+			var entryRow = ToObjectList(GetValueOrNull(platform, component)).Select(AsDictionary).FirstOrDefault(DelegateCache.Instance.HasDictionaryEntries);
 			if (entryRow == null)
 			{
 				AppendLauncherLog(StringTable.ComponentMissingText() + platformKey + StringTable.CachedText158() + component);

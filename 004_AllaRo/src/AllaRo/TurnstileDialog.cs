@@ -83,12 +83,11 @@ namespace AllaRo
                 // data.
                 string environmentDirectory = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "GarleRen Launcher", "GarleRenWebView2");
                 System.IO.Directory.CreateDirectory(environmentDirectory);
-                System.Runtime.CompilerServices.ConfiguredTaskAwaitable<CoreWebView2Environment> environment = CoreWebView2Environment.CreateAsync(null, environmentDirectory, null).ConfigureAwait(true);
-                CoreWebView2Environment initialized = await environment;
+                CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, environmentDirectory, null).ConfigureAwait(true);
                 // Each await can finish after the window closed or time ran out, so state is
                 // checked again before touching the control.
                 if (this.closed || cancellation.IsCancellationRequested) return;
-                await this.WebView.EnsureCoreWebView2Async(initialized);
+                await this.WebView.EnsureCoreWebView2Async(environment);
                 if (this.closed || cancellation.IsCancellationRequested) return;
                 this.WebView.CoreWebView2.WebMessageReceived += this.OnWebMessageReceived;
                 this.WebView.CoreWebView2.NavigationCompleted += this.OnNavigationCompleted;
@@ -145,8 +144,7 @@ namespace AllaRo
             this.completion.TrySetResult(null);
             try
             {
-                System.Windows.Interop.HwndHost webView = this.WebView;
-                webView?.Dispose();
+                this.WebView?.Dispose();
             }
             catch
             {
