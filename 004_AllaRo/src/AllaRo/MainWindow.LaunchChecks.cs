@@ -188,40 +188,40 @@ namespace AllaRo
         {
             try
             {
-                SecureStore.CleanupReport directoryRepair;
+                SecureStore.CleanupReport cleanupReport;
                 try
                 {
-                    directoryRepair = SecureStore.CleanupStaleFiles(new Action<string>(AppendLauncherLog));
+                    cleanupReport = SecureStore.CleanupStaleFiles(new Action<string>(AppendLauncherLog));
                     // Stale-file cleanup is reported only when something was set aside or failed.
                     // An error in cleanup is logged and does not stop the permission audit.
-                    if (directoryRepair.SetAside != 0 || directoryRepair.Failed != 0) AppendLauncherLog(StringTable.CachedText3380() + directoryRepair.Summary);
-                    if (directoryRepair.SetAside != 0 || directoryRepair.Failed != 0) ReportClient.SendReport(StringTable.CachedText3381(), directoryRepair.Summary, new Action<string>(AppendLauncherLog), 0);
+                    if (cleanupReport.SetAside != 0 || cleanupReport.Failed != 0) AppendLauncherLog(StringTable.CachedText3380() + cleanupReport.Summary);
+                    if (cleanupReport.SetAside != 0 || cleanupReport.Failed != 0) ReportClient.SendReport(StringTable.CachedText3381(), cleanupReport.Summary, new Action<string>(AppendLauncherLog), 0);
                 }
                 catch (Exception ex)
                 {
                     AppendLauncherLog(StringTable.CachedText3382() + ex.GetType().Name);
                 }
 
-                ProfilePermissions.RepairReport nativeScan = ProfilePermissions.AuditProfilePermissions();
-                if (nativeScan.Clean)
+                ProfilePermissions.RepairReport permissionAudit = ProfilePermissions.AuditProfilePermissions();
+                if (permissionAudit.Clean)
                 {
                     AppendLauncherLog(StringTable.CachedText3383());
                     return true;
                 }
 
-                AppendLauncherLog(StringTable.CachedText3384() + nativeScan.Summary);
-                ProfilePermissions.RepairReport nativeRepair = ProfilePermissions.RepairFindings(nativeScan, new Action<string>(AppendLauncherLog));
-                AppendLauncherLog(StringTable.CachedText3385() + nativeRepair.Repaired.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3386() + nativeRepair.Failed.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3387() + nativeRepair.Unrepairable.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3388() + nativeRepair.Summary);
-                ReportClient.SendReport(nativeRepair.Clean ? StringTable.CachedText3390() : StringTable.CachedText3389(), StringTable.CachedText3391() + nativeScan.Summary + StringTable.CachedText3356() + nativeRepair.Repaired.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3386() + nativeRepair.Failed.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3387() + nativeRepair.Unrepairable.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3357() + nativeRepair.Summary, new Action<string>(AppendLauncherLog), 0);
+                AppendLauncherLog(StringTable.CachedText3384() + permissionAudit.Summary);
+                ProfilePermissions.RepairReport permissionRepair = ProfilePermissions.RepairFindings(permissionAudit, new Action<string>(AppendLauncherLog));
+                AppendLauncherLog(StringTable.CachedText3385() + permissionRepair.Repaired.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3386() + permissionRepair.Failed.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3387() + permissionRepair.Unrepairable.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3388() + permissionRepair.Summary);
+                ReportClient.SendReport(permissionRepair.Clean ? StringTable.CachedText3390() : StringTable.CachedText3389(), StringTable.CachedText3391() + permissionAudit.Summary + StringTable.CachedText3356() + permissionRepair.Repaired.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3386() + permissionRepair.Failed.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3387() + permissionRepair.Unrepairable.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3357() + permissionRepair.Summary, new Action<string>(AppendLauncherLog), 0);
                 // Only the repair result decides the outcome. The earlier scan merely triggers the
                 // repair attempt.
-                if (nativeRepair.Clean) return true;
+                if (permissionRepair.Clean) return true;
 
                 // Relies on a non-clean repair report carrying at least one finding. Only the
                 // first finding is shown to the user.
-                ProfilePermissions.PermissionFinding caseBlocker = nativeRepair.Findings[0];
-                string localizedBlockerText = string.Format(CultureInfo.InvariantCulture, StringTable.CachedText3392(), caseBlocker.Path, ProfilePermissions.DescribeFinding(caseBlocker));
-                ReportClient.SetNote(StringTable.CachedText3393() + nativeRepair.Summary);
+                ProfilePermissions.PermissionFinding blockingFinding = permissionRepair.Findings[0];
+                string localizedBlockerText = string.Format(CultureInfo.InvariantCulture, StringTable.CachedText3392(), blockingFinding.Path, ProfilePermissions.DescribeFinding(blockingFinding));
+                ReportClient.SetNote(StringTable.CachedText3393() + permissionRepair.Summary);
                 RunOnUiThread(() => ShowStatusText(localizedBlockerText));
                 return false;
             }
