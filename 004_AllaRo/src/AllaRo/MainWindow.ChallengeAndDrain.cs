@@ -55,7 +55,7 @@ namespace AllaRo
             }
         }
 
-        private void ShowNotification(string detail)
+        private void SendSlowLaunchReport(string detail)
         {
             ReportClient.SendReport(StringTable.akj(), detail, AppendLauncherLog, 4000);
         }

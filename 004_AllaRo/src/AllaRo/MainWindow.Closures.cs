@@ -92,9 +92,9 @@ namespace AllaRo
             internal MainWindow Window;
             internal string detail;
 
-            internal void ShowNotification()
+            internal void SendSlowLaunchReport()
             {
-                Window.ShowNotification(detail);
+                Window.SendSlowLaunchReport(detail);
             }
         }
 

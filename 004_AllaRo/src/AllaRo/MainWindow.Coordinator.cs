@@ -25,7 +25,7 @@ namespace AllaRo
         /// Runs after CheckAndRepairAsync's gates, on the UI thread: the launch checks, then one play
         /// operation with the coordinator, followed until the game runs.
         /// </summary>
-        private async Task RunPostLaunchAsync()
+        private async Task LaunchThroughCoordinatorAsync()
         {
             string label = StringTable.CachedText2591();
             StartLaunchTimeline(Stopwatch.StartNew());

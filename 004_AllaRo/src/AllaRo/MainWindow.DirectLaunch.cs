@@ -206,7 +206,7 @@ namespace AllaRo
             if (IsBlockedJvmArgument(loggingArgument))
                 loggingArgument = null;
 
-            string javaPath = await GetJavaComponentAsync(versionJson);
+            string javaPath = await FindVersionJavaAsync(versionJson);
             if (string.IsNullOrWhiteSpace(javaPath))
             {
                 ShowErrorMessage(StringTable.DirectLaunchJavaMissingText());
@@ -235,7 +235,7 @@ namespace AllaRo
                 Task outputPump = PumpStreamAsync(process.StandardOutput, label, StandardOutputName, diagnostics);
                 Task errorPump = PumpStreamAsync(process.StandardError, label, StringTable.CachedText3441(), diagnostics);
                 // Reports the start as succeeded or failed after its first two seconds.
-                await WaitForProcessExitAsync(process, label);
+                await ConfirmProcessStartAsync(process, label);
                 await Task.Run(() => process.WaitForExit());
                 await Task.WhenAll(outputPump, errorPump);
                 AppendLauncherLog("[Launch] " + label + " exited with code " + process.ExitCode);

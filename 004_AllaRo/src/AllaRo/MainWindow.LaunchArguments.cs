@@ -225,7 +225,7 @@ namespace AllaRo
 			}
 		}
 
-		private string GetNativesPath(Dictionary<string, object> library)
+		private string GetNativesClassifier(Dictionary<string, object> library)
 		{
 			Dictionary<string, object> natives = AsDictionary(GetValueOrNull(library, StringTable.CachedText3160()));
 			string text = GetStringValue(natives, StringTable.CachedText685());

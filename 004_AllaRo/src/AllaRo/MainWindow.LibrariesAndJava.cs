@@ -89,7 +89,7 @@ namespace AllaRo
                             classpathEntries.Add(artifactTarget);
                     }
 
-                    string nativeClassifier = GetNativesPath(library);
+                    string nativeClassifier = GetNativesClassifier(library);
                     if (!string.IsNullOrWhiteSpace(nativeClassifier))
                     {
                         Dictionary<string, object> nativeDownload = AsDictionary(GetValueOrNull(classifiers, nativeClassifier));
@@ -211,7 +211,7 @@ namespace AllaRo
             }
         }
 
-        private async Task<string> GetJavaComponentAsync(Dictionary<string, object> versionJson)
+        private async Task<string> FindVersionJavaAsync(Dictionary<string, object> versionJson)
         {
             int requiredMajor = GetRequiredJavaMajor(versionJson);
             string preferredComponent = GetPreferredJavaComponent(versionJson);
@@ -312,16 +312,16 @@ namespace AllaRo
             RunOnUiThread(() => HideIfIdle(windowShown));
         }
 
-        private async Task<bool> WaitForProcessExitAsync(Process startedProcess, string label)
+        private async Task<bool> ConfirmProcessStartAsync(Process startedProcess, string label)
         {
-            return await WaitForProcessExitWithFailureAsync(startedProcess, label, true).ConfigureAwait(false);
+            return await ConfirmProcessStartWithFailureAsync(startedProcess, label, true).ConfigureAwait(false);
         }
 
         /// <summary>
         /// Treats a process still alive two seconds after start as a successful launch; a null
         /// process or one whose state cannot be read counts as a failure.
         /// </summary>
-        private async Task<bool> WaitForProcessExitWithFailureAsync(Process startedProcess, string label, bool showFailureMessage)
+        private async Task<bool> ConfirmProcessStartWithFailureAsync(Process startedProcess, string label, bool showFailureMessage)
         {
             await Task.Delay(2000).ConfigureAwait(false);
 

@@ -274,7 +274,7 @@ namespace AllaRo
                         }
                         if (!isClosing && !launcherLifetime.IsCancellationRequested)
                         {
-                            await RunPostLaunchAsync();
+                            await LaunchThroughCoordinatorAsync();
                         }
                         else
                         {

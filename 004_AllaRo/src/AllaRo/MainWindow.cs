@@ -330,10 +330,10 @@ namespace AllaRo
                 stringBuilder.Append(" cpu=").Append(this.GetTotalRamMb().ToString(cultureInfo)).Append(" cores=").Append(Environment.ProcessorCount.ToString(cultureInfo)).Append(" logs=").Append(logCount.ToString(cultureInfo));
                 closure.detail = stringBuilder.ToString();
                 this.AppendLauncherLog(closure.detail);
-                // A launch slower than SlowLaunchMilliseconds (120 s) also raises a notification,
+                // A launch slower than SlowLaunchMilliseconds (120 s) also sends a report,
                 // run on a pool thread so it does not hold up the caller.
                 if (totalMilliseconds > SlowLaunchMilliseconds)
-                    Task.Run(new Action(closure.ShowNotification));
+                    Task.Run(new Action(closure.SendSlowLaunchReport));
             }
             catch (Exception ex)
             {
