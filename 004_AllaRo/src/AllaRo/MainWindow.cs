@@ -419,7 +419,7 @@ namespace AllaRo
             if (this.Dispatcher.CheckAccess())
                 invoke();
             else
-                this.Dispatcher.BeginInvoke((Delegate)invoke);
+                this.Dispatcher.BeginInvoke(invoke);
         }
 
         /// <summary>
