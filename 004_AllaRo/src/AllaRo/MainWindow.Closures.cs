@@ -25,7 +25,7 @@ namespace AllaRo
             internal static Func<NewsItem, DateTime> NewsPublishedAtSelector;
 
             // The same scan as the cheat-check timer of App: detected, and what was found.
-            internal Tuple<bool, string> TryGetUpdateCheckResult()
+            internal Tuple<bool, string> RunCheatScan()
             {
                 string resultText;
                 bool detected = PathSafety.TryFindBlockedPath(false, out resultText);
@@ -33,7 +33,7 @@ namespace AllaRo
             }
 
             // The account handle the reports carry, or null when there is none.
-            internal string TryGetLauncherToken()
+            internal string LoadClaimedUser()
             {
                 string user = ReportClient.LoadClaimedUser();
                 return string.IsNullOrEmpty(user) ? null : user;
@@ -92,9 +92,9 @@ namespace AllaRo
             internal MainWindow Window;
             internal string detail;
 
-            internal void ShowNotification()
+            internal void SendSlowLaunchReport()
             {
-                Window.ShowNotification(detail);
+                Window.SendSlowLaunchReport(detail);
             }
         }
 

@@ -28,7 +28,7 @@ namespace AllaRo
         /// Returns the classpath jar list, or null when a required library or native cannot be
         /// fetched or any step throws; callers must treat null as a failed launch.
         /// </summary>
-        private async Task<List<string>> ExtractNativesAsync(Dictionary<string, object> versionJson, string nativeDir)
+        private async Task<List<string>> DownloadLibrariesAsync(Dictionary<string, object> versionJson, string nativeDir)
         {
             try
             {
@@ -89,7 +89,7 @@ namespace AllaRo
                             classpathEntries.Add(artifactTarget);
                     }
 
-                    string nativeClassifier = GetNativesPath(library);
+                    string nativeClassifier = GetNativesClassifier(library);
                     if (!string.IsNullOrWhiteSpace(nativeClassifier))
                     {
                         Dictionary<string, object> nativeDownload = AsDictionary(GetValueOrNull(classifiers, nativeClassifier));
@@ -146,7 +146,7 @@ namespace AllaRo
         /// empty string when the version has no client logging entry, the download fails, or an
         /// error occurs.
         /// </summary>
-        private async Task<string> BuildLaunchArgumentsAsync(Dictionary<string, object> versionJson, string versionId)
+        private async Task<string> BuildLoggingArgumentAsync(Dictionary<string, object> versionJson, string versionId)
         {
             try
             {
@@ -211,7 +211,7 @@ namespace AllaRo
             }
         }
 
-        private async Task<string> GetJavaComponentAsync(Dictionary<string, object> versionJson)
+        private async Task<string> FindVersionJavaAsync(Dictionary<string, object> versionJson)
         {
             int requiredMajor = GetRequiredJavaMajor(versionJson);
             string preferredComponent = GetPreferredJavaComponent(versionJson);
@@ -312,16 +312,16 @@ namespace AllaRo
             RunOnUiThread(() => HideIfIdle(windowShown));
         }
 
-        private async Task<bool> WaitForProcessExitAsync(Process startedProcess, string label)
+        private async Task<bool> ConfirmProcessStartAsync(Process startedProcess, string label)
         {
-            return await WaitForProcessExitWithFailureAsync(startedProcess, label, true).ConfigureAwait(false);
+            return await ConfirmProcessStartWithFailureAsync(startedProcess, label, true).ConfigureAwait(false);
         }
 
         /// <summary>
         /// Treats a process still alive two seconds after start as a successful launch; a null
         /// process or one whose state cannot be read counts as a failure.
         /// </summary>
-        private async Task<bool> WaitForProcessExitWithFailureAsync(Process startedProcess, string label, bool showFailureMessage)
+        private async Task<bool> ConfirmProcessStartWithFailureAsync(Process startedProcess, string label, bool showFailureMessage)
         {
             await Task.Delay(2000).ConfigureAwait(false);
 

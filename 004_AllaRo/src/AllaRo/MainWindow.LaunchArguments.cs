@@ -225,7 +225,7 @@ namespace AllaRo
 			}
 		}
 
-		private string GetNativesPath(Dictionary<string, object> library)
+		private string GetNativesClassifier(Dictionary<string, object> library)
 		{
 			Dictionary<string, object> natives = AsDictionary(GetValueOrNull(library, StringTable.CachedText3160()));
 			string text = GetStringValue(natives, StringTable.CachedText685());
@@ -280,7 +280,7 @@ namespace AllaRo
 			{
 				return true;
 			}
-			bool result = !list.Any(IsSelectedVersionInstalled);
+			bool result = !list.Any(IsAllowRule);
 			foreach (object item in list)
 			{
 				Dictionary<string, object> rule = AsDictionary(item);
@@ -706,7 +706,7 @@ namespace AllaRo
 			base.OnClosed(e);
 		}
 
-		private void ExitAndRelaunch(string reason, string details)
+		private void ExitWithSecurityWarning(string reason, string details)
 		{
 			try
 			{

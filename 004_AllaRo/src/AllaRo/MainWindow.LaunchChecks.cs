@@ -28,20 +28,20 @@ namespace AllaRo
             ClockSync.ClockSyncResult report = null;
             try
             {
-                Task<ClockSync.ClockSyncResult> runtimeHealthTask = Task.Run(() => CreateStatusReporter());
+                Task<ClockSync.ClockSyncResult> clockTask = Task.Run(() => MeasureClockOffset());
                 // Waits at most 9000 ms for the clock measurement. On timeout the result is null
                 // and the check is skipped, but the background task keeps running and its result
                 // is dropped.
-                ClockSync.ClockSyncResult completedRuntimeHealth = Task.WhenAny(runtimeHealthTask, Task.Delay(9000)).GetAwaiter().GetResult() == runtimeHealthTask
-                    ? runtimeHealthTask.Result
+                ClockSync.ClockSyncResult measuredOffset = Task.WhenAny(clockTask, Task.Delay(9000)).GetAwaiter().GetResult() == clockTask
+                    ? clockTask.Result
                     : null;
-                if (completedRuntimeHealth == null)
+                if (measuredOffset == null)
                 {
                     AppendLauncherLog(StringTable.CachedText3350());
                 }
                 else
                 {
-                    report = completedRuntimeHealth;
+                    report = measuredOffset;
                     AppendLauncherLog(StringTable.CachedText3351() + report.Words);
                     // Two thresholds apply. Beyond 10 the offset is only reported; beyond 20 the
                     // user is also prompted.
@@ -58,27 +58,27 @@ namespace AllaRo
                         {
                             try { Show(); } catch { }
                         }
-                        bool processProtectionConfirmed = false;
+                        bool clockFixConfirmed = false;
                         if (MessageBox.Show(this, ClockSync.DescribeOffset(report), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                         {
-                            string exclusionScope;
-                            bool processExclusion = ClockSync.TrySetSystemTime(report, new Action<string>(AppendLauncherLog), out exclusionScope);
+                            string timeSetScope;
+                            bool timeSet = ClockSync.TrySetSystemTime(report, new Action<string>(AppendLauncherLog), out timeSetScope);
                             ClockSync.ClockSyncResult confirmation = ClockSync.MeasureClockOffset(new Action<string>(AppendLauncherLog));
                             // A fix counts as confirmed only if all three hold: setting the time
                             // succeeded, a fresh measurement produced a value, and that value is
                             // within 5. A successful set that still measures beyond 5 stays
                             // unconfirmed.
-                            processProtectionConfirmed = processExclusion && confirmation.Measured && !confirmation.IsOffsetBeyond(5d);
-                            AppendLauncherLog(StringTable.CachedText3354() + processExclusion + StringTable.CachedText3355() + exclusionScope + StringTable.CachedText3356() + processProtectionConfirmed + StringTable.CachedText3357() + confirmation.Words);
-                            ReportClient.SendReport(processProtectionConfirmed ? StringTable.CachedText3359() : StringTable.CachedText3358(), StringTable.CachedText3360() + exclusionScope + StringTable.CachedText3361() + report.Words + StringTable.CachedText3357() + confirmation.Words, new Action<string>(AppendLauncherLog), 0);
-                            if (processProtectionConfirmed)
+                            clockFixConfirmed = timeSet && confirmation.Measured && !confirmation.IsOffsetBeyond(5d);
+                            AppendLauncherLog(StringTable.CachedText3354() + timeSet + StringTable.CachedText3355() + timeSetScope + StringTable.CachedText3356() + clockFixConfirmed + StringTable.CachedText3357() + confirmation.Words);
+                            ReportClient.SendReport(clockFixConfirmed ? StringTable.CachedText3359() : StringTable.CachedText3358(), StringTable.CachedText3360() + timeSetScope + StringTable.CachedText3361() + report.Words + StringTable.CachedText3357() + confirmation.Words, new Action<string>(AppendLauncherLog), 0);
+                            if (clockFixConfirmed)
                             {
                                 MessageBox.Show(this, ClockSync.DescribeOffsetShort(confirmation), StringTable.CachedText1759(), MessageBoxButton.OK, MessageBoxImage.Information);
                             }
                         }
                         // Offering the date/time settings is the fallback for every unconfirmed
                         // case. That includes the user answering No to the first prompt.
-                        if (!processProtectionConfirmed && MessageBox.Show(this, ClockSync.DescribeSettingsPrompt(report), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+                        if (!clockFixConfirmed && MessageBox.Show(this, ClockSync.DescribeSettingsPrompt(report), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                         {
                             ClockSync.OpenDateTimeSettings(new Action<string>(AppendLauncherLog));
                         }
@@ -131,10 +131,10 @@ namespace AllaRo
                 AppendLauncherLog(StringTable.CachedText3371() + ex.GetType().Name);
             }
 
-            List<string> instances;
+            List<string> missingRuntimeFiles;
             try
             {
-                instances = GpuDriverCheck.GetMissingVcRuntimeFiles();
+                missingRuntimeFiles = GpuDriverCheck.GetMissingVcRuntimeFiles();
             }
             catch (Exception ex)
             {
@@ -144,15 +144,15 @@ namespace AllaRo
                 return true;
             }
 
-            if (instances.Count == 0)
+            if (missingRuntimeFiles.Count == 0)
             {
                 AppendLauncherLog(StringTable.CachedText3373());
                 return true;
             }
 
-            string foundInstances = string.Join(StringTable.CachedText2579(), instances);
-            AppendLauncherLog(StringTable.CachedText3374() + foundInstances);
-            ReportClient.SendReport(StringTable.CachedText3375(), StringTable.CachedText3376() + foundInstances, new Action<string>(AppendLauncherLog), 0);
+            string missingFileList = string.Join(StringTable.CachedText2579(), missingRuntimeFiles);
+            AppendLauncherLog(StringTable.CachedText3374() + missingFileList);
+            ReportClient.SendReport(StringTable.CachedText3375(), StringTable.CachedText3376() + missingFileList, new Action<string>(AppendLauncherLog), 0);
 
             try { SetProgress(0, StringTable.CachedText3377()); } catch { }
             try { LaunchProgressPanel.Visibility = Visibility.Collapsed; } catch { }
@@ -161,7 +161,7 @@ namespace AllaRo
                 try { Show(); } catch { }
             }
 
-            if (MessageBox.Show(this, GpuDriverCheck.FormatVcRuntimePrompt(instances), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
+            if (MessageBox.Show(this, GpuDriverCheck.FormatVcRuntimePrompt(missingRuntimeFiles), StringTable.CachedText1759(), MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
                 try
                 {
@@ -188,40 +188,40 @@ namespace AllaRo
         {
             try
             {
-                SecureStore.CleanupReport directoryRepair;
+                SecureStore.CleanupReport cleanupReport;
                 try
                 {
-                    directoryRepair = SecureStore.CleanupStaleFiles(new Action<string>(AppendLauncherLog));
+                    cleanupReport = SecureStore.CleanupStaleFiles(new Action<string>(AppendLauncherLog));
                     // Stale-file cleanup is reported only when something was set aside or failed.
                     // An error in cleanup is logged and does not stop the permission audit.
-                    if (directoryRepair.SetAside != 0 || directoryRepair.Failed != 0) AppendLauncherLog(StringTable.CachedText3380() + directoryRepair.Summary);
-                    if (directoryRepair.SetAside != 0 || directoryRepair.Failed != 0) ReportClient.SendReport(StringTable.CachedText3381(), directoryRepair.Summary, new Action<string>(AppendLauncherLog), 0);
+                    if (cleanupReport.SetAside != 0 || cleanupReport.Failed != 0) AppendLauncherLog(StringTable.CachedText3380() + cleanupReport.Summary);
+                    if (cleanupReport.SetAside != 0 || cleanupReport.Failed != 0) ReportClient.SendReport(StringTable.CachedText3381(), cleanupReport.Summary, new Action<string>(AppendLauncherLog), 0);
                 }
                 catch (Exception ex)
                 {
                     AppendLauncherLog(StringTable.CachedText3382() + ex.GetType().Name);
                 }
 
-                ProfilePermissions.RepairReport nativeScan = ProfilePermissions.AuditProfilePermissions();
-                if (nativeScan.Clean)
+                ProfilePermissions.RepairReport permissionAudit = ProfilePermissions.AuditProfilePermissions();
+                if (permissionAudit.Clean)
                 {
                     AppendLauncherLog(StringTable.CachedText3383());
                     return true;
                 }
 
-                AppendLauncherLog(StringTable.CachedText3384() + nativeScan.Summary);
-                ProfilePermissions.RepairReport nativeRepair = ProfilePermissions.RepairFindings(nativeScan, new Action<string>(AppendLauncherLog));
-                AppendLauncherLog(StringTable.CachedText3385() + nativeRepair.Repaired.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3386() + nativeRepair.Failed.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3387() + nativeRepair.Unrepairable.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3388() + nativeRepair.Summary);
-                ReportClient.SendReport(nativeRepair.Clean ? StringTable.CachedText3390() : StringTable.CachedText3389(), StringTable.CachedText3391() + nativeScan.Summary + StringTable.CachedText3356() + nativeRepair.Repaired.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3386() + nativeRepair.Failed.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3387() + nativeRepair.Unrepairable.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3357() + nativeRepair.Summary, new Action<string>(AppendLauncherLog), 0);
+                AppendLauncherLog(StringTable.CachedText3384() + permissionAudit.Summary);
+                ProfilePermissions.RepairReport permissionRepair = ProfilePermissions.RepairFindings(permissionAudit, new Action<string>(AppendLauncherLog));
+                AppendLauncherLog(StringTable.CachedText3385() + permissionRepair.Repaired.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3386() + permissionRepair.Failed.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3387() + permissionRepair.Unrepairable.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3388() + permissionRepair.Summary);
+                ReportClient.SendReport(permissionRepair.Clean ? StringTable.CachedText3390() : StringTable.CachedText3389(), StringTable.CachedText3391() + permissionAudit.Summary + StringTable.CachedText3356() + permissionRepair.Repaired.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3386() + permissionRepair.Failed.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3387() + permissionRepair.Unrepairable.ToString(CultureInfo.InvariantCulture) + StringTable.CachedText3357() + permissionRepair.Summary, new Action<string>(AppendLauncherLog), 0);
                 // Only the repair result decides the outcome. The earlier scan merely triggers the
                 // repair attempt.
-                if (nativeRepair.Clean) return true;
+                if (permissionRepair.Clean) return true;
 
                 // Relies on a non-clean repair report carrying at least one finding. Only the
                 // first finding is shown to the user.
-                ProfilePermissions.PermissionFinding caseBlocker = nativeRepair.Findings[0];
-                string localizedBlockerText = string.Format(CultureInfo.InvariantCulture, StringTable.CachedText3392(), caseBlocker.Path, ProfilePermissions.DescribeFinding(caseBlocker));
-                ReportClient.SetNote(StringTable.CachedText3393() + nativeRepair.Summary);
+                ProfilePermissions.PermissionFinding blockingFinding = permissionRepair.Findings[0];
+                string localizedBlockerText = string.Format(CultureInfo.InvariantCulture, StringTable.CachedText3392(), blockingFinding.Path, ProfilePermissions.DescribeFinding(blockingFinding));
+                ReportClient.SetNote(StringTable.CachedText3393() + permissionRepair.Summary);
                 RunOnUiThread(() => ShowStatusText(localizedBlockerText));
                 return false;
             }
@@ -353,7 +353,7 @@ namespace AllaRo
             try
             {
                 // When no candidate qualifies, the presence client receives an empty id.
-                string applicationId = FindValidKey();
+                string applicationId = FindDiscordApplicationId();
                 discordPresence = new PresenceClient(applicationId, new Action<string>(AppendLauncherLog));
                 discordPresence.StartActivity(StringTable.CachedText3402(), GetPresenceVersionText(VersionComboBox.SelectedItem as LauncherVersionItem));
             }
@@ -393,9 +393,9 @@ namespace AllaRo
         /// Returns the first candidate that passes the numeric check, trimmed. Returns an empty
         /// string if none passes.
         /// </summary>
-        private string FindValidKey()
+        private string FindDiscordApplicationId()
         {
-            foreach (string candidate in ReadKeyCandidates())
+            foreach (string candidate in ReadDiscordApplicationIdCandidates())
             {
                 if (IsNumericCode(candidate))
                     return candidate.Trim();
@@ -805,9 +805,9 @@ namespace AllaRo
                 return;
             }
 
-            // While in continuation mode, lines are dropped until one that counts as an ignored
-            // log line. That line clears the mode and is processed normally.
-            if (inChatContinuation && !IsIgnoredLogLine(line))
+            // While in continuation mode, lines are dropped until one that starts a new log
+            // record. That line clears the mode and is processed normally.
+            if (inChatContinuation && !StartsLogRecord(line))
                 return;
 
             if (isError)
