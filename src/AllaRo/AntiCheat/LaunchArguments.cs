@@ -147,7 +147,7 @@ namespace AntiCheat {
             // The stored ClientJar is then replaced by the resolved full path.
             if (directoryName == null ||
                 !string.Equals(Path.GetDirectoryName(directoryName), fullPath, StringComparison.OrdinalIgnoreCase) ||
-                !IsLowerHex(Path.GetFileName(directoryName), 2) || !IsLowerHex(Path.GetFileName(clientPath), 40)) {
+                !CustodySession.IsLowerHex(Path.GetFileName(directoryName), 2) || !CustodySession.IsLowerHex(Path.GetFileName(clientPath), 40)) {
                 throw new InvalidDataException("client archive path invalid");
             }
 
@@ -252,7 +252,7 @@ namespace AntiCheat {
             string agentPath = ResolveLaunchFile(agentOption.Substring("-javaagent:".Length), storageRoot, runtimeRoot);
             string path = Path.Combine(storageRoot, "secure");
             if (!string.Equals(Path.GetDirectoryName(agentPath), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase) ||
-                !IsLowerHex(Path.GetFileName(agentPath), 48)) {
+                !CustodySession.IsLowerHex(Path.GetFileName(agentPath), 48)) {
                 throw new InvalidDataException("secure loader path invalid");
             }
 
@@ -292,7 +292,7 @@ namespace AntiCheat {
             string sessionRoot = Path.GetFullPath(tmpDirOption.Substring("-Djava.io.tmpdir=".Length)).TrimEnd(Path.DirectorySeparatorChar);
             string secureDirectory = Path.GetFullPath(Path.Combine(storageRoot, "secure"));
             if (!string.Equals(Path.GetDirectoryName(sessionRoot), secureDirectory, StringComparison.OrdinalIgnoreCase) ||
-                !IsLowerHex(Path.GetFileName(sessionRoot), 48) || !Directory.Exists(sessionRoot) || HasReparsePoint(sessionRoot, storageRoot)) {
+                !CustodySession.IsLowerHex(Path.GetFileName(sessionRoot), 48) || !Directory.Exists(sessionRoot) || HasReparsePoint(sessionRoot, storageRoot)) {
                 throw new InvalidDataException("JNA session root invalid");
             }
 
@@ -449,21 +449,6 @@ namespace AntiCheat {
             catch {
                 return true;
             }
-        }
-
-        private static bool IsLowerHex(string value, int length) {
-            if (value == null || value.Length != length) {
-                return false;
-            }
-
-            for (int i = 0; i < value.Length; i++) {
-                char c = value[i];
-                if ((c < '0' || c > '9') && (c < 'a' || c > 'f')) {
-                    return false;
-                }
-            }
-
-            return true;
         }
 
         /// <summary>
